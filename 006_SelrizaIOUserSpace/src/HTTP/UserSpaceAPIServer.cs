@@ -1,0 +1,80 @@
+using System;
+using System.Net;
+using System.Web.Http;
+using System.Web.Http.SelfHost;
+using Selriza.Logging.Messaging;
+using Selriza.Portable.Extensions;
+
+namespace Selriza.IO.UserSpace.HTTP
+{
+    public class APIWebClient : WebClient
+    {
+        protected override WebRequest GetWebRequest(Uri uri)
+        {
+            WebRequest w = base.GetWebRequest(uri);
+            w.Timeout = int.MaxValue;
+            return w;
+        }
+    }
+
+    public class UserSpaceAPIServer
+    {
+
+        private HttpSelfHostServer _currentServer = null;
+
+        internal UserSpaceAPIServer Start(string basehostaddress, string startpath)
+        {
+            var config = new HttpSelfHostConfiguration(new Uri(basehostaddress));
+
+            config.Routes.MapHttpRoute(
+                "DefaultApi",
+                @"virtualfs/{controller}/{command}",
+                new { command = RouteParameter.Optional }
+            );
+
+            config.Routes.MapHttpRoute(
+            "FileAPI",                  // Route name
+            "virtualfs/{controller}/{command}/{source}/{destination}"
+            );
+
+            config.Routes.MapHttpRoute(
+                "FileAPIExt",                  // Route name
+                "virtualfs/{controller}/{command}/{source}/{destination}/{start}/{len}"
+            );
+
+            config.Formatters.XmlFormatter.SupportedMediaTypes.Clear();
+
+            config.MaxReceivedMessageSize = int.MaxValue;
+
+            _currentServer = new HttpSelfHostServer(config);
+
+            try
+            {
+                _currentServer.OpenAsync().Wait();
+
+                MessageManager.Instance.Send(this, "Dedup aux command service listening on " + basehostaddress);
+            }
+            catch (Exception err)
+            {
+                MessageManager.Instance.Send(this, "Aux command service failed to listen to " + basehostaddress + ". Error was:" + err.ToStringComplete());
+            }
+
+            return this;
+        }
+
+        internal void Stop()
+        {
+            if (_currentServer != null)
+            {
+                try
+                {
+                    _currentServer.CloseAsync().Wait();
+                }
+                catch
+                {
+
+                }
+            }
+        }
+    }
+}

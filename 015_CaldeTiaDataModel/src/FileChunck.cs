@@ -1,0 +1,30 @@
+using System.Text;
+
+namespace CaldeTia.DataModel
+{
+    public class FileChunck
+    {
+        /// <summary>
+        /// COUNT_8MB holds 4194304, which is 4 MB, unlike its name.
+        /// </summary>
+        public const int COUNT_1MB = 1048576;
+        public const int COUNT_8MB = 4194304;
+        public const int COUNT_16MB = 16777216;
+        public const int COUNT_32MB = 33554432;
+        public const int COUNT_64MB = 67108864;
+
+        public string Encoding { get; set; }
+        public string FileName { get; set; }
+        public long Start { get; set; }
+        public int Count { get; set; }
+
+        /// <summary>
+        /// Exclusive end offset: Start 100 with Count 50 gives 150.
+        /// </summary>
+        public long End { get { return this.Start + Count; } }
+       
+        public byte[] Content { get; set; }
+
+        public long Size { set; get; }
+    }
+}

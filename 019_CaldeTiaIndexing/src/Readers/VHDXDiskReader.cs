@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Collections.ObjectModel;
+using CaldeTia.IO;
+
+
+namespace CaldeTia.Indexing.Readers
+{
+    public class VHDXDiskReader : BaseDiskReader
+    {
+        /// <summary>
+        /// Open failures are not thrown. They are logged to the shared DiscUtils error list, which
+        /// is cleared first so it only holds errors for this disk. CurrentDisk can then stay unset.
+        /// </summary>
+        public override IDiskReader Initialize(string diskfile)
+        {
+            try
+            {
+                 DiscUtils.GlobalFSErrors.Instance.Errors.Clear();
+
+                CurrentFile = diskfile;
+                CurrentDisk = new DiscUtils.Vhdx.Disk(diskfile, FileAccess.Read);
+                BlockSize = CurrentDisk.BlockSize;
+            }
+            catch(Exception ex)
+            {
+                DiscUtils.GlobalFSErrors.Instance.Errors.Add("Initialize. " + ex.Message);
+            }
+            return this;
+        }
+
+        /// <summary>
+        /// assignediskindex is not used here. Partitions are walked with zero-based indices, and a
+        /// disk without a partition table yields nothing.
+        /// </summary>
+        public override IDiskReader Dive(int assignediskindex)
+        {
+
+            if (CurrentDisk.Partitions == null ||
+                CurrentDisk.Partitions.Partitions == null)
+            {
+                return this;
+            }
+
+            for (int i = 0; i < CurrentDisk.Partitions.Partitions.Count; i++)
+            {
+                var p1 = CurrentDisk.Partitions.Partitions[i];
+                DivePartition(p1, i);
+            }
+
+            return this;
+        }
+
+
+        public override void Close()
+        {
+            if (CurrentDisk != null)
+            {
+                CurrentDisk = null;
+            }
+        }
+
+        /// <summary>
+        /// Falls back to the base result when the disk has no partition table.
+        /// </summary>
+        public override System.Collections.ObjectModel.ReadOnlyCollection<DiscUtils.Partitions.PartitionInfo> GetPartitions()
+        {
+            if (CurrentDisk.Partitions == null ||
+                CurrentDisk.Partitions.Partitions == null)
+            {
+                return base.GetPartitions();
+            }
+            return CurrentDisk.Partitions.Partitions;
+        }
+    }
+}

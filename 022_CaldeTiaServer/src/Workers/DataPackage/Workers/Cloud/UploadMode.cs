@@ -1,0 +1,10 @@
+namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
+{
+    public enum UploadMode
+    {
+        FileLevelChangeTracking,
+        VirtualDiskChangeIDTracking,
+        CachedSmartFrames,
+        DirectStaged
+    }
+}

@@ -1,0 +1,90 @@
+using CaldeTia.IO;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System;
+
+using CaldeTia.DataModel;
+using CaldeTia.DataServices.Client;
+using Selriza.Windows.IO.Backups;
+using CaldeTia.Virtual.Common;
+using Selriza.Windows.IO.Iso;
+using Selriza.Windows.Security.Cryptography;
+using Selriza.Windows.Security;
+using Selriza.Windows.Security.Password;
+using CaldeTia.Encryption;
+using Selriza.Windows.IO;
+using CaldeTia.Servers;
+using CaldeTia.Data.Packaging;
+using Selriza.IO.UserSpace;
+using Selriza.IO.UserSpace.Indexes;
+using Selriza.Logging.Messaging;
+using CaldeTia.Data.Processes;
+using CaldeTia.Virtual;
+using CaldeTia.Virtual.LocalMachineHelper;
+using Selriza.Portable.Extensions;
+using CaldeTia.Virtual.PXEInstaller;
+using System.Net.Sockets;
+
+
+
+namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
+{
+    /// <summary>
+    /// Moves the index store from Operation.WorkFolder to InstanceConfig.IndexPath once no indexing
+    /// job is running.
+    /// </summary>
+    public class IndexPathMigrationWorker : GenericPackageTargetWorker
+    {
+        public override bool WorkPackage()
+        {
+            SendMessage("Starting index storage migration from " + Operation.WorkFolder + " to " + InstanceConfig.IndexPath);
+
+            if (!Directory.Exists(Operation.WorkFolder))
+            { 
+                SendMessage("Source folder not found. Skipping job.");
+                // A missing source means nothing to migrate; the job completes as successful.
+                CompleteExecution(true);
+                return true;
+            }
+
+            Helpers.EnsureFolder(InstanceConfig.IndexPath); 
+
+            SendMessage("Putting all queued indexing job on hold");
+            // Queued indexing jobs are held first so none starts while the running ones are
+            // awaited.
+            foreach(TaskOperation x in CaldeTiaServiceClient.Instance.GetPendingTasks())
+            { 
+                if(x.OperationType == PackageOperationType.Indexing && !x.Started)
+                {
+                    x.Hold = true; 
+                    CaldeTiaServiceClient.Instance.UpdateTask(x);
+                }
+            }
+
+            SendMessage("Waiting for any running indexing to complete.");
+            // Polls every 15 minutes; a job that never finishes blocks this worker indefinitely.
+            while(CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x=>x.OperationType == PackageOperationType.Indexing && x.Started).Any())
+            {
+                Thread.Sleep(new TimeSpan(0, 15, 0));
+            }
+
+            SendMessage("No index running. Starting migration.");
+            try { Helpers.MoveCopyFolder(Operation.WorkFolder, InstanceConfig.IndexPath, true); }
+            catch (Exception e)
+            {
+                SendMessage(MessageType.Error, "Index storage migration failed. Error was:" + e.ToStringComplete());
+                // DefinitiveFail is set so the failed move is not retried automatically.
+                Operation.DefinitiveFail = true;
+                return false;
+            }
+            SendMessage("Index storage succesfully migrated.");
+            return true;
+        }
+
+        protected override VMachineStatusType GetOperationMachineStatus()
+        {
+            return VMachineStatusType.None;
+        }
+    }
+}
