@@ -7,7 +7,8 @@ namespace CaldeTia.DataModel
     /// changes the reported term.
     /// </summary>
     public enum AuditTypes { CloudBackupOperationEnd, BackupOperationEnd, CloudMailboxRestoreOperationEnd, CloudDiskRestoreOperationEnd,
-        CLOUD_RBM_OperationEnd, BACKUP_RBM_OperationEnd, CLOUD_MBOX_OperationEnd
+        CLOUD_RBM_OperationEnd, BACKUP_RBM_OperationEnd, CLOUD_MBOX_OperationEnd,
+        None, Profiling, InstantBackup, HyperV_Successfull_Op, HyperV_Failed_Op, VMW_Successfull_Backup, VMW_Failed_Backup
     }
     /// <summary>
     /// Represents an audit token for pixel tracking

@@ -12,7 +12,19 @@ namespace CaldeTia.DataModel
         InProgress = 1,
         Successful = 2,
         Failed = 3,
-        Canceled = 4
+        Canceled = 4,
+        Success = Successful,
+        Sucessfull = Successful,
+        Succeeded = Successful,
+        Complete = Successful,
+        Error = Failed,
+        Running = InProgress,
+        RunningOperations = InProgress,
+        STOPPED = Canceled,
+        Waiting = 5,
+        NeverStarted = 6,
+        NEVER_RUN = NeverStarted,
+        Inactive = 7
     }
     public enum ServerArchitectureType
     {
@@ -27,14 +39,25 @@ namespace CaldeTia.DataModel
         None = 0,
         Complete = 1,
         Differential = 2,
-        SmartCopy = 3
+        SmartCopy = 3,
+        Full = Complete,
+        Incremental = Differential,
+        Skip = None,
+        Active = 4,
+        Manual = 5
     }
     public enum BackupSetStartMode
     {
         ASAP = 0,
         OnDemand = 1,
         OnSchedule = 2,
-        OnTimer = 3
+        OnTimer = 3,
+        Manual = ASAP,
+        User = OnDemand,
+        ONDEMAND = OnDemand,
+        Interval = OnSchedule,
+        Recurrent = OnTimer,
+        ContinuousDataProtection = 4
     }
     public enum FileSystemType
     {
@@ -42,14 +65,23 @@ namespace CaldeTia.DataModel
         Network = 1,
         CaldeTiaCloud = 2,
         VirtualDisk = 3,
-        DeduplicatedDrive = 4
+        DeduplicatedDrive = 4,
+        Cloud = CaldeTiaCloud,
+        VMWareVirtualDisk = VirtualDisk,
+        Deduplicated = DeduplicatedDrive,
+        DedupFS = DeduplicatedDrive,
+        NTFS = 5,
+        VSQFS = 6
     }
     public enum AuthenticationResultType
     {
         Success = 0,
         Failed = 1,
         UserNotFound = 2,
-        UserHasNoRights = 3
+        UserHasNoRights = 3,
+        Failure = Failed,
+        NoUser = UserNotFound,
+        NoPermission = UserHasNoRights
     }
     public enum DataServiceType
     {
@@ -63,19 +95,24 @@ namespace CaldeTia.DataModel
     public enum ShareStatus
     {
         Ready = 0,
-        Mounting = 1
+        Mounting = 1,
+        Offline = 2,
+        OK = Ready,
+        Online = Ready,
+        ActivatePending = Mounting
     }
     public enum HistoryModeEnum
     {
         None = 0,
         DateTime = 1,
-        Number = 2
-    }
-    public enum VDiskControllerTypeEnum
-    {
-        Unknown = 0,
-        SCSI = 1,
-        IDE = 2
+        Number = 2,
+        NoHistory = None,
+        Rolling = None,
+        MaxAge = DateTime,
+        RemoveIfOlderThan = DateTime,
+        Max = Number,
+        Numbered = Number,
+        Latest = Number
     }
     public enum VFSEType
     {
@@ -85,7 +122,13 @@ namespace CaldeTia.DataModel
         NTFSDisk = 3,
         FATDisk = 4,
         ExtDisk = 5,
-        UnsupportedMedia = 6
+        UnsupportedMedia = 6,
+        NTFS = NTFSDisk,
+        FAT = FATDisk,
+        EXT = ExtDisk,
+        UNKNOWN = Unknown,
+        DiskGroup = 7,
+        VMDKFile = 8
     }
     public enum VMachineIndexingFilterMode
     {
@@ -96,7 +139,12 @@ namespace CaldeTia.DataModel
     public enum TargetElementType
     {
         Backup = 0,
-        DisasterRecovery = 1
+        DisasterRecovery = 1,
+        VirtualMachine = Backup,
+        Root = 2,
+        VirtualDiskFile = 3,
+        RemoteSource = 4,
+        FullPackage = 5
     }
     public enum SignalType
     {
@@ -119,7 +167,11 @@ namespace CaldeTia.DataModel
     {
         Automatic = 0,
         ForceLimited = 1,
-        ForceUnlimited = 2
+        ForceUnlimited = 2,
+        None = Automatic,
+        Any = Automatic,
+        Advanced = ForceLimited,
+        Premium = ForceUnlimited
     }
     /// <summary>
     /// Kind of queued package operation. The values are explicit, so new members go at the end with
@@ -162,27 +214,72 @@ namespace CaldeTia.DataModel
         SmartCopyCRC = 32,
         NetworkDriveDelayDisconnect = 33,
         BackupDataPublish = 34,
-        DeduplicationMaintenance = 35
-    }
-    public enum AuditTypes
-    {
-        ServiceStart = 0,
-        VMWareBackupFull = 1,
-        HyperVBackupFull = 2,
-        VMWareBackupSmart = 3,
-        HyperVBackupSmart = 4,
-        Operation = 5,
-        IndexSearch = 6
+        DeduplicationMaintenance = 35,
+        CloudFullUpload = Store,
+        CloudRestorePackage = CloudFilesRestore,
+        CloudMachineRestorePackage = CloudMachineRestore,
+        StarGateMergeDisk = MergeCloud,
+        IndexPath = Index,
+        ExportRestoreStream = ExportChanges,
+        CloudMachineDelete = Delete,
+        DeleteRemoteStorageMachine = Delete,
+        StarGateDiskMount = DiskMount,
+        StarGateDiskUnmount = DiskUnmount,
+        StarGateDiskUnmountAll = UnmountAll,
+        ExchangeRestoreMessages = ExchangeMessagesRestore,
+        CloudDataStaging = StoreStaging,
+        CloudDirectUpload = Upload,
+        FileCRCBuilder = CRCRebuild,
+        Regenerate_ServerCatalogCRC = CRCRebuild,
+        DailyBackupReport = MailReport,
+        ADWalker = ADRebuild,
+        HostInventory = HostInventoryRefresh,
+        RefreshInfrastructureNodeData = HostInventoryRefresh,
+        Refresh_Infrastructures = HostInventoryRefresh,
+        FileRestore = LocalFilesRestore,
+        Restore = LocalFullMachineRestore,
+        FSCheckDiskFilesystem = DiskChecking,
+        SmartCopyCRCFile = SmartCopyCRC,
+        DelayedDriveDisconnect = NetworkDriveDelayDisconnect,
+        MachinePowerState = 36,
+        Update_MachinePowerState = MachinePowerState,
+        ActivateSharedDisk = 37,
+        Backup = 38,
+        BackupStep = 39,
+        CheckForUpdates = 40,
+        CloudBackup = 41,
+        CloudBackupFromMirror = 42,
+        CloudMigration = 43,
+        CloudSync = 44,
+        EventMailReport = 45,
+        FileCopy = 46,
+        LocalCloudRestore = 47,
+        Merge_Catalog = 48,
+        Mount_NetworkShare = 49,
+        Unmount_NetworkShare = 50,
+        PackageCompleted = 51,
+        PrepareDisasterRecoveryFrames = 52,
+        Publish_VirtualServer = 53,
+        PublishSnapshot_VirtualServer = 54,
+        RepositoryContent = 55,
+        Restore_ManualFiles = 56,
+        SmartCopyUpdate = 57,
+        SystemPackageCreation = 58,
+        Upload_Staging_CaldeTiaAccount = 59,
+        Upload_Staging_DefinableAccount = 60,
+        Upload_Staging_DetectedPackage = 61
     }
     public enum NodeProtocol
     {
         HTTP = 0,
-        HTTPS = 1
+        HTTPS = 1,
+        Https = HTTPS
     }
     public enum PermissionEntryType
     {
         User = 0,
-        Group = 1
+        Group = 1,
+        SecurityGroup = Group
     }
     public enum PermissionTargetType
     {
@@ -221,6 +318,38 @@ namespace CaldeTia.DataModel
         DiskChecking = 13,
         Publishing = 14,
         Unknown = 1000,
+        FAILED = Failed,
+        Idle = NormalIdle,
+        IndexingVirtualMachine = Indexing,
+        ReceivingCloudData = ReceivingFromCloud,
+        StagingData = Staging,
+        Uploading = UploadingToCloud,
+        None = 15,
+        Cloud = 16,
+        Completed = 17,
+        ConsistencyCheck = 18,
+        Copying = 19,
+        Crashed = 20,
+        DirectUploading = 21,
+        DisasterRecovery = 22,
+        Discovered = 23,
+        Downloading = 24,
+        EstablishmentFailure = 25,
+        FINISHED = 26,
+        Interrupted = 27,
+        Missing = 28,
+        NeedsAttention = 29,
+        Offline = 30,
+        OnBooting = 31,
+        Online = 32,
+        Open = 33,
+        Operating = 34,
+        Ready = 35,
+        ReadyForActions = 36,
+        Stopped = 37,
+        UpToDate = 38,
+        Updating = 39,
+        UploadRollback = 40
     }
     public enum TaskExecutionMode
     {
@@ -237,14 +366,22 @@ namespace CaldeTia.DataModel
         Normal = 2,
         Low = 3,
         Trivial = 4,
-        System = 5
+        System = 5,
+        HIGH = High,
+        LOW = Low,
+        Medium = Normal,
+        Immediate = Critical,
+        Instant = Critical
     }
     public enum ScheduledRefreshStatus
     {
         None = 0,
         Scheduled = 1,
         Refreshing = 2,
-        Failed = 3
+        Failed = 3,
+        PendingFirstRefresh = Scheduled,
+        LastSucceeded = 4,
+        Stopped = 5
     }
     /// <summary>
     /// Hypervisor or agent kind of the parent node.
@@ -255,13 +392,22 @@ namespace CaldeTia.DataModel
         VMWare = 1,
         HyperV = 2,
         SingleMachine = 3,
-        DesktopAgent = 4
+        DesktopAgent = 4,
+        VMware = VMWare,
+        VirtualCenter = VMWare,
+        Stand = SingleMachine,
+        Desktop = DesktopAgent,
+        Agent = DesktopAgent,
+        ExternalAgent = DesktopAgent,
+        Workstation = DesktopAgent
     }
     public enum MailingMode
     {
         Never = 0,
         OnError = 1,
-        Always = 2
+        Always = 2,
+        Disabled = Never,
+        AlertOnly = OnError
     }
     public enum BodyContentType
     {

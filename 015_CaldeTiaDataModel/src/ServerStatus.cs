@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CaldeTia.DataStore.Model;
-using CaldeTia.DataStore.Data.Access;
 
 namespace CaldeTia.DataModel
 {

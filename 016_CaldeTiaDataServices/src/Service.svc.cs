@@ -4,12 +4,10 @@ using System.Linq;
 using CaldeTia.DataModel;
 using CaldeTia.DataStore;
 using CaldeTia.Jobs;
-using Selriza.Extensions;
 using CaldeTia.IO;
 using Selriza.Logging;
 using DiscUtils;
 using System.Data;
-using CaldeTia.DataServices.Network;
 using CaldeTia.DataServices.Interfaces;
 using System.ServiceModel;
 
@@ -20,7 +18,7 @@ namespace CaldeTia.DataServices
         //Extract specified cloud files from a session's VMDK to disk and prepare in the serverstorage to send back
         public string ExtractCloudFiles(CloudDataInformation cloudinfo)
         {
-            cloudinfo.Auth = Data.Security.DecryptString(cloudinfo.Auth, cloudinfo.MachineName, cloudinfo.MachineName);
+            cloudinfo.Auth = CaldeTia.DataStore.Data.Security.DecryptString(cloudinfo.Auth, cloudinfo.MachineName, cloudinfo.MachineName);
             
             var operation = StoreManager.Instance.Deserialize<RestoreOperation>(cloudinfo.Auth);
 
@@ -54,7 +52,7 @@ namespace CaldeTia.DataServices
                     try
                     {                       
                         var name = VirtualFS.ExtractVMDKFile(temp,file); //Extract to disk
-                        Data.Compression.ZipPackaging.AddFile(zip, temp, name);
+                        CaldeTia.DataStore.Data.Compression.ZipPackaging.AddFile(zip, temp, name);
                     }
                     catch (Exception e)
                     {
@@ -63,7 +61,7 @@ namespace CaldeTia.DataServices
                 }
             }
 
-            return Data.Security.EncryptString(zip, cloudinfo.MachineName, cloudinfo.MachineName);
+            return CaldeTia.DataStore.Data.Security.EncryptString(zip, cloudinfo.MachineName, cloudinfo.MachineName);
         }
 
         public TaskOperation GetPendingTask(int packageid)
@@ -373,10 +371,10 @@ namespace CaldeTia.DataServices
                 }
                 break;
 
-                case PackageOperationType.Mount_NetworkShare:
+                case PackageOperationType.StarGateDiskMount:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.Mount_NetworkShare && x.Source[0] == package.Source[0]).Any())
+                            .Where(x => x.OperationType == PackageOperationType.StarGateDiskMount && x.Source[0] == package.Source[0]).Any())
                     {
                         Log(new LogEntry
                         {
@@ -421,10 +419,10 @@ namespace CaldeTia.DataServices
                     break;
                 }
 
-                case PackageOperationType.Unmount_NetworkShare:
+                case PackageOperationType.StarGateDiskUnmount:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.Unmount_NetworkShare && x.Source[0] == package.Source[0]).Any())
+                            .Where(x => x.OperationType == PackageOperationType.StarGateDiskUnmount && x.Source[0] == package.Source[0]).Any())
                     {
                         Log(new LogEntry
                         {

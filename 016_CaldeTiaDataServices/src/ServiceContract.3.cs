@@ -31,7 +31,7 @@ namespace CaldeTia.DataServices
                         "EDB File access requested on " + request.VirtualDiskFileName);
 
                 full = GetEDBFullFile(request);
-                IExchangeDataReader reader = new XeXExchangeReader().Open(full, request.WorkFolder,
+                IExchangeDataReader reader = new ESENTExchangeReader().Open(full, request.WorkFolder,
                                                                           ExchangeVersionType.Versi0_6);
 
                 LogInfo("XeXExchangeReader",
@@ -142,7 +142,7 @@ namespace CaldeTia.DataServices
             if (string.IsNullOrEmpty(request.WorkFolder))
                 request.WorkFolder = Path.GetDirectoryName(request.VirtualDiskFileName);
 
-            IExchangeDataReader reader = new XeXExchangeReader();
+            IExchangeDataReader reader = new ESENTExchangeReader();
             reader.ReaderProgressChanged += OnReaderProgressChanged;
             string full = GetEDBFullFile(request);
             reader.Open(full, request.WorkFolder, ExchangeVersionType.Versi0_6);
@@ -448,7 +448,7 @@ namespace CaldeTia.DataServices
             }
 
             if (compress)
-                return Compression.QuickLZ.compress(buffer, 3);
+                return CaldeTia.DataStore.Data.Compression.QuickLZ.compress(buffer, 3);
 
             return buffer;
         }
@@ -555,7 +555,7 @@ namespace CaldeTia.DataServices
             {
                 if (packed)
                 {
-                    buffer = Compression.QuickLZ.decompress(buffer);
+                    buffer = CaldeTia.DataStore.Data.Compression.QuickLZ.decompress(buffer);
                 }
                 
                 if (!Directory.Exists(diffFolder))

@@ -12,6 +12,7 @@ using System.ServiceModel.Channels;
 using CaldeTia.DataModel.Extensions;
 using Selriza.Windows.Security.AD;
 using System.IO;
+using Directory = System.IO.Directory;
 using CaldeTia.IO;
 using Selriza.Net.Analytics;
 
@@ -114,7 +115,7 @@ namespace CaldeTia.DataServices
             if ((back == null) || !Directory.Exists(back.TargetFolder))
                 exists = false;
 
-            term = LuceneDiskIndexService.GetSearchQuery(term, "FileName", "Folder");
+            term = LuceneDiskIndexService.GetSearchQuery(term, new[] { "FileName", "Folder" });
             term = term.Replace("FileName:", "ShortName:");
             term = term.Replace("Folder:", "Parent:");
 

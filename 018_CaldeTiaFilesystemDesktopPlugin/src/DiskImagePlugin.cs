@@ -43,7 +43,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
         private RawDeviceStream _rawStream;
         public override IPlugin Execute(Job job)
         {
-            job.Status = CaldeTia.Jobs.JobStatus.Executing;
+            job.Status = global::CaldeTia.Jobs.JobStatus.Executing;
             switch (job.Method) {
                 case "GET_DISK_CRCS":
                     {
@@ -56,7 +56,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
                         job.Blob = Selriza.Windows.IO.Files.GetFileCRCBlocksData(_rawStream,
                             disksize, 8388608,
-                            CaldeTia.Jobs.JobDataConstants.CRC_JOB_MULTI, new Selriza.Windows.IO.Files.CRCProgressDelegate((size, pos) =>
+                            global::CaldeTia.Jobs.JobDataConstants.CRC_JOB_MULTI, new Selriza.Windows.IO.Files.CRCProgressDelegate((size, pos) =>
                             {
                                 ExecutionEnvironment.Log(this, "Calculating " + snapshotpath + " CBT Data. " + pos.GetSize() + " of " + size.GetSize());
                             }));
@@ -86,7 +86,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                     VSSSnapshot s = AlphaVolumeShadowCopy.CreateSnapshot(job.Arguments["disk"]);
                     job.Results.Add(new Variable() { Key = "Id", Value = s.Id });
                     job.Results.Add(new Variable() { Key = "Path", Value = s.SnapshotRoot });
-                    job.Results.Add(new Variable() { Key = "Size", Value = DriveInfo.GetDrives().Where(o => o.RootDirectory.Name == job.Arguments["disk"]).First().TotalSize.ToString() });
+                    job.Results.Add(new Variable() { Key = "Size", Value = Drives.GetTotalSize(job.Arguments["disk"]).ToString() });
                     ExecutionEnvironment.Log(this, "Snapshot " + s.Id + " created.");
                     break;
             }

@@ -1,6 +1,7 @@
 using DiscUtils;
 using DiscUtils.Ntfs;
 using DiscUtils.Partitions;
+using DiscUtils.Streams;
 using DiscUtils.Vhd;
 using Selriza.Logging.Messaging;
 using Selriza.Plugins;
@@ -13,26 +14,30 @@ using System.IO;
 using System.Linq;
 using CaldeTia.DataModel;
 using CaldeTia.DataModel.Agents;
-using CaldeTia.DataModel.FileSystem;
 using CaldeTia.Filesystem.Desktop.Plugin.Model;
+#if WPF_UI
 using CaldeTia.Filesystem.Desktop.Plugin.UI;
+#endif
 using CaldeTia.Jobs;
 namespace CaldeTia.Filesystem.Desktop.Plugin
 {
     public class FilesCopyPlugin : BasePluginInstance
     {
         private List<Variable> _filesList = new List<Variable>();
+#if WPF_UI
         private FilesCopyPluginUI _pluginUI;
+#endif
         private long _fullSize;
         public FilesCopyPlugin()
         {
             this.Settings.FullName = "Granular File & Folders Backup";
             this.Settings.Mode = PluginActivationModeEnum.ByUser;
-            this.Settings.Storage = CaldeTia.DataModel.Agents.PluginStorage.Flat;
-            this.Settings.Visibility = CaldeTia.DataModel.Agents.PluginVisibility.Initial;
+            this.Settings.Storage = global::CaldeTia.DataModel.Agents.PluginStorage.Flat;
+            this.Settings.Visibility = global::CaldeTia.DataModel.Agents.PluginVisibility.Initial;
             this.Settings.ExecutionOrder = 100;
         }
 
+#if WPF_UI
         public override Selriza.Plugins.IPluginUserInterface UserInterface
         {
             get
@@ -45,6 +50,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                 return _pluginUI;
             }
         }
+#endif
 
         public override IPlugin RefreshConfiguration()
         {
@@ -95,7 +101,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
         public override IPlugin Execute(Job job)
         {
-            job.Status = CaldeTia.Jobs.JobStatus.Executing;
+            job.Status = global::CaldeTia.Jobs.JobStatus.Executing;
             switch (job.Method) {
                 case "GET_CONTENTS":
                     try {
@@ -193,7 +199,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                         fileSystem.CreateDirectory(name);
                     }
                     else {
-                        fileSystem.CreateDirectory(name.Substring(0, name.LastIndexOf("\\")));
+                        fileSystem.CreateDirectory(name.Substring(0, name.LastIndexOf(Path.DirectorySeparatorChar)));
                         long blockSize = 1048576;
                         using (var dst = fileSystem.OpenFile(name, FileMode.Create)) {
                             long done2 = 0;
@@ -243,7 +249,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                     }
                 }
             }
-            LastResult = PluginExecutionResult.OK;
+            LastResult = PluginExecutionResult.Successful;
             return this;
         }
 
@@ -259,8 +265,8 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
         string StripRoot(string fsname)
         {
-            string root = fsname.Substring(0, fsname.IndexOf("\\") + 1);
-            string rest = fsname.Substring(fsname.IndexOf("\\") + 1);
+            string root = fsname.Substring(0, fsname.IndexOf(Path.DirectorySeparatorChar) + 1);
+            string rest = fsname.Substring(fsname.IndexOf(Path.DirectorySeparatorChar) + 1);
             return root.Replace(":", string.Empty) + rest;
         }
 

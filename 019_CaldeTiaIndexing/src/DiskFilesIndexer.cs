@@ -5,7 +5,7 @@ using CaldeTia.Indexing.Readers;
 using DiscUtils;
 using CaldeTia.DataModel;
 using Lucene.Net.Search;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
 using Lucene.Net.Documents;
@@ -81,9 +81,10 @@ namespace CaldeTia.Indexing
 
 				 this.CurrentDiskFile = vmdkfile;
 				 dreader.NewEntryFound += new VirtualDiskDiverHandler(OnNewEntryFound);
-				// Disk numbering starts at 1, and diskcounter is never incremented, so every disk
-				// in the folder gets index 1.
-				dreader.Initialize(vmdkfile).Dive(diskcounter).Close();
+				// Disk numbering starts at 1, one number for each disk that has a reader. GetReader
+				// has already initialised the reader.
+				dreader.Dive(diskcounter).Close();
+				diskcounter++;
 			}
 
 			return this;

@@ -5,9 +5,10 @@ using System.Linq;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
+using Lucene.Net.Util;
 using CaldeTia.DataModel;
 
 namespace CaldeTia.Indexing
@@ -42,9 +43,9 @@ namespace CaldeTia.Indexing
             {
                 System.IO.Directory.Delete(indexpath, true);
             }
-            _indexFolder = FSDirectory.GetDirectory(indexpath);
-            // The true argument tells the writer to create a new index rather than append to one.
-            _indexWriter = new IndexWriter(_indexFolder, new StandardAnalyzer(), true);
+            _indexFolder = FSDirectory.Open(indexpath);
+            // OpenMode.CREATE tells the writer to create a new index rather than append to one.
+            _indexWriter = new IndexWriter(_indexFolder, new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
             return this;
         }
 
@@ -63,14 +64,14 @@ namespace CaldeTia.Indexing
                 }
                 catch { }
 
-            doc.Add(new Field("Name", name, Field.Store.YES, Field.Index.TOKENIZED));
-            doc.Add(new Field("ShortName", item.Name, Field.Store.YES, Field.Index.TOKENIZED));
-            doc.Add(new Field("Parent", string.IsNullOrEmpty(item.Parent) ? DISK_ROOT_TOKEN : DISK_ENTRY_PARTS + item.Parent + DISK_ENTRY_PARTS, Field.Store.YES, Field.Index.TOKENIZED));
+            doc.Add(new TextField("Name", name, Field.Store.YES));
+            doc.Add(new TextField("ShortName", item.Name, Field.Store.YES));
+            doc.Add(new TextField("Parent", string.IsNullOrEmpty(item.Parent) ? DISK_ROOT_TOKEN : DISK_ENTRY_PARTS + item.Parent + DISK_ENTRY_PARTS, Field.Store.YES));
 
             #endregion
             // The whole entry is stored but not indexed, so Search can rebuild it from a hit
             // without the index being searchable on it.
-            doc.Add(new Field("SOURCE", IO.Serialization.ToString(item), Field.Store.YES, Field.Index.NO));
+            doc.Add(new StoredField("SOURCE", IO.Serialization.ToString(item)));
 
 
             _indexWriter.AddDocument(doc);
@@ -82,10 +83,10 @@ namespace CaldeTia.Indexing
         /// </summary>
         public void CommitIndex()
         {
-            _indexWriter.Optimize();
-            _indexWriter.Flush();
-            _indexWriter.Close();
-            _indexFolder.Close();
+            _indexWriter.ForceMerge(1);
+            _indexWriter.Commit();
+            _indexWriter.Dispose();
+            _indexFolder.Dispose();
         }
 
         public IEnumerable<VFileSystemEntry> Search(string indexpath, string field, string searchterm)
@@ -99,15 +100,15 @@ namespace CaldeTia.Indexing
         public IEnumerable<VFileSystemEntry> Search(string indexpath, string field, string searchterm, bool filesonly, int maxcount)
         {
             #region open the index folder for reading
-            _indexFolder = FSDirectory.GetDirectory(indexpath);
+            _indexFolder = FSDirectory.Open(indexpath);
             #endregion
 
-            var searcher = new IndexSearcher(_indexFolder);
+            var searcher = new IndexSearcher(DirectoryReader.Open(_indexFolder));
 
-            var queryParser = new QueryParser(field, new StandardAnalyzer());
+            var queryParser = new QueryParser(LuceneVersion.LUCENE_48, field, new StandardAnalyzer(LuceneVersion.LUCENE_48));
             // Allows leading wildcards, which are needed for the "*term*" queries that
             // GetSearchQuery builds.
-            queryParser.SetAllowLeadingWildcard(true);
+            queryParser.AllowLeadingWildcard = true;
 
             var data = new List<VFileSystemEntry>();
 
@@ -118,12 +119,12 @@ namespace CaldeTia.Indexing
                 searchterm = field + ":\"" + searchterm + "\"";
             }
 
-            Hits hits = null;
+            TopDocs hits = null;
             Query query2;
             try
             {
                  query2 = queryParser.Parse(searchterm);
-                 hits = searcher.Search(query2);
+                 hits = searcher.Search(query2, Math.Max(1, Math.Min(maxcount, searcher.IndexReader.MaxDoc)));
             }
             catch
             {
@@ -133,19 +134,19 @@ namespace CaldeTia.Indexing
             }
        
 
-            for (int i = 0; i < hits.Length(); i++)
+            for (int i = 0; i < hits.ScoreDocs.Length; i++)
             {
                 if (i >= maxcount)
                 {
                     break;
                 }
 
-                var doc = hits.Doc(i);
+                var doc = searcher.Doc(hits.ScoreDocs[i].Doc);
                 var entry = CaldeTia.IO.Serialization.FromString<VFileSystemEntry>(doc.Get("SOURCE"));
 
                 if (!filesonly || entry.EntryType == VFSEType.File)
                 {
-                    entry.MatchScore = hits.Score(i);
+                    entry.MatchScore = hits.ScoreDocs[i].Score;
                     data.Add(entry);
                 }
             }
@@ -203,7 +204,7 @@ namespace CaldeTia.Indexing
         /// wrapped in wildcards, unless it already holds * or +. Any and/or in the text turns off
         /// the automatic AND joining.
         /// </summary>
-        public static  string GetSearchQuery(string term, string[] searchfields)
+        public static  string GetSearchQuery(string term, params string[] searchfields)
         {
             string builtquery = string.Empty;
 

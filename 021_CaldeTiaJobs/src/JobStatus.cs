@@ -10,6 +10,11 @@ namespace CaldeTia.Jobs
 		Completed,
 		Running,
 		Failed,
-		SubmissionFailed
+		SubmissionFailed,
+		Pending,
+		Executing,
+		CompletedWithException,
+		OnSubmitSuccess,
+		OnSubmitFault = SubmissionFailed
 	}
 }

@@ -114,7 +114,7 @@ namespace CaldeTia.Virtual
         /// Gets a virtual library provider based on the 
         /// parameterized infrastructure node.
         /// </returns>
-        public IVirtualAPIProvider GetProvider(InfrastructureNode node, APIInitiLevel level)
+        public IVirtualAPIProvider GetProvider(InfrastructureNode node, APIInitiLevel level = APIInitiLevel.BaseClient)
         {
             IVirtualAPIProvider output = null;
 
@@ -137,11 +137,13 @@ namespace CaldeTia.Virtual
             }
             else
             {
-                // Non-VMWare providers are matched by the name of their last hypervisor. A
-                // provider whose LastHypervisor is null is never reused.
+                // Non-VMWare providers are matched by technology, library major version and the
+                // name of their last hypervisor. A provider whose LastHypervisor is null is never
+                // reused.
                 output =
                     this._IninitiatedProviders.Where(
-                        x => x.LastHypervisor != null && x.LastHypervisor.Name == node.Name).FirstOrDefault();
+                        x => x.LastHypervisor != null && x.LastHypervisor.Name == node.Name
+                        && x.Technology == node.Technology && x.Major == node.VLibMajor).FirstOrDefault();
             }
 
             //// In case the node is not initiated as a shared instance, go ahead.

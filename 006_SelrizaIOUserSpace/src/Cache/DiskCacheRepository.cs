@@ -234,6 +234,15 @@ namespace Selriza.IO.UserSpace.Cache
             FreeJournalFileId( GetJournalFileId(journalfilename));
         }
         public bool Enabled { get; set; }
+
+        /// <summary>
+        /// Blocks here are processed by journal container, so there is never a single next entry.
+        /// </summary>
+        public CacheEntry Next()
+        {
+            return new CacheEntry();
+        }
+
         public string GetNextProcessableCacheContainer()
         {
             lock (_ProcessableItems)

@@ -168,6 +168,18 @@ namespace Selriza.IO.UserSpace.Cache
 
         public bool Enabled { get; set; }
 
+        /// <summary>
+        /// Blocks are kept in memory only, so there are no journal containers.
+        /// </summary>
+        public string GetNextProcessableCacheContainer()
+        {
+            return string.Empty;
+        }
+
+        public void RemoveJournalFileReference(string filename)
+        {
+        }
+
 
 
         /// <summary>

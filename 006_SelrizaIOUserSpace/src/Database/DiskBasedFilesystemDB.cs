@@ -151,7 +151,7 @@ namespace Selriza.IO.UserSpace.Database
 
             // A bloom filter with 16 bits per key lets lookups of absent checksum keys skip most
             // disk reads.
-            _dataHive[_dataHiveIndex] = new LevelDB.DB(Path.Combine(_storageFolder, "crc", index.ToString("0000000")), new LevelDB.Options()
+            _dataHive[_dataHiveIndex] = new global::LevelDB.DB(Path.Combine(_storageFolder, "crc", index.ToString("0000000")), new global::LevelDB.Options()
             {
                 CreateIfMissing = true,
                 BlockSize = 2048,

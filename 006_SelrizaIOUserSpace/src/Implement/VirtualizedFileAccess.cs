@@ -158,6 +158,8 @@ namespace Selriza.IO.UserSpace.Implement
                     Streams[file][split].Dispose();
                 }
             }
+            // The streams belong to the store being closed; the next mount opens its own.
+            Streams.Clear();
         }
     }
 }

@@ -14,6 +14,10 @@ namespace CaldeTia.DataModel.Agents
         OnMachineBackup = 4,
         OnEndAction = 5,
         OnAfterMachineBackup = 6,
-        OnAgentShutDown = 7
+        OnAgentShutDown = 7,
+        ByUser = 8,
+        PerItem = OnMachineBackup,
+        PerItem_Before = OnPrepareForAction,
+        PerItem_After = OnEndAction
     }
 }

@@ -7,6 +7,8 @@ namespace CaldeTia.DataModel.Agents
     {
         None = 0,
         Named = 1,
-        Default = 2
+        Default = 2,
+        Remote = 3,
+        Flat = 4
     }
 }

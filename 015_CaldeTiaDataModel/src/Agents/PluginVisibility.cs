@@ -8,6 +8,7 @@ namespace CaldeTia.DataModel.Agents
         Hidden = 0,
         Visible = 1,
         CaldeTiaVisible = 2,
-        AgentVisible = 3
+        AgentVisible = 3,
+        Initial = 4
     }
 }

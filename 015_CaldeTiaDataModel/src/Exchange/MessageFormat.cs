@@ -7,6 +7,8 @@ namespace CaldeTia.DataModel.Exchange
     {
         PlainText = 0,
         Html = 1,
-        Rtf = 2
+        Rtf = 2,
+        PLAIN = PlainText,
+        HTML = Html
     }
 }

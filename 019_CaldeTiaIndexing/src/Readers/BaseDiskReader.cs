@@ -15,6 +15,13 @@ namespace CaldeTia.Indexing.Readers
 {
     public abstract class BaseDiskReader : IDiskReader
     {
+        static BaseDiskReader()
+        {
+            // The file systems FileSystemManager detects on volumes.
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(NtfsFileSystem).Assembly);
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(FatFileSystem).Assembly);
+        }
+
         /// <summary>
         /// Walks depth first: it reports the directory, then its files, then recurses into each
         /// subdirectory.
@@ -32,7 +39,7 @@ namespace CaldeTia.Indexing.Readers
             DiscFileInfo[] files = null;
             try
             {
-                files = parent.GetFiles();
+                files = parent.GetFiles().ToArray();
             }
             catch (Exception ex)
             {
@@ -90,6 +97,7 @@ namespace CaldeTia.Indexing.Readers
                 case "Windows Dynamic Volume":
                 case "IFS (NTFS or HPFS)":
                 case "FAT":
+                case "FAT12": case "FAT16 (<32M)": case "FAT16 (>32M)": case "FAT16 (LBA)": case "FAT32 (non-LBA)": case "FAT32 (LBA)":
                 case "Linux Native":
                     return true;
                 default:
@@ -101,7 +109,7 @@ namespace CaldeTia.Indexing.Readers
         {
             // Uses the first file system that is detected; First throws if none is found on the
             // volume.
-            var fileSys = FileSystemManager.DetectDefaultFileSystems(volume).First();
+            var fileSys = FileSystemManager.DetectFileSystems(volume).First();
           return fileSys.Open(volume).Root;
 
             
@@ -115,6 +123,7 @@ namespace CaldeTia.Indexing.Readers
                 case "IFS (NTFS or HPFS)":
                     return new NtfsFileSystem(info.Open()).Root;
                 case "FAT":
+                case "FAT12": case "FAT16 (<32M)": case "FAT16 (>32M)": case "FAT16 (LBA)": case "FAT32 (non-LBA)": case "FAT32 (LBA)":
                     return new FatFileSystem(info.Open()).Root;
                 case "Linux Native":
                     return new ExtFileSystem(info.Open()).Root;
@@ -208,19 +217,20 @@ namespace CaldeTia.Indexing.Readers
             {
                 case "IFS (NTFS or HPFS)":
                 case "Windows Basic Data":
-                    diskEntry.EntryType = VFSEType.NTFS;
+                    diskEntry.EntryType = VFSEType.NTFSDisk;
                     break;
 
                 case "FAT":
-                    diskEntry.EntryType = VFSEType.FAT;
+                case "FAT12": case "FAT16 (<32M)": case "FAT16 (>32M)": case "FAT16 (LBA)": case "FAT32 (non-LBA)": case "FAT32 (LBA)":
+                    diskEntry.EntryType = VFSEType.FATDisk;
                     break;
 
                 case "Linux Native":
-                    diskEntry.EntryType = VFSEType.EXT;
+                    diskEntry.EntryType = VFSEType.ExtDisk;
                     break;
 
                 default:
-                    diskEntry.EntryType = VFSEType.UNKNOWN;
+                    diskEntry.EntryType = VFSEType.Unknown;
                     break;
 
             }
@@ -237,7 +247,7 @@ namespace CaldeTia.Indexing.Readers
             diskEntry.Size  =  volumeinfo.Length;
             diskEntry.GUID = volumeinfo.Identity;
 
-            var fs = FileSystemManager.DetectDefaultFileSystems(volumeinfo).First();
+            var fs = FileSystemManager.DetectFileSystems(volumeinfo).First();
 
             diskEntry.BaseTypeString = fs.Description;
            
@@ -248,19 +258,19 @@ namespace CaldeTia.Indexing.Readers
             {
                 case "NTFS":
                 case "Windows Basic Data":
-                    diskEntry.EntryType = VFSEType.NTFS;
+                    diskEntry.EntryType = VFSEType.NTFSDisk;
                     break;
 
                 case "FAT":
-                    diskEntry.EntryType = VFSEType.FAT;
+                    diskEntry.EntryType = VFSEType.FATDisk;
                     break;
 
                 case "Linux Native":
-                    diskEntry.EntryType = VFSEType.EXT;
+                    diskEntry.EntryType = VFSEType.ExtDisk;
                     break;
 
                 default:
-                    diskEntry.EntryType = VFSEType.UNKNOWN;
+                    diskEntry.EntryType = VFSEType.Unknown;
                     break;
 
             }

@@ -430,5 +430,20 @@ namespace CaldeTia.Indexing.Readers
             get;
             set;
         }
+
+        public virtual VMailMessage GetMessageDetails(VMailMessage original)
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual VMailAttachment GetAttachment(string id, string tablecode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual string ExtractAttachment(string id, string tablecode, string workfolder)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

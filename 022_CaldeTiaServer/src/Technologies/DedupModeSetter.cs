@@ -25,7 +25,7 @@ namespace CaldeTia.Server.Technologies
             {
                 // The drive's Signature is used as the URL of its processing API.
                 var client = new UserSpaceAPIClient() {URL = share.Signature};
-                client.SetProcessingMode(ProcessingModeTypes.PROCESS_ONLY_NEW);
+                client.SetProcessingMode(ProcessingModeTypes.Configured);
             }
             catch (Exception ex)
             {
@@ -43,7 +43,7 @@ namespace CaldeTia.Server.Technologies
             try
             {
                 var client = new UserSpaceAPIClient() { URL = share.Signature };
-                client.SetProcessingMode(ProcessingModeTypes.SCAN_ONLY);
+                client.SetProcessingMode(ProcessingModeTypes.Dormient);
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace CaldeTia.Server.Technologies
             try
             {
                 var client = new UserSpaceAPIClient() { URL = share.Signature };
-                client.SetProcessingMode(ProcessingModeTypes.PROCESS_IDLE_TIME);
+                client.SetProcessingMode(ProcessingModeTypes.Lazy);
             }
             catch (Exception ex)
             {

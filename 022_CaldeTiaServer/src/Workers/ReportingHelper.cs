@@ -48,7 +48,7 @@ namespace CaldeTia.Server.Workers
                     new Property() { Name = "Instance", Value = lic.InstanceName }
                 });
 
-            CaldeTia.DataModel.Configuration config = CaldeTiaServiceClient.Instance.GetInstanceConfiguration();
+            InstanceConfiguration config = CaldeTiaServiceClient.Instance.GetInstanceConfiguration();
 
             ErrorsReporter.Report(ex, "CaldeTia.Server", 
                 config.RunningVersion, 

@@ -29,6 +29,20 @@ namespace CaldeTia.Virtual.Agent
             
         }
 
+        /// <summary>
+        /// Agents are reached through their DesktopAgent record; the address is only kept.
+        /// </summary>
+        public void Connect(string servername, ushort serviceport, bool https, ProductDetectionMode mode)
+        {
+            ServiceAddress = (https ? "https://" : "http://") + servername + ":" + serviceport;
+        }
+
+        public void Login(string username, string password)
+        {
+            Username = username;
+            Password = password;
+        }
+
         public void RefreshConnection()
         {
             

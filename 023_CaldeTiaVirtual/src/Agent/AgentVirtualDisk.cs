@@ -133,5 +133,10 @@ namespace CaldeTia.Virtual.Agent
         {
             return _physicalFile;
         }
+
+        public object GetHiddenNativeInstance()
+        {
+            return _disk;
+        }
     }
 }

@@ -139,6 +139,16 @@ namespace CaldeTia.Virtual.Agent
             get { return _Client; }
         }
 
+        public IVirtualMachineSnapshot Snapshot
+        {
+            get { return new AgentVirtualSnapshot(this); }
+        }
+
+        public object GetHiddenNativeInstance()
+        {
+            return _virtualMachine;
+        }
+
         public DateTime LastBoot
         {
             get { return DateTime.MinValue; }

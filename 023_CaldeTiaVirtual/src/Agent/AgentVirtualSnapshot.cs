@@ -44,5 +44,17 @@ namespace CaldeTia.Virtual.Agent
         {
             
         }
+
+        /// <summary>
+        /// Agent snapshots are volume shadow copies made per disk and carry no name.
+        /// </summary>
+        public void Rename(string newname)
+        {
+        }
+
+        public object GetHiddenNativeInstance()
+        {
+            return null;
+        }
     }
 }

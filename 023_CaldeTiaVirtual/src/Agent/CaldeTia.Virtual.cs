@@ -4,11 +4,8 @@ using System.IO;
 using CaldeTia.Jobs;
 using CaldeTia.DataModel;
 using CaldeTia.DataModel.Agents;
-using CaldeTia.DataModel.Jobs;
 using CaldeTia.DataServices.Client;
-using CaldeTia.Logging;
 using CaldeTia.Virtual.Common;
-using CaldeTia.Jobs.Arguments;
 using CaldeTia.IO;
 using Selriza.Windows.IO;
 using LZ4;
@@ -272,7 +269,78 @@ namespace CaldeTia.Virtual.Agent
 
         public IVirtualClient GetVirtualClient(InfrastructureNode Node, IVirtualClient previous, IMessageCenter center, ProductDetectionMode mode)
         {
-            return new AgentVirtualClient(this);
+            return new AgentVirtualClient(this) { MessageCenter = center };
+        }
+
+        public IVirtualClient GetVirtualClient(IMessageCenter center, ProductDetectionMode mode)
+        {
+            return GetVirtualClient(LastHypervisor, null, center, mode);
+        }
+
+        /// <summary>
+        /// An agent client holds no session, so the same client goes on, with the agent it knows.
+        /// </summary>
+        public IVirtualClient RefreshClient(IVirtualClient client, InfrastructureNode node, IMessageCenter center)
+        {
+            return client;
+        }
+
+        public IVirtualClient RefreshClient(IVirtualClient client, IMessageCenter center)
+        {
+            return client;
+        }
+
+        /// <summary>
+        /// Agent volumes are images on this server; nothing of them is mounted on drive letters.
+        /// </summary>
+        public List<VirtualMountPoint> Mount(string virtualdiskfilename, int partitionindex)
+        {
+            return new List<VirtualMountPoint>();
+        }
+
+        public void Unmount(string mountpointletter, string symboliclink, string virtualdiskfilename)
+        {
+        }
+
+        public void Unmount(VirtualMountPoint vpoint)
+        {
+        }
+
+        public void Unmount(List<VirtualMountPoint> vpoints)
+        {
+        }
+
+        public void UnmountByDisk(string virtualdiskfilename)
+        {
+        }
+
+        public void UnmountAll()
+        {
+        }
+
+        /// <summary>
+        /// Creates a local image of disksize bytes.
+        /// </summary>
+        public void CreateLocalStorage(string diskfilename, ulong disksize)
+        {
+            using (var stream = new FileStream(diskfilename, FileMode.Create, FileAccess.Write))
+                stream.SetLength((long)disksize);
+        }
+
+        /// <summary>
+        /// A dummy connection, as ConnectLocal: remote files are reached by their UNC path.
+        /// </summary>
+        public IntPtr ConnectRemote(string mref, InfrastructureNode node, bool read_only, bool useadvancedmodes)
+        {
+            return new IntPtr(1);
+        }
+
+        /// <summary>
+        /// Positions and lengths are in bytes.
+        /// </summary>
+        public ulong GetDiskBlockSize(IntPtr handle)
+        {
+            return 1;
         }
 
         /// <summary>

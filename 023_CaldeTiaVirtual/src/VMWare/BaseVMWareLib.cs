@@ -40,8 +40,8 @@ namespace CaldeTia.Virtual.VMWare
     /// <summary>The handle on the remote open diskset</summary>
     private IntPtr _mountDisksetHandle = IntPtr.Zero;
 
-    /// <summary>List of currently available allocated handles to disk files</summary>
-    private Dictionary<string, VirtualMountPoint> _mountHandles = new Dictionary<string, VirtualMountPoint>();
+    /// <summary>List of currently available allocated handles to disk files, keyed by drive letter (for example "F:")</summary>
+    protected Dictionary<string, VirtualMountPoint> _mountHandles = new Dictionary<string, VirtualMountPoint>();
 
     [DllImport("kernel32.dll", EntryPoint = "QueryDosDevice")]
     public static extern uint QueryDosDevice(string lpDeviceName, System.Text.StringBuilder lpTargetPath, int ucchMax);
@@ -146,7 +146,7 @@ namespace CaldeTia.Virtual.VMWare
     /// <summary>
     /// Unmounts all currently mounted file disks.
     /// </summary>
-    public void UnmountAll() { foreach (string key in this._mountHandles.Keys) Unmount(this._mountHandles[key]); }
+    public void UnmountAll() { foreach (VirtualMountPoint vpoint in this._mountHandles.Values.ToList()) Unmount(vpoint); }
 
     /// <summary>
     /// Mounts the specified virtual disk in the supplied partitionindex

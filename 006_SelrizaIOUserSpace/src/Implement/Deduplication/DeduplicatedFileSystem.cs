@@ -1,5 +1,6 @@
 using Selriza.IO.UserSpace.Database;
 using Selriza.IO.UserSpace.Helpers;
+using Selriza.IO.UserSpace.Interfaces;
 using Selriza.IO.UserSpace.Implement.Deduplication.Services;
 using Selriza.IO.UserSpace.Model;
 using Selriza.Logging.Messaging;
@@ -29,8 +30,13 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
         private DedupJournalingHarvester _Harvester;
         private Thread _harvesterThread;
         
-        [DllImport("LibElabs.dll", EntryPoint = "?crc64@@YA_KPEBE_K@Z", CallingConvention = CallingConvention.Cdecl)]
-        public static extern ulong crc64(Byte[] data, ulong len);
+        /// <summary>
+        /// CRC-64 (ECMA-182) of the first len bytes.
+        /// </summary>
+        public static ulong crc64(Byte[] data, ulong len)
+        {
+            return System.IO.Hashing.Crc64.HashToUInt64(new ReadOnlySpan<byte>(data, 0, (int)len));
+        }
 
         /// <summary>
         /// Order matters: commit the database and close cached streams before stopping the
@@ -101,7 +107,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
                 MessageManager.Instance.Send(this, "Initializing data storage. Max storage is " + Settings.MaxCRCRecordsCount.ToString("#,##0") + " entries.");
 
             DiskBasedFilesystemDB fs = new DiskBasedFilesystemDB();
-            FilesystemData = fs.Initialize(Settings).Root;
+            FilesystemData = (IFileSystemDatabase)fs.Initialize(Settings).Root;
 
             // Prepare must run before LoadFilesystemRoot, since loading the root uses the settings
             // it receives.
@@ -463,6 +469,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
 
         public override void SmartCopy(string sourcefile, string destfile)
         {
+            QuickCopy(sourcefile, destfile);
         }
 
         public override void QuickCopy(string sourcefile, string destfile)

@@ -367,6 +367,7 @@ namespace CaldeTia.DataServices.Client
             request.Method = "POST";
             // Raw submits get the maximum timeout, while Post keeps the default of 100 seconds.
             request.Timeout = int.MaxValue;
+            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
                 streamWriter.Write(JsonConvert.SerializeObject(obj));

@@ -24,7 +24,7 @@ namespace CaldeTia.DataServices.Client
         Thread _loggerThread;
         public CaldeTiaServiceClient()
         {
-            _loggerThread = new Thread(_Logger.Run);
+            _loggerThread = new Thread(_Logger.Run) { IsBackground = true };
             _loggerThread.Start();
         }
 

@@ -10,6 +10,8 @@ namespace CaldeTia.DataServices.Client
             WebRequest w = base.GetWebRequest(uri);
             // Int32.MaxValue milliseconds is about 24.8 days per request.
             w.Timeout = Int32.MaxValue;
+            // The agent's CompressHandler gzips every reply.
+            ((HttpWebRequest)w).AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             return w;
         }
     }

@@ -21,7 +21,7 @@ namespace CaldeTia.Server.Workers.Backup
 
     using Microsoft.Win32;
 
-    using Network;
+    using CaldeTia.Server.Network;
 
     using Selriza.Portable.Extensions;
 

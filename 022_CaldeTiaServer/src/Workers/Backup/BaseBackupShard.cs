@@ -619,12 +619,12 @@ namespace CaldeTia.Server.Workers.Backup
             if (Backup.Target.Cloud.AllowStaging)
             {
                 SendMessage("Submitting data staging cloud upload task.");
-                t.OperationType = PackageOperationType.CloudUploadStaging;
+                t.OperationType = PackageOperationType.CloudDataStaging;
             }
             else
             {
                 SendMessage("Submitting full cloud upload task.");
-                t.OperationType = PackageOperationType.CloudUpload;
+                t.OperationType = PackageOperationType.CloudFullUpload;
             }
 
             t.MachineName = Machine.Name;
@@ -638,7 +638,7 @@ namespace CaldeTia.Server.Workers.Backup
             {
                 t.Priority = OperationPriority.Immediate;
                 t.IsDisasterRecovery = true;
-                t.Name = Machine.Name + " Disaster Recovery Cloud " + (t.OperationType == PackageOperationType.CloudUploadStaging ? "Staging" : "Upload");
+                t.Name = Machine.Name + " Disaster Recovery Cloud " + (t.OperationType == PackageOperationType.CloudDataStaging ? "Staging" : "Upload");
             }
             else
             {
@@ -684,7 +684,7 @@ namespace CaldeTia.Server.Workers.Backup
 
             t.Package = Selriza.Windows.Serialization.Xml.ToString(Backup.Publishing);
 
-            t.OperationType = PackageOperationType.ExecutePublish;
+            t.OperationType = PackageOperationType.BackupDataPublish;
 
             t.Priority = OperationPriority.Low;
             t.ParentID = Machine.UniqueID;

@@ -15,7 +15,7 @@ namespace CaldeTia.Server.Workers.Backup
     /// A backup unit that runs on a thread identified by ThreadIndex and raises BackupFinished when
     /// it finishes.
     /// </summary>
-    public interface IBackupShard : IMessageCenter
+    public interface IBackupShard : IMessageCenter, IMessageReceiver
     {
         event EventHandler BackupFinished;
 

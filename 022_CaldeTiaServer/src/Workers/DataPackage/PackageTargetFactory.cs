@@ -41,7 +41,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                     worker = new SmartCopyCRCWorker();
                     break;
 
-                case PackageOperationType.DeduplicatedCloneFile:
+                case PackageOperationType.DeduplicatedFileClone:
                     worker = new DeduplicatedFileCloneWorker();
                     break;
 
@@ -49,7 +49,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                     worker = new DeduplicatedDiskMountWorker();
                     break;
 
-                case PackageOperationType.DeduplicatedDiskUnmount:
+                case PackageOperationType.DeduplicatedDiskUnMount:
                     worker = new DeduplicatedDiskUnMountWorker();
                     break;
                 case PackageOperationType.BackupCanceledCleanup:
@@ -108,6 +108,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                 // StarGateMergeDisk uses the same merger that the disaster recovery restore runs
                 // inline.
                 case PackageOperationType.StarGateMergeDisk:
+                case PackageOperationType.PackageCompleted:
                     worker = new VirtualDiskSectorsMergerWorker();
                     break;
 
@@ -146,6 +147,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                     break;
 
                 case PackageOperationType.PatchSeekAndDownload:
+                case PackageOperationType.CheckForUpdates:
                     worker = new PatchSeekAndDownloadWorker();
                     break;
             }

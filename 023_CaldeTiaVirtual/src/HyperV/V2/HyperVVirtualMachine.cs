@@ -481,5 +481,17 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 
 		public void Dispose() {
 		}//end: Dispose
+
+		public object GetHiddenNativeInstance() {
+			return _nativeInstance;
+		}//end: GetHiddenNativeInstance
+
+		/// <summary>
+		/// Hyper-V offers no copy of a file into a running guest here; restores to a guest need
+		/// the agent.
+		/// </summary>
+		public void Upload( IVirtualClient client, Stream localstream, string remotefile, AuthorizationData auth ) {
+			throw new NotSupportedException( "Uploading files into a Hyper-V guest is not supported." );
+		}//end: Upload
 	} //end: Class
 } //end: Namespace

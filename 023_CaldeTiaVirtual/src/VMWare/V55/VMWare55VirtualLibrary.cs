@@ -24,11 +24,6 @@ namespace CaldeTia.Virtual.VMWare.V55
         IntPtr _mountConnection = IntPtr.Zero;
         IntPtr _mountFileHandle = IntPtr.Zero;
         IntPtr _mountDisksetHandle = IntPtr.Zero;
-        /// <summary>
-        /// Keyed by drive letter, for example "F:". Mounting onto a letter that is already present
-        /// replaces its entry.
-        /// </summary>
-        Dictionary<string, VirtualMountPoint> _mountHandles = new Dictionary<string, VirtualMountPoint>();
 
         public VMWare55VirtualLibrary(InfrastructureNode node) : base(node)
         {

@@ -24,8 +24,10 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 	/// </summary>
 	public class DedupJournalingHarvester
 	{
-		[DllImport("LibElabs.dll", EntryPoint = "?crc64@@YA_KPEBE_K@Z", CallingConvention = CallingConvention.Cdecl)]
-		public static extern ulong crc64(byte[] data, ulong len);
+		public static ulong crc64(byte[] data, ulong len)
+		{
+			return DeduplicatedFileSystem.crc64(data, len);
+		}
 
 		private UserSpaceEngineSettings _Settings;
 		private IFileSystemDatabase _Db;
@@ -701,8 +703,8 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 		internal void SetMode(ProcessingModeTypes mode)
 		{
 			_currentMode = mode;
-			// Deduce takes the mode from the settings.
-			if (_currentMode == ProcessingModeTypes.Deduce) 
+			// Configured takes the mode from the settings.
+			if (_currentMode == ProcessingModeTypes.Configured) 
 				_currentMode = _Settings.Mode;
 			ConfigureProcessing();
 		}

@@ -9,7 +9,6 @@ using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
 using CaldeTia.DataStore.Model;
 using CaldeTia.Localization;
-using CaldeTia.Server.DataPackage;
 
 #endregion
 
@@ -18,7 +17,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers
 	/// <summary>
 	/// Class GenericPackageTargetWorker.
 	/// </summary>
-	public abstract class GenericPackageTargetWorker : IPackageTargetWorker
+	public abstract class GenericPackageTargetWorker : IPackageTargetWorker, IMessageCenter
 	{
 		/// <summary>
 		/// The lastmessage

@@ -13,7 +13,6 @@ using CaldeTia.DataStore.Data;
 using System.Data.SqlTypes;
 using CaldeTia.Localization;
 using Selriza.Portable.Extensions;
-using CaldeTia.Jobs.Classes;
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 {
@@ -60,7 +59,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                 // compressed bytes.
                 client.EnqueueTask(new TaskOperation()
                 {
-                    OperationType = PackageOperationType.BackupWindowsVmDisk,
+                    OperationType = PackageOperationType.CloudDirectUpload,
                     WorkFolder = this._stagingFolder,
                     MachineName = Operation.MachineName,
                     TargetNetwork = Operation.TargetNetwork,

@@ -1,7 +1,6 @@
 using CaldeTia.DataModel;
 using CaldeTia.DataServices;
 using CaldeTia.DataServices.Client;
-using CaldeTia.Jobs.Classes;
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 {

@@ -10,7 +10,6 @@ using System.Threading;
 using CaldeTia.DataStore.Data;
 using CaldeTia.IO;
 using CaldeTia.Localization.Helpers;
-using Selriza.IO.UserSpace.Data;
 using CaldeTia.Localization;
 using Selriza.Logging.Messaging;
 using Selriza.Portable.Extensions;
@@ -21,7 +20,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
     /// Uploads every file in the work folder to cloud storage, .lz4 files as raw frames and other
     /// files as diff streams, then commits the transfer and restores the original job statistics.
     /// </summary>
-    public class DirectCloudUploadWorker : CaldeTia.Server.Workers.DataPackage.Workers.GenericCloudWorker
+    public class DirectCloudUploadWorker : GenericCloudWorker
     {
 
         public override bool WorkPackage()

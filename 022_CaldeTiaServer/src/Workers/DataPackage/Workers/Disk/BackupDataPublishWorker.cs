@@ -128,7 +128,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 // lowercase. For example, "D:\Work\Disk1.VHDX" under "D:\Work" becomes
                 // "disk1.vhdx".
                 string sup = f.ToLower().Replace(this.Operation.WorkFolder.ToLower(), string.Empty);
-                if (sup.StartsWith("\\"))
+                if (sup.StartsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     sup = sup.Substring(1);
                 }
@@ -532,7 +532,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 return;
             }
 
-            if (VirtualDiskHelper.IsAVirtualDisk(inputfile))
+            if (inputfile.IsAVirtualDisk())
             {
                 CalculateVirtualDiskCRC(inputfile, cansendmessages);
                 return;

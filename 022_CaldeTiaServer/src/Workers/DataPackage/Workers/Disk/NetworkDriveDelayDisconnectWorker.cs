@@ -2,6 +2,7 @@ using System;
 using CaldeTia.DataModel;
 using CaldeTia.IO;
 using CaldeTia.DataServices.Client;
+using Selriza.Windows.IO;
 using Selriza.Portable.Extensions;
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk

@@ -4,7 +4,6 @@ using System.Linq;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
 using System.Threading;
-using CaldeTia.Virtual.VHD;
 using CaldeTia.Virtual;
 using CaldeTia.Virtual.Common;
 using System.IO;

@@ -8,16 +8,13 @@ using Selriza.Logging.Messaging;
 using Selriza.Portable.Extensions;
 using Selriza.Windows.Errors;
 using CaldeTia.DataModel;
-using CaldeTia.DataModel.Controllers;
 using CaldeTia.DataServices.Client;
 using CaldeTia.Indexing.Readers;
 using CaldeTia.IO;
 using CaldeTia.Localization;
 using CaldeTia.Localization.Helpers;
-using CaldeTia.Server.Configuration;
 using CaldeTia.Virtual;
 using CaldeTia.Virtual.Common;
-using CaldeTia.Virtual.Hyper;
 using IOHelpers = CaldeTia.IO.Helpers;
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
@@ -179,7 +176,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 }
                 else
                 {
-                    var file = Directory.GetFiles(Operation.Package).Where(x => VirtualDiskHelper.IsAVirtualDisk(x)).FirstOrDefault();
+                    var file = Directory.GetFiles(Operation.Package).Where(x => x.IsAVirtualDisk()).FirstOrDefault();
 
                     if(!string.IsNullOrEmpty(file))
                     {
@@ -204,7 +201,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
                         Package = Operation.Package,
                         Priority = OperationPriority.High,
-                        OperationType = PackageOperationType.CheckIntegrity
+                        OperationType = PackageOperationType.FileCRCBuilder
                     });
 
                     if (Machine != null && Machine.TasksState != null)
@@ -596,7 +593,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
                 var buf = File.ReadAllBytes(file);
                 
-                if(VirtualDiskHelper.IsAVirtualDisk(filename2))
+                if(filename2.IsAVirtualDisk())
                 {
                     _virtualDiskTouched = true;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
-using CaldeTia.Virtual.VHD;
 using CaldeTia.Virtual;
 using CaldeTia.Virtual.Common;
 using System.IO;

@@ -3,28 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using CaldeTia.DataModel;
-using CaldeTia.Servers;
 using CaldeTia.DataServices.Client;
 using CaldeTia.IO;
-using CaldeTia.Virtual.LocalMachineHelper;
-using CaldeTia.Virtual.PXEInstaller;
 using Selriza.Portable.Extensions;
 using System.Net.Sockets;
-using CaldeTia.Utilities;
-using CaldeTia.Drawing;
 using System.Security.Cryptography.X509Certificates;
-using Selriza.Windows.Security.Cryptography;
-using Selriza.Windows.Security.Remoting;
 using System.ServiceModel;
-using Selriza.Windows.IO.Iso;
-using Selriza.Portable.Extensions.Enumeration;
 using Selriza.Windows.Security;
-using Selriza.IO.UserSpace.Indexes;
-using CaldeTia.Server.Drawing.DiskIndexer;
 using Selriza.IO.UserSpace;
 using CaldeTia.Indexing;
 using Selriza.Windows.Security.AD;
-using CaldeTia.Server.Cryptography;
 
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance

@@ -6,24 +6,13 @@ using System;
 
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
-using Selriza.Windows.IO.Backups;
 using CaldeTia.Virtual.Common;
-using Selriza.Windows.IO.Iso;
-using Selriza.Windows.Security.Cryptography;
 using Selriza.Windows.Security;
-using Selriza.Windows.Security.Password;
-using CaldeTia.Encryption;
 using Selriza.Windows.IO;
-using CaldeTia.Servers;
-using CaldeTia.Data.Packaging;
 using Selriza.IO.UserSpace;
-using Selriza.IO.UserSpace.Indexes;
 using Selriza.Logging.Messaging;
-using CaldeTia.Data.Processes;
 using CaldeTia.Virtual;
-using CaldeTia.Virtual.LocalMachineHelper;
 using Selriza.Portable.Extensions;
-using CaldeTia.Virtual.PXEInstaller;
 using System.Net.Sockets;
 
 
@@ -55,7 +44,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
             // awaited.
             foreach(TaskOperation x in CaldeTiaServiceClient.Instance.GetPendingTasks())
             { 
-                if(x.OperationType == PackageOperationType.Indexing && !x.Started)
+                if(x.OperationType == PackageOperationType.IndexPath && !x.Started)
                 {
                     x.Hold = true; 
                     CaldeTiaServiceClient.Instance.UpdateTask(x);
@@ -64,7 +53,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
 
             SendMessage("Waiting for any running indexing to complete.");
             // Polls every 15 minutes; a job that never finishes blocks this worker indefinitely.
-            while(CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x=>x.OperationType == PackageOperationType.Indexing && x.Started).Any())
+            while(CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x=>x.OperationType == PackageOperationType.IndexPath && x.Started).Any())
             {
                 Thread.Sleep(new TimeSpan(0, 15, 0));
             }

@@ -9,12 +9,7 @@ using System.IO;
 using Selriza.Windows.Errors;
 using Selriza.Windows.API;
 using Selriza.Portable.Extensions;
-using CaldeTia.Virtual.LocalMachineHelper;
-using CaldeTia.Virtual.PXEInstaller;
 using System.Security.Cryptography.X509Certificates;
-using Selriza.Windows.Security.Cryptography;
-using Selriza.Windows.Security.Remoting;
-using CaldeTia.Servers;
 using System.Net.Mail;
 
 

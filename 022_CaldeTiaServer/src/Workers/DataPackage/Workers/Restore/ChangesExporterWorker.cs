@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CaldeTia.Server.Workers.Reporting;
 using Selriza.Logging.Messaging;
 using CaldeTia.DataModel;
 

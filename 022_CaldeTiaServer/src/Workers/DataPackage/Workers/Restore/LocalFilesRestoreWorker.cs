@@ -250,7 +250,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
             string[] subfolders = folder.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string subfolder in subfolders)
             {
-                DiscDirectoryInfo[] dirs = nfo.GetDirectories();
+                var dirs = nfo.GetDirectories();
                 foreach (DiscDirectoryInfo dir in dirs)
                 {
                     if (dir.Name == subfolder)

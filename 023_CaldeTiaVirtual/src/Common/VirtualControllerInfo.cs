@@ -1,0 +1,8 @@
+namespace CaldeTia.Virtual.Common
+{
+    public class VirtualControllerInfo
+    {
+        public string Type { get; set; }
+        public int BusNumber { get; set; }
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using CaldeTia.DataModel;
+using CaldeTia.DataModel.Agents;
+using CaldeTia.DataServices.Client;
+using CaldeTia.DataStore;
+using CaldeTia.Jobs;
+using CaldeTia.Server.Workers.Backup;
+using DiscUtils;
+using DiscUtils.Ntfs;
+using LZ4;
+using Selriza.Plugins;
+using Selriza.Windows.IO;
+using Xunit;
+
+namespace CaldeTia.Tests
+{
+    /// <summary>
+    /// The desktop agent program (CaldeTia.Desktop.Agent.exe beside the tests) run on 127.0.0.1 and
+    /// driven as the server drives it: OnOffNetworkExecution over 017's proxy client, or the job
+    /// queue of the hosted service in passive mode.
+    /// </summary>
+    public class DesktopAgentTests : IClassFixture<DataServicesTests.Host>, IDisposable
+    {
+        public const string FILES = "CaldeTia.Filesystem.Desktop.Plugin.FilesCopyPlugin";
+        public const string DISK = "CaldeTia.Filesystem.Desktop.Plugin.DiskImagePlugin";
+
+        private readonly DataServicesTests.Host _f;
+        private readonly string _work = Path.Combine(Path.GetTempPath(), "CaldeTiaAgent_" + Guid.NewGuid().ToString("N"));
+        private Process _agent;
+
+        public DesktopAgentTests(DataServicesTests.Host fixture)
+        {
+            _f = fixture;
+            Directory.CreateDirectory(Path.Combine(_work, "data", "sub"));
+            File.WriteAllText(Path.Combine(_work, "data", "a.txt"), "hello");
+            CaldeTiaServiceClient.Instance.Configure(_f.Url);
+        }
+
+        public void Dispose()
+        {
+            if (_agent != null)
+                _agent.Kill();
+            try { Directory.Delete(_work, true); } catch { }
+        }
+
+        /// <summary>
+        /// Starts the agent in the work folder (its disk "X" is the image file "X:\" there) and
+        /// waits until it has loaded its plugins and announced itself.
+        /// </summary>
+        public static Process StartAgent(string url, string server, string folder)
+        {
+            var agent = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CaldeTia.Desktop.Agent.exe") + "\" " + url + " " + server + " key-1")
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            while (!agent.StandardOutput.ReadLine().StartsWith("Agent ready")) { }
+            agent.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            return agent;
+        }
+
+        public static string FreeUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return url;
+        }
+
+        /// <summary>
+        /// Starts the agent with the server's API key (a hi-end licence allows it) and returns the
+        /// record its announce left on the server.
+        /// </summary>
+        private DesktopAgent Announced(string url)
+        {
+            if (StoreManager.Instance.GetAll<License>().Count == 0)
+                StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", Features = new List<string>() });
+            CaldeTiaServiceClient.Instance.UpdateConfig(new InstanceConfiguration { APIKey = "key-1" });
+            _agent = StartAgent(url, _f.Url, _work);
+            return StoreManager.Instance.GetAll<DesktopAgent>().Single(x => x.Signature == Environment.MachineName);
+        }
+
+        [Fact]
+        public void AgentAnswersPluginJobsAndRawReads()
+        {
+            var image = new byte[3 * 1048576];
+            new Random(1).NextBytes(image);
+            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            var agent = new DesktopAgent { EndpointURL = FreeUrl(), Signature = "active" };
+            _agent = StartAgent(agent.EndpointURL, _f.Url, _work);
+
+            var contents = OnOffNetworkExecution.ExecuteJob(new Job(FILES, "GET_CONTENTS", new Variable { Key = "path", Value = Path.Combine(_work, "data") }), agent);
+            Assert.Contains(contents.Results, x => x.Key == "FLD" && x.Value == Path.Combine(_work, "data", "sub"));
+            Assert.Contains(contents.Results, x => x.Key == "FIL" && x.Value == Path.Combine(_work, "data", "a.txt") && x.Amount == 5);
+
+            var snapshot = OnOffNetworkExecution.ExecuteJob(new Job { Target = DISK, Method = "CREATE_SNAPSHOT", Arguments = new VariableCollection().Add("disk", "X") }, agent);
+            Assert.Equal(image.Length, snapshot.Results.GetResultLong("Size"));
+            Assert.Equal(image.Skip(1000).Take(64).ToArray(), OnOffNetworkExecution.Read(agent, DISK, snapshot.Results["Path"], 1000, 64));
+
+            var crcs = new Job { Target = DISK, Method = "GET_DISK_CRCS" };
+            crcs.Arguments.Add("Path", snapshot.Results["Path"]).Add("Size", image.Length);
+            crcs = OnOffNetworkExecution.ExecuteJob(crcs, agent);
+            Assert.Equal(Files.GetFileCRCBlocksData(new MemoryStream(image), image.Length, JobDataConstants.CRC_8MB_CHUNK_SIZE, 1, null), LZ4Codec.Unwrap(crcs.Blob));
+
+            var deleted = OnOffNetworkExecution.ExecuteJob(new Job { Target = DISK, Method = "DELETE_SNAPSHOT", Arguments = new VariableCollection().Add("id", snapshot.Results["Id"]) }, agent);
+            Assert.Equal(JobStatus.OnSubmitSuccess, deleted.Status);
+        }
+
+        [Fact]
+        public void GranularFileBackupLeavesTheChosenFilesInBackupDataVhd()
+        {
+            var data = new byte[4 * 1048576 + 10];
+            new Random(2).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(_work, "data", "sub", "big.bin"), data);
+            Announced(FreeUrl());
+            var machine = CaldeTiaServiceClient.Instance.GetVirtualMachines().Single(x => x.GUID == Environment.MachineName);
+
+            var shard = new PluginBackupShard
+            {
+                StartPath = AppDomain.CurrentDomain.BaseDirectory,
+                Backup = new BackupSet(),
+                Operation = new BackupOperation
+                {
+                    NodeId = machine.ParentID,
+                    VirtualMachineGUID = machine.GUID,
+                    TargetFolder = Path.Combine(_work, "target"),
+                    Plugin = new BasePlugin
+                    {
+                        FullName = "Granular File & Folders Backup",
+                        ClassName = FILES,
+                        AssemblyName = "CaldeTia.Filesystem.Desktop.Plugin.dll",
+                        VolatileConfig = new List<DesktopAgentConfigField> { new DesktopAgentConfigField { Value = Path.Combine(_work, "data") } }
+                    }
+                }
+            };
+            Directory.CreateDirectory(shard.Operation.TargetFolder);
+            shard.BackupFinished += (sender, e) => { };
+            shard.Run();
+
+            Assert.Equal(PluginExecutionResult.Successful, shard.PluginInstance.LastResult);
+            using (var vhd = new DiscUtils.Vhd.Disk(Path.Combine(shard.Operation.TargetFolder, "backupdata.vhd"), FileAccess.Read))
+            using (var ntfs = new NtfsFileSystem(new VolumeManager(vhd).GetLogicalVolumes()[0].Open()))
+            {
+                Assert.Equal("hello", new StreamReader(ntfs.OpenFile(Path.Combine(_work, "data", "a.txt"), FileMode.Open)).ReadToEnd());
+                var copy = new MemoryStream();
+                ntfs.OpenFile(Path.Combine(_work, "data", "sub", "big.bin"), FileMode.Open).CopyTo(copy);
+                Assert.Equal(data, copy.ToArray());
+            }
+        }
+
+        [Fact]
+        public void PassiveAgentAnnouncesAndRunsQueuedJobs()
+        {
+            var agent = Announced("-");
+            Assert.True(string.IsNullOrEmpty(agent.EndpointURL));
+            Assert.Equal(new[] { DISK, FILES }, agent.Plugins.Select(x => x.ClassName).OrderBy(x => x));
+
+            var contents = OnOffNetworkExecution.ExecuteJob(new Job(FILES, "GET_CONTENTS", new Variable { Key = "path", Value = Path.Combine(_work, "data") }), agent);
+            Assert.Equal(JobStatus.Completed, contents.Status);
+            Assert.Contains(contents.Results, x => x.Key == "FIL" && x.Value == Path.Combine(_work, "data", "a.txt") && x.Amount == 5);
+        }
+    }
+}

@@ -1,0 +1,159 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CaldeTia.DataModel;
+using CaldeTia.DataServices.Client;
+using CaldeTia.DataStore;
+using CaldeTia.Server;
+using CaldeTia.Server.Workers.DataPackage;
+using Xunit;
+
+namespace CaldeTia.Tests
+{
+    /// <summary>
+    /// 022's jobs: tasks created through the hosted service and run as DataPackageServiceExecutor
+    /// runs them (DataPackageService.OperatePackage), backup sets run as CaldeTiaBackupExecutor runs
+    /// them, and the Scheduler starting both programs.
+    /// </summary>
+    public class ServerTests : IClassFixture<DataServicesTests.Host>, IDisposable
+    {
+        private readonly DataServicesTests.Host _f;
+        private readonly string _work = Path.Combine(Path.GetTempPath(), "CaldeTiaServer_" + Guid.NewGuid().ToString("N"));
+
+        public ServerTests(DataServicesTests.Host fixture)
+        {
+            _f = fixture;
+            Directory.CreateDirectory(_work);
+            if (StoreManager.Instance.GetAll<License>().Count == 0)
+                StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", Features = new List<string> { "CLOUD" } });
+            CaldeTiaServiceClient.Instance.Configure(_f.Url);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_work, true); } catch { }
+        }
+
+        /// <summary>
+        /// Enqueues the task through the service and operates it as the package executor does.
+        /// </summary>
+        private TaskOperation Operate(TaskOperation task)
+        {
+            var stored = CaldeTiaServiceClient.Instance.GetPendingTask(Enqueue(task));
+            new DataPackageService().Initialize().OperatePackage(stored);
+            return stored;
+        }
+
+        private int Enqueue(TaskOperation task)
+        {
+            CaldeTiaServiceClient.Instance.EnqueueTask(task);
+            return CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x => x.OperationType == task.OperationType).Max(x => x.UniqueID);
+        }
+
+        [Fact]
+        public void PublishCopiesAFinishedBackupFolderToItsTarget()
+        {
+            var machine = StoreManager.Instance.Set(new VMachine { Name = "web01" });
+            var run = Path.Combine(_work, "backup", "web01", "run1");
+            Directory.CreateDirectory(Path.Combine(run, "cid"));
+            File.WriteAllBytes(Path.Combine(run, "disk1.bin"), new byte[300000]);
+            File.WriteAllText(Path.Combine(run, "cid", "disk1.cid"), "52");
+            var publish = new Publish { TargetFolder = Path.Combine(_work, "published"), AddToHistory = true };
+
+            var task = Operate(new TaskOperation { OperationType = PackageOperationType.BackupDataPublish, MachineName = "web01", WorkFolder = run, Package = Selriza.Windows.Serialization.Xml.ToString(publish) });
+
+            var target = Path.Combine(publish.TargetFolder, "web01", "run1");
+            Assert.Equal(300000, new FileInfo(Path.Combine(target, "disk1.bin")).Length);
+            Assert.Equal("52", File.ReadAllText(Path.Combine(target, "cid", "disk1.cid")));
+            Assert.True(File.Exists(Path.Combine(run, "disk1.bin")));
+            Assert.Contains(StoreManager.Instance.Get<VMachine>(machine.UniqueID).Backups, x => x.TargetFolder == target);
+            Assert.Null(StoreManager.Instance.Get<TaskOperation>(task.UniqueID));
+        }
+
+        [Fact]
+        public void SystemCleanupArchivesAndTruncatesOldLogEntries()
+        {
+            StoreManager.Instance.Drop<LogEntry>();
+            StoreManager.Instance.Set(new LogEntry { Text = "first old", SeverityString = "Info", Source = "test", CreationDate = DateTime.Now.AddDays(-40) });
+            StoreManager.Instance.Set(new LogEntry { Text = "second old", SeverityString = "Info", Source = "test", CreationDate = DateTime.Now.AddDays(-31) });
+            StoreManager.Instance.Set(new LogEntry { Text = "recent", SeverityString = "Info", Source = "test", CreationDate = DateTime.Now.AddDays(-1) });
+
+            Operate(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, WorkFolder = Path.Combine(_work, "bin") + Path.DirectorySeparatorChar });
+
+            var kept = StoreManager.Instance.GetAll<LogEntry>().Select(x => x.Text).ToList();
+            Assert.Contains("recent", kept);
+            Assert.DoesNotContain(kept, x => x.EndsWith(" old"));
+            var archive = File.ReadAllLines(Directory.GetFiles(_work, "*.log", SearchOption.AllDirectories).Single());
+            Assert.Equal(2, archive.Length);
+            Assert.EndsWith("\tfirst old", archive[0]);
+        }
+
+        [Fact]
+        public void DailyReportEnqueuesItsMail()
+        {
+            foreach (var part in new[] { "TASK_MAIL_TEMPLATE_HEADER|<h1>@packagescount tasks</h1>", "TASK_CLOUD_MAIL_TEMPLATE_HEADER|<ul>", "TASK_CLOUD_MAIL_TEMPLATE_ITEM_SUCCESS|<li>@machinename</li>",
+                "TASK_CLOUD_MAIL_TEMPLATE_ITEM_FAIL|<li>@machinename failed</li>", "TASK_MAIL_TEMPLATE_LIST_END|</ul>", "TASK_MAIL_TEMPLATE_FOOTER|<p>end</p>" })
+                StoreManager.Instance.Set(new Variable { Key = part.Split('|')[0], Value = part.Split('|')[1] });
+            CaldeTiaServiceClient.Instance.UpdateDefaultMailServer(new MailServer { Address = "127.0.0.1", DefaultRecipient = "ops@example.com" });
+            var done = new TaskOperation { OperationType = PackageOperationType.CloudBackup, MachineName = "db01" };
+            done.Result.Start = DateTime.Now.AddMinutes(-5);
+            done.Result.End = DateTime.Now;
+            CaldeTiaServiceClient.Instance.EnqueueCompletedTask(done.ToCompletePackage());
+
+            Operate(new TaskOperation { OperationType = PackageOperationType.DailyBackupReport });
+
+            var mail = CaldeTiaServiceClient.Instance.GetPendingMails().Single();
+            Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
+            Assert.Equal("<h1>1 tasks</h1><ul><li>db01</li><p>end</p>", mail.Body);
+            Assert.Contains("ops@example.com", mail.To);
+        }
+
+        [Fact]
+        public void SchedulerStartsDueBackupSetsPendingTasksAndThePersistentExecutor()
+        {
+            // Recording stand-ins for the three programs: each appends its name and arguments.
+            foreach (var name in new[] { "CaldeTiaBackupExecutor", "DataPackageServiceExecutor", "PersistentPackageExecutor" })
+            {
+                var result = CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(
+                    new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(_work, name + ".exe") },
+                    "class P { static void Main(string[] a) { System.IO.File.AppendAllText(@\"" + Path.Combine(_work, "calls.txt") + "\", \"" + name + " \" + string.Join(\" \", a) + \"\\n\"); } }");
+                Assert.Empty(result.Errors);
+            }
+
+            var due = new BackupSet { Name = "due" };
+            due.Schedule.StartMode = BackupSetStartMode.OnSchedule;
+            due.Schedule.Days.SetFullWeek();
+            due.Schedule.NextRun = DateTime.Now.AddMinutes(-1);
+            due = StoreManager.Instance.Set(due);
+            var later = new BackupSet { Name = "later" };
+            later.Schedule.StartMode = BackupSetStartMode.OnSchedule;
+            later.Schedule.NextRun = DateTime.Now.AddHours(1);
+            later = StoreManager.Instance.Set(later);
+            int task = Enqueue(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "cleanup" });
+            int held = Enqueue(new TaskOperation { OperationType = PackageOperationType.IndexPathMigration, Hold = true });
+
+            var scheduler = new Scheduler(_f.Url, _work, false);
+            var thread = new Thread(scheduler.Run);
+            thread.Start();
+            var calls = Path.Combine(_work, "calls.txt");
+            for (int i = 0; i < 120 && (!File.Exists(calls) || File.ReadAllLines(calls).Length < 3); i++)
+                Thread.Sleep(250);
+            thread.Abort();
+            scheduler.Dispose();
+
+            var lines = File.ReadAllLines(calls);
+            Assert.Contains("CaldeTiaBackupExecutor " + due.UniqueID + " " + _f.Url, lines);
+            Assert.Contains("DataPackageServiceExecutor " + task + " 0 " + _f.Url, lines);
+            Assert.Contains("PersistentPackageExecutor " + _f.Url, lines);
+            Assert.Equal(3, lines.Length);
+            Assert.True(StoreManager.Instance.Get<BackupSet>(due.UniqueID).NextRun > DateTime.Now);
+            CaldeTiaServiceClient.Instance.DeleteTask(task);
+            CaldeTiaServiceClient.Instance.DeleteTask(held);
+            StoreManager.Instance.Delete<BackupSet>(due.UniqueID);
+            StoreManager.Instance.Delete<BackupSet>(later.UniqueID);
+        }
+    }
+}
