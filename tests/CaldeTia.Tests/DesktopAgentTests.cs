@@ -122,7 +122,7 @@ namespace CaldeTia.Tests
             new Random(2).NextBytes(data);
             File.WriteAllBytes(Path.Combine(_work, "data", "sub", "big.bin"), data);
             Announced(FreeUrl());
-            var machine = CaldeTiaServiceClient.Instance.GetVirtualMachines().Single(x => x.GUID == Environment.MachineName);
+            var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
 
             var shard = new PluginBackupShard
             {
