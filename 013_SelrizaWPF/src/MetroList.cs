@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Selriza.Reflection;
 using System.Windows.Media;
-using Selriza.Linq;
 using System.Windows.Documents;
 using Selriza.WPF.Interfaces;
 
@@ -117,7 +116,7 @@ namespace Selriza.WPF
             Sortable = true;
             ContentPadding = int.MinValue;
             MaxContentLen = long.MinValue;
-            SizeMode = ResizeMode.Fixed;
+            SizeMode = ResizeMode.NoResize;
         }
 
         [System.Xml.Serialization.XmlAttribute()]

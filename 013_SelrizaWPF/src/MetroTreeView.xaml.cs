@@ -197,8 +197,10 @@ namespace Selriza.WPF
         public List<MetroTreeViewNode> GetAllCheckedNodes()
         {
             var result = new List<MetroTreeViewNode>();
-            // Starts the recursive collection from Root into one shared list.
-            this.Root.GetAllCheckedNodes(result, true);
+            // Starts the recursive collection from the shown nodes into one shared list. Root itself
+            // is not shown and turns checked when all its nodes are, so it is not collected.
+            foreach (MetroTreeViewNode node in this.Root.Items)
+                node.GetAllCheckedNodes(result, true);
             return result;
         }
     }

@@ -100,7 +100,8 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
             }
             byte[] buffer = new byte[len];
             _rawStream.Position = offset;
-            _rawStream.Read(buffer, 0, buffer.Length);
+            // Short at the end of the device: the image backup stops on the first short read.
+            Array.Resize(ref buffer, _rawStream.Read(buffer, 0, buffer.Length));
             return buffer;
         }
     }

@@ -10,7 +10,7 @@ namespace CaldeTia.Localization
     /// a line, embedded in this assembly). A key that has no text comes back as the key itself, so
     /// plain sentences can be passed as keys.
     /// </summary>
-    public class LocalizationManager
+    public partial class LocalizationManager
     {
         private static readonly LocalizationManager _instance = new LocalizationManager();
         private Dictionary<string, string> _strings;

@@ -12,6 +12,9 @@ using CaldeTia.DataServices.Client;
 using CaldeTia.DataStore;
 using CaldeTia.Jobs;
 using CaldeTia.Server.Workers.Backup;
+using CaldeTia.Virtual.Agent;
+using CaldeTia.Virtual.Common;
+using CaldeTia.Virtual.Common.Helpers;
 using DiscUtils;
 using DiscUtils.Ntfs;
 using LZ4;
@@ -90,7 +93,7 @@ namespace CaldeTia.Tests
         }
 
         [Fact]
-        public void AgentAnswersPluginJobsAndRawReads()
+        public void AgentAnswersPluginJobsAndRawReadsAndWrites()
         {
             var image = new byte[3 * 1048576];
             new Random(1).NextBytes(image);
@@ -101,10 +104,13 @@ namespace CaldeTia.Tests
             var contents = OnOffNetworkExecution.ExecuteJob(new Job(FILES, "GET_CONTENTS", new Variable { Key = "path", Value = Path.Combine(_work, "data") }), agent);
             Assert.Contains(contents.Results, x => x.Key == "FLD" && x.Value == Path.Combine(_work, "data", "sub"));
             Assert.Contains(contents.Results, x => x.Key == "FIL" && x.Value == Path.Combine(_work, "data", "a.txt") && x.Amount == 5);
+            Assert.Contains(new CaldeTiaProxyServiceClient().Configure(agent.EndpointURL).GetDriveRoots(), x => x.Name == "/");
 
             var snapshot = OnOffNetworkExecution.ExecuteJob(new Job { Target = DISK, Method = "CREATE_SNAPSHOT", Arguments = new VariableCollection().Add("disk", "X") }, agent);
             Assert.Equal(image.Length, snapshot.Results.GetResultLong("Size"));
             Assert.Equal(image.Skip(1000).Take(64).ToArray(), OnOffNetworkExecution.Read(agent, DISK, snapshot.Results["Path"], 1000, 64));
+            OnOffNetworkExecution.Write(agent, DISK, Path.Combine(_work, "written.bin"), 3, new byte[] { 1, 2, 3 });
+            Assert.Equal(new byte[] { 0, 0, 0, 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_work, "written.bin")));
 
             var crcs = new Job { Target = DISK, Method = "GET_DISK_CRCS" };
             crcs.Arguments.Add("Path", snapshot.Results["Path"]).Add("Size", image.Length);
@@ -155,6 +161,56 @@ namespace CaldeTia.Tests
                 ntfs.OpenFile(Path.Combine(_work, "data", "sub", "big.bin"), FileMode.Open).CopyTo(copy);
                 Assert.Equal(data, copy.ToArray());
             }
+        }
+
+        [Fact]
+        public void DiskImageBackupThroughTheAgentProviderCopiesTheImage()
+        {
+            var image = new byte[3 * 1048576];
+            new Random(3).NextBytes(image);
+            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            Announced(FreeUrl());
+            var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
+            machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
+            StoreManager.Instance.Set(machine);
+
+            var operation = new BackupOperation { NodeId = machine.ParentID, VirtualMachineGUID = machine.GUID, TargetFolder = Path.Combine(_work, "image") };
+            operation.SourceFiles.Add("X:\\");
+            Directory.CreateDirectory(operation.TargetFolder);
+            var shard = new BackupShard { StartPath = AppDomain.CurrentDomain.BaseDirectory, Backup = new BackupSet(), Operation = operation };
+            shard.BackupFinished += (sender, e) => { };
+            shard.Run();
+
+            Assert.Equal(BackupOperationResult.Succeeded, operation.Result);
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
+        }
+
+        [Fact]
+        public void SecondImageRunTransfersOnlyTheChangedBlocks()
+        {
+            var image = new byte[3 * DiskChangesOptimizer.CRC_BLOCK_SIZE];
+            new Random(4).NextBytes(image);
+            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            var provider = new AgentVirtualLibrary();
+            var client = new AgentVirtualClient(provider) { DesktopAgent = Announced(FreeUrl()) };
+            var disk = new AgentVirtualDisk(new VDisk { GUID = "X:\\", SizeInKB = image.Length / 1024 }, client);
+            var folder = Path.Combine(_work, "image");
+            Directory.CreateDirectory(folder);
+            var local = Path.Combine(folder, "1_" + disk.DiskInfo.FileName);
+            var center = new BackupShard();
+            Assert.Equal(0, provider.Backup(center, client, null, disk.DiskInfo.FileName, local, null, null, null, new VirtualLibraryOptions { UseCBT = true }));
+
+            image[DiskChangesOptimizer.CRC_BLOCK_SIZE + 5] ^= 0xFF;
+            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            var change = Assert.Single(disk.GetDiskChanges(null, client, "cid", disk.DiskInfo.FileName, folder, center, new VirtualLibraryOptions()));
+            Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Start);
+            Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Len);
+
+            var source = provider.OpenReadOnly(provider.ConnectRemoteSnapshot(null, null, null, true, false), disk.DiskInfo.FileName);
+            var target = provider.OpenUnbuffered(provider.ConnectLocal(), local, false);
+            provider.Write(target, null, change.Start, change.Len, provider.Read(source, client, change.Start, change.Len));
+            provider.Close(target);
+            Assert.Equal(image, File.ReadAllBytes(local));
         }
 
         [Fact]

@@ -3,12 +3,18 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
+using CaldeTia.DataServices;
 using CaldeTia.DataStore;
 using CaldeTia.Server;
 using CaldeTia.Server.Workers.DataPackage;
+using Selriza.IO.UserSpace;
+using Selriza.IO.UserSpace.HTTP;
+using Selriza.IO.UserSpace.Implement.Deduplication;
 using Xunit;
 
 namespace CaldeTia.Tests
@@ -109,6 +115,64 @@ namespace CaldeTia.Tests
             Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
             Assert.Equal("<h1>1 tasks</h1><ul><li>db01</li><p>end</p>", mail.Body);
             Assert.Contains("ops@example.com", mail.To);
+        }
+
+        [Fact]
+        public void SectorsMergerWritesDiffgramsIntoTheLocalFlatDisk()
+        {
+            StoreManager.Instance.Set(new VMachine { Name = "app01" });
+            var package = Path.Combine(_work, "app01");
+            Directory.CreateDirectory(Path.Combine(package, "___diffgrams___"));
+            File.WriteAllBytes(Path.Combine(package, "app01.vmdk"), new byte[64 * 512]);
+            File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "app01.vmdk.1.10.2"), Enumerable.Repeat((byte)0xAB, 1024).ToArray());
+            File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "app01.vmdk.2.11.1"), Enumerable.Repeat((byte)0xCD, 512).ToArray());
+            File.WriteAllText(Path.Combine(package, "app01.vmdk.capacity"), "80");
+
+            var task = Operate(new TaskOperation { OperationType = PackageOperationType.StarGateMergeDisk, MachineName = "app01", Package = package });
+
+            var disk = File.ReadAllBytes(Path.Combine(package, "app01.vmdk"));
+            Assert.Equal(80 * 512, disk.Length);
+            Assert.True(disk.Skip(10 * 512).Take(512).All(x => x == 0xAB));
+            Assert.True(disk.Skip(11 * 512).Take(512).All(x => x == 0xCD));
+            Assert.True(disk.Take(10 * 512).Concat(disk.Skip(12 * 512)).All(x => x == 0));
+            Assert.False(Directory.Exists(Path.Combine(package, "___diffgrams___")));
+            Assert.Null(StoreManager.Instance.Get<TaskOperation>(task.UniqueID));
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.FileCRCBuilder && x.Package == package);
+        }
+
+        /// <summary>
+        /// Needs MONO_IOMAP=all (as .ci/run sets it): the drive's API gets a backslash source path.
+        /// </summary>
+        [Fact]
+        public void DeduplicatedDriveMountsClonesAFileAndUnmounts()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DedupFS, Letter = "X", Path = Path.Combine(_work, "dedup"), Signature = url, ExpectedSize = 64 * 1024 * 1024 });
+            var persistent = new PesistentDataPackageService();
+            persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(Enqueue(new TaskOperation { OperationType = PackageOperationType.DeduplicatedDiskMount, Persistent = true })));
+            Assert.Equal(ShareStatus.Online, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
+            Assert.Single(persistent.PersistingWorkers);
+
+            var data = new byte[70000];
+            new Random(3).NextBytes(data);
+            var source = Path.Combine(_work, "a.bin");
+            File.WriteAllBytes(source, data);
+            new UserSpaceAPIClient { URL = url }.InlineDeduplicate(source.Replace('/', '\\'), @"X:\a.bin");
+            var fs = (DeduplicatedFileSystem)FileSystemEngine.Instance.GetFileSystem(@"X:\");
+            // Inline harvesting leaves no journal but does not flag the entry as stored (006).
+            fs.GetEntry("a.bin").IsFullyStored = true;
+            persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\a.bin", @"X:\b.bin")));
+            Assert.Equal(data.Length, fs.GetEntry("b.bin").Size);
+
+            new ServiceContract().UnmountDeduplicatedDrive(share);
+            persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.DeduplicatedDiskUnMount));
+            Assert.Null(FileSystemEngine.Instance.GetFileSystem(@"X:\"));
+            Assert.Equal(ShareStatus.Offline, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
+            Assert.Empty(persistent.PersistingWorkers);
+            StoreManager.Instance.Delete<NetworkShare>(share.UniqueID);
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Selriza.LINQ.WPF;
 using System.Windows;
 using System.Windows.Data;
 

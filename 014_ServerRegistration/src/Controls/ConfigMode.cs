@@ -83,7 +83,7 @@ namespace ServerRegistration.Controls
         {
             // Both radios share one handler, so this stores the quick radio's state on every
             // click. Picking expert stores false, and picking quick stores true.
-            CaldeTia.DataModel.DataBag.Current.Set<bool>("IsQuickMode", (bool)_quickMode.IsChecked);
+            DataBag.Current.Set<bool>("IsQuickMode", (bool)_quickMode.IsChecked);
             // This lets the wizard re-read CanMoveNext once a mode is picked. It throws
             // NullReferenceException if no handler is subscribed.
             ContentStateChanged(this, null);

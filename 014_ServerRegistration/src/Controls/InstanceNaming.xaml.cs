@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using CaldeTia.DataServices.Services;
 using CaldeTia.DataModel;
+using License = CaldeTia.DataModel.License;
 using System.Windows.Controls.Primitives;
 using System.ComponentModel;
 using DorraTec;

@@ -14,6 +14,7 @@ using CaldeTia.Localization;
 using CaldeTia.Server;
 using CaldeTia.Server.Network;
 using CaldeTia.DataModel;
+using License = CaldeTia.DataModel.License;
 using CaldeTia.DataStore;
 using System.Reflection;
 using Selriza.IO.UserSpace;

@@ -5,9 +5,8 @@ using System.Windows.Controls;
 using System.ComponentModel;
 
 using System.Windows.Media;
-using ServerRegistration.Controls.Utils;
 using CaldeTia.DataModel;
-using Db = CaldeTia.DataServices.Database;
+using License = CaldeTia.DataModel.License;
 using CaldeTia.DataServices.Services;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;

@@ -42,7 +42,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 settings = new EngineSettings() { APIMountPoint = _share.Signature };
                 settings.Settings = new System.Collections.Generic.List<UserSpaceEngineSettings>()
                 {
-                    new UserSpaceEngineSettings() { StorageFolder = _share.Path, DiskLetter = _share.Letter, ExpectedDiskSize = _share.ExpectedSize, Mode = (ProcessingModeTypes)_share.Mode }
+                    new UserSpaceEngineSettings() { ProviderKey = "DeduplicatedFileSystem", StorageFolder = _share.Path, DiskLetter = _share.Letter, ExpectedDiskSize = _share.ExpectedSize, Mode = (ProcessingModeTypes)_share.Mode }
                 };
             }
 

@@ -1,39 +1,27 @@
-using System;
-using System.Threading;
 using CaldeTia.DataModel;
-using CaldeTia.DataServices.Client;
-using Selriza.IO.UserSpace.HTTP;
+using Selriza.IO.UserSpace;
 
 namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 {
     /// <summary>
-    /// Clones a file inside the deduplicated drive (Source[0] to Source[1]) by reference to its
-    /// chunks, through the drive's API, and waits until the engine reports it done.
+    /// Deep clones a file of the deduplicated drive (Source[0] to Source[1]) by copying its block
+    /// references, in the executor where DeduplicatedDiskMountWorker mounted the drive.
     /// </summary>
     public class DeduplicatedFileCloneWorker : GenericPackageTargetWorker
     {
-        public TimeSpan PollInterval = new TimeSpan(0, 0, 5);
-
         public override bool WorkPackage()
         {
-            NetworkShare share = CaldeTiaServiceClient.Instance.GetDeduplicatedDrive();
-            if (share == null)
+            string source = Operation.Source[0];
+            string target = Operation.Source[1];
+            var filesystem = FileSystemEngine.Instance.GetFileSystem(target);
+            if (filesystem == null)
             {
-                SendError("No deduplicated drive available.");
-                SetOperationFailed(true);
+                SendError("Deduplicated drive of " + target + " is not mounted here.");
                 return false;
             }
 
-            string source = Operation.Source[0];
-            string target = Operation.Source[1];
             SendMessage("Cloning " + source + " to " + target);
-            var client = new UserSpaceAPIClient() { URL = share.Signature };
-            client.QuickCopy(source, target);
-            while (client.GetProcessProgress(target).IndexOf("-1") == -1)
-            {
-                Thread.Sleep(PollInterval);
-            }
-            SendMessage("Clone of " + source + " completed.");
+            filesystem.CloneFile(source, target);
             return true;
         }
 
