@@ -1,6 +1,8 @@
 // This OS has no drive letters: GetFirstFreeDriveLetter gives the first letter from D that no drive
 // reports, and DeleteVolume has no volume to remove. GetTotalSize reads a root that no drive reports
-// (a volume such as "X:\\") as the disk image file of that name.
+// as a disk image file or device: a volume "X:\\" is the file named by its letter, "X", in the
+// current folder (a name Mono's MONO_IOMAP leaves as it is), and a device or image path such as
+// "/dev/sdb:\\" (DiskImagePlugin adds the ":\\") is that path.
 using System.IO;
 using System.Linq;
 
@@ -20,7 +22,7 @@ namespace Selriza.Windows.IO
         public static long GetTotalSize(string root)
         {
             var drive = DriveInfo.GetDrives().Where(d => d.RootDirectory.Name == root).FirstOrDefault();
-            return drive != null ? drive.TotalSize : new FileInfo(root).Length;
+            return drive != null ? drive.TotalSize : new FileInfo(root.TrimEnd('\\', ':')).Length;
         }
 
         public static void DeleteVolume(string letter)

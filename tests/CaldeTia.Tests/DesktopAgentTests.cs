@@ -54,7 +54,7 @@ namespace CaldeTia.Tests
         }
 
         /// <summary>
-        /// Starts the agent in the work folder (its disk "X" is the image file "X:\" there) and
+        /// Starts the agent in the work folder (its disk "X" is the image file "X" there) and
         /// waits until it has loaded its plugins and announced itself.
         /// </summary>
         public static Process StartAgent(string url, string server, string folder)
@@ -97,7 +97,7 @@ namespace CaldeTia.Tests
         {
             var image = new byte[3 * 1048576];
             new Random(1).NextBytes(image);
-            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            File.WriteAllBytes(Path.Combine(_work, "X"), image);
             var agent = new DesktopAgent { EndpointURL = FreeUrl(), Signature = "active" };
             _agent = StartAgent(agent.EndpointURL, _f.Url, _work);
 
@@ -168,7 +168,7 @@ namespace CaldeTia.Tests
         {
             var image = new byte[3 * 1048576];
             new Random(3).NextBytes(image);
-            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            File.WriteAllBytes(Path.Combine(_work, "X"), image);
             Announced(FreeUrl());
             var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
             machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
@@ -190,7 +190,7 @@ namespace CaldeTia.Tests
         {
             var image = new byte[3 * DiskChangesOptimizer.CRC_BLOCK_SIZE];
             new Random(4).NextBytes(image);
-            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            File.WriteAllBytes(Path.Combine(_work, "X"), image);
             var provider = new AgentVirtualLibrary();
             var client = new AgentVirtualClient(provider) { DesktopAgent = Announced(FreeUrl()) };
             var disk = new AgentVirtualDisk(new VDisk { GUID = "X:\\", SizeInKB = image.Length / 1024 }, client);
@@ -201,7 +201,7 @@ namespace CaldeTia.Tests
             Assert.Equal(0, provider.Backup(center, client, null, disk.DiskInfo.FileName, local, null, null, null, new VirtualLibraryOptions { UseCBT = true }));
 
             image[DiskChangesOptimizer.CRC_BLOCK_SIZE + 5] ^= 0xFF;
-            File.WriteAllBytes(Path.Combine(_work, "X:\\"), image);
+            File.WriteAllBytes(Path.Combine(_work, "X"), image);
             var change = Assert.Single(disk.GetDiskChanges(null, client, "cid", disk.DiskInfo.FileName, folder, center, new VirtualLibraryOptions()));
             Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Start);
             Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Len);

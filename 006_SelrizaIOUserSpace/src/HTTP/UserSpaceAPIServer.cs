@@ -45,6 +45,7 @@ namespace Selriza.IO.UserSpace.HTTP
             config.Formatters.XmlFormatter.SupportedMediaTypes.Clear();
 
             config.MaxReceivedMessageSize = int.MaxValue;
+            config.MaxConcurrentRequests = 16;
 
             _currentServer = new HttpSelfHostServer(config);
 

@@ -1,6 +1,7 @@
 // This OS has no volume shadow copies: a snapshot is the live volume itself (SnapshotRoot = the
-// volume in the device form a shadow copy root has, \\?\<volume>, which RawDeviceStream opens as
-// the volume), and deleting snapshots has nothing to remove.
+// volume's image file or device, as Drives.GetTotalSize names it: "X:\\" gives "X", in the device
+// form a shadow copy root has, \\?\X, which RawDeviceStream opens as that file), and deleting
+// snapshots has nothing to remove.
 using System;
 
 namespace Selriza.Windows.IO.VSS
@@ -9,7 +10,7 @@ namespace Selriza.Windows.IO.VSS
     {
         public static VSSSnapshot CreateSnapshot(string volume)
         {
-            return new VSSSnapshot() { Id = Guid.NewGuid().ToString(), SnapshotRoot = @"\\?\" + volume };
+            return new VSSSnapshot() { Id = Guid.NewGuid().ToString(), SnapshotRoot = @"\\?\" + volume.TrimEnd('\\', ':') };
         }
 
         public static void DeleteSnapshot(VSSSnapshot snapshot)
