@@ -3,17 +3,19 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
 using CaldeTia.DataServices;
 using CaldeTia.DataStore;
 using CaldeTia.Server;
+using CaldeTia.Server.Technologies;
+using CaldeTia.Server.Workers.Backup;
 using CaldeTia.Server.Workers.DataPackage;
+using DiscUtils;
+using DiscUtils.Ntfs;
+using DiscUtils.Partitions;
 using Selriza.IO.UserSpace;
-using Selriza.IO.UserSpace.HTTP;
 using Selriza.IO.UserSpace.Implement.Deduplication;
 using Xunit;
 
@@ -57,6 +59,33 @@ namespace CaldeTia.Tests
         {
             CaldeTiaServiceClient.Instance.EnqueueTask(task);
             return CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x => x.OperationType == task.OperationType).Max(x => x.UniqueID);
+        }
+
+        private void SeedRestoreMailTemplates()
+        {
+            foreach (var key in new[] { "RESTORE_MAIL_TEMPLATE_HEADER", "RESTORE_FILES_DATA", "RESTORE_FILES_DATA_FAIL", "RESTORE_MACHINE_DATA", "RESTORE_MACHINE_DATA_FAIL", "RESTORE_MAIL_TEMPLATE_FOOTER" })
+                StoreManager.Instance.Set(new Variable { Key = key, Value = key.EndsWith("_DATA") ? "@files restored to @folder" : string.Empty });
+            CaldeTiaServiceClient.Instance.UpdateDefaultMailServer(new MailServer { Address = "127.0.0.1", DefaultRecipient = "ops@example.com" });
+        }
+
+        [Fact]
+        public void FullMachineRestoreCopiesTheBackedUpDisksToTheTargetFolder()
+        {
+            var source = Path.Combine(_work, "backups", "vm-full", "run1");
+            Directory.CreateDirectory(source);
+            var image = new byte[40000 * 512];
+            new Random(9).NextBytes(image);
+            File.WriteAllBytes(Path.Combine(source, "1_disk.vmdk"), image);
+            File.WriteAllText(Path.Combine(source, "vm-full.vmx"), "config");
+            StoreManager.Instance.Set(new VMachine { Name = "vm-full", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host2" }).UniqueID });
+            SeedRestoreMailTemplates();
+
+            CaldeTiaServiceClient.Instance.Restore(new RestoreOperation { Name = "full1", TargetMachine = "vm-full", SourceFolder = source, TargetFolder = Path.Combine(_work, "restored-full") });
+            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.LocalFullMachineRestore));
+
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(_work, "restored-full", "1_disk.vmdk")));
+            Assert.Equal("config", File.ReadAllText(Path.Combine(_work, "restored-full", "vm-full.vmx")));
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL]") && x.Body == "1 restored to " + Path.Combine(_work, "restored-full"));
         }
 
         [Fact]
@@ -140,17 +169,10 @@ namespace CaldeTia.Tests
             Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.FileCRCBuilder && x.Package == package);
         }
 
-        /// <summary>
-        /// Needs MONO_IOMAP=all (as .ci/run sets it): the drive's API gets a backslash source path.
-        /// </summary>
         [Fact]
         public void DeduplicatedDriveMountsClonesAFileAndUnmounts()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            listener.Stop();
-            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DedupFS, Letter = "X", Path = Path.Combine(_work, "dedup"), Signature = url, ExpectedSize = 64 * 1024 * 1024 });
+            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DedupFS, Letter = "X", Path = Path.Combine(_work, "dedup"), ExpectedSize = 64 * 1024 * 1024 });
             var persistent = new PesistentDataPackageService();
             persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(Enqueue(new TaskOperation { OperationType = PackageOperationType.DeduplicatedDiskMount, Persistent = true })));
             Assert.Equal(ShareStatus.Online, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
@@ -160,7 +182,7 @@ namespace CaldeTia.Tests
             new Random(3).NextBytes(data);
             var source = Path.Combine(_work, "a.bin");
             File.WriteAllBytes(source, data);
-            new UserSpaceAPIClient { URL = url }.InlineDeduplicate(source.Replace('/', '\\'), @"X:\a.bin");
+            FileSystemEngine.Instance.InlineHarvest(source, @"X:\a.bin");
             var fs = (DeduplicatedFileSystem)FileSystemEngine.Instance.GetFileSystem(@"X:\");
             // Inline harvesting leaves no journal but does not flag the entry as stored (006).
             fs.GetEntry("a.bin").IsFullyStored = true;
@@ -173,6 +195,92 @@ namespace CaldeTia.Tests
             Assert.Equal(ShareStatus.Offline, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
             Assert.Empty(persistent.PersistingWorkers);
             StoreManager.Instance.Delete<NetworkShare>(share.UniqueID);
+        }
+
+        [Fact]
+        public void BackedUpDiskImageIsIndexedAndItsFilesRestored()
+        {
+            var run = "13_12_2026_22_45_00";
+            var disks = Path.Combine(_work, "backups", "vm-files", run);
+            Directory.CreateDirectory(disks);
+            using (var stream = File.Create(Path.Combine(disks, "disk1.vhd")))
+            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
+            {
+                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
+                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Data", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
+                {
+                    ntfs.CreateDirectory("Docs");
+                    using (var file = ntfs.OpenFile(@"Docs\budget-plan.txt", FileMode.Create))
+                        file.Write(new byte[] { 7, 8, 9 }, 0, 3);
+                }
+            }
+            var machine = new VMachine { Name = "vm-files", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host1" }).UniqueID };
+            machine.Backups.Add(new BackupOperation { TargetFolder = disks });
+            StoreManager.Instance.Set(machine);
+            var config = CaldeTiaServiceClient.Instance.GetInstanceConfiguration();
+            config.IndexPath = Path.Combine(_work, "index");
+            Directory.CreateDirectory(config.IndexPath);
+            CaldeTiaServiceClient.Instance.UpdateConfig(config);
+
+            Operate(new TaskOperation { OperationType = PackageOperationType.IndexPath, MachineName = "vm-files", Source = new List<string> { Path.Combine(disks, "disk1.vhd") } });
+            Assert.Equal("budget-plan.txt", Assert.Single(CaldeTiaServiceClient.Instance.SearchIndex("vm-files", run, "budget")).Name);
+
+            SeedRestoreMailTemplates();
+            var docs = CaldeTiaServiceClient.Instance.GetChildEntries(Assert.Single(CaldeTiaServiceClient.Instance.GetRootEntries(disks))).Single(x => x.Name == "Docs");
+            var restore = new RestoreOperation { Name = "restore1", TargetMachine = "vm-files", TargetFolder = Path.Combine(_work, "restored"), FileNames = new List<VFileSystemEntry> { docs } };
+            CaldeTiaServiceClient.Instance.Restore(restore);
+            var task = CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.LocalFilesRestore);
+            new DataPackageService().Initialize().OperatePackage(task);
+
+            Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(_work, "restored", "restore1", "budget-plan.txt")));
+            Assert.DoesNotContain(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.LocalFilesRestore);
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL] CaldeTia - Restore Report") && x.Body == "1 restored to " + restore.TargetFolder);
+        }
+
+        /// <summary>
+        /// The machine is this computer through the desktop agent (its disk "X" is the image file
+        /// "X" in the work folder), as DesktopAgentTests runs it.
+        /// </summary>
+        [Fact]
+        public void BackupSetRunBacksUpTheMachineRollsHistoryAndEnqueuesItsTasks()
+        {
+            var image = new byte[1048576];
+            new Random(5).NextBytes(image);
+            File.WriteAllBytes(Path.Combine(_work, "X"), image);
+            CaldeTiaServiceClient.Instance.UpdateConfig(new InstanceConfiguration { APIKey = "key-1" });
+            var agent = DesktopAgentTests.StartAgent(DesktopAgentTests.FreeUrl(), _f.Url, _work);
+            try
+            {
+                var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
+                var set = new BackupSet { Name = "nightly" };
+                set.Target.Folder = Path.Combine(_work, "backups");
+                set.Target.Cloud.TargetNetworkId = 7;
+                set.Publishing = new Publish { Enabled = true, TargetFolder = Path.Combine(_work, "published") };
+                set.Source.Items.Add(new BackupSourceItem { NodeId = machine.ParentID, VirtualMachineGUID = machine.GUID, DisksGUID = new List<string> { "X:\\" } });
+                set = StoreManager.Instance.Set(set);
+                var old = Path.Combine(_work, "backups", "old");
+                Directory.CreateDirectory(old);
+                machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
+                machine.Backups.Add(new BackupOperation { ParentID = set.UniqueID, BaseType = "BACKUP", Result = BackupOperationResult.Succeeded, TargetFolder = old, EndDate = DateTime.Now.AddDays(-10) });
+                StoreManager.Instance.Set(machine);
+
+                new BackupExecutor(_work, set).Run();
+
+                machine = StoreManager.Instance.Get<VMachine>(machine.UniqueID);
+                Assert.False(Directory.Exists(old));
+                Assert.True(machine.Backups.Single(x => x.TargetFolder == old).Cleaned);
+                var run = machine.Backups.Single(x => x.BackupRunGUID != null && x.Result == BackupOperationResult.Succeeded);
+                Assert.Equal(image, File.ReadAllBytes(Path.Combine(run.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
+                Assert.Equal(set.UniqueID, Serialization.Load<BackupOperation>(Path.Combine(run.TargetFolder, "operation.xml")).ParentID);
+                Assert.Equal(machine.Name, Serialization.Load<VMachine>(Path.Combine(run.TargetFolder, "machine.xml")).Name);
+                var tasks = CaldeTiaServiceClient.Instance.GetPendingTasks();
+                Assert.Contains(tasks, x => x.OperationType == PackageOperationType.CloudFullUpload && x.WorkFolder == run.TargetFolder && x.TargetNetwork == 7);
+                Assert.Contains(tasks, x => x.OperationType == PackageOperationType.BackupDataPublish && x.WorkFolder == run.TargetFolder);
+            }
+            finally
+            {
+                agent.Kill();
+            }
         }
 
         [Fact]
@@ -214,6 +322,7 @@ namespace CaldeTia.Tests
             Assert.Contains("PersistentPackageExecutor " + _f.Url, lines);
             Assert.Equal(3, lines.Length);
             Assert.True(StoreManager.Instance.Get<BackupSet>(due.UniqueID).NextRun > DateTime.Now);
+            Assert.Equal(BackupOperationResult.NEVER_RUN, StoreManager.Instance.Get<BackupSet>(due.UniqueID).Status);
             CaldeTiaServiceClient.Instance.DeleteTask(task);
             CaldeTiaServiceClient.Instance.DeleteTask(held);
             StoreManager.Instance.Delete<BackupSet>(due.UniqueID);

@@ -45,7 +45,9 @@ namespace Selriza.IO.UserSpace.HTTP
             config.Formatters.XmlFormatter.SupportedMediaTypes.Clear();
 
             config.MaxReceivedMessageSize = int.MaxValue;
-            config.MaxConcurrentRequests = 16;
+            // Each waiting receive holds a pool thread on Mono; more of them than the pool starts
+            // with make every request wait seconds for a new thread.
+            config.MaxConcurrentRequests = Environment.ProcessorCount;
 
             _currentServer = new HttpSelfHostServer(config);
 

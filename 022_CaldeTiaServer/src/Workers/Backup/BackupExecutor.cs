@@ -334,7 +334,7 @@ namespace CaldeTia.Server.Workers.Backup
                     {
                         var state = CaldeTiaServiceClient.Instance.GetVirtualMachineState(_operationsQueue[i].VirtualMachineID);
 
-                        if (state.Current == VMachineStatusType.Stopped ||
+                        if (state.Current == VMachineStatusType.Idle ||
                             state.Current == VMachineStatusType.Failed)
                         {
                             return i;

@@ -101,8 +101,10 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 		public void SignalShutDown()
 		{
 			_Processor.ProcessLazy();
-			_waitHandle.Set();
+			// Cleared before the handle is set: a harvester woken in between would otherwise
+			// reset the handle and sleep its whole idle time.
 			_Enabled = false;
+			_waitHandle.Set();
 		}
 
 

@@ -31,7 +31,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
                 CompleteExecution(true);
                 return true;
             }
-            var sfolder = folder.Split('\\');
+            var sfolder = folder.Split(Path.DirectorySeparatorChar);
             if (sfolder.Length < 3) {
                 SendMessage(MessageType.ERROR, folder + " does not look like a backup folder. Pushed job?.");
                 CompleteExecution(true);
@@ -46,7 +46,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
             // The index folder mirrors the last two levels of the backup path, e.g.
             // ...\Machine\Run gives IndexPath\Machine\Run, so there must be at least three
             // segments.
-            var targetindex = Path.Combine(rootindexfolder, sfolder[sfolder.Length - 2] + "\\" + sfolder[sfolder.Length - 1]);
+            var targetindex = Path.Combine(rootindexfolder, sfolder[sfolder.Length - 2] + Path.DirectorySeparatorChar + sfolder[sfolder.Length - 1]);
 
             // Free space is measured on the drive that holds the index target, as a whole percent:
             // 40 GB free of 200 GB gives 20.

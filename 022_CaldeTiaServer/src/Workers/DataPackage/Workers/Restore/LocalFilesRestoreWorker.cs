@@ -247,7 +247,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
         {
             if (nfo == null) return null;
 
-            string[] subfolders = folder.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] subfolders = folder.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string subfolder in subfolders)
             {
                 var dirs = nfo.GetDirectories();
