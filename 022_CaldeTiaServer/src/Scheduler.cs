@@ -9,7 +9,6 @@ using Selriza.Portable.Extensions;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices;
 using CaldeTia.DataStore;
-using CaldeTia.Server.Workers.DataPackage;
 
 namespace CaldeTia.Server
 {
@@ -20,7 +19,7 @@ namespace CaldeTia.Server
     /// </summary>
     public class Scheduler : IDisposable
     {
-        public TimeSpan Interval = new TimeSpan(0, 0, 15);
+        private static readonly TimeSpan Interval = new TimeSpan(0, 0, 15);
 
         private string _serverAddress;
         private string _baseFolder;

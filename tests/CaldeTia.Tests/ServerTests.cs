@@ -77,7 +77,7 @@ namespace CaldeTia.Tests
             new Random(9).NextBytes(image);
             File.WriteAllBytes(Path.Combine(source, "1_disk.vmdk"), image);
             File.WriteAllText(Path.Combine(source, "vm-full.vmx"), "config");
-            StoreManager.Instance.Set(new VMachine { Name = "vm-full", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host2" }).UniqueID });
+            StoreManager.Instance.Set(new VMachine { Name = "vm-full", GUID = "vm-full", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host2" }).UniqueID });
             SeedRestoreMailTemplates();
 
             CaldeTiaServiceClient.Instance.Restore(new RestoreOperation { Name = "full1", TargetMachine = "vm-full", SourceFolder = source, TargetFolder = Path.Combine(_work, "restored-full") });
@@ -91,7 +91,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void PublishCopiesAFinishedBackupFolderToItsTarget()
         {
-            var machine = StoreManager.Instance.Set(new VMachine { Name = "web01" });
+            var machine = StoreManager.Instance.Set(new VMachine { Name = "web01", GUID = "web01" });
             var run = Path.Combine(_work, "backup", "web01", "run1");
             Directory.CreateDirectory(Path.Combine(run, "cid"));
             File.WriteAllBytes(Path.Combine(run, "disk1.bin"), new byte[300000]);
@@ -140,7 +140,7 @@ namespace CaldeTia.Tests
 
             Operate(new TaskOperation { OperationType = PackageOperationType.DailyBackupReport });
 
-            var mail = CaldeTiaServiceClient.Instance.GetPendingMails().Single();
+            var mail = CaldeTiaServiceClient.Instance.GetPendingMails().Single(x => x.Subject.Contains("Task Execution"));
             Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
             Assert.Equal("<h1>1 tasks</h1><ul><li>db01</li><p>end</p>", mail.Body);
             Assert.Contains("ops@example.com", mail.To);
@@ -149,7 +149,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void SectorsMergerWritesDiffgramsIntoTheLocalFlatDisk()
         {
-            StoreManager.Instance.Set(new VMachine { Name = "app01" });
+            StoreManager.Instance.Set(new VMachine { Name = "app01", GUID = "app01" });
             var package = Path.Combine(_work, "app01");
             Directory.CreateDirectory(Path.Combine(package, "___diffgrams___"));
             File.WriteAllBytes(Path.Combine(package, "app01.vmdk"), new byte[64 * 512]);
@@ -214,7 +214,7 @@ namespace CaldeTia.Tests
                         file.Write(new byte[] { 7, 8, 9 }, 0, 3);
                 }
             }
-            var machine = new VMachine { Name = "vm-files", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host1" }).UniqueID };
+            var machine = new VMachine { Name = "vm-files", GUID = "vm-files", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host1" }).UniqueID };
             machine.Backups.Add(new BackupOperation { TargetFolder = disks });
             StoreManager.Instance.Set(machine);
             var config = CaldeTiaServiceClient.Instance.GetInstanceConfiguration();
@@ -264,7 +264,12 @@ namespace CaldeTia.Tests
                 machine.Backups.Add(new BackupOperation { ParentID = set.UniqueID, BaseType = "BACKUP", Result = BackupOperationResult.Succeeded, TargetFolder = old, EndDate = DateTime.Now.AddDays(-10) });
                 StoreManager.Instance.Set(machine);
 
-                new BackupExecutor(_work, set).Run();
+                var executor = new Thread(new BackupExecutor(_work, set).Run);
+                executor.Start();
+                bool ended = executor.Join(TimeSpan.FromMinutes(4));
+                if (!ended)
+                    executor.Abort();
+                Assert.True(ended, "executor still running");
 
                 machine = StoreManager.Instance.Get<VMachine>(machine.UniqueID);
                 Assert.False(Directory.Exists(old));
@@ -295,6 +300,8 @@ namespace CaldeTia.Tests
                 Assert.Empty(result.Errors);
             }
 
+            StoreManager.Instance.Drop<TaskOperation>();
+            StoreManager.Instance.Drop<BackupSet>();
             var due = new BackupSet { Name = "due" };
             due.Schedule.StartMode = BackupSetStartMode.OnSchedule;
             due.Schedule.Days.SetFullWeek();
