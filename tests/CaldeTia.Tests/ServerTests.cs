@@ -288,6 +288,27 @@ namespace CaldeTia.Tests
             }
         }
 
+        /// <summary>
+        /// The fixture's server stands as the cloud storage server, asked by a replicating server
+        /// (here itself) to drop a machine's storage.
+        /// </summary>
+        [Fact]
+        public void CloudStorageMachineDeleteDropsTheMachineFolder()
+        {
+            var config = CaldeTiaServiceClient.Instance.GetInstanceConfiguration();
+            config.StorageFolder = Path.Combine(_work, "storage");
+            CaldeTiaServiceClient.Instance.UpdateConfig(config);
+            Directory.CreateDirectory(Path.Combine(config.StorageFolder, "web_02"));
+            File.WriteAllText(Path.Combine(config.StorageFolder, "web_02", "1_disk.vmdk"), "data");
+
+            using (var storage = new CaldeTiaServiceClient().Configure(_f.Url))
+                storage.DeleteRemoteStorageMachine(false, "web.02", CaldeTiaServiceClient.Instance);
+            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.CloudMachineDelete));
+
+            Assert.False(Directory.Exists(Path.Combine(config.StorageFolder, "web_02")));
+            Assert.True(Directory.Exists(config.StorageFolder));
+        }
+
         [Fact]
         public void SchedulerStartsDueBackupSetsPendingTasksAndThePersistentExecutor()
         {
