@@ -13,17 +13,8 @@ namespace CaldeTia.DataModel
         Successful = 2,
         Failed = 3,
         Canceled = 4,
-        Success = Successful,
-        Sucessfull = Successful,
-        Succeeded = Successful,
-        Complete = Successful,
-        Error = Failed,
-        Running = InProgress,
-        RunningOperations = InProgress,
-        STOPPED = Canceled,
         Waiting = 5,
         NeverStarted = 6,
-        NEVER_RUN = NeverStarted,
         Inactive = 7
     }
     public enum ServerArchitectureType
@@ -40,9 +31,6 @@ namespace CaldeTia.DataModel
         Complete = 1,
         Differential = 2,
         SmartCopy = 3,
-        Full = Complete,
-        Incremental = Differential,
-        Skip = None,
         Active = 4,
         Manual = 5
     }
@@ -52,11 +40,6 @@ namespace CaldeTia.DataModel
         OnDemand = 1,
         OnSchedule = 2,
         OnTimer = 3,
-        Manual = ASAP,
-        User = OnDemand,
-        ONDEMAND = OnDemand,
-        Interval = OnSchedule,
-        Recurrent = OnTimer,
         ContinuousDataProtection = 4
     }
     public enum FileSystemType
@@ -66,10 +49,6 @@ namespace CaldeTia.DataModel
         CaldeTiaCloud = 2,
         VirtualDisk = 3,
         DeduplicatedDrive = 4,
-        Cloud = CaldeTiaCloud,
-        VMWareVirtualDisk = VirtualDisk,
-        Deduplicated = DeduplicatedDrive,
-        DedupFS = DeduplicatedDrive,
         NTFS = 5,
         VSQFS = 6
     }
@@ -78,10 +57,7 @@ namespace CaldeTia.DataModel
         Success = 0,
         Failed = 1,
         UserNotFound = 2,
-        UserHasNoRights = 3,
-        Failure = Failed,
-        NoUser = UserNotFound,
-        NoPermission = UserHasNoRights
+        UserHasNoRights = 3
     }
     public enum DataServiceType
     {
@@ -96,23 +72,13 @@ namespace CaldeTia.DataModel
     {
         Ready = 0,
         Mounting = 1,
-        Offline = 2,
-        OK = Ready,
-        Online = Ready,
-        ActivatePending = Mounting
+        Offline = 2
     }
     public enum HistoryModeEnum
     {
         None = 0,
         DateTime = 1,
-        Number = 2,
-        NoHistory = None,
-        Rolling = None,
-        MaxAge = DateTime,
-        RemoveIfOlderThan = DateTime,
-        Max = Number,
-        Numbered = Number,
-        Latest = Number
+        Number = 2
     }
     public enum VFSEType
     {
@@ -123,10 +89,6 @@ namespace CaldeTia.DataModel
         FATDisk = 4,
         ExtDisk = 5,
         UnsupportedMedia = 6,
-        NTFS = NTFSDisk,
-        FAT = FATDisk,
-        EXT = ExtDisk,
-        UNKNOWN = Unknown,
         DiskGroup = 7,
         VMDKFile = 8
     }
@@ -140,7 +102,6 @@ namespace CaldeTia.DataModel
     {
         Backup = 0,
         DisasterRecovery = 1,
-        VirtualMachine = Backup,
         Root = 2,
         VirtualDiskFile = 3,
         RemoteSource = 4,
@@ -167,11 +128,7 @@ namespace CaldeTia.DataModel
     {
         Automatic = 0,
         ForceLimited = 1,
-        ForceUnlimited = 2,
-        None = Automatic,
-        Any = Automatic,
-        Advanced = ForceLimited,
-        Premium = ForceUnlimited
+        ForceUnlimited = 2
     }
     /// <summary>
     /// Kind of queued package operation. The values are explicit, so new members go at the end with
@@ -215,34 +172,7 @@ namespace CaldeTia.DataModel
         NetworkDriveDelayDisconnect = 33,
         BackupDataPublish = 34,
         DeduplicationMaintenance = 35,
-        CloudFullUpload = Store,
-        CloudRestorePackage = CloudFilesRestore,
-        CloudMachineRestorePackage = CloudMachineRestore,
-        StarGateMergeDisk = MergeCloud,
-        IndexPath = Index,
-        ExportRestoreStream = ExportChanges,
-        CloudMachineDelete = Delete,
-        DeleteRemoteStorageMachine = Delete,
-        StarGateDiskMount = DiskMount,
-        StarGateDiskUnmount = DiskUnmount,
-        StarGateDiskUnmountAll = UnmountAll,
-        ExchangeRestoreMessages = ExchangeMessagesRestore,
-        CloudDataStaging = StoreStaging,
-        CloudDirectUpload = Upload,
-        FileCRCBuilder = CRCRebuild,
-        Regenerate_ServerCatalogCRC = CRCRebuild,
-        DailyBackupReport = MailReport,
-        ADWalker = ADRebuild,
-        HostInventory = HostInventoryRefresh,
-        RefreshInfrastructureNodeData = HostInventoryRefresh,
-        Refresh_Infrastructures = HostInventoryRefresh,
-        FileRestore = LocalFilesRestore,
-        Restore = LocalFullMachineRestore,
-        FSCheckDiskFilesystem = DiskChecking,
-        SmartCopyCRCFile = SmartCopyCRC,
-        DelayedDriveDisconnect = NetworkDriveDelayDisconnect,
         MachinePowerState = 36,
-        Update_MachinePowerState = MachinePowerState,
         ActivateSharedDisk = 37,
         Backup = 38,
         BackupStep = 39,
@@ -255,8 +185,6 @@ namespace CaldeTia.DataModel
         FileCopy = 46,
         LocalCloudRestore = 47,
         Merge_Catalog = 48,
-        Mount_NetworkShare = 49,
-        Unmount_NetworkShare = 50,
         PackageCompleted = 51,
         PrepareDisasterRecoveryFrames = 52,
         Publish_VirtualServer = 53,
@@ -272,14 +200,12 @@ namespace CaldeTia.DataModel
     public enum NodeProtocol
     {
         HTTP = 0,
-        HTTPS = 1,
-        Https = HTTPS
+        HTTPS = 1
     }
     public enum PermissionEntryType
     {
         User = 0,
-        Group = 1,
-        SecurityGroup = Group
+        Group = 1
     }
     public enum PermissionTargetType
     {
@@ -318,12 +244,6 @@ namespace CaldeTia.DataModel
         DiskChecking = 13,
         Publishing = 14,
         Unknown = 1000,
-        FAILED = Failed,
-        Idle = NormalIdle,
-        IndexingVirtualMachine = Indexing,
-        ReceivingCloudData = ReceivingFromCloud,
-        StagingData = Staging,
-        Uploading = UploadingToCloud,
         None = 15,
         Cloud = 16,
         Completed = 17,
@@ -346,7 +266,6 @@ namespace CaldeTia.DataModel
         Operating = 34,
         Ready = 35,
         ReadyForActions = 36,
-        Stopped = 37,
         UpToDate = 38,
         Updating = 39,
         UploadRollback = 40
@@ -366,12 +285,7 @@ namespace CaldeTia.DataModel
         Normal = 2,
         Low = 3,
         Trivial = 4,
-        System = 5,
-        HIGH = High,
-        LOW = Low,
-        Medium = Normal,
-        Immediate = Critical,
-        Instant = Critical
+        System = 5
     }
     public enum ScheduledRefreshStatus
     {
@@ -379,7 +293,6 @@ namespace CaldeTia.DataModel
         Scheduled = 1,
         Refreshing = 2,
         Failed = 3,
-        PendingFirstRefresh = Scheduled,
         LastSucceeded = 4,
         Stopped = 5
     }
@@ -392,22 +305,13 @@ namespace CaldeTia.DataModel
         VMWare = 1,
         HyperV = 2,
         SingleMachine = 3,
-        DesktopAgent = 4,
-        VMware = VMWare,
-        VirtualCenter = VMWare,
-        Stand = SingleMachine,
-        Desktop = DesktopAgent,
-        Agent = DesktopAgent,
-        ExternalAgent = DesktopAgent,
-        Workstation = DesktopAgent
+        DesktopAgent = 4
     }
     public enum MailingMode
     {
         Never = 0,
         OnError = 1,
-        Always = 2,
-        Disabled = Never,
-        AlertOnly = OnError
+        Always = 2
     }
     public enum BodyContentType
     {

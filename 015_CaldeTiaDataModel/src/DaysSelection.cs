@@ -43,8 +43,8 @@ namespace CaldeTia.DataModel
         /// </summary>
         public void SetFullWeek()
         {
-            this.Sunday = this.Monday = this.Tuesday = this.Wednesday = this.Thursday = this.Friday = DayRunMode.Full;
-            this.Saturday = DayRunMode.Full;
+            this.Sunday = this.Monday = this.Tuesday = this.Wednesday = this.Thursday = this.Friday = DayRunMode.Complete;
+            this.Saturday = DayRunMode.Complete;
         }
 
         /// <summary>

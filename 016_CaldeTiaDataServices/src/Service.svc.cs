@@ -173,7 +173,7 @@ namespace CaldeTia.DataServices
                             Progress = -stgcount,
                             CreationDate = new System.IO.FileInfo(marker).CreationTime,
                             LastUpdateDate = datemodif,
-                            Priority = OperationPriority.Medium
+                            Priority = OperationPriority.Normal
                         });
                     }
                 }
@@ -270,9 +270,9 @@ namespace CaldeTia.DataServices
                         return -1;
                     }
                     break;
-                case PackageOperationType.Update_MachinePowerState:
+                case PackageOperationType.MachinePowerState:
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.Update_MachinePowerState).Count() > 0)
+                            .Where(x => x.OperationType == PackageOperationType.MachinePowerState).Count() > 0)
                     {
                         Log(new LogEntry
                         {
@@ -371,10 +371,10 @@ namespace CaldeTia.DataServices
                 }
                 break;
 
-                case PackageOperationType.StarGateDiskMount:
+                case PackageOperationType.DiskMount:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.StarGateDiskMount && x.Source[0] == package.Source[0]).Any())
+                            .Where(x => x.OperationType == PackageOperationType.DiskMount && x.Source[0] == package.Source[0]).Any())
                     {
                         Log(new LogEntry
                         {
@@ -401,10 +401,10 @@ namespace CaldeTia.DataServices
 
                     break;
                 }
-                case PackageOperationType.Refresh_Infrastructures:
+                case PackageOperationType.HostInventoryRefresh:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.Refresh_Infrastructures && x.ParentID == package.ParentID).Any())
+                            .Where(x => x.OperationType == PackageOperationType.HostInventoryRefresh && x.ParentID == package.ParentID).Any())
                     {
                         Log(new LogEntry
                         {
@@ -419,10 +419,10 @@ namespace CaldeTia.DataServices
                     break;
                 }
 
-                case PackageOperationType.StarGateDiskUnmount:
+                case PackageOperationType.DiskUnmount:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                            .Where(x => x.OperationType == PackageOperationType.StarGateDiskUnmount && x.Source[0] == package.Source[0]).Any())
+                            .Where(x => x.OperationType == PackageOperationType.DiskUnmount && x.Source[0] == package.Source[0]).Any())
                     {
                         Log(new LogEntry
                         {
@@ -437,10 +437,10 @@ namespace CaldeTia.DataServices
                     break;
                 }
 
-                case PackageOperationType.Regenerate_ServerCatalogCRC:
+                case PackageOperationType.CRCRebuild:
                 {
                     if (StoreManager.Instance.GetAll<TaskOperation>()
-                        .Where(x => x.OperationType == PackageOperationType.Regenerate_ServerCatalogCRC && x.Package == package.Package).Any())
+                        .Where(x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package.Package).Any())
                     {
                         Log(new LogEntry
                             {

@@ -95,7 +95,7 @@ namespace CaldeTia.DataServices
             var currentset = StoreManager.Instance.Get<BackupSet>(backupset.UniqueID);
             // A set whose schedule is currently Running is never overwritten. The caller gets its
             // own object back unchanged, so it cannot tell the save was skipped.
-            if (currentset != null && currentset.Schedule.Status == BackupOperationResult.Running)
+            if (currentset != null && currentset.Schedule.Status == BackupOperationResult.InProgress)
             {
                 return backupset;
             }
@@ -203,7 +203,7 @@ namespace CaldeTia.DataServices
 
             var restoretask = new CaldeTia.DataModel.TaskOperation()
             {
-                OperationType = operation.FileNames.Count == 0 ? PackageOperationType.Restore : PackageOperationType.FileRestore,
+                OperationType = operation.FileNames.Count == 0 ? PackageOperationType.LocalFullMachineRestore : PackageOperationType.LocalFilesRestore,
                 MachineName = operation.TargetMachine,
                 Name = operation.Name,
                 Priority = operation.IsDisasterRecovery ? OperationPriority.High : OperationPriority.Normal,
@@ -284,7 +284,7 @@ namespace CaldeTia.DataServices
                 {
                     // The share letter is matched as a prefix of the drive root,
                     // case-insensitively. Only shares with status OK count here.
-                    var share = shares.Where(x => !string.IsNullOrEmpty(x.Letter) && nfo.Name.StartsWith(x.Letter, StringComparison.OrdinalIgnoreCase) && x.Status == ShareStatus.OK).FirstOrDefault();
+                    var share = shares.Where(x => !string.IsNullOrEmpty(x.Letter) && nfo.Name.StartsWith(x.Letter, StringComparison.OrdinalIgnoreCase) && x.Status == ShareStatus.Ready).FirstOrDefault();
                     if (share != null)
                     {
                         // Drives backed by an NTFS share are left out of the list entirely.
@@ -314,7 +314,7 @@ namespace CaldeTia.DataServices
             // A pending VSQFS share is not yet a system drive. It is added from the share record,
             // with Ready false, unless a drive with its letter is already listed or its activation
             // task is still queued.
-            var share_disk = shares.Where(x => x.FileSystem == FileSystemType.VSQFS && x.Status == ShareStatus.ActivatePending).FirstOrDefault();
+            var share_disk = shares.Where(x => x.FileSystem == FileSystemType.VSQFS && x.Status == ShareStatus.Mounting).FirstOrDefault();
             if (share_disk != null && !drives.Where(x => x.Letter.StartsWith(share_disk.Letter, StringComparison.OrdinalIgnoreCase)).Any())
             {
                 if (!StoreManager.Instance.GetAllSafe<TaskOperation>().Where(x => x.OperationType == PackageOperationType.ActivateSharedDisk).Any())
@@ -333,7 +333,7 @@ namespace CaldeTia.DataServices
                 Letter = share.Letter + @":\",
                 Size = share.ExpectedSize,
                 UsedSpace = 0,
-                Ready = share.Status != ShareStatus.ActivatePending,
+                Ready = share.Status != ShareStatus.Mounting,
                 FileSystem = FileSystemType.VSQFS
             };
             return drive;

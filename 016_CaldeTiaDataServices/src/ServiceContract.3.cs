@@ -65,7 +65,7 @@ namespace CaldeTia.DataServices
 
             var shares = CaldeTia.DataStore.StoreManager.Instance.GetAll<NetworkShare>()
                 .Where(x =>
-                       x.FileSystem == FileSystemType.VMWareVirtualDisk
+                       x.FileSystem == FileSystemType.VirtualDisk
                        && x.Signature == request.VirtualDiskFileName).ToList();
 
             if (shares.Count == 0)
@@ -205,7 +205,7 @@ namespace CaldeTia.DataServices
             EnqueueTask(new TaskOperation
                             {
                                 MachineName = cloudinfo.MachineName,
-                                OperationType = PackageOperationType.DeleteRemoteStorageMachine,
+                                OperationType = PackageOperationType.Delete,
                                 WorkFolder = folder,
                                 IsDisasterRecovery = cloudinfo.Type == TargetElementType.DisasterRecovery
                             });
@@ -222,7 +222,7 @@ namespace CaldeTia.DataServices
                                 {
                                     Async = false,
                                     IsDisasterRecovery = true,
-                                    Priority = OperationPriority.LOW,
+                                    Priority = OperationPriority.Low,
                                     OperationType = PackageOperationType.PrepareDisasterRecoveryFrames,
                                     WorkFolder = GetTargetStorageFolder(cloudinfo)
                                 };
@@ -598,7 +598,7 @@ namespace CaldeTia.DataServices
                                     MachineName = cloudinfo.MachineName,
                                     IsDisasterRecovery = cloudinfo.Type == TargetElementType.DisasterRecovery,
                                     TargetTechnology = cloudinfo.MachineTechnology,
-                                    Priority = OperationPriority.HIGH
+                                    Priority = OperationPriority.High
                                 };
 
             if (operation.TargetTechnology == NodeTechnology.Unknown)
@@ -714,7 +714,7 @@ namespace CaldeTia.DataServices
         {
             var storageFolder = GetTargetStorageFolder(cloudinfo);
 
-            SetVirtualMachineState(cloudinfo.MachineName, VMachineStatusType.ReceivingCloudData, cloudinfo.Type == TargetElementType.DisasterRecovery);
+            SetVirtualMachineState(cloudinfo.MachineName, VMachineStatusType.ReceivingFromCloud, cloudinfo.Type == TargetElementType.DisasterRecovery);
             Helpers.EnsureFolder(storageFolder);
             Helpers.LockFolder(storageFolder, "___CloudUploading___");
         }

@@ -164,7 +164,7 @@ namespace CaldeTia.DataServices
             if (res.User == null)
             {
                 this.LogInfo("AuthorizationManager", "User not found. Authenticate attempt failed.");
-                res.Type = AuthenticationResultType.NoUser;
+                res.Type = AuthenticationResultType.UserNotFound;
                 return res;
             }
 
@@ -176,16 +176,16 @@ namespace CaldeTia.DataServices
             }
             catch (Exception ex)
             {
-                res.Type = AuthenticationResultType.Failure;
+                res.Type = AuthenticationResultType.Failed;
                 res.Message = ex.Message;
                 this.LogWarning("AuthorizationManager", "Authentication FAILED. User " + logon.UserName + " did not logon successfully.");
             }
 
             res.Permissions = StoreManager.Instance.GetAll<ItemPermission>().Where(x => x.DomainId == res.User.ParentID && x.Name == res.User.UserName && x.EntryType == PermissionEntryType.User).ToList();
-            res.Permissions.AddRange(StoreManager.Instance.GetAll<ItemPermission>().Where(x => x.DomainId == res.User.ParentID && x.EntryType == PermissionEntryType.SecurityGroup && res.User.Groups.Where(g => g.Name == x.Name).Count() > 0).ToArray());
+            res.Permissions.AddRange(StoreManager.Instance.GetAll<ItemPermission>().Where(x => x.DomainId == res.User.ParentID && x.EntryType == PermissionEntryType.Group && res.User.Groups.Where(g => g.Name == x.Name).Count() > 0).ToArray());
 
             if (!res.User.IsRoot && res.Permissions.Count == 0)
-                res.Type = AuthenticationResultType.NoPermission;
+                res.Type = AuthenticationResultType.UserHasNoRights;
 
             return res;
         }

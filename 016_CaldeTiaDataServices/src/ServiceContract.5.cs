@@ -60,7 +60,7 @@ namespace CaldeTia.DataServices
                 PendingTasksCount = tasks.Count
             };
 
-            var running = StoreManager.Instance.GetAll<BackupSet>().Where(x => x.Schedule.Status == BackupOperationResult.Running).FirstOrDefault();
+            var running = StoreManager.Instance.GetAll<BackupSet>().Where(x => x.Schedule.Status == BackupOperationResult.InProgress).FirstOrDefault();
             if (running != null)
             {
                 status.CurrentBackup = new BackupStatus
@@ -126,7 +126,7 @@ namespace CaldeTia.DataServices
             {
                 EnqueueTask(new TaskOperation
                 {
-                    OperationType = PackageOperationType.StarGateDiskMount,
+                    OperationType = PackageOperationType.DiskMount,
                     Name = "Mount " + Path.GetFileName(vmdkfilename),
                     ParentID = parentnodeid,
                     Source = new List<string> { vmdkfilename, partitionindex.ToString() }
@@ -150,7 +150,7 @@ namespace CaldeTia.DataServices
         {
             EnqueueTask(new TaskOperation
             {
-                OperationType = PackageOperationType.StarGateDiskUnmount,
+                OperationType = PackageOperationType.DiskUnmount,
                 Name = "Unmount " + share.Letter,
                 Source = new List<string> { share.Letter }
             });
@@ -273,9 +273,9 @@ namespace CaldeTia.DataServices
             var machine = agent == null ? null : GetVirtualMachine(agent.VirtualMachinePlaceholderId);
             if (machine == null)
             {
-                var node = GetInfrastructureNodes().Where(x => x.Technology == NodeTechnology.Desktop && x.Name == category).FirstOrDefault()
-                           ?? SaveInfrastructureNode(new InfrastructureNode { Name = category, Technology = NodeTechnology.Desktop });
-                machine = new VMachine { ParentID = node.UniqueID, ParentTechnology = NodeTechnology.Desktop, GUID = signature, HasDesktopAgent = true };
+                var node = GetInfrastructureNodes().Where(x => x.Technology == NodeTechnology.DesktopAgent && x.Name == category).FirstOrDefault()
+                           ?? SaveInfrastructureNode(new InfrastructureNode { Name = category, Technology = NodeTechnology.DesktopAgent });
+                machine = new VMachine { ParentID = node.UniqueID, ParentTechnology = NodeTechnology.DesktopAgent, GUID = signature, HasDesktopAgent = true };
             }
 
             machine.Name = machinename;

@@ -102,7 +102,7 @@ namespace CaldeTia.DataServices
 		private void AddRefreshJob(InfrastructureNode node)
 		{
 			TaskOperation t = new TaskOperation();
-			t.OperationType = PackageOperationType.RefreshInfrastructureNodeData;
+			t.OperationType = PackageOperationType.HostInventoryRefresh;
 			t.Name = node.Name + " inventory refresh";
 			t.ParentID = node.UniqueID;
 			t.Priority = OperationPriority.Low;
@@ -127,7 +127,7 @@ namespace CaldeTia.DataServices
 			if (machine == null)
 				return;
 
-			if( machine.ParentTechnology == NodeTechnology.Workstation )
+			if( machine.ParentTechnology == NodeTechnology.DesktopAgent )
 			{
 				List<DesktopAgent> matchingagents = StoreManager.Instance.GetAllSafe<DesktopAgent>();
 				DesktopAgent da = matchingagents.Where(x => x.VirtualMachinePlaceholderId == machine.UniqueID).FirstOrDefault();
@@ -278,7 +278,7 @@ namespace CaldeTia.DataServices
 						Text = "Machine " + vm.Name + " fully merged and ready for Disaster Recovery state."
 					});
 
-					vm.SetState(VMachineStatusType.Idle);
+					vm.SetState(VMachineStatusType.NormalIdle);
 					SaveDisasterRecoveryVirtualMachine(vm);
 				}
 				else
@@ -290,7 +290,7 @@ namespace CaldeTia.DataServices
 						Text = "Machine " + vm.Name + " set to idle status."
 					});
 
-					vm.SetState(VMachineStatusType.Idle);
+					vm.SetState(VMachineStatusType.NormalIdle);
 					StoreManager.Instance.Set<VMachine>(vm);
 				}
 			}
@@ -313,9 +313,9 @@ namespace CaldeTia.DataServices
 		{
 			//Duplicate output will carry the same name as the source machine so restoro operation will be deferred until cleanup and join and piggybacked as a single operation here 
 
-			if( machine.Status.Current == VMachineStatusType.Idle )
+			if( machine.Status.Current == VMachineStatusType.NormalIdle )
 			{
-				machine.SetState(VMachineStatusType.Idle);
+				machine.SetState(VMachineStatusType.NormalIdle);
 
 				if (!string.IsNullOrEmpty(machine.NodeFolder) && !string.IsNullOrEmpty(machine.ResourcePool) &&
 					!string.IsNullOrEmpty(machine.DataStore))
@@ -374,7 +374,7 @@ namespace CaldeTia.DataServices
 
 		public bool AnyBackupIsRunning()
 		{
-			return StoreManager.Instance.GetAll<BackupSet>().Where(x => x.Status == BackupOperationResult.Running).Any();
+			return StoreManager.Instance.GetAll<BackupSet>().Where(x => x.Status == BackupOperationResult.InProgress).Any();
 		}
 
 

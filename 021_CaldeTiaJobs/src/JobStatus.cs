@@ -14,7 +14,6 @@ namespace CaldeTia.Jobs
 		Pending,
 		Executing,
 		CompletedWithException,
-		OnSubmitSuccess,
-		OnSubmitFault = SubmissionFailed
+		OnSubmitSuccess
 	}
 }

@@ -230,7 +230,7 @@ namespace CaldeTia.Server
         {
             // See if we have a dedup filesystem active, since we must gracefully shut it down
             var ns = StoreManager.Instance.GetAllSafe<NetworkShare>()
-                .Where(x => x.FileSystem == FileSystemType.Deduplicated)
+                .Where(x => x.FileSystem == FileSystemType.DeduplicatedDrive)
                 .FirstOrDefault();
 
             // The first deduplicated share is unmounted whatever its status; later checks only
@@ -251,7 +251,7 @@ namespace CaldeTia.Server
                     Thread.Sleep(new TimeSpan(0, 0, 15));
                     // Refresh
                     ns = StoreManager.Instance.GetAllSafe<NetworkShare>()
-                        .Where(x => x.FileSystem == FileSystemType.Deduplicated && x.Status == ShareStatus.Online)
+                        .Where(x => x.FileSystem == FileSystemType.DeduplicatedDrive && x.Status == ShareStatus.Ready)
                         .FirstOrDefault();
 
                     MessageManager.Instance.Send(MessageType.Panic, this, "Gracefully stopping deduplicated filesystem..." + "("+DateTime.Now.Subtract(st).ToElapsed()+")");

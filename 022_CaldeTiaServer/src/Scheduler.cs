@@ -105,7 +105,7 @@ namespace CaldeTia.Server
                 MessageManager.Instance.Send(this, "Backup set '" + set.Name + "' is due (" + set.Schedule + ").");
                 // The backup executor runs a set that is not on demand only while its status is
                 // NEVER_RUN, the status a finished run leaves; a new set starts as Unknown.
-                set.Schedule.Status = BackupOperationResult.NEVER_RUN;
+                set.Schedule.Status = BackupOperationResult.NeverStarted;
                 StoreManager.Instance.Set(set);
                 var p = Start("CaldeTiaBackupExecutor", set.UniqueID + " " + _serverAddress);
                 if (p == null)

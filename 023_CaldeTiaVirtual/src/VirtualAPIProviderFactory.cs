@@ -151,7 +151,7 @@ namespace CaldeTia.Virtual
             {
                 switch (node.Technology)
                 {
-                    case NodeTechnology.Desktop:
+                    case NodeTechnology.DesktopAgent:
                     {
                         MessageManager.Instance.Send(
                             "VirtualAPIProviderFactory", "Initializing Desktop Agent Virtual API Provider.");

@@ -87,7 +87,7 @@ namespace CaldeTiaBackupExecutor
 
                     // Rejects only when the job is scheduled and has already run; a scheduled job
                     // whose status is NEVER_RUN may still be started here.
-                    if (bset.Schedule.StartMode != BackupSetStartMode.ONDEMAND && bset.Status != BackupOperationResult.NEVER_RUN)
+                    if (bset.Schedule.StartMode != BackupSetStartMode.OnDemand && bset.Status != BackupOperationResult.NeverStarted)
                     {
                         throw new Exception("Only OnDemand backups can be runned interactively. Update this backupset to be OnDemand and try again.");
                     }
@@ -97,7 +97,7 @@ namespace CaldeTiaBackupExecutor
                     // look as though it never ran before the executor starts.
                     if (forcerun)
                     {
-                        bset.Schedule.Status = BackupOperationResult.NEVER_RUN;
+                        bset.Schedule.Status = BackupOperationResult.NeverStarted;
                         bset.BackupRunGUID = string.Empty;
                         CaldeTiaServiceClient.Instance.SaveBackupSet(bset, true);
                     }
@@ -128,7 +128,7 @@ namespace CaldeTiaBackupExecutor
 
                 // Only the job that was being processed when the exception hit is marked STOPPED;
                 // ids later in the list are never attempted.
-                bset.Schedule.Status = BackupOperationResult.STOPPED;
+                bset.Schedule.Status = BackupOperationResult.Canceled;
                 CaldeTiaServiceClient.Instance.SaveBackupSet(bset, true);
                 CaldeTiaServiceClient.Instance.Log("CriticalStop", "BackupExecutor", e.Message + "\r\n" + e.StackTrace);
                 Out.WriteLine(e.ToString());

@@ -62,13 +62,13 @@ namespace DorraTec.Controls
             string imageurl = string.Empty;
             switch (node.Technology)
             {
-                case NodeTechnology.VMware:
+                case NodeTechnology.VMWare:
                     imageurl = "pack://application:,,,/DorraTec;component/Images/wmware.png";
                     break;
                 case NodeTechnology.HyperV:
                     imageurl = "pack://application:,,,/DorraTec;component/Images/hyperv.png";
                     break;
-                case NodeTechnology.Stand:
+                case NodeTechnology.SingleMachine:
                     imageurl = "pack://application:,,,/DorraTec;component/Images/SingleMachine.png";
                     break;
             }
@@ -98,18 +98,18 @@ namespace DorraTec.Controls
         {
             switch (backup.Schedule.StartMode)
             {
-                case BackupSetStartMode.Manual:
-                    if (backup.Schedule.Status == BackupOperationResult.Error)
+                case BackupSetStartMode.ASAP:
+                    if (backup.Schedule.Status == BackupOperationResult.Failed)
                         return "fail_backup_demand";
-                    else if (backup.Schedule.Status == BackupOperationResult.Running)
+                    else if (backup.Schedule.Status == BackupOperationResult.InProgress)
                         return "run_backup_demand";
                     else
                         return "idle_backup_demand";
 
                 case BackupSetStartMode.ContinuousDataProtection:
-                    if (backup.Schedule.Status == BackupOperationResult.Error)
+                    if (backup.Schedule.Status == BackupOperationResult.Failed)
                         return "fail_backup";
-                    else if (backup.Schedule.Status == BackupOperationResult.Running)
+                    else if (backup.Schedule.Status == BackupOperationResult.InProgress)
                         return "run_backup";
                     else
                         return "idle_backup";

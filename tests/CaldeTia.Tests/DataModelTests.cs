@@ -14,13 +14,13 @@ namespace CaldeTia.Tests
             var target = DateTime.Today.AddDays(3);
             switch (target.DayOfWeek)
             {
-                case DayOfWeek.Sunday: schedule.Days.Sunday = DayRunMode.Full; break;
-                case DayOfWeek.Monday: schedule.Days.Monday = DayRunMode.Full; break;
-                case DayOfWeek.Tuesday: schedule.Days.Tuesday = DayRunMode.Full; break;
-                case DayOfWeek.Wednesday: schedule.Days.Wednesday = DayRunMode.Full; break;
-                case DayOfWeek.Thursday: schedule.Days.Thursday = DayRunMode.Full; break;
-                case DayOfWeek.Friday: schedule.Days.Friday = DayRunMode.Full; break;
-                case DayOfWeek.Saturday: schedule.Days.Saturday = DayRunMode.Full; break;
+                case DayOfWeek.Sunday: schedule.Days.Sunday = DayRunMode.Complete; break;
+                case DayOfWeek.Monday: schedule.Days.Monday = DayRunMode.Complete; break;
+                case DayOfWeek.Tuesday: schedule.Days.Tuesday = DayRunMode.Complete; break;
+                case DayOfWeek.Wednesday: schedule.Days.Wednesday = DayRunMode.Complete; break;
+                case DayOfWeek.Thursday: schedule.Days.Thursday = DayRunMode.Complete; break;
+                case DayOfWeek.Friday: schedule.Days.Friday = DayRunMode.Complete; break;
+                case DayOfWeek.Saturday: schedule.Days.Saturday = DayRunMode.Complete; break;
             }
             schedule.UpdateNextRunDate();
             Assert.Equal(target.AddHours(21).AddMinutes(30), schedule.NextRun);

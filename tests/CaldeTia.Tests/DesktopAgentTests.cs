@@ -181,7 +181,7 @@ namespace CaldeTia.Tests
             shard.BackupFinished += (sender, e) => { };
             shard.Run();
 
-            Assert.Equal(BackupOperationResult.Succeeded, operation.Result);
+            Assert.Equal(BackupOperationResult.Successful, operation.Result);
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
         }
 

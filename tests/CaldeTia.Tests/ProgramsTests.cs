@@ -231,13 +231,13 @@ namespace CaldeTia.Tests
         {
             var refused = Run("CaldeTiaBackupExecutor.exe 2 " + _s.A.Url);
             Assert.Contains("Only OnDemand backups can be runned interactively", refused.Output);
-            Assert.Equal(BackupOperationResult.STOPPED, _s.A.Client.GetBackupSet(2).Status);
+            Assert.Equal(BackupOperationResult.Canceled, _s.A.Client.GetBackupSet(2).Status);
 
             var run = Run("CaldeTiaBackupExecutor.exe 1 " + _s.A.Url);
             Assert.Contains("Backup execution completed.", run.Output);
             var set = _s.A.Client.GetBackupSet(1);
             Assert.Equal(DateTime.Today, set.Schedule.LastRun.Date);
-            Assert.Equal(BackupOperationResult.NEVER_RUN, set.Status);
+            Assert.Equal(BackupOperationResult.NeverStarted, set.Status);
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace CaldeTia.Tests
             done.Result.End = DateTime.Now;
             CaldeTiaServiceClient.Instance.EnqueueCompletedTask(done.ToCompletePackage());
 
-            Operate(new TaskOperation { OperationType = PackageOperationType.DailyBackupReport });
+            Operate(new TaskOperation { OperationType = PackageOperationType.MailReport });
 
             var mail = CaldeTiaServiceClient.Instance.GetPendingMails().Single(x => x.Subject.Contains("Task Execution"));
             Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
@@ -157,7 +157,7 @@ namespace CaldeTia.Tests
             File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "app01.vmdk.2.11.1"), Enumerable.Repeat((byte)0xCD, 512).ToArray());
             File.WriteAllText(Path.Combine(package, "app01.vmdk.capacity"), "80");
 
-            var task = Operate(new TaskOperation { OperationType = PackageOperationType.StarGateMergeDisk, MachineName = "app01", Package = package });
+            var task = Operate(new TaskOperation { OperationType = PackageOperationType.MergeCloud, MachineName = "app01", Package = package });
 
             var disk = File.ReadAllBytes(Path.Combine(package, "app01.vmdk"));
             Assert.Equal(80 * 512, disk.Length);
@@ -166,16 +166,16 @@ namespace CaldeTia.Tests
             Assert.True(disk.Take(10 * 512).Concat(disk.Skip(12 * 512)).All(x => x == 0));
             Assert.False(Directory.Exists(Path.Combine(package, "___diffgrams___")));
             Assert.Null(StoreManager.Instance.Get<TaskOperation>(task.UniqueID));
-            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.FileCRCBuilder && x.Package == package);
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package);
         }
 
         [Fact]
         public void DeduplicatedDriveMountsClonesAFileAndUnmounts()
         {
-            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DedupFS, Letter = "X", Path = Path.Combine(_work, "dedup"), ExpectedSize = 64 * 1024 * 1024 });
+            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DeduplicatedDrive, Letter = "X", Path = Path.Combine(_work, "dedup"), ExpectedSize = 64 * 1024 * 1024 });
             var persistent = new PesistentDataPackageService();
             persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(Enqueue(new TaskOperation { OperationType = PackageOperationType.DeduplicatedDiskMount, Persistent = true })));
-            Assert.Equal(ShareStatus.Online, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
+            Assert.Equal(ShareStatus.Ready, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
             Assert.Single(persistent.PersistingWorkers);
 
             var data = new byte[70000];
@@ -222,7 +222,7 @@ namespace CaldeTia.Tests
             Directory.CreateDirectory(config.IndexPath);
             CaldeTiaServiceClient.Instance.UpdateConfig(config);
 
-            Operate(new TaskOperation { OperationType = PackageOperationType.IndexPath, MachineName = "vm-files", Source = new List<string> { Path.Combine(disks, "disk1.vhd") } });
+            Operate(new TaskOperation { OperationType = PackageOperationType.Index, MachineName = "vm-files", Source = new List<string> { Path.Combine(disks, "disk1.vhd") } });
             Assert.Equal("budget-plan.txt", Assert.Single(CaldeTiaServiceClient.Instance.SearchIndex("vm-files", run, "budget")).Name);
 
             SeedRestoreMailTemplates();
@@ -261,7 +261,7 @@ namespace CaldeTia.Tests
                 var old = Path.Combine(_work, "backups", "old");
                 Directory.CreateDirectory(old);
                 machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
-                machine.Backups.Add(new BackupOperation { ParentID = set.UniqueID, BaseType = "BACKUP", Result = BackupOperationResult.Succeeded, TargetFolder = old, EndDate = DateTime.Now.AddDays(-10) });
+                machine.Backups.Add(new BackupOperation { ParentID = set.UniqueID, BaseType = "BACKUP", Result = BackupOperationResult.Successful, TargetFolder = old, EndDate = DateTime.Now.AddDays(-10) });
                 StoreManager.Instance.Set(machine);
 
                 var executor = new Thread(new BackupExecutor(_work, set).Run);
@@ -274,12 +274,12 @@ namespace CaldeTia.Tests
                 machine = StoreManager.Instance.Get<VMachine>(machine.UniqueID);
                 Assert.False(Directory.Exists(old));
                 Assert.True(machine.Backups.Single(x => x.TargetFolder == old).Cleaned);
-                var run = machine.Backups.Single(x => x.BackupRunGUID != null && x.Result == BackupOperationResult.Succeeded);
+                var run = machine.Backups.Single(x => x.BackupRunGUID != null && x.Result == BackupOperationResult.Successful);
                 Assert.Equal(image, File.ReadAllBytes(Path.Combine(run.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
                 Assert.Equal(set.UniqueID, Serialization.Load<BackupOperation>(Path.Combine(run.TargetFolder, "operation.xml")).ParentID);
                 Assert.Equal(machine.Name, Serialization.Load<VMachine>(Path.Combine(run.TargetFolder, "machine.xml")).Name);
                 var tasks = CaldeTiaServiceClient.Instance.GetPendingTasks();
-                Assert.Contains(tasks, x => x.OperationType == PackageOperationType.CloudFullUpload && x.WorkFolder == run.TargetFolder && x.TargetNetwork == 7);
+                Assert.Contains(tasks, x => x.OperationType == PackageOperationType.Store && x.WorkFolder == run.TargetFolder && x.TargetNetwork == 7);
                 Assert.Contains(tasks, x => x.OperationType == PackageOperationType.BackupDataPublish && x.WorkFolder == run.TargetFolder);
             }
             finally
@@ -303,7 +303,7 @@ namespace CaldeTia.Tests
 
             using (var storage = new CaldeTiaServiceClient().Configure(_f.Url))
                 storage.DeleteRemoteStorageMachine(false, "web.02", CaldeTiaServiceClient.Instance);
-            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.CloudMachineDelete));
+            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.Delete));
 
             Assert.False(Directory.Exists(Path.Combine(config.StorageFolder, "web_02")));
             Assert.True(Directory.Exists(config.StorageFolder));
@@ -350,7 +350,7 @@ namespace CaldeTia.Tests
             Assert.Contains("PersistentPackageExecutor " + _f.Url, lines);
             Assert.Equal(3, lines.Length);
             Assert.True(StoreManager.Instance.Get<BackupSet>(due.UniqueID).NextRun > DateTime.Now);
-            Assert.Equal(BackupOperationResult.NEVER_RUN, StoreManager.Instance.Get<BackupSet>(due.UniqueID).Status);
+            Assert.Equal(BackupOperationResult.NeverStarted, StoreManager.Instance.Get<BackupSet>(due.UniqueID).Status);
             CaldeTiaServiceClient.Instance.DeleteTask(task);
             CaldeTiaServiceClient.Instance.DeleteTask(held);
             StoreManager.Instance.Delete<BackupSet>(due.UniqueID);

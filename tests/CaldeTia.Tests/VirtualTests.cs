@@ -38,7 +38,7 @@ namespace CaldeTia.Tests
             Assert.IsType<CaldeTia.Virtual.HyperV.V2.HyperVVirtualLibrary>(factory.GetProviderByDisk("a.vhdx"));
             Assert.Null(factory.GetProviderByDisk("a.raw"));
 
-            var agentnode = new InfrastructureNode { Name = "pc-" + Guid.NewGuid(), Technology = NodeTechnology.Desktop };
+            var agentnode = new InfrastructureNode { Name = "pc-" + Guid.NewGuid(), Technology = NodeTechnology.DesktopAgent };
             var agent = factory.GetProvider(agentnode, APIInitiLevel.Normal);
             Assert.IsType<AgentVirtualLibrary>(agent);
             Assert.Same(agent, factory.GetProvider(agentnode));

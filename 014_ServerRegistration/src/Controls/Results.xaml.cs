@@ -216,7 +216,7 @@ namespace ServerRegistration.Controls
                         // are walked. Every stored node is flagged for a first refresh again.
                         foreach (var infrastructureNode in infrastructures.ToList())
                         {
-                            infrastructureNode.RefreshStatus = ScheduledRefreshStatus.PendingFirstRefresh;
+                            infrastructureNode.RefreshStatus = ScheduledRefreshStatus.Scheduled;
                             StoreManager.Instance.Set(infrastructureNode);
                         }
                     }

@@ -15,9 +15,6 @@ namespace CaldeTia.DataModel.Agents
         OnEndAction = 5,
         OnAfterMachineBackup = 6,
         OnAgentShutDown = 7,
-        ByUser = 8,
-        PerItem = OnMachineBackup,
-        PerItem_Before = OnPrepareForAction,
-        PerItem_After = OnEndAction
+        ByUser = 8
     }
 }

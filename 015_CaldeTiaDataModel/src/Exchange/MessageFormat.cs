@@ -7,8 +7,6 @@ namespace CaldeTia.DataModel.Exchange
     {
         PlainText = 0,
         Html = 1,
-        Rtf = 2,
-        PLAIN = PlainText,
-        HTML = Html
+        Rtf = 2
     }
 }

@@ -164,7 +164,7 @@ namespace CaldeTia.Server.Workers
                 // are.
                 for (int i = 0; i < all.Count; i++)
                 {
-                    if (all[i].FileSystem == FileSystemType.Cloud)
+                    if (all[i].FileSystem == FileSystemType.CaldeTiaCloud)
                     {
                         all[i].Signature = licenseInfo.BoundFacility;
                         all[i].Path = "CaldeTia Premium Cloud Facility";
@@ -180,7 +180,7 @@ namespace CaldeTia.Server.Workers
                     /* setup automatic cloud path settings in case the server was setup earlier than its licensing */
                     StoreManager.Instance.Set<NetworkShare>(new NetworkShare()
                     {
-                        FileSystem = FileSystemType.Cloud,
+                        FileSystem = FileSystemType.CaldeTiaCloud,
                         Path = "CaldeTia Premium Cloud Facility",
                         Signature = licenseInfo.BoundFacility
                     });
@@ -195,7 +195,7 @@ namespace CaldeTia.Server.Workers
                 /* may be expired, remove setting if any */
                 for (int i = 0; i < all.Count; i++)
                 {
-                    if (all[i].FileSystem == FileSystemType.Cloud)
+                    if (all[i].FileSystem == FileSystemType.CaldeTiaCloud)
                     {
                         StoreManager.Instance.Delete<NetworkShare>(all[i].UniqueID);
                         break;

@@ -43,7 +43,7 @@ namespace CaldeTia.Virtual.Agent
 
         public NodeTechnology Technology
         {
-            get { return NodeTechnology.Agent; }
+            get { return NodeTechnology.DesktopAgent; }
         }
 
         /// <summary>

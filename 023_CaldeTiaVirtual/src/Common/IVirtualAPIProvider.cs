@@ -59,8 +59,8 @@ namespace CaldeTia.Virtual.Common
         /// GetErrorCodeDescription takes an int code.
         /// </summary>
         int Backup(Selriza.Logging.Messaging.IMessageCenter center, IVirtualClient client, InfrastructureNode node, String disk, String localfile, String vmref, String snapref, string logfile, VirtualLibraryOptions options);
-        IVirtualClient GetVirtualClient(InfrastructureNode Node, IVirtualClient previous, Selriza.Logging.Messaging.IMessageCenter center, ProductDetectionMode mode = ProductDetectionMode.None);
-        IVirtualClient GetVirtualClient(Selriza.Logging.Messaging.IMessageCenter center, ProductDetectionMode mode = ProductDetectionMode.None);
+        IVirtualClient GetVirtualClient(InfrastructureNode Node, IVirtualClient previous, Selriza.Logging.Messaging.IMessageCenter center, ProductDetectionMode mode = ProductDetectionMode.Automatic);
+        IVirtualClient GetVirtualClient(Selriza.Logging.Messaging.IMessageCenter center, ProductDetectionMode mode = ProductDetectionMode.Automatic);
         IVirtualClient RefreshClient(IVirtualClient client, InfrastructureNode node, Selriza.Logging.Messaging.IMessageCenter center);
         IVirtualClient RefreshClient(IVirtualClient client, Selriza.Logging.Messaging.IMessageCenter center);
         List<VMachine> HarvestInventory(List<VMachine> machines, Selriza.Logging.Messaging.IMessageCenter center, VirtualLibraryOptions options);

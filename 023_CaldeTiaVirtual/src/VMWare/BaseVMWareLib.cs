@@ -393,7 +393,7 @@ namespace CaldeTia.Virtual.VMWare
       List<int> listedmachines = (from vms in machines orderby vms.UniqueID select vms.UniqueID).ToList();
       List<VMachine> result = new List<VMachine>();
       // Allocates a virtual client                 
-      IVirtualClient client = this.GetVirtualClient((LastHypervisor), null, center, ProductDetectionMode.None);
+      IVirtualClient client = this.GetVirtualClient((LastHypervisor), null, center, ProductDetectionMode.Automatic);
       // Retrieves host data
       center.SendMessage("Retrieving host global data...");
 
@@ -603,7 +603,7 @@ namespace CaldeTia.Virtual.VMWare
       // client can still be made.
       try { if (null != client) this.TryDisconnect(client); }
       catch {/* EntryPoint not found. seems it has been closed yet disconnected.*/}
-      return this.GetVirtualClient(node, client, center, ProductDetectionMode.None);
+      return this.GetVirtualClient(node, client, center, ProductDetectionMode.Automatic);
     }
 
     /// <summary>
@@ -615,7 +615,7 @@ namespace CaldeTia.Virtual.VMWare
     /// <returns>A client to establish a client to the root node</returns>
     public IVirtualClient GetVirtualClient(string url, string user, string password)
     {
-      return this.GetVirtualClient(new InfrastructureNode(url, user, password), null, null, ProductDetectionMode.None);
+      return this.GetVirtualClient(new InfrastructureNode(url, user, password), null, null, ProductDetectionMode.Automatic);
     }
 
 
@@ -626,7 +626,7 @@ namespace CaldeTia.Virtual.VMWare
     /// <returns>A client object to the root node</returns>
     public IVirtualClient GetVirtualClient(InfrastructureNode node)
     {
-      return this.GetVirtualClient(node, null, null, ProductDetectionMode.None);
+      return this.GetVirtualClient(node, null, null, ProductDetectionMode.Automatic);
     }
 
     /// <summary>
@@ -657,7 +657,7 @@ namespace CaldeTia.Virtual.VMWare
       _connectionsCount++;
       IVirtualClient client = new VMWareVirtualClient(center, this);
       // connect
-      client.Connect(node.Name, (ushort)node.Port, node.Protocol == NodeProtocol.Https, mode);
+      client.Connect(node.Name, (ushort)node.Port, node.Protocol == NodeProtocol.HTTPS, mode);
       // int.MaxValue stops long inventory or disk operations from timing out on the service side.
       client.ServiceTimeout = int.MaxValue; // don't timeout ever
       try

@@ -171,9 +171,9 @@ namespace CaldeTia.Virtual.VMWare
 			{
 				switch (DetectionMode)
 				{
-					case ProductDetectionMode.Advanced:
+					case ProductDetectionMode.ForceLimited:
 						return true;
-					case ProductDetectionMode.Premium:
+					case ProductDetectionMode.ForceUnlimited:
 						return false;
 				}
 

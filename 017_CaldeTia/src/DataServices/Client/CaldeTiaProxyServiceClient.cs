@@ -83,7 +83,7 @@ namespace CaldeTia.DataServices.Client
             job = Selriza.Windows.Serialization.Xml.FromString<Job>(Encoding.ASCII.GetString(result));
             if(job.Id < 0)
             {
-                job.Status = JobStatus.OnSubmitFault;
+                job.Status = JobStatus.SubmissionFailed;
             }
             else
             {
@@ -108,7 +108,7 @@ namespace CaldeTia.DataServices.Client
             }
             if(job.Id < 0)
             {
-                job.Status = JobStatus.OnSubmitFault;
+                job.Status = JobStatus.SubmissionFailed;
             }
             else
             {

@@ -517,7 +517,7 @@ namespace CaldeTia.DataServices.Client
 
         public NetworkShare GetDeduplicatedDrive()
         {
-            return GetAllMountedDisks().Where(x => x.FileSystem == FileSystemType.DedupFS).FirstOrDefault();
+            return GetAllMountedDisks().Where(x => x.FileSystem == FileSystemType.DeduplicatedDrive).FirstOrDefault();
         }
 
         public void CloseMachineHandles()
@@ -759,7 +759,7 @@ namespace CaldeTia.DataServices.Client
             channel.DeleteRemoteStorageMachine(new CloudDataInformation()
                                                     {
                                                         MachineName = machinename,
-                                                        Type = isdisasterrecovery ? TargetElementType.DisasterRecovery : TargetElementType.VirtualMachine,
+                                                        Type = isdisasterrecovery ? TargetElementType.DisasterRecovery : TargetElementType.Backup,
                                                         InstanceName = caller.GetLicenseData().InstanceName,
                                                         Serial = caller.GetLicenseData().Serial
                                                     });

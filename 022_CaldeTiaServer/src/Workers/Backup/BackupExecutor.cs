@@ -65,7 +65,7 @@ namespace CaldeTia.Server.Workers.Backup
             while (true)
             {
                 var sets = CaldeTiaServiceClient.Instance.GetBackupSets();
-                var working = sets.Where(x => x.UniqueID != this._targetBackup.UniqueID && x.Status == BackupOperationResult.RunningOperations && x.Schedule.StartMode != BackupSetStartMode.Manual).ToList();
+                var working = sets.Where(x => x.UniqueID != this._targetBackup.UniqueID && x.Status == BackupOperationResult.InProgress && x.Schedule.StartMode != BackupSetStartMode.ASAP).ToList();
 
                 if (working.Count == 0)
                 {
@@ -118,11 +118,11 @@ namespace CaldeTia.Server.Workers.Backup
             this._targetBackup.StartDateCheck = DateTime.Now;
             this._targetBackup.Schedule.LastRun = DateTime.Now;
 
-            if (_targetBackup.Schedule.StartMode == BackupSetStartMode.User)
+            if (_targetBackup.Schedule.StartMode == BackupSetStartMode.OnDemand)
             {
                 DayRunMode mode = _targetBackup.Schedule.Days.GetDateRunmode(DateTime.Now);
 
-                if (mode == DayRunMode.Skip)
+                if (mode == DayRunMode.None)
                 {
                     MessageManager.Instance.Send(this, LocalizationManager.Instance["BACKUP_NOT_TODAY"]);
                     _targetBackup.Schedule.Status = BackupOperationResult.NeverStarted;
@@ -130,7 +130,7 @@ namespace CaldeTia.Server.Workers.Backup
                     return;
                 }
 
-                _targetBackup.Schedule.Status = BackupOperationResult.RunningOperations;
+                _targetBackup.Schedule.Status = BackupOperationResult.InProgress;
             }
 
             try
@@ -334,7 +334,7 @@ namespace CaldeTia.Server.Workers.Backup
                     {
                         var state = CaldeTiaServiceClient.Instance.GetVirtualMachineState(_operationsQueue[i].VirtualMachineID);
 
-                        if (state.Current == VMachineStatusType.Idle ||
+                        if (state.Current == VMachineStatusType.NormalIdle ||
                             state.Current == VMachineStatusType.Failed)
                         {
                             return i;
@@ -433,7 +433,7 @@ namespace CaldeTia.Server.Workers.Backup
                 _targetBackup.Publishing.CurrentPublishFrequency = _targetBackup.Publishing.PublishFrequency;
             }
 
-            if (this._targetBackup.Schedule.StartMode == BackupSetStartMode.Manual)
+            if (this._targetBackup.Schedule.StartMode == BackupSetStartMode.ASAP)
             {
                 CaldeTiaServiceClient.Instance.DeleteBackupSet(_targetBackup);
             }
@@ -457,8 +457,8 @@ namespace CaldeTia.Server.Workers.Backup
             this.Audit(nodes, BackupOperationResult.Failed, NodeTechnology.HyperV);
             this.Audit(nodes, BackupOperationResult.Successful, NodeTechnology.HyperV);
 
-            this.Audit(nodes, BackupOperationResult.Failed, NodeTechnology.VirtualCenter);
-            this.Audit(nodes, BackupOperationResult.Successful, NodeTechnology.VirtualCenter);
+            this.Audit(nodes, BackupOperationResult.Failed, NodeTechnology.VMWare);
+            this.Audit(nodes, BackupOperationResult.Successful, NodeTechnology.VMWare);
         }
 
         private void Audit(List<InfrastructureNode> nodes, BackupOperationResult finalresult, NodeTechnology technology)
@@ -581,13 +581,13 @@ namespace CaldeTia.Server.Workers.Backup
         {
             string result = this.GetRelevantState(fatalerrormessage);
 
-            if (_targetBackup.AlertMailing.Mode == MailingMode.Disabled)
+            if (_targetBackup.AlertMailing.Mode == MailingMode.Never)
             {
                 MessageManager.Instance.Send(this, LocalizationManager.Instance.GetString("MAILING_NEVER"));
                 return;
             }
 
-            if (_targetBackup.AlertMailing.Mode == MailingMode.AlertOnly &&
+            if (_targetBackup.AlertMailing.Mode == MailingMode.OnError &&
                 result == LocalizationManager.Instance["OperationResult.OK"])
             {
                 MessageManager.Instance.Send(this, LocalizationManager.Instance.GetString("MAILING_ONERROR"));
@@ -668,7 +668,7 @@ namespace CaldeTia.Server.Workers.Backup
 
                     var node = nodes.Where(x => x.UniqueID == operation.NodeId).First();
 
-                    if (node.Technology == NodeTechnology.ExternalAgent)
+                    if (node.Technology == NodeTechnology.DesktopAgent)
                     {
                         agentprefix = "AGENT_";
                     }
@@ -866,7 +866,7 @@ namespace CaldeTia.Server.Workers.Backup
                 text = text.Replace("@hostname", node.Name);
                 text = text.Replace("@hostproduct", node.Technology.ToString());
 
-                if (node.Technology == NodeTechnology.VirtualCenter)
+                if (node.Technology == NodeTechnology.VMWare)
                 {
                     text = text.Replace("@producttype", node.IsLimitedLicense ? "Free Version" : "Full");
                     text = text.Replace("@executiontype", node.IsLimitedLicense ? "VCB" : "API");
@@ -945,11 +945,11 @@ namespace CaldeTia.Server.Workers.Backup
                 {
                     switch (this._targetBackup.Target.HistoryMode)
                     {
-                        case HistoryModeEnum.Rolling:
+                        case HistoryModeEnum.None:
                             text = text.Replace("@history", "None (Rolling)");
                             break;
 
-                        case HistoryModeEnum.MaxAge:
+                        case HistoryModeEnum.DateTime:
                             if (this._targetBackup.Target.RemoveIfOlderThanDays == 100000)
                             {
                                 text = text.Replace("@history", "Forever.");
@@ -960,7 +960,7 @@ namespace CaldeTia.Server.Workers.Backup
                             }
 
                             break;
-                        case HistoryModeEnum.Max:
+                        case HistoryModeEnum.Number:
                             text = text.Replace("@history", "Last " + this._targetBackup.Target.KeepOnly + " Backup.");
                             break;
                     }
@@ -970,17 +970,17 @@ namespace CaldeTia.Server.Workers.Backup
 
                 switch (this._targetBackup.Schedule.StartMode)
                 {
-                    case BackupSetStartMode.Manual:
+                    case BackupSetStartMode.ASAP:
                         text = text.Replace("@scheduling", "User Request");
                         break;
 
-                    case BackupSetStartMode.User:
+                    case BackupSetStartMode.OnDemand:
                         text = text.Replace("@scheduling", "On Demand Job");
                         break;
-                    case BackupSetStartMode.Interval:
+                    case BackupSetStartMode.OnSchedule:
                         text = text.Replace("@scheduling", "Start at " + this._targetBackup.Schedule.StartHour + ":" + this._targetBackup.Schedule.StartMinute);
                         break;
-                    case BackupSetStartMode.Recurrent:
+                    case BackupSetStartMode.OnTimer:
                         text = text.Replace("@scheduling", "Every " + UserDataPresenter.GetTimeLapse(this._targetBackup.Schedule.Every));
                         break;
                 }
@@ -1076,7 +1076,7 @@ namespace CaldeTia.Server.Workers.Backup
                         text = text.Replace("@plugsize", "---");
                     }
                 }
-                else if (machine != null && machine.ParentTechnology == NodeTechnology.ExternalAgent)
+                else if (machine != null && machine.ParentTechnology == NodeTechnology.DesktopAgent)
                 {
                     text = text.Replace("@plugin", "DiskImagePlugin");
                     text = text.Replace("@operation", this.GetDiskText(operation));
@@ -1225,7 +1225,7 @@ namespace CaldeTia.Server.Workers.Backup
 
             foreach (var plugin in item.Plugins)
             {
-                if (plugin.Mode == PluginActivationModeEnum.PerItem)
+                if (plugin.Mode == PluginActivationModeEnum.OnMachineBackup)
                 {
                     var bop = new BackupOperation();
 
@@ -1376,8 +1376,8 @@ namespace CaldeTia.Server.Workers.Backup
 
             if (item.Plugins != null)
             {
-                backupOp.PrepareForActionPlugins = item.Plugins.Where(c => c.Mode == PluginActivationModeEnum.PerItem_Before).OrderBy(c => c.ExecutionOrder).ToList();
-                backupOp.EndActionPlugins = item.Plugins.Where(c => c.Mode == PluginActivationModeEnum.PerItem_After).OrderBy(c => c.ExecutionOrder).ToList();
+                backupOp.PrepareForActionPlugins = item.Plugins.Where(c => c.Mode == PluginActivationModeEnum.OnPrepareForAction).OrderBy(c => c.ExecutionOrder).ToList();
+                backupOp.EndActionPlugins = item.Plugins.Where(c => c.Mode == PluginActivationModeEnum.OnEndAction).OrderBy(c => c.ExecutionOrder).ToList();
             }
 
             flatlist.Add(backupOp);

@@ -80,7 +80,7 @@ namespace CaldeTia.Server.Workers.Backup
 
                     var changeid = Machine.GetDiskChangeId(info.Uuid, Operation.ParentID);
                     List<DiskChange> changes = null;
-                    if (Operation.RunMode == DayRunMode.Incremental && !string.IsNullOrEmpty(changeid) && File.Exists(localfile))
+                    if (Operation.RunMode == DayRunMode.Differential && !string.IsNullOrEmpty(changeid) && File.Exists(localfile))
                     {
                         SendMessage("Querying changes of " + info.FileName + " since " + changeid + ".");
                         changes = device.GetDiskChanges(_vm, _client, changeid, info.FileName, Operation.TargetFolder, this, new VirtualLibraryOptions());

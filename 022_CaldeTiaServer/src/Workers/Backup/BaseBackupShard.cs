@@ -78,7 +78,7 @@ namespace CaldeTia.Server.Workers.Backup
             //If there are internal folders to commit, check it
             if (CommitBackupFolders())
             {
-                End(BackupOperationResult.Succeeded, client);
+                End(BackupOperationResult.Successful, client);
             }
             else
             {
@@ -115,7 +115,7 @@ namespace CaldeTia.Server.Workers.Backup
                 Operation.EndDate = DateTime.Now;
             }
 
-            if (this.Backup.Type == TargetElementType.VirtualMachine)
+            if (this.Backup.Type == TargetElementType.Backup)
             {
                 try
                 {
@@ -134,12 +134,12 @@ namespace CaldeTia.Server.Workers.Backup
                 if (Machine.Status.Current != VMachineStatusType.Crashed)
                 {
                     SendMessage("Setting back machine to idle state. ChangeID Result is [" + Machine.GetCurrentOperationChangeIdCount(Operation.BackupRunGUID) + "].");
-                    this.Machine.SetState(VMachineStatusType.Idle);
+                    this.Machine.SetState(VMachineStatusType.NormalIdle);
                     CaldeTiaServiceClient.Instance.SaveVirtualMachine(Machine);
                 }
 
             //If the operation was successful, save the operation and machine xml files to the target folder
-            if (result == BackupOperationResult.Succeeded)
+            if (result == BackupOperationResult.Successful)
             {
                 // After a commit, TargetFolder already points at the final folder, so the
                 // snapshots land next to the committed data.
@@ -194,7 +194,7 @@ namespace CaldeTia.Server.Workers.Backup
             if (Backup.Type == TargetElementType.Root)
                 return true;
 
-            if (Operation.RunMode != DayRunMode.Incremental)
+            if (Operation.RunMode != DayRunMode.Differential)
                 return true;
 
             if (!Operation.SupportsSmartCopy)
@@ -207,7 +207,7 @@ namespace CaldeTia.Server.Workers.Backup
 
             // LastOrDefault takes the last matching entry in list order, not the latest by date.
             var source =
-                Machine.Backups.Where(x => x.ParentID == Operation.ParentID && x.Result == BackupOperationResult.Succeeded 
+                Machine.Backups.Where(x => x.ParentID == Operation.ParentID && x.Result == BackupOperationResult.Successful 
                     && x.BaseType == this.Operation.BaseType && x.Cleaned == false).LastOrDefault();
 
             //No previous ful backup so no smart copy
@@ -247,7 +247,7 @@ namespace CaldeTia.Server.Workers.Backup
             SendMessage("Publishing previous backup data to new SmartCopy folder");
 
             //transfer on the same drive. The simple way, move it
-            if (Backup.Target.HistoryMode == HistoryModeEnum.Rolling)
+            if (Backup.Target.HistoryMode == HistoryModeEnum.None)
             {
                 //transfer across drives. Move only files and folders
                 if (source.TargetFolder.Substring(0, 1) != target.Substring(0, 1))
@@ -408,7 +408,7 @@ namespace CaldeTia.Server.Workers.Backup
 
             switch (Backup.Target.HistoryMode)
             {
-                case HistoryModeEnum.Numbered:
+                case HistoryModeEnum.Number:
                     return this.DeleteOlderBackupNumber();
                 default:
                     return this.DeleteOlderBackupsHistory();
@@ -477,7 +477,7 @@ namespace CaldeTia.Server.Workers.Backup
             foreach (var folder in folders)
             {
                 // Skip backups of another set, already cleaned, not successful or never finished
-                if (folder.ParentID != Operation.ParentID || folder.Cleaned || folder.Result != BackupOperationResult.Succeeded || folder.EndDate == DateTime.MinValue)
+                if (folder.ParentID != Operation.ParentID || folder.Cleaned || folder.Result != BackupOperationResult.Successful || folder.EndDate == DateTime.MinValue)
                 {
                     continue;
                 }
@@ -619,12 +619,12 @@ namespace CaldeTia.Server.Workers.Backup
             if (Backup.Target.Cloud.AllowStaging)
             {
                 SendMessage("Submitting data staging cloud upload task.");
-                t.OperationType = PackageOperationType.CloudDataStaging;
+                t.OperationType = PackageOperationType.StoreStaging;
             }
             else
             {
                 SendMessage("Submitting full cloud upload task.");
-                t.OperationType = PackageOperationType.CloudFullUpload;
+                t.OperationType = PackageOperationType.Store;
             }
 
             t.MachineName = Machine.Name;
@@ -636,9 +636,9 @@ namespace CaldeTia.Server.Workers.Backup
 
             if (this.Backup.Type == TargetElementType.Root)
             {
-                t.Priority = OperationPriority.Immediate;
+                t.Priority = OperationPriority.Critical;
                 t.IsDisasterRecovery = true;
-                t.Name = Machine.Name + " Disaster Recovery Cloud " + (t.OperationType == PackageOperationType.CloudDataStaging ? "Staging" : "Upload");
+                t.Name = Machine.Name + " Disaster Recovery Cloud " + (t.OperationType == PackageOperationType.StoreStaging ? "Staging" : "Upload");
             }
             else
             {
@@ -731,7 +731,7 @@ namespace CaldeTia.Server.Workers.Backup
                 return;
 
             // Updates that arrive after the machine has gone back to idle are dropped.
-            if (this.Machine != null && this.Machine.CurrentState == VMachineStatusType.Idle)
+            if (this.Machine != null && this.Machine.CurrentState == VMachineStatusType.NormalIdle)
             {
                 return;
             }

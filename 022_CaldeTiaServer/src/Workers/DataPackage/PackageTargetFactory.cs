@@ -33,11 +33,11 @@ namespace CaldeTia.Server.Workers.DataPackage
                     worker = new BackupDataPublishWorker();
                     break;
 
-                case PackageOperationType.DelayedDriveDisconnect:
+                case PackageOperationType.NetworkDriveDelayDisconnect:
                     worker = new NetworkDriveDelayDisconnectWorker();
                     break;
 
-                case PackageOperationType.SmartCopyCRCFile:
+                case PackageOperationType.SmartCopyCRC:
                     worker = new SmartCopyCRCWorker();
                     break;
 
@@ -58,7 +58,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                 case PackageOperationType.SystemCleanup:
                     worker = new SystemCleanupWorker();
                     break;
-                case PackageOperationType.FSCheckDiskFilesystem:
+                case PackageOperationType.DiskChecking:
                     worker = new DiskFilesystemCheckerWorker();
                     break;
                 case PackageOperationType.LocalFullMachineRestore:
@@ -69,54 +69,54 @@ namespace CaldeTia.Server.Workers.DataPackage
                     worker = new LocalFilesRestoreWorker();
                     break;
 
-                case PackageOperationType.HostInventory:
+                case PackageOperationType.HostInventoryRefresh:
                     worker = new HostInventoryHarvesterWorker();
                     break;
 
-                case PackageOperationType.ADWalker:
+                case PackageOperationType.ADRebuild:
                     worker = new ADWalkerWorker();
                     break;
 
-                case PackageOperationType.DailyBackupReport:
+                case PackageOperationType.MailReport:
                     worker = new MailingReportWorker();
                     break;
 
-                case PackageOperationType.FileCRCBuilder:
+                case PackageOperationType.CRCRebuild:
                     worker = new FileCRCBuilderWorker();
                     break;
 
-                case PackageOperationType.CloudDirectUpload:
+                case PackageOperationType.Upload:
                     worker = new DirectCloudUploadWorker();
                     break;
 
-                case PackageOperationType.CloudDataStaging:
+                case PackageOperationType.StoreStaging:
                     worker = new CloudDataStagingWorker();
                     break;
 
-                case PackageOperationType.CloudFullUpload:
+                case PackageOperationType.Store:
                     worker = new FullUploadCloudWorker();
                     break;
 
-                case PackageOperationType.CloudRestorePackage:
+                case PackageOperationType.CloudFilesRestore:
                     worker = new CloudFileRestorePackageWorker();
                     break;
 
-                case PackageOperationType.CloudMachineRestorePackage:
+                case PackageOperationType.CloudMachineRestore:
                     worker = new CloudFullMachineRestorePackageWorker();
                     break;
 
                 // StarGateMergeDisk uses the same merger that the disaster recovery restore runs
                 // inline.
-                case PackageOperationType.StarGateMergeDisk:
+                case PackageOperationType.MergeCloud:
                 case PackageOperationType.PackageCompleted:
                     worker = new VirtualDiskSectorsMergerWorker();
                     break;
 
-                case PackageOperationType.IndexPath:
+                case PackageOperationType.Index:
                     worker = new MachineContentIndexerWorker();
                     break;
 
-                case PackageOperationType.ExportRestoreStream:
+                case PackageOperationType.ExportChanges:
                     worker = new ChangesExporterWorker();
                     break;
 
@@ -124,22 +124,22 @@ namespace CaldeTia.Server.Workers.DataPackage
                     worker = new MachinePowerStateWorker();
                     break;
 
-                case PackageOperationType.CloudMachineDelete:
+                case PackageOperationType.Delete:
                     worker = new CloudStorageMachineDeleteWorker();
                     break;
 
-                case PackageOperationType.StarGateDiskMount:
+                case PackageOperationType.DiskMount:
                     worker = new VirtualDiskMountWorker();
                     break;
 
-                case PackageOperationType.StarGateDiskUnmount:
+                case PackageOperationType.DiskUnmount:
                     worker = new VirtualDiskUnmountWorker();
                     break;
 
-                case PackageOperationType.StarGateDiskUnmountAll:
+                case PackageOperationType.UnmountAll:
                     worker = new VirtualDiskUnmountAllWorker();
                     break;
-                case PackageOperationType.ExchangeRestoreMessages:
+                case PackageOperationType.ExchangeMessagesRestore:
                     worker = new ExchangeMessagesRestoreWorker();
                     break;
                 case PackageOperationType.IndexPathMigration:

@@ -68,7 +68,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		} //end: Refresh
 
 		public void RefreshConnection() {
-			Connect( APIProvider.LastHypervisor.Name, (ushort)APIProvider.LastHypervisor.Port, false, ProductDetectionMode.None );
+			Connect( APIProvider.LastHypervisor.Name, (ushort)APIProvider.LastHypervisor.Port, false, ProductDetectionMode.Automatic );
 		} //end: RefreshConnection
 
 		public void EnsureClusterConnection( InfrastructureNode infrastructureNode, VMachine vMachine, IVirtualMachine virtualmachine ) {

@@ -86,7 +86,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		}
 
 		public IVirtualClient RefreshClient( IVirtualClient client, InfrastructureNode node, IMessageCenter center ) {
-			return GetVirtualClient( node, client, center, ProductDetectionMode.None );
+			return GetVirtualClient( node, client, center, ProductDetectionMode.Automatic );
 		}
 
 		public IVirtualClient RefreshClient( IVirtualClient client, IMessageCenter center ) {
@@ -99,7 +99,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		/// with Missing set.
 		/// </summary>
 		public List<VMachine> HarvestInventory( List<VMachine> machines, IMessageCenter center, VirtualLibraryOptions options ) {
-			var client = (HyperVVirtualClient)GetVirtualClient( LastHypervisor, null, center, ProductDetectionMode.None );
+			var client = (HyperVVirtualClient)GetVirtualClient( LastHypervisor, null, center, ProductDetectionMode.Automatic );
 			var result = new List<VMachine>();
 			center.SendMessage( "Retrieving host machines data..." );
 			foreach( VMachine vmachine in machines ) vmachine.Missing = true;
@@ -235,7 +235,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		/// Resizes the image through the host's image management service; returns its WMI code.
 		/// </summary>
 		public int SetDiskCapacity( string diskname, ulong capacity ) {
-			var client = GetVirtualClient( null, ProductDetectionMode.None );
+			var client = GetVirtualClient( null, ProductDetectionMode.Automatic );
 			var service = (ManagementObject)client.GetUntypedServiceEntity( "Msvm_ImageManagementService", string.Empty );
 			using( var inParams = service.GetMethodParameters( "ResizeVirtualHardDisk" ) ) {
 				inParams["Path"] = diskname;
@@ -256,7 +256,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		/// </summary>
 		public List<VirtualMountPoint> Mount( string virtualdiskfilename, int partitionindex ) {
 			var before = DriveInfo.GetDrives().Select( x => x.Name ).ToList();
-			var client = GetVirtualClient( null, ProductDetectionMode.None );
+			var client = GetVirtualClient( null, ProductDetectionMode.Automatic );
 			var service = (ManagementObject)client.GetUntypedServiceEntity( "Msvm_ImageManagementService", string.Empty );
 			using( var inParams = service.GetMethodParameters( "AttachVirtualHardDisk" ) ) {
 				inParams["Path"] = virtualdiskfilename;
@@ -271,7 +271,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		} //end: Mount
 
 		public void Unmount( VirtualMountPoint vpoint ) {
-			var client = GetVirtualClient( null, ProductDetectionMode.None );
+			var client = GetVirtualClient( null, ProductDetectionMode.Automatic );
 			var image = (ManagementObject)client.GetUntypedServiceEntity( "Msvm_MountedStorageImage", "Name = '" + vpoint.DiskFile.Replace( "\\", "\\\\" ).Replace( "'", "\\'" ) + "'" );
 			if( image != null ) image.InvokeMethod( "DetachVirtualHardDisk", null );
 			_mountPoints.RemoveAll( x => x.DiskFile == vpoint.DiskFile );

@@ -309,7 +309,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers
 			// message. This step needs Operation to be non-null.
 			if (type == MessageType.ERROR || type == MessageType.FATALERROR)
 			{
-				Machine.Status.Current = VMachineStatusType.FAILED;
+				Machine.Status.Current = VMachineStatusType.Failed;
 				Operation.FailMessage = message;
 			}
 			else
@@ -416,7 +416,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers
 			SendMessage(MessageType.INFO, "Setting fail flag on operation. Definitive is " + definitive);
 			if (Machine != null)
 			{
-				Machine.SetState(VMachineStatusType.FAILED);
+				Machine.SetState(VMachineStatusType.Failed);
 				// Assumes SetState leaves Status non-null.
 				Machine.Status.Message = msg;
 				SaveMachine();

@@ -59,7 +59,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                 // compressed bytes.
                 client.EnqueueTask(new TaskOperation()
                 {
-                    OperationType = PackageOperationType.CloudDirectUpload,
+                    OperationType = PackageOperationType.Upload,
                     WorkFolder = this._stagingFolder,
                     MachineName = Operation.MachineName,
                     TargetNetwork = Operation.TargetNetwork,
@@ -67,7 +67,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                     ParentBackupRunGUID = Operation.ParentBackupRunGUID,
                     OptimizationData = Operation.OptimizationData,
                     IsDisasterRecovery = Operation.IsDisasterRecovery,
-                    Priority = OperationPriority.Instant,
+                    Priority = OperationPriority.Critical,
                     AlertMailing = Operation.AlertMailing,
                     Source = Operation.Source,
                     Result = new DataModel.OperationStatistic()
@@ -176,7 +176,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
         protected override VMachineStatusType GetOperationMachineStatus()
         {
-            return VMachineStatusType.StagingData;
+            return VMachineStatusType.Staging;
         }
     }
 

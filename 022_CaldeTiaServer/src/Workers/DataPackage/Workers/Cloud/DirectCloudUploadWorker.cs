@@ -122,7 +122,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                             
                 Machine.SetState(VMachineStatusType.Cloud);
                 SendMessage("Finalizing data");
-                FinishTransfer(BackupOperationResult.Sucessfull);
+                FinishTransfer(BackupOperationResult.Successful);
                 // The recorded cloud size is the original uncompressed size, not the compressed
                 // bytes that were uploaded.
                 Machine.Status.GetCloud(Operation.IsDisasterRecovery).Size=(float)Operation.Result.Size;

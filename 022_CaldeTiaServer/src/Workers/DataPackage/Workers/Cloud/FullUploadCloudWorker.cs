@@ -97,7 +97,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
             ConfigureCloudInformation();
 
-            Machine.SetState(VMachineStatusType.Uploading);
+            Machine.SetState(VMachineStatusType.UploadingToCloud);
             // Status is written per cloud slot, with disaster recovery and normal backup kept
             // apart. It is saved before the upload starts so the machine shows InProgress while
             // the upload runs.
@@ -111,7 +111,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             // Lock target folder
             LockLocalFilesFolder();
 
-            Machine.SetState(VMachineStatusType.Uploading);
+            Machine.SetState(VMachineStatusType.UploadingToCloud);
 
             SaveMachine();
 
@@ -350,7 +350,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             {
                 RollbackCloud(RemoteServer);
 
-                FinishTransfer(BackupOperationResult.Error);
+                FinishTransfer(BackupOperationResult.Failed);
             }
             else
             {
@@ -370,7 +370,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
                 RemoteServer.SaveVirtualMachineDisksChangeID(CloudInfo, _Disks);
 
-                FinishTransfer(BackupOperationResult.Complete);
+                FinishTransfer(BackupOperationResult.Successful);
             }
 
             return CleanUp(!haserrors);
@@ -720,7 +720,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             }
             catch (Exception ex)
             {
-                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Error;
+                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Failed;
                 Machine.Status.GetCloud(Operation.IsDisasterRecovery).LastUpdate = DateTime.Now;
 
                 SendMessage(MessageType.Error, "UploadVirtualDiskFile failed at read number " + maxreads +  ". Error was:" + ex.ToStringComplete(true), 0);
@@ -819,7 +819,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             }
             catch (Exception ex)
             {
-                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Error;
+                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Failed;
                 Machine.Status.GetCloud(Operation.IsDisasterRecovery).LastUpdate = DateTime.Now;
 
                 SendMessage(MessageType.Error, LocalizationManager.Instance.GetStringFormat("CLOUD_FAIL", ex.ToStringComplete(true)), 0);
@@ -917,7 +917,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             }
             catch (Exception ex)
             {
-                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Error;
+                Machine.Status.GetCloud(Operation.IsDisasterRecovery).Result = BackupOperationResult.Failed;
                 Machine.Status.GetCloud(Operation.IsDisasterRecovery).LastUpdate = DateTime.Now;
 
                 SendMessage(MessageType.Error, LocalizationManager.Instance.GetStringFormat("CLOUD_FAIL", ex.ToStringComplete(true)), 0);
@@ -1396,7 +1396,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
         protected override VMachineStatusType GetOperationMachineStatus()
         {
-            return VMachineStatusType.Uploading;
+            return VMachineStatusType.UploadingToCloud;
         }
     }
 }

@@ -267,7 +267,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud {
                 Machine.Status.GetCloud(Operation.IsDisasterRecovery).Size = (float)Sizes.Sum();
             }
 
-            if (result == BackupOperationResult.Success) {
+            if (result == BackupOperationResult.Successful) {
                 Machine.SetState(VMachineStatusType.Ready);
             }
             else {
@@ -289,7 +289,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud {
         protected virtual void DropParts(BackupOperationResult result) {
             // Local parts are dropped only after success so a failed transfer keeps them; the
             // machine is saved either way.
-            if (result == BackupOperationResult.Success) {
+            if (result == BackupOperationResult.Successful) {
                 CaldeTia.IO.Helpers.DropFolder(PartsFolder);
             }
             SaveMachine();

@@ -180,7 +180,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 Machine.Backups.Add(new BackupOperation()
                 {
                     Cleaned = false,
-                    Result = BackupOperationResult.Success,
+                    Result = BackupOperationResult.Successful,
                     RunMode = DayRunMode.Manual,
                     TargetFolder = tf,
                     ParentID = -1,
@@ -471,11 +471,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             List<string> dropping = new List<string>();
             switch (publishdata.HistoryMode)
             {
-                case HistoryModeEnum.NoHistory:
+                case HistoryModeEnum.None:
                     SendMessage(Selriza.Logging.Messaging.MessageType.Information, "No hitory kept. All folders deleted before copy.");
                     Folders.DropFolder(targetfolder);
                     break;
-                case HistoryModeEnum.RemoveIfOlderThan:
+                case HistoryModeEnum.DateTime:
                     foreach (string fsol in Directory.GetDirectories(targetfolder))
                     {
                         DateTime now = DateTime.Now;
@@ -490,7 +490,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                         }
                     }
                     break;
-                case HistoryModeEnum.Latest:
+                case HistoryModeEnum.Number:
                     int ct = publishdata.KeepOnly;
                     foreach (string fsol in (from c in Directory.GetDirectories(targetfolder) orderby new DirectoryInfo(c).CreationTime descending select c).ToList())
                     {
@@ -694,7 +694,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
         protected override VMachineStatusType GetOperationMachineStatus()
         {
-            return VMachineStatusType.IndexingVirtualMachine;
+            return VMachineStatusType.Indexing;
         }
     }
 }

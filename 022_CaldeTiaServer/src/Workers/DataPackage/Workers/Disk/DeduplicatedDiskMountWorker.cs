@@ -64,7 +64,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 return false;
             }
 
-            _share.Status = ShareStatus.Online;
+            _share.Status = ShareStatus.Ready;
             CaldeTiaServiceClient.Instance.UpdateDisk(_share);
             SendMessage("Deduplicated drive mounted. API on " + _share.Signature);
             return true;
@@ -76,7 +76,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
         protected override bool InternalDispose()
         {
             var share = CaldeTiaServiceClient.Instance.GetDeduplicatedDrive();
-            return share == null || share.Status != ShareStatus.Online;
+            return share == null || share.Status != ShareStatus.Ready;
         }
 
         protected override VMachineStatusType GetOperationMachineStatus()

@@ -201,7 +201,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
                         Package = Operation.Package,
                         Priority = OperationPriority.High,
-                        OperationType = PackageOperationType.FileCRCBuilder
+                        OperationType = PackageOperationType.CRCRebuild
                     });
 
                     if (Machine != null && Machine.TasksState != null)
@@ -684,7 +684,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
 			// The provider is always requested as VMware 5.0 at file level, whatever machine it
 			// is. Its wildcard decides which package files count as disks.
-			var provider = VirtualAPIProviderFactory.Instance.GetProvider(new InfrastructureNode() { VLibMajor = 5, VLibMinor = 0, Technology = NodeTechnology.VMware }, APIInitiLevel.File);
+			var provider = VirtualAPIProviderFactory.Instance.GetProvider(new InfrastructureNode() { VLibMajor = 5, VLibMinor = 0, Technology = NodeTechnology.VMWare }, APIInitiLevel.File);
 
 			_partIndexCount = 0;
 			// This is set before any disk opens, so reaching this method alone causes the CRC

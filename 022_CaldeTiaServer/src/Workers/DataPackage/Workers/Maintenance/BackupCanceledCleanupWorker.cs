@@ -16,7 +16,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
         {
             foreach (var machine in CaldeTiaServiceClient.Instance.GetAllVirtualMachines())
             {
-                var left = machine.Backups.Where(x => x.BackupRunGUID == Operation.ParentBackupRunGUID && x.Result != BackupOperationResult.Succeeded && !x.Cleaned).ToList();
+                var left = machine.Backups.Where(x => x.BackupRunGUID == Operation.ParentBackupRunGUID && x.Result != BackupOperationResult.Successful && !x.Cleaned).ToList();
                 if (left.Count == 0)
                     continue;
 
@@ -28,7 +28,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
                     backup.Result = BackupOperationResult.Canceled;
                     backup.Cleaned = true;
                 }
-                machine.SetState(VMachineStatusType.Idle);
+                machine.SetState(VMachineStatusType.NormalIdle);
                 CaldeTiaServiceClient.Instance.SaveVirtualMachine(machine);
             }
             return true;

@@ -44,7 +44,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
             // awaited.
             foreach(TaskOperation x in CaldeTiaServiceClient.Instance.GetPendingTasks())
             { 
-                if(x.OperationType == PackageOperationType.IndexPath && !x.Started)
+                if(x.OperationType == PackageOperationType.Index && !x.Started)
                 {
                     x.Hold = true; 
                     CaldeTiaServiceClient.Instance.UpdateTask(x);
@@ -53,7 +53,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
 
             SendMessage("Waiting for any running indexing to complete.");
             // Polls every 15 minutes; a job that never finishes blocks this worker indefinitely.
-            while(CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x=>x.OperationType == PackageOperationType.IndexPath && x.Started).Any())
+            while(CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x=>x.OperationType == PackageOperationType.Index && x.Started).Any())
             {
                 Thread.Sleep(new TimeSpan(0, 15, 0));
             }

@@ -29,7 +29,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
 
             Virtual.Common.IVirtualAPIProvider provider = Virtual.VirtualAPIProviderFactory.Instance
                                                             .GetProvider(node, Virtual.APIInitiLevel.BaseClient);
-            Virtual.Common.IVirtualClient client = provider.GetVirtualClient(this, ProductDetectionMode.Any);
+            Virtual.Common.IVirtualClient client = provider.GetVirtualClient(this, ProductDetectionMode.Automatic);
             Virtual.Common.IVirtualMachine virtualmachine = client.GetVirtualMachine(Machine.Name, Virtual.Common.VirtualMachineSearchMode.ByName);
 
             ///Create a DE_CALDETIA snapshot.

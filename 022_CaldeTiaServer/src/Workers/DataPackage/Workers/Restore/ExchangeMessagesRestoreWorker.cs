@@ -273,10 +273,10 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
             // Only one body is copied, chosen by the stored format; any other format value gives a
             // message with a subject only.
             switch (vmail.Format) {
-                case MessageFormat.PLAIN:
+                case MessageFormat.PlainText:
                     message.Body = vmail.Body;
                     break;
-                case  MessageFormat.HTML:
+                case  MessageFormat.Html:
                     message.HtmlBody = vmail.HTMLBody;
                     break;
             }
