@@ -67,8 +67,15 @@ namespace CaldeTia.Tests
 
             public void Dispose()
             {
+                // The service's browse cache is process-wide and keyed by disk label only: drop it as
+                // a client does when done browsing, so the next class's disks are read afresh.
+                using (var client = NewClient())
+                    client.CloseMachineHandles();
                 _host.Close();
                 StoreManager.Instance.Shutdown();
+                // The factory's cached providers keep this store's nodes (an agent library reads
+                // its node's machines by id), so the next class's store starts with no cache.
+                typeof(CaldeTia.Virtual.VirtualAPIProviderFactory).GetField("_Instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
                 Directory.Delete(Folder, true);
             }
         }

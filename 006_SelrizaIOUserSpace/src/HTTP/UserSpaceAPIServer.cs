@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
+using System.Reflection;
 using System.Web.Http;
+using System.Web.Http.Dispatcher;
 using System.Web.Http.SelfHost;
 using Selriza.Logging.Messaging;
 using Selriza.Portable.Extensions;
@@ -14,6 +17,19 @@ namespace Selriza.IO.UserSpace.HTTP
             WebRequest w = base.GetWebRequest(uri);
             w.Timeout = int.MaxValue;
             return w;
+        }
+    }
+
+    /// <summary>
+    /// The API's controllers live in this assembly. Web API's default resolver reads the types of
+    /// every assembly in the host process and fails each request when one of them can't be read
+    /// (e.g. one built on WPF, under Mono).
+    /// </summary>
+    internal class APIAssembliesResolver : IAssembliesResolver
+    {
+        public ICollection<Assembly> GetAssemblies()
+        {
+            return new[] { typeof(UserSpaceAPIServer).Assembly };
         }
     }
 
@@ -43,6 +59,7 @@ namespace Selriza.IO.UserSpace.HTTP
             );
 
             config.Formatters.XmlFormatter.SupportedMediaTypes.Clear();
+            config.Services.Replace(typeof(IAssembliesResolver), new APIAssembliesResolver());
 
             config.MaxReceivedMessageSize = int.MaxValue;
             // Each waiting receive holds a pool thread on Mono; more of them than the pool starts

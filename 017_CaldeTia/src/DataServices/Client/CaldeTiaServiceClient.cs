@@ -110,6 +110,9 @@ namespace CaldeTia.DataServices.Client
             }
 
             channel = _Factory.CreateChannel();
+            // Opened here, before the logger thread and the caller share it: under Mono a channel
+            // that two threads open on their first calls throws on one of them.
+            ((IClientChannel)channel).Open();
             EndpointURL = endpointurl;
             return this;
         }
