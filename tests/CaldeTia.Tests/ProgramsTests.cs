@@ -59,7 +59,8 @@ namespace CaldeTia.Tests
                         {
                             var text = Encoding.UTF8.GetString(buffer, 0, n);
                             _out.Append(text);
-                            if (text.Contains("\x1b[6n"))
+                            // Programs sharing the terminal may ask in one read: each query gets its answer.
+                            for (int i = text.IndexOf("\x1b[6n"); i >= 0; i = text.IndexOf("\x1b[6n", i + 1))
                                 Send("\x1b[" + (_out.ToString().Count(x => x == '\n') + 1) + ";1R");
                         }
                 }) { IsBackground = true }.Start();
@@ -213,7 +214,7 @@ namespace CaldeTia.Tests
             {
                 var expected = new[] { "Scheduler>>Starting CaldeTiaBackupExecutor 1 ", "BackupExecutor>>Marking backupset as",
                     "SystemCleanup>>DataPackageServiceExecutor execution terminated.", "PesistentDataPackageService>>Checking for pending data packages..." };
-                Assert.True(Until(() => expected.All(e => server.Log().Any(x => x.StartsWith(e))), 90), string.Join("\n", server.Log()));
+                Assert.True(Until(() => expected.All(e => server.Log().Any(x => x.StartsWith(e))), 90), string.Join("\n", server.Log()) + "\n" + server.Program.Output);
                 Assert.Empty(server.Client.GetPendingTasks());
 
                 server.Program.Send("\x03");
