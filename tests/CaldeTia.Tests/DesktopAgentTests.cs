@@ -185,32 +185,46 @@ namespace CaldeTia.Tests
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
         }
 
+        /// <summary>
+        /// Two runs of a set on a day its schedule makes differential, each operation as BackupExecutor
+        /// gives it to BackupShard. Between them a block of the agent's disk changes and an unchanged
+        /// block of the kept image is marked: the second run copies the changed block only, so the
+        /// mark stays.
+        /// </summary>
         [Fact]
-        public void SecondImageRunTransfersOnlyTheChangedBlocks()
+        public void SecondScheduledImageRunTransfersOnlyTheChangedBlocks()
         {
             var image = new byte[3 * DiskChangesOptimizer.CRC_BLOCK_SIZE];
             new Random(4).NextBytes(image);
             File.WriteAllBytes(Path.Combine(_work, "X"), image);
-            var provider = new AgentVirtualLibrary();
-            var client = new AgentVirtualClient(provider) { DesktopAgent = Announced(FreeUrl()) };
-            var disk = new AgentVirtualDisk(new VDisk { GUID = "X:\\", SizeInKB = image.Length / 1024 }, client);
-            var folder = Path.Combine(_work, "image");
-            Directory.CreateDirectory(folder);
-            var local = Path.Combine(folder, "1_" + disk.DiskInfo.FileName);
-            var center = new BackupShard();
-            Assert.Equal(0, provider.Backup(center, client, null, disk.DiskInfo.FileName, local, null, null, null, new VirtualLibraryOptions { UseCBT = true }));
+            Announced(FreeUrl());
+            var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
+            machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
+            StoreManager.Instance.Set(machine);
+            Func<string> run = () =>
+            {
+                var operation = new BackupOperation { NodeId = machine.ParentID, VirtualMachineGUID = machine.GUID, ParentID = 1, BaseType = "BACKUP",
+                    RunMode = DayRunMode.Differential, SupportsSmartCopy = true, TargetFolder = Path.Combine(_work, Guid.NewGuid().ToString("N")) };
+                operation.SourceFiles.Add("X:\\");
+                Directory.CreateDirectory(operation.TargetFolder);
+                var shard = new BackupShard { StartPath = AppDomain.CurrentDomain.BaseDirectory, Backup = new BackupSet { UniqueID = 1, BackupRunGUID = Guid.NewGuid().ToString() }, Operation = operation };
+                shard.BackupFinished += (sender, e) => { };
+                shard.Run();
+                Assert.Equal(BackupOperationResult.Successful, operation.Result);
+                return Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw");
+            };
 
+            var first = run();
+            Assert.Equal(image, File.ReadAllBytes(first));
             image[DiskChangesOptimizer.CRC_BLOCK_SIZE + 5] ^= 0xFF;
             File.WriteAllBytes(Path.Combine(_work, "X"), image);
-            var change = Assert.Single(disk.GetDiskChanges(null, client, "cid", disk.DiskInfo.FileName, folder, center, new VirtualLibraryOptions()));
-            Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Start);
-            Assert.Equal((ulong)DiskChangesOptimizer.CRC_BLOCK_SIZE, change.Len);
+            using (var kept = new FileStream(first, FileMode.Open))
+                kept.WriteByte((byte)(image[0] ^ 0xFF));
 
-            var source = provider.OpenReadOnly(provider.ConnectRemoteSnapshot(null, null, null, true, false), disk.DiskInfo.FileName);
-            var target = provider.OpenUnbuffered(provider.ConnectLocal(), local, false);
-            provider.Write(target, null, change.Start, change.Len, provider.Read(source, client, change.Start, change.Len));
-            provider.Close(target);
-            Assert.Equal(image, File.ReadAllBytes(local));
+            var second = File.ReadAllBytes(run());
+            Assert.Equal(image[0] ^ 0xFF, second[0]);
+            second[0] = image[0];
+            Assert.Equal(image, second);
         }
 
         [Fact]

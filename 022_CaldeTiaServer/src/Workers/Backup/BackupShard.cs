@@ -15,6 +15,8 @@ namespace CaldeTia.Server.Workers.Backup
     /// Image backup of a machine's disks through its hypervisor's virtual API provider. The machine
     /// is snapshotted, each selected disk is copied in full, or only its changed sectors on an
     /// incremental run that has the previous image and change id, and the snapshot is removed.
+    /// The client's local folder is the target folder, where the change tracking data (cid) of
+    /// the images lies.
     /// </summary>
     public class BackupShard : BaseBackupShard
     {
@@ -54,6 +56,7 @@ namespace CaldeTia.Server.Workers.Backup
                 SendMessage("Connecting to " + Node.Name + " (" + Node.Technology + ").");
                 _provider = VirtualAPIProviderFactory.Instance.GetProvider(Node, APIInitiLevel.Normal);
                 _client = _provider.GetVirtualClient(Node, null, this, CaldeTiaServiceClient.Instance.GetInstanceConfiguration().DetectionMode);
+                _client.LocalFolder = Operation.TargetFolder;
                 _vm = _client.GetVirtualMachine(Machine.Name, VirtualMachineSearchMode.ByName);
                 if (_vm == null)
                     throw new Exception("Machine " + Machine.Name + " not found on " + Node.Name + ".");
@@ -93,7 +96,7 @@ namespace CaldeTia.Server.Workers.Backup
                     else
                     {
                         SendMessage("Full copy of " + info.FileName + " to " + localfile + ".");
-                        int ret = _provider.Backup(this, _client, Node, info.FileName, localfile, _vm.ReferenceID, _vm.Snapshot.ReferenceID, Path.Combine(Operation.TargetFolder, "progress.log"), new VirtualLibraryOptions() { EnableAdvancedMode = Backup.EnableAdvancedMode });
+                        int ret = _provider.Backup(this, _client, Node, info.FileName, localfile, _vm.ReferenceID, _vm.Snapshot.ReferenceID, Path.Combine(Operation.TargetFolder, "progress.log"), new VirtualLibraryOptions() { EnableAdvancedMode = Backup.EnableAdvancedMode, UseCBT = true });
                         if (ret != 0)
                             throw new Exception("Backup of " + info.FileName + " failed: " + _provider.GetErrorCodeDescription(ret));
                         SetChangeId(info.Uuid);
@@ -116,7 +119,8 @@ namespace CaldeTia.Server.Workers.Backup
         /// Copies only the changed sectors of remotedisk, read from the machine's snapshot, either
         /// into the local image or, with diffgrams, as one file per change in the target folder's
         /// ___diffgrams___ (named file.index.start.count, as the sectors merger reads them). With
-        /// updatechangeid the disk's new change id is recorded on the operation.
+        /// updatechangeid the provider's change tracking data and the disk's new change id are
+        /// recorded.
         /// </summary>
         public void ExecuteSmart(IVirtualMachine vm, string remotedisk, string localfile, List<DiskChange> changes, bool diffgrams, bool updatechangeid)
         {
@@ -169,6 +173,7 @@ namespace CaldeTia.Server.Workers.Backup
 
             if (updatechangeid)
             {
+                _provider.UpdateCBTData(remotedisk, localfile, _client, this);
                 var disk = vm.GetDiskDevices().Where(x => x.DiskInfo.FileName == remotedisk).FirstOrDefault();
                 if (disk != null)
                     SetChangeId(disk.DiskInfo.Uuid);
@@ -182,6 +187,7 @@ namespace CaldeTia.Server.Workers.Backup
                 return;
             Operation.ChangeIDs.RemoveAll(x => x.IndexOf(uuid + "|") == 0);
             Operation.ChangeIDs.Add(uuid + "|" + disk.DiskInfo.ChangeId);
+            Machine.SetDiskChangeIdOnOperation(uuid, disk.DiskInfo.ChangeId, Backup.BackupRunGUID);
         }
 
         private void RemoveSnapshot()

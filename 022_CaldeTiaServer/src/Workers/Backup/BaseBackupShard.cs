@@ -311,9 +311,8 @@ namespace CaldeTia.Server.Workers.Backup
                     //Custom ID Mirroring for disaster recovery
                     if (Directory.Exists(Path.Combine(source.TargetFolder, "cid")))
                     {
-                        // CopyFile does not create folders, so the cid copies assume this folder
-                        // can be written to.
                         var CIDFolderTarget = Path.Combine(target, "cid");
+                        Helpers.EnsureFolder(CIDFolderTarget);
                         foreach (var cidfile in Directory.GetFiles(Path.Combine(source.TargetFolder, "cid")))
                         {
                             CopyFile(cidfile, Path.Combine(CIDFolderTarget, Path.GetFileName(cidfile)));
