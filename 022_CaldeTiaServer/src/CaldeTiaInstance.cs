@@ -100,7 +100,7 @@ namespace CaldeTia.Server
                     MaxReceivedMessageSize = Int32.MaxValue
                 };
                 // The endpoint is bound to the address with any trailing slash already removed.
-                _serviceHost.AddServiceEndpoint(typeof(IServiceContract), w, serveraddress);
+                _serviceHost.AddServiceEndpoint(typeof(IServiceContract), w, serveraddress).Behaviors.Add(new ServiceContractBehavior());
                 _serviceHost.Open();
 
                 // Build object channel
@@ -114,9 +114,9 @@ namespace CaldeTia.Server
                     SendTimeout = new TimeSpan(1, 0, 0, 0, 0),
                     ReceiveTimeout = new TimeSpan(1, 0, 0, 0, 0)
                 }, serveraddress);
-                // WebHttpBehavior is required so the channel speaks the same REST style as the
+                // ServiceContractBehavior is required so the channel speaks the same REST style as the
                 // WebServiceHost endpoint.
-                cf.Endpoint.Behaviors.Add(new WebHttpBehavior());
+                cf.Endpoint.Behaviors.Add(new ServiceContractBehavior());
                 // This client channel points at this process's own endpoint and uses a one-day
                 // send and receive timeout.
                 this._channel = cf.CreateChannel();

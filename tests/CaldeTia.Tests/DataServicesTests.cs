@@ -56,7 +56,7 @@ namespace CaldeTia.Tests
                     MaxBufferSize = Int32.MaxValue,
                     MaxBufferPoolSize = Int32.MaxValue,
                     MaxReceivedMessageSize = Int32.MaxValue
-                }, Url);
+                }, Url).Behaviors.Add(new ServiceContractBehavior());
                 _host.Open();
             }
 
@@ -175,7 +175,7 @@ namespace CaldeTia.Tests
         public void LicenceAndCloudCallsOfCloudy()
         {
             StoreManager.Instance.Drop<License>();
-            StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", Features = new List<string> { "ENTERPRISE_CLOUD", "CLOUD", "500GB_QUOTA" } });
+            StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", UserCompany = "Example", UserFullName = "Ops", Features = new List<string> { "ENTERPRISE_CLOUD", "CLOUD", "500GB_QUOTA" } });
             using (var client = _f.NewClient())
             {
                 Assert.Equal("alpha", client.GetLicenseData().InstanceName);
@@ -198,6 +198,11 @@ namespace CaldeTia.Tests
                 var diff = client.GetCloudDiffData(new CloudDataInformation { InstanceName = "beta", MachineName = "vm1", File = "disk1.vmdk" });
                 Assert.Equal(2, diff.RealDiffsCount);
                 Assert.Equal(2, diff.Diffs.Count);
+
+                // An upload's part: two complex parameters, the cloud information in the query string.
+                var licence = client.GetLicenseData();
+                client.WritePackage(new CloudDataInformation { InstanceName = "beta", MachineName = "vm1 & co" }.ToAuth(CaldeTia.DataStore.Data.Security.EncryptString("disk1", licence.UserCompany, licence.UserFullName)), 7, new byte[] { 1, 2, 3 });
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_f.Folder, "cloud", "beta", "vm1 & co", "___packed____", "disk1.7")));
             }
         }
 

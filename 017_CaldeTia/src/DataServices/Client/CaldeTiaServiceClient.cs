@@ -97,7 +97,7 @@ namespace CaldeTia.DataServices.Client
             };
 
             _Factory = new ChannelFactory<IServiceContract>(binding, endpoint);
-            _Factory.Endpoint.Behaviors.Add(new WebHttpBehavior());
+            _Factory.Endpoint.Behaviors.Add(new ServiceContractBehavior());
 
             foreach (var op in _Factory.Endpoint.Contract.Operations)
             {

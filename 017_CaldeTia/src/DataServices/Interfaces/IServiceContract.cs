@@ -12,8 +12,8 @@ namespace CaldeTia.DataServices.Interfaces
     /// <summary>
     /// The central server service contract, served by ServiceContract in a WebServiceHost and called
     /// through CaldeTiaServiceClient's channel. Operations with only simple parameters send them in
-    /// the query string; an operation with one complex parameter sends it as the body. Operations
-    /// with two complex parameters are wrapped, which Mono's client cannot send.
+    /// the query string; an operation with one complex parameter sends it as the body. Of two complex
+    /// parameters the first goes in the query string too, as ServiceContractBehavior codes it.
     /// </summary>
     [ServiceContract]
     public interface IServiceContract
@@ -222,7 +222,7 @@ namespace CaldeTia.DataServices.Interfaces
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "GetEDBMailMessages")]
         List<VMailMessage> GetEDBMailMessages(EDBFileRequest request);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "GetEDBMessageDetails?request={request}")]
         VMailMessage GetEDBMessageDetails(EDBFileRequest request, VMailMessage original);
 
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "GetEDBMessageAttachment")]
@@ -261,7 +261,7 @@ namespace CaldeTia.DataServices.Interfaces
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "GetCloudDiffData?position={position}")]
         CloudDiffData GetCloudDiffData(CloudDataInformation cloudinfo, long position);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "SaveVirtualMachineDisksChangeID?cloudinfo={cloudinfo}")]
         void SaveVirtualMachineDisksChangeID(CloudDataInformation cloudinfo, List<VDisk> disks);
 
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "GetRestorePackageFrames")]
@@ -273,19 +273,19 @@ namespace CaldeTia.DataServices.Interfaces
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "EnsureCloudFile")]
         void EnsureCloudFile(CloudDataInformation cloudinfo);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "WriteDataConcurrent?cloudinfo={cloudinfo}&pos={pos}&packed={packed}&isdisk={isdisk}&index={index}")]
         void WriteDataConcurrent(CloudDataInformation cloudinfo, ulong pos, byte[] data, bool packed, bool isdisk, float index);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "WriteDataCRC?cloudinfo={cloudinfo}&pos={pos}")]
         void WriteDataCRC(CloudDataInformation cloudinfo, ulong pos, byte[] data);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "WritePackage?cloudinfo={cloudinfo}&pos={pos}")]
         void WritePackage(CloudDataInformation cloudinfo, ulong pos, byte[] data);
 
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "WriteSec?start={start}&count={count}&data={data}&packed={packed}&index={index}")]
         void WriteSec(CloudDataInformation cloudinfo, ulong start, ulong count, string data, bool packed, float index);
 
-        [OperationContract, WebInvoke(Method = "POST", BodyStyle = WebMessageBodyStyle.Wrapped)]
+        [OperationContract, WebInvoke(Method = "POST", UriTemplate = "WriteSecBytes?cloudinfo={cloudinfo}&start={start}&count={count}&packed={packed}&index={index}")]
         void WriteSecBytes(CloudDataInformation cloudinfo, ulong start, ulong count, byte[] buffer, bool packed, float index);
 
         [OperationContract, WebInvoke(Method = "POST", UriTemplate = "CommitUpload")]
