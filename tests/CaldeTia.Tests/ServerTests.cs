@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Serialization;
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
 using CaldeTia.DataServices;
@@ -61,10 +62,13 @@ namespace CaldeTia.Tests
             return CaldeTiaServiceClient.Instance.GetPendingTasks().Where(x => x.OperationType == task.OperationType).Max(x => x.UniqueID);
         }
 
-        private void SeedRestoreMailTemplates()
+        /// <summary>
+        /// The mail templates the server ships in its data folder, and a default mail server.
+        /// </summary>
+        private void SeedMailTemplates()
         {
-            foreach (var key in new[] { "RESTORE_MAIL_TEMPLATE_HEADER", "RESTORE_FILES_DATA", "RESTORE_FILES_DATA_FAIL", "RESTORE_MACHINE_DATA", "RESTORE_MACHINE_DATA_FAIL", "RESTORE_MAIL_TEMPLATE_FOOTER" })
-                StoreManager.Instance.Set(new Variable { Key = key, Value = key.EndsWith("_DATA") ? "@files restored to @folder" : string.Empty });
+            using (var file = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "CaldeTia.DataModel.Variable.xml")))
+                StoreManager.Instance.SetMany(((StoreCollection<Variable>)new XmlSerializer(typeof(StoreCollection<Variable>)).Deserialize(file)).Items);
             CaldeTiaServiceClient.Instance.UpdateDefaultMailServer(new MailServer { Address = "127.0.0.1", DefaultRecipient = "ops@example.com" });
         }
 
@@ -78,14 +82,14 @@ namespace CaldeTia.Tests
             File.WriteAllBytes(Path.Combine(source, "1_disk.vmdk"), image);
             File.WriteAllText(Path.Combine(source, "vm-full.vmx"), "config");
             StoreManager.Instance.Set(new VMachine { Name = "vm-full", GUID = "vm-full", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host2" }).UniqueID });
-            SeedRestoreMailTemplates();
+            SeedMailTemplates();
 
             CaldeTiaServiceClient.Instance.Restore(new RestoreOperation { Name = "full1", TargetMachine = "vm-full", SourceFolder = source, TargetFolder = Path.Combine(_work, "restored-full") });
             new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.LocalFullMachineRestore));
 
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(_work, "restored-full", "1_disk.vmdk")));
             Assert.Equal("config", File.ReadAllText(Path.Combine(_work, "restored-full", "vm-full.vmx")));
-            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL]") && x.Body == "1 restored to " + Path.Combine(_work, "restored-full"));
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL]") && x.Body.Contains("vm-full: 1 restored to " + Path.Combine(_work, "restored-full") + ","));
         }
 
         [Fact]
@@ -129,10 +133,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void DailyReportEnqueuesItsMail()
         {
-            foreach (var part in new[] { "TASK_MAIL_TEMPLATE_HEADER|<h1>@packagescount tasks</h1>", "TASK_CLOUD_MAIL_TEMPLATE_HEADER|<ul>", "TASK_CLOUD_MAIL_TEMPLATE_ITEM_SUCCESS|<li>@machinename</li>",
-                "TASK_CLOUD_MAIL_TEMPLATE_ITEM_FAIL|<li>@machinename failed</li>", "TASK_MAIL_TEMPLATE_LIST_END|</ul>", "TASK_MAIL_TEMPLATE_FOOTER|<p>end</p>" })
-                StoreManager.Instance.Set(new Variable { Key = part.Split('|')[0], Value = part.Split('|')[1] });
-            CaldeTiaServiceClient.Instance.UpdateDefaultMailServer(new MailServer { Address = "127.0.0.1", DefaultRecipient = "ops@example.com" });
+            SeedMailTemplates();
             var done = new TaskOperation { OperationType = PackageOperationType.CloudBackup, MachineName = "db01" };
             done.Result.Start = DateTime.Now.AddMinutes(-5);
             done.Result.End = DateTime.Now;
@@ -142,7 +143,8 @@ namespace CaldeTia.Tests
 
             var mail = CaldeTiaServiceClient.Instance.GetPendingMails().Single(x => x.Subject.Contains("Task Execution"));
             Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
-            Assert.Equal("<h1>1 tasks</h1><ul><li>db01</li><p>end</p>", mail.Body);
+            Assert.StartsWith("<html><body><h2>1 tasks</h2>", mail.Body);
+            Assert.Contains("<li>db01 (", mail.Body);
             Assert.Contains("ops@example.com", mail.To);
         }
 
@@ -225,7 +227,7 @@ namespace CaldeTia.Tests
             Operate(new TaskOperation { OperationType = PackageOperationType.Index, MachineName = "vm-files", Source = new List<string> { Path.Combine(disks, "disk1.vhd") } });
             Assert.Equal("budget-plan.txt", Assert.Single(CaldeTiaServiceClient.Instance.SearchIndex("vm-files", run, "budget")).Name);
 
-            SeedRestoreMailTemplates();
+            SeedMailTemplates();
             var docs = CaldeTiaServiceClient.Instance.GetChildEntries(Assert.Single(CaldeTiaServiceClient.Instance.GetRootEntries(disks))).Single(x => x.Name == "Docs");
             var restore = new RestoreOperation { Name = "restore1", TargetMachine = "vm-files", TargetFolder = Path.Combine(_work, "restored"), FileNames = new List<VFileSystemEntry> { docs } };
             CaldeTiaServiceClient.Instance.Restore(restore);
@@ -234,7 +236,7 @@ namespace CaldeTia.Tests
 
             Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(_work, "restored", "restore1", "budget-plan.txt")));
             Assert.DoesNotContain(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.LocalFilesRestore);
-            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL] CaldeTia - Restore Report") && x.Body == "1 restored to " + restore.TargetFolder);
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL] CaldeTia - Restore Report") && x.Body.Contains("vm-files: 1 restored to " + restore.TargetFolder + " ("));
         }
 
         /// <summary>
