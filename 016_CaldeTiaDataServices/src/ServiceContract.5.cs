@@ -170,7 +170,8 @@ namespace CaldeTia.DataServices
                 Name = "Unmount deduplicated drive " + share.Letter,
                 ParentID = share.UniqueID,
                 Source = new List<string> { share.Letter },
-                Priority = OperationPriority.High
+                Priority = OperationPriority.High,
+                Persistent = true
             });
         }
 
@@ -189,7 +190,8 @@ namespace CaldeTia.DataServices
 
         /// <summary>
         /// Enqueues the clone of a file on the deduplicated drive and returns the task id; the task
-        /// is gone from the queue once the clone is done.
+        /// is gone from the queue once the clone is done. Like the unmount, it is persistent: the
+        /// drive is mounted in the persistent executor.
         /// </summary>
         public int DeduplicatedClone(string source, string destination)
         {
@@ -197,7 +199,8 @@ namespace CaldeTia.DataServices
             {
                 OperationType = PackageOperationType.DeduplicatedFileClone,
                 Name = "Clone " + source,
-                Source = new List<string> { source, destination }
+                Source = new List<string> { source, destination },
+                Persistent = true
             });
         }
 

@@ -188,11 +188,12 @@ namespace CaldeTia.Tests
             var fs = (DeduplicatedFileSystem)FileSystemEngine.Instance.GetFileSystem(@"X:\");
             // Inline harvesting leaves no journal but does not flag the entry as stored (006).
             fs.GetEntry("a.bin").IsFullyStored = true;
-            persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\a.bin", @"X:\b.bin")));
+            CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\a.bin", @"X:\b.bin");
+            persistent.OperatePackage(PackageDistributionLists.GetPersistentPendingPackages().Single(x => x.OperationType == PackageOperationType.DeduplicatedFileClone));
             Assert.Equal(data.Length, fs.GetEntry("b.bin").Size);
 
             new ServiceContract().UnmountDeduplicatedDrive(share);
-            persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.DeduplicatedDiskUnMount));
+            persistent.OperatePackage(PackageDistributionLists.GetPersistentPendingPackages().Single(x => x.OperationType == PackageOperationType.DeduplicatedDiskUnMount));
             Assert.Null(FileSystemEngine.Instance.GetFileSystem(@"X:\"));
             Assert.Equal(ShareStatus.Offline, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
             Assert.Empty(persistent.PersistingWorkers);
