@@ -186,8 +186,6 @@ namespace CaldeTia.Tests
             File.WriteAllBytes(source, data);
             FileSystemEngine.Instance.InlineHarvest(source, @"X:\a.bin");
             var fs = (DeduplicatedFileSystem)FileSystemEngine.Instance.GetFileSystem(@"X:\");
-            // Inline harvesting leaves no journal but does not flag the entry as stored (006).
-            fs.GetEntry("a.bin").IsFullyStored = true;
             CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\a.bin", @"X:\b.bin");
             persistent.OperatePackage(PackageDistributionLists.GetPersistentPendingPackages().Single(x => x.OperationType == PackageOperationType.DeduplicatedFileClone));
             Assert.Equal(data.Length, fs.GetEntry("b.bin").Size);

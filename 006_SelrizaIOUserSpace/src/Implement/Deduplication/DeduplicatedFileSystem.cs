@@ -458,6 +458,8 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             });
 
             SetFile(destfile.Substring(3), DateTime.Now, DateTime.Now, DateTime.Now, (uint)FileAttributes.Archive);
+            // Every block went straight to the data nodes and no journal was left behind.
+            entry.IsFullyStored = true;
 
             ProcessingProgress[destfile] = -1;
         }
