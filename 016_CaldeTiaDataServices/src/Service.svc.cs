@@ -25,7 +25,7 @@ namespace CaldeTia.DataServices
             var blocks = VirtualFS.DiveVirtualFSFiles(operation.SourceFolder,operation.FileNames.ToList());
 
             var tempbase = System.IO.Path.GetFullPath(System.IO.Path.Combine(
-                    StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>().StorageFolder,
+                    GetTargetStorageFolder(cloudinfo),
                     "___temporary___"));
 
             var temp = System.IO.Path.GetFullPath(System.IO.Path.Combine(tempbase, cloudinfo.MachineName));

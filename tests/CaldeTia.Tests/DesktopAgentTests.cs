@@ -210,7 +210,7 @@ namespace CaldeTia.Tests
                 var shard = new BackupShard { StartPath = AppDomain.CurrentDomain.BaseDirectory, Backup = new BackupSet { UniqueID = 1, BackupRunGUID = Guid.NewGuid().ToString() }, Operation = operation };
                 shard.BackupFinished += (sender, e) => { };
                 shard.Run();
-                Assert.Equal(BackupOperationResult.Successful, operation.Result);
+                Assert.True(operation.Result == BackupOperationResult.Successful, operation.ResultText);
                 return Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw");
             };
 

@@ -35,6 +35,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
             CloudDataInformation cloudinfo = new CloudDataInformation()
             {
                 Auth = Operation.Package,
+                InstanceName = InstanceLicense.InstanceName,
                 MachineName = Machine.Name
             };
 
