@@ -168,7 +168,9 @@ namespace CaldeTia.Tests
             Assert.True(disk.Take(10 * 512).Concat(disk.Skip(12 * 512)).All(x => x == 0));
             Assert.False(Directory.Exists(Path.Combine(package, "___diffgrams___")));
             Assert.Null(StoreManager.Instance.Get<TaskOperation>(task.UniqueID));
-            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package);
+            var rebuild = CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package);
+            new DataPackageService().Initialize().OperatePackage(rebuild);
+            Assert.Equal(System.Security.Cryptography.HashAlgorithm.Create().ComputeHash(disk), File.ReadAllBytes(Path.Combine(package, "___CRC___", "app01.vmdk.diff")));
         }
 
         [Fact]

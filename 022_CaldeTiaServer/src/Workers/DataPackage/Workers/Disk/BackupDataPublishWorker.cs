@@ -586,7 +586,6 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 ulong offset = 0;
                 while (offset < full)
                 {
-                    remaining -= provider.FileAccessParameters.MaxDiskReadPerCall;
                     byte[] buffer = null;
                     ulong rd = 0;
                     if (remaining < (ulong)provider.FileAccessParameters.MaxDiskReadPerCall)
@@ -594,6 +593,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                         rd = remaining;
                     }
                     else { rd = (ulong)provider.FileAccessParameters.MaxDiskReadPerCall; }
+                    remaining -= rd;
 
                     buffer = provider.Read(ptr, null, offset, rd);
 
