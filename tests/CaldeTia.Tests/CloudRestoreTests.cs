@@ -7,8 +7,6 @@ using CaldeTia.DataServices.Client;
 using CaldeTia.DataStore;
 using CaldeTia.DataStore.Data;
 using CaldeTia.Server.Workers.DataPackage;
-using DiscUtils.Ntfs;
-using DiscUtils.Partitions;
 using Xunit;
 
 namespace CaldeTia.Tests
@@ -38,23 +36,11 @@ namespace CaldeTia.Tests
             _stored = Path.Combine(_work, "storage", "alpha", "vm_c1");
             Directory.CreateDirectory(Path.Combine(_stored, "___CRC___"));
             File.WriteAllText(Path.Combine(_stored, "___CRC___", "disk1.vhd.chid"), "52");
-            using (var stream = File.Create(Path.Combine(_stored, "disk1.vhd")))
-            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
-            {
-                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
-                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Cloud", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
-                {
-                    ntfs.CreateDirectory("Docs");
-                    using (var file = ntfs.OpenFile(@"Docs\plan.txt", FileMode.Create))
-                        file.Write(new byte[] { 7, 8, 9 }, 0, 3);
-                }
-            }
+            DataServicesTests.CreateNtfsDisk(Path.Combine(_stored, "disk1.vhd"), @"Docs\plan.txt", new byte[] { 7, 8, 9 });
         }
 
         public void Dispose()
         {
-            // The next class starts with a new client, with no configuration cached from this store.
-            CaldeTiaServiceClient.ShutDown();
             try { Directory.Delete(_work, true); } catch { }
         }
 

@@ -76,6 +76,10 @@ namespace CaldeTia.Tests
                 // The factory's cached providers keep this store's nodes (an agent library reads
                 // its node's machines by id), so the next class's store starts with no cache.
                 typeof(CaldeTia.Virtual.VirtualAPIProviderFactory).GetField("_Instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+                // The shared service client caches this store's configuration and cloud shares: the
+                // next class starts with a new one, as a new executor process does.
+                if (CaldeTiaServiceClient.Instance != null)
+                    CaldeTiaServiceClient.ShutDown();
                 Directory.Delete(Folder, true);
             }
         }
@@ -229,23 +233,31 @@ namespace CaldeTia.Tests
             }
         }
 
+        /// <summary>
+        /// A VHD holding one NTFS partition with the given file, as a backup leaves a disk image.
+        /// </summary>
+        public static void CreateNtfsDisk(string vhd, string name, byte[] data)
+        {
+            using (var stream = File.Create(vhd))
+            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
+            {
+                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
+                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Data", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
+                {
+                    ntfs.CreateDirectory(name.Substring(0, name.LastIndexOf('\\')));
+                    using (var file = ntfs.OpenFile(name, FileMode.Create))
+                        file.Write(data, 0, data.Length);
+                }
+            }
+        }
+
         [Fact]
         public void DiskImagesAreBrowsedAndIndexedFilesFound()
         {
             var backupfolder = "13_12_2026_22_45_00";
             var disks = Path.Combine(_f.Folder, "backups", "vm-index", backupfolder);
             Directory.CreateDirectory(disks);
-            using (var stream = File.Create(Path.Combine(disks, "disk1.vhd")))
-            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
-            {
-                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
-                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Data", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
-                {
-                    ntfs.CreateDirectory("Docs");
-                    using (var file = ntfs.OpenFile(@"Docs\quarterly-report.txt", FileMode.Create))
-                        file.Write(new byte[] { 1, 2, 3 }, 0, 3);
-                }
-            }
+            CreateNtfsDisk(Path.Combine(disks, "disk1.vhd"), @"Docs\quarterly-report.txt", new byte[] { 1, 2, 3 });
 
             using (var client = _f.NewClient())
             {

@@ -13,9 +13,6 @@ using CaldeTia.Server;
 using CaldeTia.Server.Technologies;
 using CaldeTia.Server.Workers.Backup;
 using CaldeTia.Server.Workers.DataPackage;
-using DiscUtils;
-using DiscUtils.Ntfs;
-using DiscUtils.Partitions;
 using Selriza.IO.UserSpace;
 using Selriza.IO.UserSpace.Implement.Deduplication;
 using Xunit;
@@ -206,17 +203,7 @@ namespace CaldeTia.Tests
             var run = "13_12_2026_22_45_00";
             var disks = Path.Combine(_work, "backups", "vm-files", run);
             Directory.CreateDirectory(disks);
-            using (var stream = File.Create(Path.Combine(disks, "disk1.vhd")))
-            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
-            {
-                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
-                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Data", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
-                {
-                    ntfs.CreateDirectory("Docs");
-                    using (var file = ntfs.OpenFile(@"Docs\budget-plan.txt", FileMode.Create))
-                        file.Write(new byte[] { 7, 8, 9 }, 0, 3);
-                }
-            }
+            DataServicesTests.CreateNtfsDisk(Path.Combine(disks, "disk1.vhd"), @"Docs\budget-plan.txt", new byte[] { 7, 8, 9 });
             var machine = new VMachine { Name = "vm-files", GUID = "vm-files", ParentID = StoreManager.Instance.Set(new InfrastructureNode { Name = "host1" }).UniqueID };
             machine.Backups.Add(new BackupOperation { TargetFolder = disks });
             StoreManager.Instance.Set(machine);
