@@ -336,7 +336,7 @@ namespace Selriza.ApplicationUpdate
                 Build = assembly.GetName().Version.Build.ToString(),
                 Revision = assembly.GetName().Version.Revision.ToString(),
                 StartupPath = Path.GetDirectoryName(assembly.Location),
-                DownloadFolder = Path.GetDirectoryName(assembly.Location) + "\\__patches",
+                DownloadFolder = Path.Combine(Path.GetDirectoryName(assembly.Location), "__patches"),
                 Architecture = assembly.GetName().ProcessorArchitecture.ToString(),
                 BetaMode = enablebeta
             };

@@ -287,8 +287,8 @@ namespace CaldeTia.DataServices
                     var share = shares.Where(x => !string.IsNullOrEmpty(x.Letter) && nfo.Name.StartsWith(x.Letter, StringComparison.OrdinalIgnoreCase) && x.Status == ShareStatus.Ready).FirstOrDefault();
                     if (share != null)
                     {
-                        // Drives backed by an NTFS share are left out of the list entirely.
-                        if (share.FileSystem == FileSystemType.NTFS)
+                        // Drives of a mounted virtual disk are left out of the list entirely.
+                        if (share.FileSystem == FileSystemType.VirtualDisk)
                         {
                             continue;
                         }

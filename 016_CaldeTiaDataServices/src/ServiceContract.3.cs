@@ -223,7 +223,7 @@ namespace CaldeTia.DataServices
                                     Async = false,
                                     IsDisasterRecovery = true,
                                     Priority = OperationPriority.Low,
-                                    OperationType = PackageOperationType.PrepareDisasterRecoveryFrames,
+                                    OperationType = PackageOperationType.ExportChanges,
                                     WorkFolder = GetTargetStorageFolder(cloudinfo)
                                 };
             EnqueueTask(operation);
@@ -441,7 +441,7 @@ namespace CaldeTia.DataServices
             if (len <= (pos + buffer.Length))
                 buffer = new byte[len - pos];
 
-            using (Stream inputStream = new FileStream(vFile, FileMode.Open))
+            using (Stream inputStream = new FileStream(vFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 inputStream.Seek(pos, SeekOrigin.Begin);
                 inputStream.Read(buffer, 0, buffer.Length);

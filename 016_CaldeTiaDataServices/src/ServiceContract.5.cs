@@ -112,7 +112,7 @@ namespace CaldeTia.DataServices
         /// </summary>
         public List<NetworkShare> GetMountedVirtualDisks()
         {
-            return StoreManager.Instance.GetAllSafe<NetworkShare>().Where(x => x.FileSystem == FileSystemType.NTFS).ToList();
+            return StoreManager.Instance.GetAllSafe<NetworkShare>().Where(x => x.FileSystem == FileSystemType.VirtualDisk).ToList();
         }
 
         /// <summary>

@@ -177,7 +177,8 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
             }
 
             long diskSize = 0;
-            diskSize = _fullSize * 2;
+            // Twice the data, plus room for the structures NTFS lays down when formatted.
+            diskSize = _fullSize * 2 + 8L * 1024 * 1024;
             this.Statistics.Clear();
             Statistics.Add("Folders", _filesList.Where(o => o.Key == "FLD").Count(), true);
             Statistics.Add("Files", _filesList.Where(o => o.Key != "FLD").Count(), true);

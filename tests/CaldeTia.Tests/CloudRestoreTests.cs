@@ -75,6 +75,8 @@ namespace CaldeTia.Tests
         [Fact]
         public void CloudMachineRestoreDownloadsTheStoredDisksAndQueuesTheirRestore()
         {
+            // Browsing the cloud copy first leaves its image open in the service.
+            Assert.Single(CaldeTiaServiceClient.Instance.GetRootEntries(_stored));
             Operate(PackageOperationType.CloudMachineRestore, new RestoreOperation { Name = "cloud1", TargetMachine = "vm.c1", TargetFolder = Path.Combine(_work, "restored") }, _work);
 
             var task = Assert.Single(CaldeTiaServiceClient.Instance.GetPendingTasks());

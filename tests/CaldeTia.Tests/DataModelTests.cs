@@ -76,6 +76,7 @@ namespace CaldeTia.Tests
             var domain = new UserDomain { Name = "CORP", ListUserName = "reader" };
             domain.Hash = UserDomain.GetHash(domain, "pw");
             Assert.Equal("pw", UserDomain.DoHash(domain));
+            Assert.Equal("", UserDomain.DoHash(new UserDomain { Name = "CORP" }));
         }
     }
 }

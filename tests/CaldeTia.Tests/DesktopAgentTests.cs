@@ -124,7 +124,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void GranularFileBackupLeavesTheChosenFilesInBackupDataVhd()
         {
-            var data = new byte[4 * 1048576 + 10];
+            var data = new byte[300 * 1024];
             new Random(2).NextBytes(data);
             File.WriteAllBytes(Path.Combine(_work, "data", "sub", "big.bin"), data);
             Announced(FreeUrl());

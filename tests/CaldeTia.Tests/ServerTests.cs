@@ -86,7 +86,7 @@ namespace CaldeTia.Tests
 
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(_work, "restored-full", "1_disk.vmdk")));
             Assert.Equal("config", File.ReadAllText(Path.Combine(_work, "restored-full", "vm-full.vmx")));
-            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL]") && x.Body.Contains("vm-full: 1 restored to " + Path.Combine(_work, "restored-full") + ","));
+            Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL]") && x.Body.Contains("vm-full: 1 restored to " + Path.Combine(_work, "restored-full") + ",") && !x.Body.Contains("@"));
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace CaldeTia.Tests
         public void DailyReportEnqueuesItsMail()
         {
             SeedMailTemplates();
-            var done = new TaskOperation { OperationType = PackageOperationType.CloudBackup, MachineName = "db01" };
+            var done = new TaskOperation { OperationType = PackageOperationType.Store, MachineName = "db01" };
             done.Result.Start = DateTime.Now.AddMinutes(-5);
             done.Result.End = DateTime.Now;
             CaldeTiaServiceClient.Instance.EnqueueCompletedTask(done.ToCompletePackage());
@@ -142,7 +142,44 @@ namespace CaldeTia.Tests
             Assert.StartsWith("[SUCCESSFUL] CaldeTia Task Execution", mail.Subject);
             Assert.StartsWith("<html><body><h2>1 tasks</h2>", mail.Body);
             Assert.Contains("<li>db01 (", mail.Body);
+            Assert.EndsWith("</ul></body></html>", mail.Body);
+            Assert.DoesNotContain("@", mail.Body.Replace("ops@example.com", ""));
             Assert.Contains("ops@example.com", mail.To);
+        }
+
+        [Fact]
+        public void DiskCheckingCountsTheErrorsOfEveryDisk()
+        {
+            var disks = Path.Combine(_work, "check");
+            Directory.CreateDirectory(disks);
+            File.WriteAllBytes(Path.Combine(disks, "broken1.vhd"), new byte[4096]);
+            DataServicesTests.CreateNtfsDisk(Path.Combine(disks, "good.vhd"), @"Docs\a.txt", new byte[] { 1 });
+            File.WriteAllBytes(Path.Combine(disks, "broken2.vhd"), new byte[4096]);
+
+            var task = Operate(new TaskOperation { OperationType = PackageOperationType.DiskChecking, Package = disks });
+
+            Assert.Equal("4 file system errors found.", task.FailMessage);
+        }
+
+        [Fact]
+        public void SmartCopyDataIsBuiltForAnImageWhoseProviderHasNone()
+        {
+            var image = Path.Combine(_work, "PC1", "run", "C_PC1.raw");
+            Directory.CreateDirectory(Path.GetDirectoryName(image));
+            var data = new byte[CaldeTia.Virtual.Common.Helpers.DiskChangesOptimizer.CRC_BLOCK_SIZE + 4096];
+            new Random(5).NextBytes(data);
+            File.WriteAllBytes(image, data);
+
+            new CaldeTia.Virtual.Agent.AgentVirtualLibrary().UpdateCBTData("C:\\", image, null, new BackupShard());
+            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.SmartCopyCRC));
+
+            // The same cid as a full copy of the image gathers.
+            var holder = new CaldeTia.Virtual.Common.CRCHolder();
+            holder.Initialize(Path.Combine(_work, "full", "C_PC1.raw"));
+            holder.Calculate(data.Take(data.Length - 4096).ToArray());
+            holder.Calculate(data.Skip(data.Length - 4096).ToArray());
+            holder.Save();
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_work, "full", "cid", "C_PC1.cid")), File.ReadAllBytes(Path.Combine(_work, "PC1", "run", "cid", "C_PC1.cid")));
         }
 
         [Fact]
@@ -171,9 +208,9 @@ namespace CaldeTia.Tests
         }
 
         [Fact]
-        public void DeduplicatedDriveMountsClonesAFileAndUnmounts()
+        public void DeduplicatedDriveMountsTakesAnInlinePublishClonesItAndUnmounts()
         {
-            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DeduplicatedDrive, Letter = "X", Path = Path.Combine(_work, "dedup"), ExpectedSize = 64 * 1024 * 1024 });
+            var share = StoreManager.Instance.Set(new NetworkShare { FileSystem = FileSystemType.DeduplicatedDrive, Letter = "X", Path = Path.Combine(_work, "dedup"), Signature = DesktopAgentTests.FreeUrl() + "/", ExpectedSize = 64 * 1024 * 1024 });
             var persistent = new PesistentDataPackageService();
             persistent.OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTask(Enqueue(new TaskOperation { OperationType = PackageOperationType.DeduplicatedDiskMount, Persistent = true })));
             Assert.Equal(ShareStatus.Ready, StoreManager.Instance.Get<NetworkShare>(share.UniqueID).Status);
@@ -181,13 +218,17 @@ namespace CaldeTia.Tests
 
             var data = new byte[70000];
             new Random(3).NextBytes(data);
-            var source = Path.Combine(_work, "a.bin");
-            File.WriteAllBytes(source, data);
-            FileSystemEngine.Instance.InlineHarvest(source, @"X:\a.bin");
+            StoreManager.Instance.Set(new VMachine { Name = "web02", GUID = "web02" });
+            var run = Path.Combine(_work, "backup", "web02", "run1");
+            Directory.CreateDirectory(run);
+            File.WriteAllBytes(Path.Combine(run, "a.bin"), data);
+            // With no drive letter here, the worker's folders under X: are made in the working folder.
+            Operate(new TaskOperation { OperationType = PackageOperationType.BackupDataPublish, MachineName = "web02", WorkFolder = run, Package = Selriza.Windows.Serialization.Xml.ToString(new Publish { TargetFolder = "X:/published", InlineDeduplication = true }) });
+            Directory.Delete("X:", true);
             var fs = (DeduplicatedFileSystem)FileSystemEngine.Instance.GetFileSystem(@"X:\");
-            CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\a.bin", @"X:\b.bin");
+            CaldeTiaServiceClient.Instance.DeduplicatedClone(@"X:\published\web02\run1\a.bin", @"X:\b.bin");
             persistent.OperatePackage(PackageDistributionLists.GetPersistentPendingPackages().Single(x => x.OperationType == PackageOperationType.DeduplicatedFileClone));
-            Assert.Equal(data.Length, fs.GetEntry("b.bin").Size);
+            Assert.Equal(data, UserSpaceTests.ReadAll(fs, "b.bin"));
 
             new ServiceContract().UnmountDeduplicatedDrive(share);
             persistent.OperatePackage(PackageDistributionLists.GetPersistentPendingPackages().Single(x => x.OperationType == PackageOperationType.DeduplicatedDiskUnMount));
@@ -302,12 +343,13 @@ namespace CaldeTia.Tests
         [Fact]
         public void SchedulerStartsDueBackupSetsPendingTasksAndThePersistentExecutor()
         {
-            // Recording stand-ins for the three programs: each appends its name and arguments.
+            // Recording stand-ins for the three programs: each appends its name and arguments to a file
+            // of its own, as they may run at the same time.
             foreach (var name in new[] { "CaldeTiaBackupExecutor", "DataPackageServiceExecutor", "PersistentPackageExecutor" })
             {
                 var result = CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(
                     new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(_work, name + ".exe") },
-                    "class P { static void Main(string[] a) { System.IO.File.AppendAllText(@\"" + Path.Combine(_work, "calls.txt") + "\", \"" + name + " \" + string.Join(\" \", a) + \"\\n\"); } }");
+                    "class P { static void Main(string[] a) { System.IO.File.AppendAllText(@\"" + Path.Combine(_work, name + ".calls") + "\", \"" + name + " \" + string.Join(\" \", a) + \"\\n\"); } }");
                 Assert.Empty(result.Errors);
             }
 
@@ -328,13 +370,12 @@ namespace CaldeTia.Tests
             var scheduler = new Scheduler(_f.Url, _work, false);
             var thread = new Thread(scheduler.Run);
             thread.Start();
-            var calls = Path.Combine(_work, "calls.txt");
-            for (int i = 0; i < 120 && (!File.Exists(calls) || File.ReadAllLines(calls).Length < 3); i++)
+            for (int i = 0; i < 120 && Directory.GetFiles(_work, "*.calls").Count(x => File.ReadAllText(x).EndsWith("\n")) < 3; i++)
                 Thread.Sleep(250);
             thread.Abort();
             scheduler.Dispose();
 
-            var lines = File.ReadAllLines(calls);
+            var lines = Directory.GetFiles(_work, "*.calls").SelectMany(File.ReadAllLines).ToArray();
             Assert.Contains("CaldeTiaBackupExecutor " + due.UniqueID + " " + _f.Url, lines);
             Assert.Contains("DataPackageServiceExecutor " + task + " 0 " + _f.Url, lines);
             Assert.Contains("PersistentPackageExecutor " + _f.Url, lines);

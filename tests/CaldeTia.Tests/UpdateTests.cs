@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Threading;
 using Selriza.ApplicationUpdate;
 using VendorServices;
 using Xunit;
@@ -15,37 +17,41 @@ namespace CaldeTia.Tests
         public void UpdateCheckFindsServedPatchesAndThePatcherDownloadsThem()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var served = Path.Combine(folder, "patches", "demo", "MSIL");
-            Directory.CreateDirectory(Path.Combine(served, "1.0.0.0"));
+            var served = Path.Combine(folder, "patches", "applicationpatcher", "MSIL");
+            Directory.CreateDirectory(Path.Combine(served, "0.0.0.0"));
             Directory.CreateDirectory(Path.Combine(served, "1.0.2.0"));
             File.WriteAllText(Path.Combine(served, "1.0.2.0", "notes.txt"), "new");
-            var downloads = Path.Combine(folder, "app", "__patches");
+            var app = Path.Combine(folder, "app");
+            Directory.CreateDirectory(app);
+            foreach (var file in new[] { "ApplicationPatcher.exe", "Selriza.ApplicationUpdate.dll", "Newtonsoft.Json.dll", "Selriza.Windows.Errors.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(app, file));
+            var downloads = Path.Combine(app, "__patches");
             var port = ErrorsTests.FreePort();
             var server = new VendorServer(port, Path.Combine(folder, "patches"), folder);
             var proxy = WebRequest.DefaultWebProxy;
+            var env = Environment.GetEnvironmentVariable("http_proxy");
             try
             {
                 server.Start();
                 ErrorsTests.UseProxy(port);
-                var manager = new UpdatesManager
-                {
-                    UpdatableInstance = new UpdatableInstanceData
-                    {
-                        ApplicationName = "Demo", Architecture = "MSIL", Major = "1", Minor = "0", Build = "1", Revision = "0",
-                        StartupPath = Path.Combine(folder, "app"), DownloadFolder = downloads
-                    }
-                };
+                Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+                // The download folder the server's PatchSeekAndDownload worker chooses: beside the assembly.
+                var manager = new UpdatesManager().InitializeUpdatebleInstance(Assembly.LoadFile(Path.Combine(app, "ApplicationPatcher.exe")));
                 Assert.True(manager.DownloadPatchList());
                 Assert.Equal("1.0.2.0", manager.Patches.Single().ToSignature());
 
-                // What ApplicationPatcher.exe runs. Mono's Environment.UserInteractive is always false,
-                // so Download ends in its service branch, starting __temporary__\update.bat (README).
-                Record.Exception(() => new UpdatesManager().Download(downloads, new DummyUpdaterLayout()));
-                Assert.Equal("new", File.ReadAllText(Path.Combine(downloads, "__temporary__", "notes.txt")));
+                // ApplicationPatcher.exe, started with the folder. Mono's Environment.UserInteractive is always
+                // false, so its Download ends in its service branch, starting __temporary__\update.bat (README).
+                Assert.True(manager.ExecutePatcher());
+                var notes = Path.Combine(downloads, "__temporary__", "notes.txt");
+                for (int i = 0; i < 300 && !(File.Exists(notes) && File.ReadAllText(notes) == "new"); i++)
+                    Thread.Sleep(100);
+                Assert.Equal("new", File.ReadAllText(notes));
             }
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+                Environment.SetEnvironmentVariable("http_proxy", env);
                 server.Stop();
                 Directory.Delete(folder, true);
             }

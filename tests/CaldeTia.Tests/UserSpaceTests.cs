@@ -18,7 +18,7 @@ namespace CaldeTia.Tests
     /// <summary>
     /// The deduplicating file system on a store in a temp folder, mounted through FileSystemEngine
     /// as the server mounts it. Remounts reload the settings from XML, as a saved configuration.
-    /// Source paths handed to the HTTP API use backslashes, so that test needs MONO_IOMAP=all.
+    /// The HTTP API takes source paths with backslashes, so that test needs MONO_IOMAP=all.
     /// </summary>
     public class UserSpaceTests : IDisposable
     {
@@ -71,7 +71,7 @@ namespace CaldeTia.Tests
             return data;
         }
 
-        static byte[] ReadAll(DeduplicatedFileSystem fs, string name)
+        internal static byte[] ReadAll(DeduplicatedFileSystem fs, string name)
         {
             var entry = fs.GetEntry(name);
             var data = new byte[entry.Size];
@@ -135,7 +135,6 @@ namespace CaldeTia.Tests
             Directory.CreateDirectory(Path.Combine(_folder, "outside"));
             string source = Path.Combine(_folder, "outside", "source.bin");
             File.WriteAllBytes(source, data);
-            source = source.Replace('/', '\\');
 
             Assert.Contains("OK", client.SetProcessingMode(ProcessingModeTypes.Active));
 

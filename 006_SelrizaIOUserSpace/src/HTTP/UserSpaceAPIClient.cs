@@ -4,8 +4,8 @@ namespace Selriza.IO.UserSpace.HTTP
 {
     /// <summary>
     /// Calls the engine's HTTP API at URL (e.g. http://127.0.0.1:49400/). Paths travel as URL
-    /// segments with '$' in place of '\'. Each call returns when the engine has done the work;
-    /// the answer is the controller's JSON string.
+    /// segments with '$' in place of '\' (and of '/', as this OS writes them). Each call returns
+    /// when the engine has done the work; the answer is the controller's JSON string.
     /// </summary>
     public class UserSpaceAPIClient
     {
@@ -38,7 +38,7 @@ namespace Selriza.IO.UserSpace.HTTP
 
         private static string Escape(string path)
         {
-            return path.Replace(@"\", "$");
+            return path.Replace(@"\", "$").Replace("/", "$");
         }
 
         private string Call(string command)

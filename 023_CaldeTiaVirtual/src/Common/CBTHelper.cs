@@ -37,7 +37,7 @@ namespace CaldeTia.Virtual.Common
                     WorkFolder = cidfolder,
                     Source = new[] { localfile, remotefile, cidfile }.ToList(),
                     Priority = OperationPriority.High,
-                    OperationType = PackageOperationType.SmartCopyUpdate,
+                    OperationType = PackageOperationType.SmartCopyCRC,
                     Name = machinename + " Smartcopy data Update",
                     MachineName = machinename
                 };

@@ -24,6 +24,10 @@ namespace CaldeTia.DataStore.Data
 
         public static string DecryptString(string text, string key1, string key2)
         {
+            // A hash that is not set yet decrypts to an empty text.
+            if (string.IsNullOrEmpty(text))
+                return string.Empty;
+
             using (var aes = CreateAes(key1, key2))
             using (var decryptor = aes.CreateDecryptor())
             {

@@ -431,6 +431,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
                 string rootdir = dirs.First();
 
                 // Creates each missing parent folder, from the root down to the file's own folder.
+                // The disk's paths are joined with '\' whatever this OS's separator is.
                 for (int i = 0; i < dirs.Length - 1; i++)
                 {
                     if (FilesystemData.Disk.GetEntry(rootdir) == null)
@@ -439,7 +440,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
                         SetFile(rootdir, DateTime.Now, DateTime.Now, DateTime.Now, entry.Attributes);
                     }
 
-                    rootdir = Path.Combine(rootdir, dirs[i + 1]);
+                    rootdir = rootdir + @"\" + dirs[i + 1];
                 }
             }
 
@@ -576,7 +577,9 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             try
             {
                 // The source's stored block list is copied under the new Id; true overwrites any
-                // stale file left from an earlier Id.
+                // stale file left from an earlier Id. EnsureReadable first writes out the source's
+                // last references, still held by its open reference stream.
+                FilesystemData.GetReferenceStream((Int32)src.Id).EnsureReadable();
                 File.Copy(Path.Combine(Settings.StorageFolder, "refs", src.Id + ".data"), Path.Combine(Settings.StorageFolder, "refs", dest.Id + ".data"), true);
             }
             catch(Exception ex)

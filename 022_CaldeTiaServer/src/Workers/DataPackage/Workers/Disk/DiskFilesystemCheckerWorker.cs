@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using CaldeTia.DataModel;
 using CaldeTia.Indexing.Readers;
@@ -21,6 +22,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             GlobalFSErrors.Instance.CatchExceptions = true;
 
             bool ok = true;
+            // Each reader's Initialize clears the shared list, so every disk's errors are kept here.
+            var errors = new List<string>();
             foreach (var file in Directory.GetFiles(Operation.Package))
             {
                 IDiskReader reader = DiskReadersFactory.GetReader(file);
@@ -39,16 +42,17 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     GlobalFSErrors.Instance.AddError(file, ex.ToStringComplete(false));
                 }
                 SendMessage(_entries.ToString("#,##0") + " entries checked on " + Path.GetFileName(file) + ".");
+                errors.AddRange(GlobalFSErrors.Instance.Errors);
             }
 
-            foreach (string error in GlobalFSErrors.Instance.Errors)
+            foreach (string error in errors)
             {
                 SendWarning(error);
                 ok = false;
             }
             if (!ok)
             {
-                Operation.FailMessage = GlobalFSErrors.Instance.Errors.Count + " file system errors found.";
+                Operation.FailMessage = errors.Count + " file system errors found.";
                 SetOperationFailed(true, Operation.FailMessage);
             }
             return ok;

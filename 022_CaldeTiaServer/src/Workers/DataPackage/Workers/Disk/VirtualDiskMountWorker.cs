@@ -70,7 +70,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 // The signature ties each record to the image path; cleanup and the duplicate
                 // check both match on it.
                 temporaryMnt.Signature = Operation.Source[0];
-                temporaryMnt.FileSystem = FileSystemType.NTFS;
+                temporaryMnt.FileSystem = FileSystemType.VirtualDisk;
                 CaldeTiaServiceClient.Instance.AddMountPoint(temporaryMnt);
             }
 

@@ -33,11 +33,12 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
 
       //Filter for mail reporting targets
       CompletedTasks = CompletedTasks.Where(x =>
-        x.OperationType == PackageOperationType.CloudSync ||
-        x.OperationType == PackageOperationType.CloudBackup ||
-        x.OperationType == PackageOperationType.CloudBackupFromMirror ||
-        x.OperationType == PackageOperationType.CloudMigration ||
-        (x.OperationType == PackageOperationType.LocalCloudRestore && x.IsDisasterRecovery)
+        x.OperationType == PackageOperationType.Upload ||
+        x.OperationType == PackageOperationType.Store ||
+        x.OperationType == PackageOperationType.StoreStaging ||
+        x.OperationType == PackageOperationType.MergeCloud ||
+        x.OperationType == PackageOperationType.PackageCompleted ||
+        (x.OperationType == PackageOperationType.CloudMachineRestore && x.IsDisasterRecovery)
       ).ToList();
 
       // An empty list ends the job as a success and sends no mail; ResolveHeader also needs at
@@ -79,7 +80,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
 
           lastEnd = taskOperation.OperationType;
 
-          // CloudSync, CloudBackup and CloudBackupFromMirror share the CLOUD key. Each type still
+          // Upload, Store and StoreStaging share the CLOUD key. Each type still
           // opens its own section, but its header summarises every task with that key.
           typekey = this.GetTypeKey(taskOperation.OperationType);
 
@@ -146,15 +147,16 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
     {
       switch (type)
       {
-        case PackageOperationType.CloudSync:
-        case PackageOperationType.CloudBackup:
-        case PackageOperationType.CloudBackupFromMirror:
+        case PackageOperationType.Upload:
+        case PackageOperationType.Store:
+        case PackageOperationType.StoreStaging:
           return "CLOUD";
 
-        case PackageOperationType.LocalCloudRestore:
+        case PackageOperationType.CloudMachineRestore:
           return "RESTORE";
 
-        case PackageOperationType.CloudMigration:
+        case PackageOperationType.MergeCloud:
+        case PackageOperationType.PackageCompleted:
           return "MERGE";
 
         default:

@@ -78,9 +78,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
             // restored files.
             SafeDelete(System.IO.Path.Combine(work, "[Content_Types].xml"));
 
-            // The machine goes back to Offline once the files are in place; no restore job is
+            // The machine goes back to Ready once the files are in place; no restore job is
             // queued.
-            Machine.SetState(VMachineStatusType.Offline);
+            Machine.SetState(VMachineStatusType.Ready);
             SaveMachine();
 
             return true;

@@ -98,9 +98,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
 
             // Wait for readyness
             SendMessage(MessageType.Info, LocalizationManager.Instance["DIFFGRAM_WAITING"]);
-            // Polls every 25 seconds with no timeout until the cloud reports the machine offline,
-            // which is taken to mean the frames are ready.
-            while (targetserver.GetCloudVirtualMachineState(cloudinfo).Current != VMachineStatusType.Offline)
+            // Polls every 25 seconds with no timeout until the cloud reports the machine ready,
+            // which its ExportChanges task sets once the frames are written.
+            while (targetserver.GetCloudVirtualMachineState(cloudinfo).Current != VMachineStatusType.Ready)
             {
                 Out.WriteLine("Waiting....");
                 System.Threading.Thread.Sleep(25 * 1000);
