@@ -25,20 +25,10 @@ namespace Selriza.ApplicationUpdate
             var bcheck = int.Parse(parts[2]);
             var rcheck = int.Parse(parts[3]);
 
-            string n1;
-            string n2;
-
-            n1 = jcheck.ToString("00")
-                + mcheck.ToString("00")
-                + bcheck.ToString("00")
-                + rcheck.ToString("00");
-
-            n2 = major.ToString("00")
-                + minor.ToString("00")
-                + build.ToString("00")
-                + revision.ToString("00");
-
-            return (long.Parse(n1) > long.Parse(n2));
+            return jcheck != major ? jcheck > major
+                : mcheck != minor ? mcheck > minor
+                : bcheck != build ? bcheck > build
+                : rcheck > revision;
         }
 
         public static Patch ToPatch(string folder)

@@ -39,6 +39,8 @@ namespace CaldeTia.Tests
                 var manager = new UpdatesManager().InitializeUpdatebleInstance(Assembly.LoadFile(Path.Combine(app, "ApplicationPatcher.exe")));
                 Assert.True(manager.DownloadPatchList());
                 Assert.Equal("1.0.2.0", manager.Patches.Single().ToSignature());
+                // A version part above 99 compares as a number.
+                Assert.True(Patch.IsGreater("1.1.0.0", 1, 0, 100, 0));
 
                 // ApplicationPatcher.exe, started with the folder. Mono's Environment.UserInteractive is always
                 // false, so its Download ends in its service branch, starting __temporary__\update.bat (README).
