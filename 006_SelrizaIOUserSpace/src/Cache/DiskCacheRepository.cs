@@ -96,9 +96,13 @@ namespace Selriza.IO.UserSpace.Cache
         private BinaryWriterEx GetJournal(long fileid)
         {
           
-            _journalCounter++;
-            var filename = Path.Combine(_Settings.JournalingFolder, _journalCounter.ToString("000000") + "_" +
+            string filename;
+            do
+            {
+                _journalCounter++;
+                filename = Path.Combine(_Settings.JournalingFolder, _journalCounter.ToString("000000") + "_" +
                                                                     fileid.ToString() + ".j");
+            } while (File.Exists(filename));
             var stream = new FileStream(filename, FileMode.Create,FileAccess.Write,FileShare.ReadWrite);
           
             var writer = new BinaryWriterEx(stream);
