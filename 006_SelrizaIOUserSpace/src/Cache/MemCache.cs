@@ -12,6 +12,8 @@ namespace Selriza.IO.UserSpace.Cache
 
 		private ManualResetEvent _waitHandle;
 
+		private readonly object _sync = new object();
+
 		public bool Enabled = true;
 
 		public MemCache()
@@ -22,20 +24,29 @@ namespace Selriza.IO.UserSpace.Cache
 		public byte[] Get(long id)
 		{
 			byte[] cache;
-			Data.TryGetValue(id, out cache);
+			lock (_sync)
+			{
+				Data.TryGetValue(id, out cache);
+			}
 
 			return cache;
 		}
 
 		public void Set(long id,byte[] data)
 		{
-			Data[id] = data;
-			Hit(id);
+			lock (_sync)
+			{
+				Data[id] = data;
+				Hit(id);
+			}
 		}
 
 		public void Hit(long id)
 		{
-			Expiration[id] = DateTime.Now;
+			lock (_sync)
+			{
+				Expiration[id] = DateTime.Now;
+			}
 		}
 
 		public void Expire()
@@ -50,14 +61,17 @@ namespace Selriza.IO.UserSpace.Cache
 
 				// Keys are copied first because removing from Data while enumerating its live key
 				// collection would throw.
-				List<long> keys = Data.Keys.ToList();
-
-				foreach (long key in keys)
+				lock (_sync)
 				{
-					if (DateTime.Now.Subtract(Expiration[key]).TotalMinutes > 1)
+					List<long> keys = Data.Keys.ToList();
+
+					foreach (long key in keys)
 					{
-						Data.Remove(key);
-						Expiration.Remove(key);
+						if (DateTime.Now.Subtract(Expiration[key]).TotalMinutes > 1)
+						{
+							Data.Remove(key);
+							Expiration.Remove(key);
+						}
 					}
 				}
 
