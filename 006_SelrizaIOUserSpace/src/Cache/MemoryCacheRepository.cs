@@ -155,7 +155,7 @@ namespace Selriza.IO.UserSpace.Cache
                     if (create)
                     {
                         container = new ConcurrentDictionary<long, byte[]>();
-                        _Repository.TryAdd(fileid, container);
+                        container = _Repository.GetOrAdd(fileid, container);
                     }
                 }
                 return container;
