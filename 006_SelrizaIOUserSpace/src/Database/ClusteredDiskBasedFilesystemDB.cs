@@ -260,6 +260,7 @@ namespace Selriza.IO.UserSpace.Database
             if (stream != null)
             {
                 _Refs.TryRemove(reference.FileId, out stream);
+                if (_lastid == reference.FileId) { _lastid = -1; _lastSt = null; }
                 stream.Dispose();
                 stream = null;
             }
@@ -347,6 +348,7 @@ namespace Selriza.IO.UserSpace.Database
                 {
                     ExpiringFileStream stream = null;
                     _Refs.TryRemove(key, out stream);
+                    if (_lastid == key) { _lastid = -1; _lastSt = null; }
                     stream.Dispose();
                     stream = null;
                 }
