@@ -196,7 +196,7 @@ namespace Selriza.IO.UserSpace.Database
         public override Dictionary<long, ulong> GetFlatReferences(long fileid, long startoffset, long endoffset)
         {
             long startpos = (startoffset >> _blockPower) * 8;
-            long endpos = (endoffset >> _blockPower) * 8;
+            long endpos = (endoffset.GreaterRemainder(_blockSize, _blockPower) >> _blockPower) * 8;
 
             byte[] data = null;
             int dIndex = 0;
@@ -248,7 +248,7 @@ namespace Selriza.IO.UserSpace.Database
             if (data == null) return references; //if the file is cut -off return an empty array
 
             int refIndex = 0;
-            while (startoffset < endoffset)
+            while (startoffset < endoffset && refIndex < references.Length)
             {
                 references[refIndex++] = (ulong)BitConverter.ToUInt64(data, dIndex);
                 dIndex += 8;
@@ -330,6 +330,7 @@ namespace Selriza.IO.UserSpace.Database
         public override void DeleteReference(FileReference reference)
         {
             if (reference == null) return;
+            if (_lastid == reference.FileId) { _lastid = -1; _lastSt = null; }
             ExpiringFileStream stream = null;
             _Refs.TryGetValue(reference.FileId, out stream);
             if (stream != null)
@@ -520,6 +521,7 @@ namespace Selriza.IO.UserSpace.Database
                 {
                     ExpiringFileStream stream = null;
                     _Refs.TryRemove(key, out stream);
+                    if (_lastid == key) { _lastid = -1; _lastSt = null; }
                     stream.Dispose();
                     stream = null;
                 }
