@@ -184,9 +184,9 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
                 sex += " pos=" + position + " len=" + len + ". " + ex.ToStringComplete(true);
 
                 MessageManager.Instance.SendError(this, "[WRITE]" + sex);
+                throw;
             }
-            // Errors are logged and not rethrown, so the caller is always told that len bytes were
-            // written.
+            // Errors are logged and rethrown, so len is only returned when the write completed.
             return len;
         }
         public override int Read(FileSystemEntry entry, Byte[] data, long position, int len)
@@ -256,8 +256,9 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
                 sex += " pos=" + position + " len=" + len + ". " + ex.ToStringComplete(true);
 
                 MessageManager.Instance.SendError(this, "[READ] " + sex);
+                throw;
             }
-            // Like Write, this always returns len and only logs failures.
+            // Like Write, failures are logged and rethrown; len is only returned on success.
             return len;
         }
 
@@ -367,13 +368,14 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             if (!File.Exists(fl))
                 return len;
 
+            int read;
             using (var lw = new BinaryReader(new FileStream(fl, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 lw.BaseStream.Seek(position, SeekOrigin.Begin);
-                lw.Read(data, 0, len);
+                read = lw.Read(data, 0, len);
             }
 
-            return len;
+            return read;
         }
 
         public override void DeleteEntry(string filename)
