@@ -117,8 +117,21 @@ namespace CaldeTia.Tests
                 Assert.Equal(ra.NodePos, rb.NodePos);
             }
 
+            // a harvested block of a.bin is rewritten with other bytes and harvested again
+            var changed = data.ToArray();
+            var other = data.Skip(16384).Take(16384).Select(x => (byte)~x).ToArray();
+            Buffer.BlockCopy(other, 0, changed, 16384, 16384);
+            var rewritten = fs.GetEntry("a.bin");
+            fs.Write(rewritten, other, 16384, 16384);
+            fs.Close(rewritten);
+            fs = Mount(idle: true);
+            for (int i = 0; i < 120 && Directory.GetFiles(Journals, "*.journal").Length > 0; i++)
+                Thread.Sleep(500);
+            Assert.Empty(Directory.GetFiles(Journals, "*.journal"));
+            Assert.Equal(changed, ReadAll(fs, "a.bin"));
+
             fs = Mount();
-            Assert.Equal(data, ReadAll(fs, "a.bin"));
+            Assert.Equal(changed, ReadAll(fs, "a.bin"));
             Assert.Equal(data, ReadAll(fs, @"dir\b.bin"));
         }
 

@@ -121,6 +121,9 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 			MessageManager.Instance.Send(MessageType.Information, "InlineHarvest", "Starting inline harvesting of " + source + ".");
 			GlobalFSState.Instance.SetState(GlobalFSStateType.InlineHarvesting);
 
+			try
+			{
+
 			UniqueDataChunk[] laterWrites = new UniqueDataChunk[_Settings.MultiCoreSplit];
 			JournalBlockData[] datas = new JournalBlockData[_Settings.MultiCoreSplit];
 
@@ -174,7 +177,11 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 				}
 			}
 
-			GlobalFSState.Instance.SetState(GlobalFSStateType.AvailableForServicing);
+			}
+			finally
+			{
+				GlobalFSState.Instance.SetState(GlobalFSStateType.AvailableForServicing);
+			}
 			MessageManager.Instance.Send(MessageType.Information, "InlineHarvest", "Starting inline harvesting of " + source + ".");
 		}
 
@@ -269,14 +276,14 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 				{
 					if (filesToProcess.Count == 0)
 					{
-						_currentEntry = _closedEntries.Dequeue();
+						lock (_syncObj) _currentEntry = _closedEntries.Dequeue();
 
 						filesToProcess = Directory.GetFiles(_Settings.JournalingFolder, _currentEntry.Id.ToString() + "_*.journal").ToList();
 
 						// Skip closed entries that have no journal files left.
 						while ((filesToProcess.Count == 0) && (_closedEntries.Count > 0))
 						{
-							_currentEntry = _closedEntries.Dequeue();
+							lock (_syncObj) _currentEntry = _closedEntries.Dequeue();
 							filesToProcess = Directory.GetFiles(_Settings.JournalingFolder, _currentEntry.Id.ToString() + "_*.journal").ToList();
 						}
 					}
@@ -759,25 +766,36 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 
 			// Slots with no compressed data are dropped, and the rest are processed in CRC order.
 			silo = silo.Where(a => a.compressed != null).OrderBy(a => a.CRC).ToArray();
+			HashSet<UInt64> newChunks = new HashSet<UInt64>();
 
 			for (Int32 k = 0; k < max; k++)
 			{
+				silo[k].Reference = _Db.GetFileReference(filerefstream, silo[k].fileid, silo[k].fileoffset);
+
+				// Identical blocks sit next to each other after sorting, so they share one chunk.
+				if ((k > 0) && (silo[k - 1].CRC == silo[k].CRC))
+				{
+					silo[k].Chunk = silo[k - 1].Chunk;
+				}
 
 				// A chunk with StoreLen 0 is a placeholder with no stored data, so the block is
 				// written to a node as new.
 				if ((silo[k].Chunk != null) && (silo[k].Chunk.StoreLen != 0))
 				{
-					silo[k].Chunk.IncreaseHitCount();
+					// A reference that already points at this content adds no hit.
+					if ((silo[k].Reference == null) || (silo[k].Reference.CRC != silo[k].CRC))
+					{
+						silo[k].Chunk.IncreaseHitCount();
+					}
 				}
 				else
 				{
 					silo[k].Chunk = AddToDataNode(silo[k].CRC, silo[k].compressed, datanodes[_currentNodeIndex]);
+					newChunks.Add(silo[k].CRC);
 				}
 				//---------------------------------------------------
 				// Reference the uniquechunk to the file
 				//---------------------------------------------------
-				silo[k].Reference = _Db.GetFileReference(filerefstream, silo[k].fileid, silo[k].fileoffset);
-
 				if (silo[k].Reference != null)
 				{
 					// The offset used to point at other content. The old chunk loses one hit,
@@ -806,6 +824,9 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 
 				// The reference always ends up pointing at the chunk for the current content.
 				silo[k].Reference.CRC = silo[k].Chunk.CRC;
+				silo[k].Reference.NodeId = silo[k].Chunk.NodeId;
+				silo[k].Reference.NodePos = silo[k].Chunk.NodePos;
+				silo[k].Reference.StoreLen = silo[k].Chunk.StoreLen;
 
 				_Db.SaveFileReference(filerefstream, silo[k].Reference);
 			}
@@ -817,7 +838,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 				// A hit count of 1 means a new or first-referenced chunk, which is saved in this
 				// batch. Other chunks are handed to the lazy processor, which SignalShutDown
 				// drains before stopping.
-				if ((silo[k].Chunk != null) && (silo[k].Chunk.HitCount == 1))
+				if ((silo[k].Chunk != null) && ((silo[k].Chunk.HitCount == 1) || newChunks.Contains(silo[k].CRC)))
 				{
 					_Db.SaveUniquechunk(silo[k].Chunk);
 				}
@@ -921,7 +942,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 		public void AnnounceClose(FileSystemEntry entry)
 		{
 			MessageManager.Instance.Send(this, entry.FullName + " closed and queued for deduplication.");
-			_closedEntries.Enqueue(entry);
+			lock (_syncObj) _closedEntries.Enqueue(entry);
 		}
 	}
 }
