@@ -156,13 +156,14 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 					
 					// Fetch the chunk
 					crc = tmp[i];
-					// A CRC with no stored chunk gives null, and the IncreaseHitCount call below
-					// then throws.
+					// A CRC with no stored chunk gives null, and its increments are skipped below.
 					chunk = _Db.GetUniquechunk(crc);	
 				}
 				
 				// Increase the hit count on active chunk
-				chunk.IncreaseHitCount();
+				if (chunk != null) {
+					chunk.IncreaseHitCount();
+				}
 				
 				// Pulse every ten minutes
 				if (DateTime.Now.Subtract(last).TotalMinutes > 10)
@@ -252,13 +253,14 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 				return;
 			}
 
-			// When the hit count is still positive, the batch started here is returned without
-			// ExecuteChunkBatch.
+			// When the hit count is still positive, the batch started here is executed before
+			// returning.
 			_Db.StartChunkBatch();				
 			if (chunk.HitCount > 0)
 			{
 				chunk.HitCount--;
 				_Db.SaveUniquechunk(chunk);					
+				_Db.ExecuteChunkBatch();
 				return;
 			}
 			_Db.ExecuteChunkBatch();				
@@ -361,6 +363,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 			_Db.StartChunkBatch();
 			foreach (var chunk in crcRefs)
 			{
+				if (chunk == null) continue;
 				if (cnt == 0)
 				{
 					_Db.StartChunkBatch();
