@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Selriza.IO.UserSpace.Interfaces;
@@ -42,7 +43,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
 
             MessageManager.Instance.Send(this, "Flushing processor list to disk.");
 
-            using (FileStream fs = new FileStream(Path.Combine(_Folder, _flushCounter.ToString("000000") + ".data"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+            using (FileStream fs = new FileStream(Path.Combine(_Folder, _flushCounter.ToString("000000") + ".data"), FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 for (int i = 0; i < _Index; i++)
                 {
@@ -59,13 +60,25 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication.Services
             ProcessLazy();
         }
 
+        private IEnumerable<ulong> ReadFlushedParts()
+        {
+            for (int f = 0; f < _flushCounter; f++)
+            {
+                byte[] data = File.ReadAllBytes(Path.Combine(_Folder, f.ToString("000000") + ".data"));
+                for (int i = 0; i + 8 <= data.Length; i += 8)
+                {
+                    yield return BitConverter.ToUInt64(data, i);
+                }
+            }
+        }
+
         public void Process()
         {
             ulong prev = 0;
             UniqueDataChunk currentChunk = null;
             DateTime nextCheck = DateTime.Now;
 
-            var parts = _partsProcessor.OrderBy(a => a).ToArray();
+            var parts = _partsProcessor.Take(_Index).Concat(ReadFlushedParts()).OrderBy(a => a).ToArray();
 
             for (int i = 0; i < parts.Length; i++)
             {
