@@ -92,9 +92,6 @@ namespace Selriza.IO.UserSpace.Implement
 			// Make sure there is a writable stream here
 			EnsureWriteable();
 			
-			// We have unflushed data
-			IsDirty = true;
-						
 			// Last access time
 			LastAccess = DateTime.Now;
 			
@@ -105,6 +102,9 @@ namespace Selriza.IO.UserSpace.Implement
 				// could move the position between the two calls.
 				WriteStream.Position = offset;
 				WriteStream.Write(data, 0, data.Length);	
+				
+				// We have unflushed data
+				IsDirty = true;
 			}
 						
 		}
@@ -264,9 +264,9 @@ namespace Selriza.IO.UserSpace.Implement
 				// Should the file become inaccesible, periodialy running process repare the stream.
 				if (ReadStream == null || !ReadStream.CanRead)
 				{					
-					// 64 KB buffer with SequentialScan favours forward streaming reads of block
-					// data.
-					ReadStream = new FileStream(FileName, FileMode.Open, FileAccess.Read,FileShare.ReadWrite, 65536, FileOptions.SequentialScan);					
+					// No read buffer, so data written through WriteStream is always seen; SequentialScan
+					// favours forward streaming reads of block data.
+					ReadStream = new FileStream(FileName, FileMode.Open, FileAccess.Read,FileShare.ReadWrite, 1, FileOptions.SequentialScan);					
 				}                		
 				
 				// Make sure our stream excess is synchronized
