@@ -29,16 +29,19 @@ namespace Selriza.IO.UserSpace.Implement
         private Int64 _cachedPosition = Int64.MinValue;
         public override void WriteByte(byte value)
         {
+            IsDirty = true;
             base.WriteByte(value);
-            // WriteByte does not set IsDirty, so a flush after only single byte writes is skipped.
-            _cachedPosition++;
+            // WriteByte sets IsDirty, so a flush after only single byte writes is not skipped.
+            if(_cachedPosition != Int64.MinValue)
+                _cachedPosition++;
         }
 
         public override void Write(byte[] array, int offset, int count)
         {
             IsDirty = true;
             base.Write(array, offset, count);
-            _cachedPosition += count;
+            if(_cachedPosition != Int64.MinValue)
+                _cachedPosition += count;
         }
 
         public override long Position 
@@ -59,15 +62,33 @@ namespace Selriza.IO.UserSpace.Implement
 
         }
 
+        public override int Read(byte[] array, int offset, int count)
+        {
+            // Reads and seeks move the base position; the cache is loaded again on next use.
+            _cachedPosition = Int64.MinValue;
+            return base.Read(array, offset, count);
+        }
+
+        public override int ReadByte()
+        {
+            _cachedPosition = Int64.MinValue;
+            return base.ReadByte();
+        }
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            _cachedPosition = Int64.MinValue;
+            return base.Seek(offset, origin);
+        }
+
         public override void Flush()
         {
+            // Resync with the base stream, whose position also moves on reads and seeks.
+            _cachedPosition = base.Position;
             if(IsDirty == false)
                 return;
 
             base.Flush();
-            // Position returns the cached value here, so this does not resync with the base
-            // stream.
-            _cachedPosition = Position;
 
             IsDirty = false;
         }
