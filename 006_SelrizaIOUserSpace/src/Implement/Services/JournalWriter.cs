@@ -41,6 +41,7 @@ namespace Selriza.IO.UserSpace.Implement.Services
 
             // Create and prepare all folders
             _journalFolder = Path.Combine(settings.StorageFolder, "journal");
+            _dumpFolder = Path.Combine(settings.StorageFolder, "dump");
             Selriza.Windows.IO.Folders.EnsureFolder(_journalFolder);
             Selriza.Windows.IO.Folders.EnsureFolder(_dumpFolder);
 
