@@ -91,9 +91,8 @@ namespace Selriza.IO.UserSpace.Implement
             if (streams == null)
             {
                 streams = new ConcurrentDictionary<long, VirtualizedStream>();
-                // If another thread adds first, TryAdd fails and this call returns a stream from a
-                // dictionary that is not kept.
-                Streams.TryAdd(entry.Id, streams);
+                // If another thread adds first, its dictionary is used instead of this one.
+                streams = Streams.GetOrAdd(entry.Id, streams);
             }
 
             var s = default(VirtualizedStream);
@@ -101,8 +100,14 @@ namespace Selriza.IO.UserSpace.Implement
             
             if (s == null)
             {
-                s = new VirtualizedStream(settings, entry.Id, filesplit);
-                streams.TryAdd(filesplit, s);
+                lock (streams)
+                {
+                    if (!streams.TryGetValue(filesplit, out s) || s == null)
+                    {
+                        s = new VirtualizedStream(settings, entry.Id, filesplit);
+                        streams[filesplit] = s;
+                    }
+                }
             }
 
             return s;
