@@ -82,12 +82,14 @@ namespace Selriza.IO.UserSpace.Model
 
         internal void IncreaseHitCount()
         {
-            // HitCount is a byte, so this test is never true and the increment wraps 255 to 0.
+            // HitCount is a byte, so this test is never true; the count stays at 255 instead of wrapping.
             if (HitCount < 0)
             {
                 HitCount = 1;
                 return;
             }
+            if (HitCount == byte.MaxValue)
+                return;
             HitCount += 1;
         }
         internal void DecreaseHitCount()
