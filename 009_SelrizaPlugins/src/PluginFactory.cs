@@ -128,6 +128,13 @@ namespace Selriza.Plugins
                 return true;
             foreach (IPlugin plugin in plugins)
             {
+                if (plugin == null)
+                {
+                    center.SendError("Plugin execution failed. Error was: plugin could not be loaded.");
+                    if (failifonefails)
+                        return false;
+                    continue;
+                }
                 center.SendMessage("Executing plugin:" + plugin.Settings.FullName);
                 // When failifonefails is false, the remaining plugins still run and the method
                 // still returns true.
