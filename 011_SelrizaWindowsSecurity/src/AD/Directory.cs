@@ -56,8 +56,12 @@ namespace Selriza.Windows.Security.AD
             if (string.IsNullOrEmpty(username))
                 return new PrincipalContext((isdomain ? ContextType.Domain : ContextType.Machine), domain);
 
-            var result = new PrincipalContext(ContextType.Domain);
-            result.ValidateCredentials(username, password, ContextOptions.Negotiate);
+            var result = new PrincipalContext((isdomain ? ContextType.Domain : ContextType.Machine), domain, username, password);
+            if (!result.ValidateCredentials(username, password, ContextOptions.Negotiate))
+            {
+                result.Dispose();
+                throw new UnauthorizedAccessException("Invalid credentials for " + username);
+            }
 
             return result;
         }
@@ -108,7 +112,9 @@ namespace Selriza.Windows.Security.AD
 
             var disabledflag = new[] { "514", "546", "66050", "66082", "262658", "262690", "328194", "328226" };
 
-            return disabledflag.Contains(GetValue(de, "UserAccountControl", "UserFlags"));
+            var flagvalue = GetValue(de, "UserAccountControl", "UserFlags");
+            long flags;
+            return disabledflag.Contains(flagvalue) || (long.TryParse(flagvalue, out flags) && (flags & 0x2) != 0);
         }
 
         public static List<GroupPrincipal> GetGroups(string username, PrincipalContext context)
