@@ -23,8 +23,9 @@ namespace Selriza.WPF.Helpers
             Size visualSize = new Size(printCap.PageImageableArea.ExtentWidth, printCap.PageImageableArea.ExtentHeight);
 
             FixedDocument fixedDoc = new FixedDocument();
-            // Measuring with infinite space gives the element's full height, so every slice can be
-            // cut from one layout.
+            // Measuring at the printed width with infinite height gives the element's full height,
+            // so every slice can be cut from one layout.
+            source.Width = pageSize.Width - printCap.PageImageableArea.OriginWidth * 2;
             source.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
             source.Arrange(new Rect(new Point(0, 0), source.DesiredSize));
             Size totalSize = source.DesiredSize;
