@@ -26,6 +26,8 @@ namespace Selriza.WPF.Helpers
                 if (BindingOperations.IsDataBound(parent, localValue.Property))
                 {
                     var binding = BindingOperations.GetBinding(parent, localValue.Property);
+                    if (binding == null)
+                        continue;
 
                     foreach (var rule in binding.ValidationRules)
                     {
