@@ -136,6 +136,7 @@ namespace Selriza.WPF
             // VirtualMode or CheckMode take effect only here.
             this.Root.Virtualize(this.VirtualMode);
             this.Root.SetCheckMode(this.CheckMode);
+            this._baseTree.ItemsSource = this.Root.Items;
         }
 
         private void OnBaseTreeRequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
