@@ -257,7 +257,7 @@ namespace Selriza.WPF
                 // This is a prefix test against the saved paths. An exact match checks the node. A
                 // path that only starts with this node's path, such as "A\B" for node "A", makes
                 // it indeterminate.
-                if (checkeditems.Where(e => e.IndexOf(node.FullPath) == 0).Any())
+                if (checkeditems.Where(e => e == node.FullPath || e.IndexOf(node.FullPath + "\\") == 0).Any())
                 {
                     if (checkeditems.Contains(node.FullPath))
                         node.Checked = true;
@@ -338,22 +338,26 @@ namespace Selriza.WPF
         }
         /// <summary>
         /// Recomputes this node from its direct children, then repeats up to the root. Only
-        /// children that are exactly true count, so null counts as unchecked. With 3 children, 2
+        /// children that are exactly true count, and any null child makes the node null. With 3 children, 2
         /// true and 1 null gives null. With no children the count is 0, so the node becomes false.
         /// </summary>
         private void UpdateParentCheckHierarchy()
         {
             int numchecked = Items.Count;
+            bool anyindeterminate = false;
 
             foreach (MetroTreeViewNode node in Items)
             {
                 if (node.Checked != null && node.Checked.Value == true)
                     continue;
 
+                if (node.Checked == null)
+                    anyindeterminate = true;
+
                 --numchecked;
             }
 
-            if (numchecked == 0)
+            if (numchecked == 0 && !anyindeterminate)
                 _Checked = false;
             else if (numchecked < Items.Count)
                 _Checked = null;
