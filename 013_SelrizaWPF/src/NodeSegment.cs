@@ -117,7 +117,8 @@ namespace Selriza.WPF
         {         
             // Calculating the end-angle from given start-angle and sweep-angle
             double startAngle = StartAngle;
-            double endAngle = StartAngle + SweepAngle;
+            // A full 360 degree sweep is drawn just short of a whole turn so the arc end points stay apart
+            double endAngle = StartAngle + Math.Min(SweepAngle, 359.999);
 
             // Find the connector point by mid angle and inner radius
             MidPointAngle = startAngle + (SweepAngle/2);
