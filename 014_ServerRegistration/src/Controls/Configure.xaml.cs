@@ -18,9 +18,11 @@ namespace ServerRegistration.Controls
 
         /// <summary>
         /// This is null until Initialize opens the service config, and CheckIsValid writes through
-        /// it, so Initialize must run first.
+        /// it when it is set, so Initialize must run first.
         /// </summary>
         private Configuration _serviceConfig = null;
+
+        private string _dataFolder = null;
 
         public event EventHandler ContentRequiresNext;
         public event EventHandler ContentRequiresQuit;
@@ -85,9 +87,11 @@ namespace ServerRegistration.Controls
 
             //data folder
             string folder = Path.GetDirectoryName(this.GetStartPath());
-            // The data folder is a sibling of the start folder: for C:\App\Svc it is C:\App\Data,
-            // the same as in Initialize.
+            // The data folder is the one chosen in Initialize; by default it is a sibling of the
+            // start folder: for C:\App\Svc it is C:\App\Data.
             folder = Path.Combine(folder, "Data");
+            if (!string.IsNullOrEmpty(this._dataFolder))
+                folder = this._dataFolder;
 
             //init repository
             CaldeTia.DataStore.StoreManager.Instance.Shutdown();
@@ -97,11 +101,14 @@ namespace ServerRegistration.Controls
             CaldeTia.DataStore.StoreManager.Instance.Migrate("Vertigo.DataServices.Model", "CaldeTia.DataModel");
 
             //write settings
-            this._serviceConfig.AppSettings.Settings.Clear();
-            this._serviceConfig.AppSettings.Settings.Add("BindingAddress", "http://" + this._serverName.Text + ":" + this._serverPort.Text);
-            this._serviceConfig.AppSettings.Settings.Add("DataStorageFolder", folder);
-            // Full writes every property, not only the modified ones.
-            this._serviceConfig.Save(ConfigurationSaveMode.Full);
+            if (this._serviceConfig != null)
+            {
+                this._serviceConfig.AppSettings.Settings.Clear();
+                this._serviceConfig.AppSettings.Settings.Add("BindingAddress", "http://" + this._serverName.Text + ":" + this._serverPort.Text);
+                this._serviceConfig.AppSettings.Settings.Add("DataStorageFolder", folder);
+                // Full writes every property, not only the modified ones.
+                this._serviceConfig.Save(ConfigurationSaveMode.Full);
+            }
 
             //arrived
             DataBag.Current.Set<string>("BindingAddress", "http://" + this._serverName.Text + ":" + this._serverPort.Text);
@@ -147,8 +154,8 @@ namespace ServerRegistration.Controls
                     if (setting.Key == "BindingAddress")
                         url = setting.Value;
 
-                    if (setting.Key == "DataStorageFolder")
-                        folder = setting.Value;
+                    if (setting.Key == "DataStorageFolder" && !string.IsNullOrEmpty(setting.Value))
+                        folder = Path.Combine(startpath, setting.Value);
                 }
             }
             catch (Exception)
@@ -162,6 +169,7 @@ namespace ServerRegistration.Controls
                 folder = Path.GetDirectoryName(startpath);
                 folder = Path.Combine(folder, "Data");
             }
+            this._dataFolder = folder;
 
             //get url
             if (!string.IsNullOrEmpty(url))
