@@ -182,6 +182,7 @@ namespace ServerRegistration.Controls
         /// </summary>
         private void OnDoWork(object sender, DoWorkEventArgs e)
         {
+            _currentStep = e.Argument.ToString();
             var path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             
             switch (e.Argument.ToString())
@@ -302,9 +303,9 @@ namespace ServerRegistration.Controls
                             {
                             }
                             try{
-                                // Waits up to 60 seconds. A timeout or a start failure is only
-                                // written to _lastError and does not set _lastFailed, so this step
-                                // is still shown as completed.
+                                // Waits up to 60 seconds. A timeout or a start failure is
+                                // written to _lastError and sets _lastFailed, so this step is
+                                // shown as failed.
                                 scTemp.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 60));
                                 scTemp.Start();
                             }
@@ -312,6 +313,7 @@ namespace ServerRegistration.Controls
                             {
                                 _lastError = Selriza.Portable.Extensions.Exceptions.ToStringComplete(exp, true);
                                 _lastError = exp.Message;
+                                _lastFailed = true;
                             }
                         }
                     }
@@ -327,7 +329,12 @@ namespace ServerRegistration.Controls
         /// </summary>
         private void OnWorkerWorkCompeted(object sender, RunWorkerCompletedEventArgs e)
         {
-            switch (e.Result.ToString())
+            if (e.Error != null)
+            {
+                _lastError = Selriza.Portable.Extensions.Exceptions.ToStringComplete(e.Error, true);
+                _lastFailed = true;
+            }
+            switch (e.Error != null ? _currentStep : e.Result.ToString())
             {
                 case "1":
                     if (this.SetNext("_checkOnlineLabel", "_configureServiceLabel"))
@@ -354,6 +361,7 @@ namespace ServerRegistration.Controls
         }
         private BackgroundWorker _baseWorker;
         private bool _lastFailed;
+        private string _currentStep;
         /// <summary>
         /// Marks the step that just ended. On failure it writes the log, turns the row red, stops
         /// the progress animation, shows the error border and raises ContentHasFailed. It returns
