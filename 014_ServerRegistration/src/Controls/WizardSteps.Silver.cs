@@ -263,7 +263,9 @@ namespace ServerRegistration.Controls
 
             // Indexes the source list by the combo's selected index, so it assumes a selection
             // exists; Display and Initialize set one whenever domains are present, and with no
-            // domains this indexing fails.
+            // selection the step stays invalid.
+            if (this._Domains.SelectedIndex < 0)
+                return false;
             var domain = this._Domains.ItemsSource.OfType<UserDomain>().ToList()[this._Domains.SelectedIndex];
             
             using (var s = new DorraTec.Controls.WaitCursor())
@@ -356,6 +358,9 @@ namespace ServerRegistration.Controls
 
         public void Display()
         {
+            // Domains stored by the Security step after Initialize are read here.
+            if (this._Domains.Items.Count == 0)
+                this._Domains.ItemsSource = StoreManager.Instance.GetAll<UserDomain>();
             // Defaults to the first domain only when nothing is selected yet, keeping a selection
             // restored in Initialize.
             if (this._Domains.SelectedIndex<0 && this._Domains.Items.Count>0)
