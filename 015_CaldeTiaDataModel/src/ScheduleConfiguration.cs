@@ -156,10 +156,17 @@ namespace CaldeTia.DataModel
             // Counts from now, not from LastRun, and keeps adding Every until it reaches a day
             // whose run mode is not None.
             DateTime next = DateTime.Now;
+            DateTime weekAhead = next.AddDays(7);
+            int steps = 0;
             next = next.Add(Every);
 
             while (Days.GetDateRunmode(next) == DayRunMode.None)
+            {
+                // A step that does not move forward, or no enabled day reached after a full week
+                // and several steps: NextRun stays unknown.
+                if (Every <= TimeSpan.Zero || (next > weekAhead && ++steps > 7)) return;
                 next = next.Add(Every);
+            }
 
             NextRun = next;
         }

@@ -33,6 +33,11 @@ namespace CaldeTia.Tests
             schedule.UpdateNextRunDate();
             Assert.InRange(schedule.NextRun, DateTime.Now.AddMinutes(14), DateTime.Now.AddMinutes(15));
 
+            // A timer with no weekday selected has no next run.
+            schedule.Days = new DaysSelection();
+            schedule.UpdateNextRunDate();
+            Assert.Equal(DateTime.MinValue, schedule.NextRun);
+
             schedule.StartMode = BackupSetStartMode.OnDemand;
             schedule.UpdateNextRunDate();
             Assert.Equal(DateTime.MinValue, schedule.NextRun);
