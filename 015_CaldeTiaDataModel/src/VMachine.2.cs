@@ -241,7 +241,8 @@ namespace CaldeTia.DataModel
         /// </summary>
         public String GetOperationChangeId(String diskguid, BackupOperation operation)
         {
-            // ChangeIDs is used without a null check here.
+            // An operation without change markers gives an empty result.
+            if (operation.ChangeIDs == null) return String.Empty;
             foreach (String id in operation.ChangeIDs)
             {
                 if (id.IndexOf(diskguid + "|") == 0)
