@@ -530,7 +530,7 @@ namespace CaldeTia.DataServices
 
             var cfg = StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>();
 
-            if (string.IsNullOrEmpty(cfg.CloudToken))
+            if (string.IsNullOrEmpty(cfg.CloudToken) || token != cfg.CloudToken)
                 return null;
 
             return new NetworkShare { FileSystem = FileSystemType.CaldeTiaCloud, Path = license.InstanceName + " Cloud Facility", Signature = "OK"};

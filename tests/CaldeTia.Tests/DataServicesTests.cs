@@ -190,6 +190,7 @@ namespace CaldeTia.Tests
                 Assert.Equal(token, client.GetCloudToken());
                 Assert.Equal(500L * 1024 * 1024 * 1024, client.GetCloudQuota().AssignedQuota);
 
+                Assert.Null(client.GetServerAsCloudShare("{0}"));
                 var share = client.GetServerAsCloudShare(token);
                 Assert.Equal("alpha Cloud Facility", share.Path);
                 share.Signature = _f.Url;
