@@ -207,9 +207,9 @@ namespace CaldeTia.DataServices.Client
                 total+=fc.Content.Length;
                 fc.Content =  LZ4Codec.Unwrap(fc.Content);
                 totalUncompressed+=fc.Content.Length;
-                // The file is reopened for each chunk and written at its offset. OpenOrCreate does
-                // not truncate, so bytes past the last chunk of an older, longer file stay.
-                using (FileStream fs = new FileStream(local, FileMode.OpenOrCreate, FileAccess.Write))
+                // The file is reopened for each chunk and written at its offset. The first chunk
+                // truncates any older file, and later chunks open it without truncating.
+                using (FileStream fs = new FileStream(local, start == 0 ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     fs.Seek(start, SeekOrigin.Begin);
                     fs.Write(fc.Content, 0, fc.Content.Length);
