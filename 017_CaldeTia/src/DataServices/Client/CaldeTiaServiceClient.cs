@@ -79,7 +79,7 @@ namespace CaldeTia.DataServices.Client
             var endpoint = new EndpointAddress(new Uri(endpointurl));
             var binding = new WebHttpBinding()
             {
-                Security = new WebHttpSecurity() { Mode = WebHttpSecurityMode.None },
+                Security = new WebHttpSecurity() { Mode = endpoint.Uri.Scheme == Uri.UriSchemeHttps ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None },
                 ReceiveTimeout = new TimeSpan(24, 0, 0),
                 SendTimeout = new TimeSpan(24, 0, 0),
                 MaxBufferSize = Int32.MaxValue,
