@@ -130,6 +130,8 @@ namespace CaldeTia.Indexing
             {
                 // A query that does not parse, or a failed search, gives an empty list instead of
                 // an exception.
+                searcher.IndexReader.Dispose();
+                _indexFolder.Dispose();
                 return data;
             }
        
@@ -150,6 +152,9 @@ namespace CaldeTia.Indexing
                     data.Add(entry);
                 }
             }
+
+            searcher.IndexReader.Dispose();
+            _indexFolder.Dispose();
 
             // Hits already come ranked, but sorting by score again keeps the list in descending
             // score order.
