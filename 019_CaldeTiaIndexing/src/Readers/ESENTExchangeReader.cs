@@ -49,7 +49,7 @@ namespace CaldeTia.Indexing.Readers
             _dbSession = new Session(_dbInstance);
 
             //JetAttachDatabase
-            Api.JetAttachDatabase(_dbSession, edbfile, AttachDatabaseGrbit.None);
+            Api.JetAttachDatabase(_dbSession, edbfile, AttachDatabaseGrbit.ReadOnly);
 
             //GetDBID
             Api.JetOpenDatabase(_dbSession, edbfile, null, out _dbID, OpenDatabaseGrbit.ReadOnly);
@@ -158,11 +158,11 @@ namespace CaldeTia.Indexing.Readers
                 {
                     case JET_coltyp.Currency:
 
-                        var flt = Api.RetrieveColumnAsFloat(_dbSession, _tableID, colid);
+                        var flt = Api.RetrieveColumnAsInt64(_dbSession, _tableID, colid);
                         if (flt.HasValue)
                         {
-                            // Currency is read as a float and formatted with no decimal places.
-                            value = flt.Value.ToString("F0");
+                            // Currency is read as a 64-bit integer and formatted with no decimal places.
+                            value = flt.Value.ToString();
                         }
                         break;
 
@@ -174,7 +174,7 @@ namespace CaldeTia.Indexing.Readers
 
               
                     case JET_coltyp.Bit:
-                        value = (bytes[0] == 1)  ? "1" : "0";
+                        value = (bytes[0] != 0)  ? "1" : "0";
                         break;
                     case JET_coltyp.Long:
                         value = (BitConverter.ToInt32(bytes, 0)).ToString();

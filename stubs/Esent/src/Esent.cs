@@ -181,6 +181,11 @@ namespace Microsoft.Isam.Esent.Interop
             return null;
         }
 
+        public static long? RetrieveColumnAsInt64(Session session, JET_TABLEID tableid, JET_COLUMNID columnid)
+        {
+            return null;
+        }
+
         public static DateTime? RetrieveColumnAsDateTime(Session session, JET_TABLEID tableid, JET_COLUMNID columnid)
         {
             return null;
