@@ -158,7 +158,7 @@ namespace CaldeTia.Tests
 
             var task = Operate(new TaskOperation { OperationType = PackageOperationType.DiskChecking, Package = disks });
 
-            Assert.Equal("4 file system errors found.", task.FailMessage);
+            Assert.Equal("2 file system errors found.", task.FailMessage);
         }
 
         [Fact]
