@@ -36,7 +36,8 @@ namespace CaldeTia.Indexing.Readers
         public override IDiskReader Dive(int assignediskindex)
         {
 
-            if (CurrentDisk.Partitions == null ||
+            if (CurrentDisk == null ||
+                CurrentDisk.Partitions == null ||
                 CurrentDisk.Partitions.Partitions == null)
             {
                 return this;
