@@ -270,7 +270,7 @@ namespace CaldeTia.IO
 
 		/// <summary>
 		/// Checking and then writing are separate steps, so two callers can both pass the check.
-		/// Write failures are ignored, so the caller cannot tell whether the lock was taken.
+		/// Write failures are passed on to the caller, so it can tell whether the lock was taken.
 		/// </summary>
 		public static void LockFolder(string lockfolder, string source)
 		{
@@ -278,13 +278,7 @@ namespace CaldeTia.IO
 				return;
 
 			var lockfile = Path.Combine(lockfolder, "000__lock__000.lock");
-			try
-			{
-				File.WriteAllText(lockfile, source);
-			}
-			catch
-			{
-			}
+			File.WriteAllText(lockfile, source);
 		}
 
 		public static void UnLockFolder(string lockfolder)
