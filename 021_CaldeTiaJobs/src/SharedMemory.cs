@@ -40,7 +40,7 @@ namespace CaldeTia.Jobs
 
 		/// <summary>
 		/// Empty slots are taken first, then slots whose job Failed or SubmissionFailed. When
-		/// neither exists it returns 0 even though that slot is occupied.
+		/// neither exists it returns -1.
 		/// </summary>
 		public int GetNextFreeSlot() 
 		{
@@ -59,7 +59,7 @@ namespace CaldeTia.Jobs
 				}
 			}
 
-			return 0;
+			return -1;
 		}
 	}
 }
