@@ -26,10 +26,10 @@ namespace CaldeTia.Server.Technologies
 
         public int GetLaneTicketId()
         {
-            _queueCounter++;
+            int counter = Interlocked.Increment(ref _queueCounter);
 
             // First caller gets 0 and leaves the counter at 1.
-            return _queueCounter - 1;
+            return counter - 1;
         }
 
         public void WaitForFreeLane()
@@ -46,7 +46,7 @@ namespace CaldeTia.Server.Technologies
         /// </summary>
         public void Leave()
         {
-            _queueCounter--;
+            Interlocked.Decrement(ref _queueCounter);
         }
     }
 }
