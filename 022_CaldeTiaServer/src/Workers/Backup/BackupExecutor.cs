@@ -239,9 +239,13 @@ namespace CaldeTia.Server.Workers.Backup
 
                             if (possibleIndex != -1)
                             {
-                                BackupOperation op = this._operationsQueue[possibleIndex];
+                                BackupOperation op;
 
-                                this._operationsQueue.RemoveAt(possibleIndex);
+                                lock (_lockTrheads)
+                                {
+                                    op = this._operationsQueue[possibleIndex];
+                                    this._operationsQueue.RemoveAt(possibleIndex);
+                                }
 
                                 IBackupShard shard = null;
 
@@ -541,7 +545,12 @@ namespace CaldeTia.Server.Workers.Backup
                 {
                     // This operation has failed more than 3 time, adding the operation as-is to the list and forgetting it
                     MessageManager.Instance.Send(this, "Backup failed. Reached 3 retry. Giving up.");
-                    this._resultOperations.Add(op);
+
+                    lock (BackupExecutor._lockTrheads)
+                    {
+                        this._resultOperations.Add(op);
+                    }
+
                     Folders.DropFolder(op.TargetFolder);
                 }
                 else
@@ -550,14 +559,20 @@ namespace CaldeTia.Server.Workers.Backup
                     Folders.EnsureFolder(op.TargetFolder);
                     spent = false;
                     MessageManager.Instance.Send(this, op.AddNote("Backup failed. Enqueueing automatic retry number " + op.RetryCount));
-                    op.RetryCount += 1;
-                    this._operationsQueue.Add(op);
+
+                    lock (BackupExecutor._lockTrheads)
+                    {
+                        this._operationsQueue.Add(op);
+                    }
                 }
             }
             else
             {
                 // Adding to the list the result of the operation
-                this._resultOperations.Add(op);
+                lock (BackupExecutor._lockTrheads)
+                {
+                    this._resultOperations.Add(op);
+                }
             }
 
             lock (BackupExecutor._lockTrheads)
@@ -568,7 +583,10 @@ namespace CaldeTia.Server.Workers.Backup
 
             if (spent)
             {
-                this.UpdateProgress(this._Progress.Progress + 1);
+                lock (BackupExecutor._lockTrheads)
+                {
+                    this.UpdateProgress(this._Progress.Progress + 1);
+                }
             }
         }
 
@@ -667,6 +685,8 @@ namespace CaldeTia.Server.Workers.Backup
                     }
 
                     var node = nodes.Where(x => x.UniqueID == operation.NodeId).First();
+
+                    agentprefix = string.Empty;
 
                     if (node.Technology == NodeTechnology.DesktopAgent)
                     {
@@ -1232,10 +1252,14 @@ namespace CaldeTia.Server.Workers.Backup
                     bop.RunMode = this._targetBackup.Schedule.Days.GetDateRunmode(DateTime.Now);
                     bop.Result = BackupOperationResult.NeverStarted;
                     bop.VirtualMachineGUID = item.VirtualMachineGUID;
-                    bop.VirtualMachineID = machine.UniqueID;
+                    if (machine != null)
+                    {
+                        bop.VirtualMachineID = machine.UniqueID;
+                    }
+
                     bop.NodeId = item.NodeId;
                     bop.ParentID = this._targetBackup.UniqueID;
-                    bop.UniqueID = flatlist.Count() * 100 + 1;
+                    bop.UniqueID = this._targetBackup.Source.Items.Count + flatlist.Count() + 1;
 
                     bop.Plugin = plugin;
                     bop.SupportsSmartCopy = plugin.SupportsSmartCopy;
@@ -1363,7 +1387,11 @@ namespace CaldeTia.Server.Workers.Backup
             backupOp.RunMode = this._targetBackup.Schedule.Days.GetDateRunmode(DateTime.Now);
             backupOp.Result = BackupOperationResult.NeverStarted;
             backupOp.VirtualMachineGUID = item.VirtualMachineGUID;
-            backupOp.VirtualMachineID = machine.UniqueID;
+            if (machine != null)
+            {
+                backupOp.VirtualMachineID = machine.UniqueID;
+            }
+
             backupOp.NodeId = item.NodeId;
             backupOp.ParentID = this._targetBackup.UniqueID;
             backupOp.UniqueID = watchfolders.Count + 1;
