@@ -105,6 +105,14 @@ namespace CaldeTia.Server.Workers.DataPackage
                         // skip work.
                         LeaveIfNoWork(haswork);
 
+                        // A requested reset leaves the thread, also for services that otherwise stay.
+                        if (_resetRequired && !this.AsyncRunning())
+                        {
+                            MessageManager.Instance.Send(this, "Package service leaving thread (" + this.GetType().Name + ").");
+                            this.CleanPersistingQueue();
+                            Thread.CurrentThread.Abort();
+                        }
+
                         if (this._skippedCount > 0)
                         {
                             MessageManager.Instance.Send(this, this._skippedCount.ToString() + " tasks skpped as disk intensive during backup.");
@@ -385,7 +393,7 @@ namespace CaldeTia.Server.Workers.DataPackage
                 CaldeTiaServiceClient.Instance.DeleteTask(operation.UniqueID);
 
                 //remove shadow instance if it has one
-                if (OK && operation.RemoveLocalInstance)
+                if (OK && operation.RemoveLocalInstance && !operation.Async)
                 {
                     try
                     {
@@ -492,6 +500,18 @@ namespace CaldeTia.Server.Workers.DataPackage
             catch
             { 
                 MessageManager.Instance.Send(MessageType.DebugInfo, this, "Could not remove async worker at index ["  + worker.AsyncIndex + "]. Assuming removed.");
+            }
+
+            //remove shadow instance of the async task once its thread is done
+            try
+            {
+                if (worker.Operation != null && worker.Operation.RemoveLocalInstance)
+                {
+                    Directory.Delete(Path.GetDirectoryName(worker.Operation.Source[0]), true);
+                }
+            }
+            catch
+            {
             }
             worker = null;
         }

@@ -140,6 +140,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers
 		public virtual void WorkPackageAsync()
 		{
 			WorkPackage();
+			FireWorkCompleted();
 		}
 
 		/// <summary>
