@@ -141,7 +141,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             if (currentPerc == this.UploadPerc && (_updateCount++ % 256 != 0))
                 return;
 
-            _updateCount = 0;
+            _updateCount = 1;
             this.UploadPerc = (long)currentPerc;
             this.SendMessage(Selriza.Logging.Messaging.MessageType.Message, LocalizationManager.Instance.GetStringFormat("CLOUD_DATA_STAGING", this.CurrentFile, UserDataPresenter.SplitCamelCase(this.CurrentMode.ToString()).ToLower(), UserDataPresenter.GetSize(this.UploadSize), UserDataPresenter.GetSize(this.WorkloadSize), UserDataPresenter.GetTransferSpeed(this.UploadSize, DateTime.Now.Subtract(this.UploadStart))), (int)this.UploadPerc, false);
 
