@@ -74,6 +74,16 @@ namespace CaldeTia.Tests
             var machine = Path.Combine(_work, "storage", "alpha", "vm1");
             Assert.Equal(disk, File.ReadAllBytes(Path.Combine(machine, "1_disk.vmdk")));
             Assert.False(Directory.Exists(Path.Combine(machine, "___packed____")));
+
+            // A later staged folder holding a stray short non-.lz4 file that cannot be read as a
+            // diff stream: the job fails, keeps the file and commits nothing.
+            var stray = Path.Combine(staged, "notes.txt");
+            Directory.CreateDirectory(staged);
+            File.WriteAllText(stray, "stray");
+            client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.Upload, WorkFolder = staged, MachineName = "vm1", TargetNetwork = client.GetCloudNetworkShares().Single(x => x.Signature == _f.Url).UniqueID, Priority = OperationPriority.Critical, Result = new OperationStatistic { Size = 5 } });
+            new DataPackageService().Initialize().OperatePackage(client.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.Upload));
+            Assert.True(File.Exists(stray));
+            Assert.DoesNotContain(client.GetPendingTasks(), x => x.OperationType == PackageOperationType.PackageCompleted);
         }
     }
 }

@@ -83,8 +83,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                 }
                 catch (Exception ex)
                 {
-                    // A failure on a virtual disk file stops the whole job. For other files the
-                    // error is logged and the loop continues with the previous value of code.
+                    // A failure on any file stops the whole job, so the failed file is kept and
+                    // the upload is not committed.
                     if (IsAVMDisk(file))
                     {
                         SendMessage(MessageType.Error, "Failed to upload Virtual Disk File " + Path.GetFileName(file) + ". Resuming on next file. Error was:" + ex.ToStringComplete(true));
@@ -92,7 +92,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                         break;
                     }
 
-                    SendMessage(MessageType.Error, "Failed to upload " + Path.GetFileName(file) + ". Resuming on next file. Error was:" + ex.ToStringComplete(true));
+                    SendMessage(MessageType.Error, "Failed to upload " + Path.GetFileName(file) + ". Error was:" + ex.ToStringComplete(true));
+                    code = false;
                 }
                 if (!code)
                     break;
