@@ -875,10 +875,12 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
                             if (ulsectors >= clouddata.StartDiffsIndex + clouddata.Diffs.Count)
                                 clouddata = RemoteServer.GetNextCloudDiffData(CloudInfo, ulsectors);
 
-                            // crcb keeps its last value once ulsectors reaches RealDiffsCount.
-                            // From then on, blocks are compared against that last remote hash.
+                            // Once ulsectors reaches RealDiffsCount there is no remote hash, so
+                            // crcb is cleared and the block is always sent.
                             crcb = clouddata.Diffs[(int)(ulsectors - clouddata.StartDiffsIndex)];
                         }
+                        else
+                            crcb = null;
 
                         byte[] partsig = crc.ComputeHash(buff);
 
@@ -1068,7 +1070,14 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
             var sourcehandle = _vAPIProvider.OpenReadOnly(sourcesnapshot, currentdisk.LunFile);
 
-            AssertPointer(sourcehandle);
+            if (sourcehandle == IntPtr.Zero)
+            {
+                SendMessage(MessageType.Error, "Pointer invalid. Cannot read VM Disk(s).");
+
+                _vAPIProvider.Disconnect(sourcesnapshot);
+
+                return false;
+            }
 
             // Pending uploads are drained before the remote size changes, so earlier parts don't
             // land on a resized object.
@@ -1365,9 +1374,18 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
             {
                 var d = new VDisk();
                 d.GUID = disk.GUID;
-                // FirstOrDefault may return null for a disk the hypervisor doesn't list. The
-                // Substring call below would then throw.
+                // FirstOrDefault may return null for a disk the hypervisor doesn't list. Such a
+                // disk is skipped, keeping the numbering of the others.
                 d.LunFile = d.PhysicalFile = _vMachine.GetDiskDevices().Where(x => x.DiskInfo.Uuid == disk.GUID).Select(x => x.DiskInfo.FileName).FirstOrDefault();
+
+                if (d.PhysicalFile == null)
+                {
+                    SendMessage(MessageType.Warning, "Disk " + disk.GUID + " not found among machine devices. Skipping it.");
+
+                    curnum++;
+
+                    continue;
+                }
 
                 d.PhysicalFile = (curnum.ToString() + "_" + d.PhysicalFile.Substring(d.PhysicalFile.LastIndexOf("/") + 1));
 
