@@ -41,6 +41,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             if ((CaldeTiaServiceClient.Instance.GetTemporaryMounts().Where(x => x.Signature == Operation.Source[0]).Any()))
             {
                 SendMessage(Operation.Source[0] + " already mounted. Skipping mount request.");
+                CaldeTia.IO.Helpers.UnLockFolder(diskFolder);
                 return true;
             }
 
@@ -51,14 +52,23 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             {
                 SendMessage("No host node was specified for this mount job. Pushed?");
                 Operation.DefinitiveFail = true;
+                CaldeTia.IO.Helpers.UnLockFolder(diskFolder);
                 return false;
             }
 
 
             SendMessage("Initializing API Provider.");
-            _virtualProvider = VirtualAPIProviderFactory.Instance.GetProvider(host, APIInitiLevel.Deployment);
-            // Throws if Source[1] is not an integer.
-            _disksLetters = _virtualProvider.Mount(Operation.Source[0], Int32.Parse(Operation.Source[1]));
+            try
+            {
+                _virtualProvider = VirtualAPIProviderFactory.Instance.GetProvider(host, APIInitiLevel.Deployment);
+                // Throws if Source[1] is not an integer.
+                _disksLetters = _virtualProvider.Mount(Operation.Source[0], Int32.Parse(Operation.Source[1]));
+            }
+            catch
+            {
+                CaldeTia.IO.Helpers.UnLockFolder(diskFolder);
+                throw;
+            }
 
             foreach (VirtualMountPoint diskLetter in _disksLetters)
             {
