@@ -192,6 +192,9 @@ namespace CaldeTia.Tests
             File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "app01.vmdk.1.10.2"), Enumerable.Repeat((byte)0xAB, 1024).ToArray());
             File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "app01.vmdk.2.11.1"), Enumerable.Repeat((byte)0xCD, 512).ToArray());
             File.WriteAllText(Path.Combine(package, "app01.vmdk.capacity"), "80");
+            // A second disk whose name ends with the first one's keeps its own grams.
+            File.WriteAllBytes(Path.Combine(package, "data-app01.vmdk"), new byte[64 * 512]);
+            File.WriteAllBytes(Path.Combine(package, "___diffgrams___", "data-app01.vmdk.1.20.1"), Enumerable.Repeat((byte)0xEF, 512).ToArray());
 
             var task = Operate(new TaskOperation { OperationType = PackageOperationType.MergeCloud, MachineName = "app01", Package = package });
 
@@ -200,8 +203,13 @@ namespace CaldeTia.Tests
             Assert.True(disk.Skip(10 * 512).Take(512).All(x => x == 0xAB));
             Assert.True(disk.Skip(11 * 512).Take(512).All(x => x == 0xCD));
             Assert.True(disk.Take(10 * 512).Concat(disk.Skip(12 * 512)).All(x => x == 0));
+            Assert.True(File.ReadAllBytes(Path.Combine(package, "data-app01.vmdk")).Skip(20 * 512).Take(512).All(x => x == 0xEF));
             Assert.False(Directory.Exists(Path.Combine(package, "___diffgrams___")));
             Assert.Null(StoreManager.Instance.Get<TaskOperation>(task.UniqueID));
+            // A second merge before the CRC rebuild has run releases the package folder, however it ends.
+            Directory.CreateDirectory(Path.Combine(package, "___diffgrams___"));
+            Record.Exception(() => Operate(new TaskOperation { OperationType = PackageOperationType.MergeCloud, MachineName = "app01", Package = package }));
+            Assert.False(File.Exists(Path.Combine(package, "000__lock__000.lock")));
             var rebuild = CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package);
             new DataPackageService().Initialize().OperatePackage(rebuild);
             Assert.Equal(System.Security.Cryptography.HashAlgorithm.Create().ComputeHash(disk), File.ReadAllBytes(Path.Combine(package, "___CRC___", "app01.vmdk.diff")));

@@ -81,8 +81,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 			SendMessage(MessageType.Information, "Initializing Sectors merge. Waiting for folder unlock");
 
             // The package folder stays locked for the rest of the job and is unlocked only at the
-            // end. An exception that escapes before that point leaves it locked.
+            // end, also when an exception escapes.
             IOHelpers.WaitForUnlockThenLock(Operation.Package, nameof(VirtualDiskSectorsMergerWorker));
+
+            try
+            {
 
             if (Directory.Exists(Path.Combine(Operation.Package, "___packed____")))
             {
@@ -125,9 +128,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 SendMessage(MessageType.Information, "Starting diffgrams merge from " + Path.Combine(Operation.Package, "___diffgrams___") + ".");
                 try
                 {
-					// The disk merge result overwrites the result of the package rebuild, so a
-					// failed rebuild followed by a good merge still counts as success.
-					success = MergeDiskDiffgrams();
+					// The disk merge result is combined with the result of the package rebuild, so a
+					// failed rebuild still counts as failure.
+					success = MergeDiskDiffgrams() && success;
                 }
                 catch (Exception x)
                 {
@@ -262,7 +265,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 CaldeTiaServiceClient.Instance.SetVirtualMachineState(Operation.MachineName, VMachineStatusType.EstablishmentFailure, Operation.IsDisasterRecovery);
             }
 
-			IOHelpers.UnLockFolder(Operation.Package);
+			}
+			finally
+			{
+				IOHelpers.UnLockFolder(Operation.Package);
+			}
 
 			_Finished = true;
             return success;
@@ -393,7 +400,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 SendMessage("Merging file " + name);
                 // The parts are joined in numeric order of their extension, so ".10" comes after
                 // ".9". A plain name sort would put it first.
-                files = Directory.GetFiles(folder, name + ".*").OrderBy(x => int.Parse(Path.GetExtension(x).Replace(".", string.Empty))).ToArray();
+                files = Directory.GetFiles(folder, name + ".*").Where(x => Path.GetExtension(x) != ".lz4").OrderBy(x => int.Parse(Path.GetExtension(x).Replace(".", string.Empty))).ToArray();
                 var data = Path.Combine(folder, name + ".lz4");
 
                 foreach(var datafile in files)
@@ -826,10 +833,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
         {
             SendMessage(MessageType.Information, "Retrieving sectors for disk " + Path.GetFileName(vdisk));
 
-            // A diffgram belongs to this disk when its path contains the disk file name anywhere.
-            // A disk whose name sits inside another disk's name would also pick up that disk's
-            // grams.
-            var diffs = Directory.GetFiles(Path.Combine(Operation.Package, diffgramsfolder)).Where(x => x.IndexOf(Path.GetFileName(vdisk)) != -1).ToArray();
+            // A diffgram belongs to this disk when its file name starts with the disk file name
+            // followed by a dot.
+            var diffs = Directory.GetFiles(Path.Combine(Operation.Package, diffgramsfolder)).Where(x => Path.GetFileName(x).StartsWith(Path.GetFileName(vdisk) + ".")).ToArray();
 
             List<DiffGram> DiffGrams = DiffGram.ParseList(diffs);
 
