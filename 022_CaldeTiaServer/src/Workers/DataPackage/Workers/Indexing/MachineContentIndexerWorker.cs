@@ -66,6 +66,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
             // indexing run; it is unlocked at the end.
             IO.Helpers.WaitForUnlock(folder);
             IO.Helpers.LockFolder(folder, nameof(MachineContentIndexerWorker));
+            try {
             Machine.SetState(VMachineStatusType.Indexing);
             SaveMachine();
 
@@ -74,8 +75,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
 
             var indexer = new DiskFilesIndexer();
             var baseTime = DateTime.Now;
-            // A read error stops indexing but is only logged; whatever was indexed so far is still
-            // committed below.
+            // A read error stops indexing; whatever was indexed so far is committed, then dropped
+            // below and the job reports failure.
             try {
                 SendMessage(MessageType.TRACE, "Files indexing started on folder " + folder);
                 indexer = indexer.Initialize(Machine.Name, folder, targetindex,Machine.Indexing.Filters);
@@ -83,6 +84,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
                 indexer.Index();
             } catch (Exception ex) {
                 SendMessage(MessageType.TRACE, "Encountered an error while reading disk " + indexer.CurrentDiskFile + ". Error was :" + ex.ToStringComplete(true));
+                needToBeCleanedUp = true;
             }
             indexer.Commit();
             //All done!
@@ -119,11 +121,16 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Indexing {
             if (GlobalFSErrors.Instance.Errors.Count > 5) {
                 SendMessage(MessageType.WARNING, GlobalFSErrors.Instance.Errors.Count.ToString("#,##0") + " filesystem errors were found during indexing. Use DiskDive tool to check the virtual disk for errors on FS.");
             }
-            Machine.SetState(VMachineStatusType.Online);
-            SaveMachine();
-            IO.Helpers.UnLockFolder(folder);
-            // needToBeCleanedUp is never set in this method, so this always returns true.
+            // needToBeCleanedUp is set when a read error stopped indexing.
             return !needToBeCleanedUp;
+            } finally {
+                try {
+                    Machine.SetState(VMachineStatusType.Online);
+                    SaveMachine();
+                } finally {
+                    IO.Helpers.UnLockFolder(folder);
+                }
+            }
             
         }
 
