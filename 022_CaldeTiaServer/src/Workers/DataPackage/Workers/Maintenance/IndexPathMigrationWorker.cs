@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System;
+using System.Collections.Generic;
 
 using CaldeTia.DataModel;
 using CaldeTia.DataServices.Client;
@@ -42,12 +43,15 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
             SendMessage("Putting all queued indexing job on hold");
             // Queued indexing jobs are held first so none starts while the running ones are
             // awaited.
+            List<TaskOperation> heldTasks = new List<TaskOperation>();
             foreach(TaskOperation x in CaldeTiaServiceClient.Instance.GetPendingTasks())
             { 
-                if(x.OperationType == PackageOperationType.Index && !x.Started)
+                // A hold set before the migration is left to whoever set it.
+                if(x.OperationType == PackageOperationType.Index && !x.Started && !x.Hold)
                 {
                     x.Hold = true; 
                     CaldeTiaServiceClient.Instance.UpdateTask(x);
+                    heldTasks.Add(x);
                 }
             }
 
@@ -66,6 +70,14 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Maintenance
                 // DefinitiveFail is set so the failed move is not retried automatically.
                 Operation.DefinitiveFail = true;
                 return false;
+            }
+            finally
+            {
+                foreach (TaskOperation held in heldTasks)
+                {
+                    held.Hold = false;
+                    CaldeTiaServiceClient.Instance.UpdateTask(held);
+                }
             }
             SendMessage("Index storage succesfully migrated.");
             return true;
