@@ -13,6 +13,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
         public override bool WorkPackage() {
 
             CaldeTia.IO.Helpers.WaitForUnlockThenLock(Operation.WorkFolder, "ChangesExporterWorker");
+            try {
 
             SendMessage(MessageType.Ok, CaldeTia.Localization.LocalizationManager.Instance["DIFF_FRAMES_START"],0,true);
 
@@ -35,6 +36,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
             ///Create a DE_CALDETIA snapshot.
             /// This will hold all data until cleanup.
             virtualmachine.CreateSnapshot("DE_CALDETIA");
+            try {
             virtualmachine.GetSnapshotInstance(client);
 
             int index = 1;
@@ -54,6 +56,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
                 // "[ds1] vm/vm.vmdk" gives "2_vm.vmdk", so two disks with the same file name stay
                 // apart.
                 diskfileorigin = System.IO.Path.Combine(Operation.WorkFolder, index.ToString() + "_" + diskfilename.Substring(diskfilename.LastIndexOf("/") + 1));
+                index++;
                 Changes = device.GetDiskChanges(virtualmachine, client, changeid, diskfilename, Operation.WorkFolder, this, new Virtual.Common.VirtualLibraryOptions());
                 // A disk with no changes since its change ID is reported and skipped; only disks
                 // with changes get a shard.
@@ -69,17 +72,21 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
                     shard.ExecuteSmart(virtualmachine, diskfilename, diskfileorigin, Changes, true, false);
                 }
             }
+            } finally {
 
             // The client is refreshed and the machine looked up again before the snapshot is
             // removed, so removal does not rely on the client used during the export.
             client = provider.RefreshClient(client, this);
             virtualmachine = client.GetVirtualMachine(Machine.Name, Virtual.Common.VirtualMachineSearchMode.ByName);
             virtualmachine.RemoveSnapshot("DE_CALDETIA", false);
+            }
 
             CaldeTia.DataServices.Client.CaldeTiaServiceClient.Instance.SetVirtualMachineState(Machine.Name, VMachineStatusType.Ready, true);
-            // The work folder lock taken at the start is released only on this path; an exception
-            // earlier leaves it locked.
+            } finally {
+            // The work folder lock taken at the start is released on every path, including
+            // when an exception occurs.
             CaldeTia.IO.Helpers.UnLockFolder(Operation.WorkFolder);
+            }
             return true;
         }
 
