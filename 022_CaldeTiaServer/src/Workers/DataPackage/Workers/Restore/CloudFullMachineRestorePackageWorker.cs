@@ -91,8 +91,10 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
             string targetFolder = System.IO.Path.Combine(restoreFolder, "___diffgrams___");
             
             // Waits for the cloud and then locks the folder before anything is written into it;
-            // the lock is released only after all frames are written.
+            // the lock is released once all frames are written or the download fails.
             WaitAll(restoreFolder, targetserver, cloudinfo);
+            try
+            {
             CaldeTia.IO.Helpers.EnsureFolder(targetFolder);
             targetserver.EnqueueDisasterRecoveryRestoreFrames(cloudinfo);
 
@@ -145,7 +147,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
 
             // The cloud container is emptied only after every frame has been written locally.
             targetserver.ClearCloudContainer(cloudinfo);
-            CaldeTia.IO.Helpers.UnLockFolder(restoreFolder);
+            }
+            finally
+            {
+                CaldeTia.IO.Helpers.UnLockFolder(restoreFolder);
+            }
             // The merge runs inline on this thread against the same source folder, so the restore
             // starts only after it finishes.
             new VirtualDiskSectorsMergerWorker()
