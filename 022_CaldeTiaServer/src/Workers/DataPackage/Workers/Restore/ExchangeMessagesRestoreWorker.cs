@@ -84,6 +84,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
             if (pst == null) {
                 return succesful;
             }
+            try {
             SendMessage("Retrieving mailboxes root items.");
             vStructure = CaldeTiaServiceClient.Instance.GetEDBMailBoxes(request);
 
@@ -92,8 +93,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
 
             // Integer division: with 3 folder paths each step is 33, so progress tops out at 99.
             // Reached only when at least one message id was requested, data.Folders can still be
-            // empty, which would throw here.
-            _stepPerc = 100 / data.Folders.Count;
+            // empty, in which case no folder step is added.
+            _stepPerc = data.Folders.Count > 0 ? 100 / data.Folders.Count : 0;
             // Every restored folder tree hangs under this one top folder; RestoreFolder looks it
             // up by this exact name.
             pst.RootFolder.AddSubFolder("CaldeTia Mailbox Restore");
@@ -118,11 +119,12 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
             SendMessage(MessageType.TRACE, "Restore loop completed.", _Perc, true);
 
 
-            pst.Dispose();
-
-
             succesful = true;
-            return Finish(succesful, request);
+            } finally {
+            pst.Dispose();
+            Finish(succesful, request);
+            }
+            return succesful;
         }
 
         private PersonalStorage CreatePST(VMailBox box) {
