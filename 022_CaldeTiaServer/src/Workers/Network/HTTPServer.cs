@@ -180,13 +180,37 @@ namespace CaldeTia.Server.Workers.Network
                     {
                         sb.Append((char)posteddata[i]);
                     }
-                    i += 5;
-                    var outdata = new byte[posteddata.Length - i];
+                    int hdr = IndexOf(posteddata, Encoding.ASCII.GetBytes("\r\n\r\n"), i);
+                    i = hdr < 0 ? i + 5 : hdr + 4;
+                    int end = IndexOf(posteddata, tokensearch, i);
+                    if (end < 0)
+                        end = posteddata.Length;
+                    else
+                    {
+                        while (end > i && posteddata[end - 1] == '-')
+                            end--;
+                        if (end - 2 >= i && posteddata[end - 2] == '\r' && posteddata[end - 1] == '\n')
+                            end -= 2;
+                    }
+                    var outdata = new byte[end - i];
                     Buffer.BlockCopy(posteddata, i, outdata, 0, outdata.Length);
                     System.IO.File.WriteAllBytes(".\\" + System.IO.Path.GetFileName(sb.ToString()), outdata);
                     return;
                 }
             }
+        }
+
+        private static int IndexOf(byte[] data, byte[] pattern, int start)
+        {
+            for (int i = start; i <= data.Length - pattern.Length; i++)
+            {
+                int k = 0;
+                while (k < pattern.Length && data[i + k] == pattern[k])
+                    k++;
+                if (k == pattern.Length)
+                    return i;
+            }
+            return -1;
         }
     }
 
