@@ -15,6 +15,7 @@ namespace CaldeTia.Server.Workers.Network
         private string _stagingFolder = string.Empty;
         private DiffStreamWriter _Writer;
         private string _packageFile = string.Empty;
+        private bool _packageIsCRC;
         public event PoolProgressHandler PoolUploadProgress;
 
         public StagingDataWriter(string stagingfolder)
@@ -29,8 +30,8 @@ namespace CaldeTia.Server.Workers.Network
             foreach (CloudPackage package in packages)
             {
                 // One writer stays open across calls while packages target the same file; a new
-                // file name closes it and opens the next.
-                if (package.File != _packageFile && _Writer != null)
+                // file name or package type closes it and opens the next.
+                if ((package.File != _packageFile || package.IsCRC != _packageIsCRC) && _Writer != null)
                 {
                     _Writer.Close();
                     _Writer = null;
@@ -48,6 +49,7 @@ namespace CaldeTia.Server.Workers.Network
 
                     _Writer = new DiffStreamWriter(file).Open();
                     _packageFile = package.File;
+                    _packageIsCRC = package.IsCRC;
                 }
 
                 len += package.SourceLen;
