@@ -166,8 +166,8 @@ namespace CaldeTia.Virtual.Agent
 
         /// <summary>
         /// Copies the stream to remotefile in 8 MB chunks written at offset written. The last chunk
-        /// shrinks to the remaining bytes, for example 20 MB gives 8, 8 and 4. Read's return value
-        /// is not checked, so a short read still sends the whole buffer.
+        /// shrinks to the remaining bytes, for example 20 MB gives 8, 8 and 4. A short read sends
+        /// only the bytes actually read.
         /// </summary>
         public void Upload(IVirtualClient client, Stream localstream, string remotefile, AuthorizationData auth)
         {
@@ -181,10 +181,13 @@ namespace CaldeTia.Virtual.Agent
                 if (buffer.Length > total - written)
                     buffer = new byte[total - written];
 
-                localstream.Read(buffer, 0, buffer.Length);
+                var read = localstream.Read(buffer, 0, buffer.Length);
+                if (read <= 0)
+                    break;
+                var data = read == buffer.Length ? buffer : buffer.Take(read).ToArray();
                 OnOffNetworkExecution.Write(((AgentVirtualClient)client).DesktopAgent, AgentVirtualLibrary.DISK_IMAGE_CLASS,
-                                            remotefile, written, buffer);
-                written += buffer.Length;
+                                            remotefile, written, data);
+                written += read;
             }
         }
     }
