@@ -120,9 +120,10 @@ namespace CaldeTia.Virtual.Agent
 
         /// <summary>
         /// One stream is shared by all local write handles. It opens on the first local write, and
-        /// later writes reuse it even if their handle names a different file.
+        /// a write whose handle names a different file closes it and reopens it on that file.
         /// </summary>
         private FileStream _localWriteStream;
+        private string _localWriteFile;
         public void Write(IntPtr desthandle, IVirtualClient client, ulong hdposition, ulong flushlenght, byte[] buffer)
         {
             string file = _openedFiles[desthandle.ToInt32()];
@@ -134,9 +135,16 @@ namespace CaldeTia.Virtual.Agent
             {
                 // FileMode.OpenOrCreate does not truncate, so bytes beyond the last write stay as
                 // they were.
+                if (_localWriteStream != null && _localWriteFile != file)
+                {
+                    _localWriteStream.Dispose();
+                    _localWriteStream = null;
+                }
+
                 if (_localWriteStream == null)
                 {
                     _localWriteStream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);    
+                    _localWriteFile = file;
                 }
 
                 _localWriteStream.Position = (long)hdposition;
@@ -346,7 +354,7 @@ namespace CaldeTia.Virtual.Agent
         /// <summary>
         /// Snapshots the volume named by the first character of disk, for example "C:\\" gives "C".
         /// If the agent has no endpoint, nothing is copied and only a message is sent. The snapshot
-        /// is deleted on the normal path only; an exception skips DELETE_SNAPSHOT.
+        /// is also deleted when the transfer throws; other exceptions skip DELETE_SNAPSHOT.
         /// </summary>
         public int Backup(IMessageCenter center, IVirtualClient client, InfrastructureNode node, string disk, string localfile,
             string vmref, string snapref, string logfile, VirtualLibraryOptions options)
@@ -393,6 +401,8 @@ namespace CaldeTia.Virtual.Agent
                     cbtdata.SetSize(size);
                 }
 
+                try
+                {
                 using (var localstream = new FileStream(localfile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
                 {
                     // The local file is written in order, so buffer i lands at offset i * 8 MB. A
@@ -433,6 +443,13 @@ namespace CaldeTia.Virtual.Agent
                         transfered += buffer.Length;
                         buffer = null;
                     }
+                }
+                }
+                catch
+                {
+                    client.SendJobCommand(DISK_IMAGE_CLASS, "DELETE_SNAPSHOT",
+                        new VariableCollection().Add("id", createresult.Results["Id"]));
+                    throw;
                 }
 
                 if (cbtdata != null)
