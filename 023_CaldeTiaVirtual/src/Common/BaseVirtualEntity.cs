@@ -3,7 +3,7 @@ using System.Threading;
 namespace CaldeTia.Virtual.Common
 {
     /// <summary>
-    /// A non-atomic lock counter. The ++ and -- are not thread-safe, and WaitForUnlock polls every
+    /// A lock counter updated with Interlocked operations, and WaitForUnlock polls every
     /// 25 s.
     /// </summary>
     public class BaseVirtualEntity
@@ -14,15 +14,19 @@ namespace CaldeTia.Virtual.Common
 
         internal void Lock()
         {
-            _lockCount++;
+            Interlocked.Increment(ref _lockCount);
         }
 
         internal void UnLock()
         {
             // The count never drops below zero, so extra UnLock calls are harmless.
-            _lockCount--;
-            if (_lockCount < 0)
-                _lockCount = 0;
+            int current;
+            do
+            {
+                current = _lockCount;
+                if (current <= 0)
+                    return;
+            } while (Interlocked.CompareExchange(ref _lockCount, current - 1, current) != current);
         }
 
         internal void WaitForUnlock()
@@ -35,8 +39,10 @@ namespace CaldeTia.Virtual.Common
 
         internal void WaitForUnlockThenLockForMe()
         {
-            WaitForUnlock();
-            Lock();
+            while (Interlocked.CompareExchange(ref _lockCount, 1, 0) != 0)
+            {
+                Thread.Sleep(25000);
+            }
         }
     }
 }
