@@ -96,7 +96,10 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 		public static string GetSettingsData( string entry, string name ) {
 			if( entry.IndexOf( "NAME=\"" + name + "\"" ) == -1 ) return string.Empty;
 			entry = entry.Substring( entry.IndexOf( "NAME=\"" + name + "\"" ) );
-			entry = entry.Substring( 0, entry.IndexOf( "</VALUE>" ) );
+			int valueEnd = entry.IndexOf( "</VALUE>" );
+			int nextProperty = entry.IndexOf( "<PROPERTY" );
+			if( valueEnd == -1 || ( nextProperty != -1 && nextProperty < valueEnd ) ) return string.Empty;
+			entry = entry.Substring( 0, valueEnd );
 			// Keeps the text after the last '>' before the closing VALUE tag, which is the
 			// property value.
 			entry = entry.Substring( entry.LastIndexOf( ">" ) + 1 );
