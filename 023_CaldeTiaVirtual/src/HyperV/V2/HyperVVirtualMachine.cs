@@ -74,13 +74,16 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 
 			//for aggresive retry... :(
 			IVirtualMachineSnapshot snapobj = null;
+			var existing = new List<string>();
+			foreach( ManagementObject instance in _nativeInstance.GetRelated( "Msvm_VirtualSystemSettingData", "Msvm_MostCurrentSnapshotInBranch", null, null, "Dependent", "Antecedent", false, null ) )
+				existing.Add( instance["InstanceID"].ToString() );
 			// Up to three attempts, waiting 60, 120 and 180 seconds after each miss, so a full
 			// failure blocks about six minutes before throwing.
 			for( int i = 0; i < 3; i++ ) {
 				// Each attempt issues a new CreateSnapshot call, so a retry after a late-appearing
 				// snapshot can leave more than one snapshot behind.
 				CreateSnapshotIntenal();
-				snapobj = GetSnapshotInstance( Client );
+				snapobj = GetNewSnapshotInstance( existing );
 				if( snapobj != null ) break;
 				Client.MessageCenter.SendMessage( MessageType.Warning, "Snapshot was created but instance was not found. Retrying in " + ( ( i + 1 ) * 60 ) + " seconds." );
 				System.Threading.Thread.Sleep( TimeSpan.FromSeconds( ( i + 1 ) * 60 ) );
@@ -93,6 +96,13 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 			snapobj.Rename( snapshotname );
 			return true;
 		} //end: CreateSnapshot
+
+		IVirtualMachineSnapshot GetNewSnapshotInstance( List<string> existing ) {
+			foreach( ManagementObject instance in _nativeInstance.GetRelated( "Msvm_VirtualSystemSettingData", "Msvm_MostCurrentSnapshotInBranch", null, null, "Dependent", "Antecedent", false, null ) )
+				if( !existing.Contains( instance["InstanceID"].ToString() ) )
+					return _snapshotInstance = new HyperVVirtualMachineSnapshot( instance, this );
+			return null;
+		} //end: GetNewSnapshotInstance
 
 		void CreateSnapshotIntenal() {
 			// Fails fast with a specific message, since the WMI call needs the machine's object
@@ -246,7 +256,7 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 				// old path in the imported configuration.
 				Variable mapped = diskspec.Where( x => x.Key == Path.GetFileName( disk.LunFile ) ).FirstOrDefault();
 				if( mapped != null ) {
-					modifiedxml = modifiedxml.Replace( disk.LunFile, Path.Combine( hostfolder, mapped.Value ) );
+					modifiedxml = modifiedxml.Replace( disk.LunFile.Replace( xxx.Name, machinename ), Path.Combine( hostfolder, mapped.Value ) );
 					_Disks.Add( new Variable() { Key = mapped.Value, Value = Path.Combine( hostfolder, mapped.Value ) } );
 				}//end: if
 			} //end: foreach
@@ -295,11 +305,12 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 			}//end: using
 
 			//attach info for realization step.
+			if( importedsystem == null )
+				return CreateResult.Failed;
 			_plannedVM = importedsystem;
 			client.MessageCenter.SendMessage( "Machine planned. Leaving realization step for restore finalization." );
 
-			// Always reports realization pending, even when no planned system was found; Realize
-			// then does nothing.
+			// Reports realization pending once a planned system was found.
 			return CreateResult.CreatedRequiresRealization; //it needs one extra common step.
 
 		} //end: Create
