@@ -161,9 +161,8 @@ namespace CaldeTia.Virtual.VMWare
     /// <param name="virtualdiskfilename">Keeps only mount points that match this disk filename (all disks if null)</param>
     public void UnmountByDisk(string virtualdiskfilename)
     {
-      // Matches on exact string equality, so a null virtualdiskfilename only finds mount points
-      // whose DiskFile is also null; it does not select every disk.
-      List<VirtualMountPoint> result = (from x in _mountHandles where x.Value.DiskFile == virtualdiskfilename select x.Value).ToList();
+      // Matches on exact string equality; a null virtualdiskfilename selects every disk.
+      List<VirtualMountPoint> result = (from x in _mountHandles where virtualdiskfilename == null || x.Value.DiskFile == virtualdiskfilename select x.Value).ToList();
       // The matches are copied to a list first so that derived Unmount implementations can change
       // _mountHandles while this loop runs.
       foreach (VirtualMountPoint vpoint in result) Unmount(vpoint);
