@@ -110,6 +110,12 @@ namespace CaldeTia.Virtual.VMWare.V55
                 IntPtr volinfo = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(typeof(VixVolumeInfo)));
                 SendMessage("Reading volume mount detail data...");
                 err = VixMntApi.GetVolumeInfo(volume, ref volinfo);
+                if (Error(err))
+                {
+                    VixMntApi.VixMntapi_DismountVolume(volume, true);
+                    _nativeLib.CloseDisksetPointers();
+                    return volumenames;
+                }
                 VixVolumeInfo vinfo = (VixVolumeInfo)System.Runtime.InteropServices.Marshal.PtrToStructure(volinfo, typeof(VixVolumeInfo));
 
                 // The letter is assigned after the volume is mounted, so a failed MountVolume
