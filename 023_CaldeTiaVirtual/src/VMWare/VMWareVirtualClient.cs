@@ -299,10 +299,12 @@ namespace CaldeTia.Virtual.VMWare
 		public IVirtualMachine GetVirtualMachine(String filter, VirtualMachineSearchMode searchmode)
 		{
 			// The lock is held for the whole enumeration and released before the wrapper is built.
-			// An exception in the loop skips UnLock.
+			// An exception in the loop still releases the lock.
 			WaitForUnlockThenLockForMe();
 
 			VirtualMachine output = null;
+			try
+			{
 
 			foreach (VirtualMachine entity in _nativeClient.FindEntityViews(typeof(VirtualMachine), null, null, null))
 			{
@@ -329,7 +331,11 @@ namespace CaldeTia.Virtual.VMWare
 					break;
 			}
 
-			UnLock();
+			}
+			finally
+			{
+				UnLock();
+			}
 
 			if (output == null) return null;
 
