@@ -172,10 +172,10 @@ namespace CaldeTia.Virtual.VMWare
 				// from the end of the previous answer until the whole capacity is covered.
 				DiskChangeInfo diskChangeInfo = VMwareVM.QueryChangedDiskAreas(snap.MoRef, _nativeInstance.Key, offset, changeid);
 
-				// A null ChangedArea ends the scan early, and any range after it is not queried.
+				// A null ChangedArea means no changes in this range, and the scan moves on to the next range.
 				if (diskChangeInfo.ChangedArea == null)
 				{
-					break;
+					offset = diskChangeInfo.StartOffset + diskChangeInfo.Length;
 				}
 				else
 				{
