@@ -185,6 +185,10 @@ namespace VMware.Vim
         public DateTime CreatedTime { get; set; }
     }
 
+    public class VmPoweredOnEvent : Event
+    {
+    }
+
     public class EventFilterSpec
     {
     }
@@ -192,6 +196,11 @@ namespace VMware.Vim
     public class EventHistoryCollector : ViewBase
     {
         public Event[] ReadNextEvents(int maxCount)
+        {
+            throw new VimServerUnavailableException();
+        }
+
+        public void DestroyCollector()
         {
             throw new VimServerUnavailableException();
         }

@@ -79,17 +79,19 @@ namespace CaldeTia.Virtual.VMWare
                 if (_lastBoot != DateTime.MinValue) return _lastBoot;
 
                 var collector = _nativeInstance.GetAllEventsView(null);
+                try
+                {
                 // Events are read in pages of 100 until an empty or null page comes back. The last
-                // DrsVmPoweredOnEvent read wins, so the result depends on the order the collector
+                // power-on event read wins, so the result depends on the order the collector
                 // returns.
                 var events = collector.ReadNextEvents(100);
                 int idx = 0;
 
                 while(events != null && events.Length > 0)
                 {
-                    // The type is matched by its simple name, so only this DRS power-on event
-                    // counts. A plain power-on event without DRS leaves the value at MinValue.
-                    if (events[idx].GetType().Name == "DrsVmPoweredOnEvent")
+                    // Plain and DRS power-on events both count, since the DRS event derives
+                    // from the plain one.
+                    if (events[idx] is VmPoweredOnEvent)
                         _lastBoot = events[idx].CreatedTime;
 
                     idx++;
@@ -98,6 +100,11 @@ namespace CaldeTia.Virtual.VMWare
                         idx = 0;
                         events = collector.ReadNextEvents(100);
                     }
+                }
+                }
+                finally
+                {
+                    collector.DestroyCollector();
                 }
                 return _lastBoot;
             }
@@ -1024,9 +1031,8 @@ namespace CaldeTia.Virtual.VMWare
                     case "VirtualDisk":
                         vdisk = (VirtualDisk)device;
                         depinfo = new VMWareVirtualDisk(vdisk, this).DiskInfo;
-                        // break here leaves devspc empty, but it is still added to the changes
-                        // below.
-                        if (depinfo.Unsupported) break;
+                        // continue here skips the disk, so it is not added to the changes below.
+                        if (depinfo.Unsupported) continue;
 
                         VirtualDiskFlatVer2BackingInfo newdiskinfo = new VirtualDiskFlatVer2BackingInfo();
                         // Recreated disks are always thin-provisioned, whatever the source used.
@@ -1113,7 +1119,7 @@ namespace CaldeTia.Virtual.VMWare
         private VirtualMachineConfigSpec GetConfiguration()
         {
             // This mirrors GetVMConfigAsLocal but keeps the original paths and datastore.
-            // Unsupported disks are still added as empty device specs here too.
+            // Unsupported disks are left out of the spec here too.
             VirtualDeviceConfigSpec devspec = new VirtualDeviceConfigSpec();
             List<VirtualDeviceConfigSpec> devspecs = new List<VirtualDeviceConfigSpec>();
 
@@ -1139,7 +1145,7 @@ namespace CaldeTia.Virtual.VMWare
                     case "VirtualDisk":
                         var vdisk = (VirtualDisk)device;
                         VirtualDiskInfo depinfo = new VMWareVirtualDisk(vdisk, this).DiskInfo;
-                        if (depinfo.Unsupported) break;
+                        if (depinfo.Unsupported) continue;
 
                         VirtualDiskFlatVer2BackingInfo newdiskinfo = new VirtualDiskFlatVer2BackingInfo();
                         newdiskinfo.ThinProvisioned = true;
