@@ -353,7 +353,7 @@ namespace CaldeTia.Virtual
             center.SendMessage("Installing and starting proxy service");
 
             // Perform remote execution
-            object[] methodParams = { Path.Combine(localnetworkshare, @"CaldeTiaProxy\start.bat") + " > c:\\install_proxy.log" };
+            object[] methodParams = { Path.Combine(localnetworkshare, @"CaldeTiaProxy\start.bat") + " > c:\\install_proxy.log", null, null, null };
             // The same node credentials used for the share are used for the remote WMI connection.
             var options = new ConnectionOptions();
             options.Username = node.UserName;
@@ -366,8 +366,21 @@ namespace CaldeTia.Virtual
             // output goes to c:\install_proxy.log on the remote machine.
             wmiProcess.InvokeMethod("Create", methodParams);
 
-            // Whether the install worked is decided only by this port check made right after the
-            // start.
+            // Wait, at most two minutes, until the batch process has exited, so the service start
+            // has completed.
+            if (methodParams[3] != null)
+            {
+                using (var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT ProcessId FROM Win32_Process WHERE ProcessId = " + methodParams[3])))
+                {
+                    for (int i = 0; i < 120 && searcher.Get().Count > 0; i++)
+                    {
+                        System.Threading.Thread.Sleep(1000);
+                    }
+                }
+            }
+
+            // Whether the install worked is decided only by this port check made after the
+            // batch has finished.
             return this.DetectProxy(node, center);
         }
     }
