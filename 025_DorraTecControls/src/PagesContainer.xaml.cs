@@ -31,6 +31,7 @@ namespace DorraTec.Controls
         {
             this._switchContent.Child = null;
             this._mainContent.Child = null;
+            this._selectedIndex = -1;
             foreach (MenuLabel tab in this._commandsContainer.Children)
                 tab.AttachedView = null;
             this._commandsContainer.Children.Clear();
@@ -88,6 +89,8 @@ namespace DorraTec.Controls
 
                     if (current.AttachedView != null)
                     {
+                        if (this._mainContent.Child == current.AttachedView)
+                            this._mainContent.Child = null;
                         this._switchContent.Child = current.AttachedView;
                         // Newly created views get no Display call; they load through
                         // GetInitialData once the switch animation completes.
@@ -162,6 +165,8 @@ namespace DorraTec.Controls
         /// </summary>
         internal void MoveTo(int newindex)
         {
+            if (this._selectedIndex != -1)
+                ((MenuLabel)this._commandsContainer.Children[this._selectedIndex]).Selected = false;
             this._selectedIndex = -1;
             this.SelectedIndex = newindex;
         }
