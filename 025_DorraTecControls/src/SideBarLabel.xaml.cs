@@ -81,18 +81,23 @@ namespace DorraTec.Controls
         /// </summary>
         public void UpdateBackupsetDisplay()
         {
-            LabelImage.Source = new BitmapImage(new Uri("pack://application:,,,/DorraTec;component/Images/" + this.GetImageMode((BackupSet)Tag) + ".png"));
+            string mode = this.GetImageMode((BackupSet)Tag);
+            if (mode.Length > 0)
+                LabelImage.Source = new BitmapImage(new Uri("pack://application:,,,/DorraTec;component/Images/" + mode + ".png"));
+            else
+                LabelImage.Source = null;
         }
 
         public void SetContent(BackupSet backup, bool isselected)
         {
-            this.SetContent(backup.Name, "pack://application:,,,/DorraTec;component/Images/" + this.GetImageMode(backup) + ".png", isselected, false);
+            string mode = this.GetImageMode(backup);
+            this.SetContent(backup.Name, mode.Length > 0 ? "pack://application:,,,/DorraTec;component/Images/" + mode + ".png" : string.Empty, isselected, false);
         }
 
         /// <summary>
         /// Returns an image name without extension, e.g. Manual with Error gives
-        /// "fail_backup_demand". Other start modes return an empty name, which the callers still
-        /// turn into a ".png" path.
+        /// "fail_backup_demand". Other start modes return an empty name, for which the callers
+        /// show no image.
         /// </summary>
         private string GetImageMode(BackupSet backup)
         {
