@@ -283,7 +283,7 @@ namespace Selriza.IO.UserSpace.Database
             if (stream == null)
             {
                 stream = new ExpiringFileStream(Paths.Combine(_storageFolder, "refs", fileid.ToString() + ".data"));
-                _Refs.TryAdd(fileid, stream);
+                stream = _Refs.GetOrAdd(fileid, stream);
             }
 
             return stream;

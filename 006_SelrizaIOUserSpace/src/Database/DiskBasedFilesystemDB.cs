@@ -354,7 +354,7 @@ namespace Selriza.IO.UserSpace.Database
             if (stream == null)
             {
                 stream = new ExpiringFileStream(Path.Combine(_storageFolder, "refs", fileid.ToString() + ".data"));
-                _Refs.TryAdd(fileid, stream);
+                stream = _Refs.GetOrAdd(fileid, stream);
             }
 
             return stream;
