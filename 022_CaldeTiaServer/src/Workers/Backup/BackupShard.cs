@@ -131,7 +131,11 @@ namespace CaldeTia.Server.Workers.Backup
             var source = _provider.ConnectRemoteSnapshot(vm.ReferenceID, vm.Snapshot.ReferenceID, Node, true, false);
             var sourcehandle = _provider.OpenReadOnly(source, remotedisk);
             if (source == IntPtr.Zero || sourcehandle == IntPtr.Zero)
+            {
+                if (source != IntPtr.Zero)
+                    _provider.Disconnect(source);
                 throw new Exception("Invalid VDDK Pointer opening " + remotedisk + ".");
+            }
 
             IntPtr target = IntPtr.Zero;
             IntPtr targethandle = IntPtr.Zero;
