@@ -403,7 +403,7 @@ namespace CaldeTia.Virtual.Agent
 
                 try
                 {
-                using (var localstream = new FileStream(localfile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                using (var localstream = new FileStream(localfile, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     // The local file is written in order, so buffer i lands at offset i * 8 MB. A
                     // read shorter than read_size ends the loop, so the last partial block is
