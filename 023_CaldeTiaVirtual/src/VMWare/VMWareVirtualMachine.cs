@@ -1245,8 +1245,10 @@ namespace CaldeTia.Virtual.VMWare
             // The whole stream is read into memory and sent as one PUT. The length must be known,
             // so the stream must be seekable.
             var mem = new byte[localstream.Length];
-            // A single Read is assumed to fill the buffer.
-            localstream.Read(mem, 0, mem.Length);
+            // Reads until the buffer is full, since a stream may return fewer bytes than asked.
+            int got = 0, read;
+            while (got < mem.Length && (read = localstream.Read(mem, got, mem.Length - got)) > 0)
+                got += read;
             using(var wc = new System.Net.WebClient())
                 wc.UploadData(url, "PUT", mem);
 
