@@ -66,7 +66,7 @@ namespace CaldeTia.Indexing.Readers
         /// </summary>
         public override System.Collections.ObjectModel.ReadOnlyCollection<DiscUtils.Partitions.PartitionInfo> GetPartitions()
         {
-            if (CurrentDisk.Partitions == null ||
+            if (CurrentDisk == null || CurrentDisk.Partitions == null ||
                 CurrentDisk.Partitions.Partitions == null)
             {
                 return base.GetPartitions();
