@@ -93,7 +93,7 @@ namespace CaldeTia.Server
                 // not rejected by the default WCF limits.
                 WebHttpBinding w = new WebHttpBinding()
                 {
-                    Security = new WebHttpSecurity() { Mode = WebHttpSecurityMode.None },
+                    Security = new WebHttpSecurity() { Mode = new Uri(serveraddress).Scheme == Uri.UriSchemeHttps ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None },
                     ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxArrayLength = Int32.MaxValue, MaxBytesPerRead = Int32.MaxValue, MaxDepth = Int32.MaxValue, MaxNameTableCharCount = Int32.MaxValue, MaxStringContentLength = Int32.MaxValue },
                     MaxBufferSize = Int32.MaxValue,
                     MaxBufferPoolSize = Int32.MaxValue,
@@ -106,7 +106,7 @@ namespace CaldeTia.Server
                 // Build object channel
                 ChannelFactory<IServiceContract> cf = new ChannelFactory<IServiceContract>(new WebHttpBinding()
                 {
-                    Security = new WebHttpSecurity() { Mode = WebHttpSecurityMode.None },
+                    Security = new WebHttpSecurity() { Mode = new Uri(serveraddress).Scheme == Uri.UriSchemeHttps ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None },
                     ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxArrayLength = Int32.MaxValue, MaxBytesPerRead = Int32.MaxValue, MaxDepth = Int32.MaxValue, MaxNameTableCharCount = Int32.MaxValue, MaxStringContentLength = Int32.MaxValue },
                     MaxBufferSize = Int32.MaxValue,
                     MaxBufferPoolSize = Int32.MaxValue,
