@@ -152,6 +152,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     if (copy.Failed)
                     {
                         SendError("File copy failed. " + copy.LastError);
+                        Helpers.UnLockFolder(this.Operation.WorkFolder);
                         return false;
                     }
                 }
