@@ -615,7 +615,6 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     }
 
 
-                    double xtrtst = (double)totalentries / DateTime.Now.Subtract(startat).TotalSeconds;
                     // The offset moves in MaxDiskReadPerCall steps, so messages appear only at
                     // multiples of 17203200. With 4300800-byte reads, that is every fourth read,
                     // and it pauses after every read. Offset 0 always passes both tests.
@@ -681,9 +680,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                         // block.
                         if (totalentries == 0 || (totalentries % 1000) == 0)
                         {
-                            double xtrtst = (double)totalentries / DateTime.Now.Subtract(startat).TotalSeconds;
+                            double crcsPerSecond = (double)totalentries / DateTime.Now.Subtract(startat).TotalSeconds;
                             Selriza.Logging.Messaging.Out.SetCursorPosition(0, Selriza.Logging.Messaging.Out.CursorTop);
-                            Selriza.Logging.Messaging.Out.Write("Parsing " + Path.GetFileName(inputfile) + "..." + read.ToString("#,###") + "/" + total.ToString("#,###") + " -> " + xtrtst.ToString("#,##0.00") + " CRC/s (" + DateTime.Now.Subtract(startat).ToString() + ")                ");
+                            Selriza.Logging.Messaging.Out.Write("Parsing " + Path.GetFileName(inputfile) + "..." + read.ToString("#,###") + "/" + total.ToString("#,###") + " -> " + crcsPerSecond.ToString("#,##0.00") + " CRC/s (" + DateTime.Now.Subtract(startat).ToString() + ")                ");
                         }
 
                         totalentries++;
