@@ -12,11 +12,11 @@ namespace Selriza.IO.UserSpace
         {
             uint errcode = 0;
 
-            string localinf6 = Path.Combine(driverpath, "drivers\\cbfs.cab");
+            string cabFile = Path.Combine(driverpath, "drivers\\cbfs.cab");
 
-            if (!File.Exists(localinf6)) return errcode;
+            if (!File.Exists(cabFile)) return errcode;
 
-            CallbackFS.CallbackFileSystem.Install(localinf6, "713CC6CE-B3E2-4fd9-838D-E28F558F6866", System.Environment.SystemDirectory, true, 196608, ref errcode);
+            CallbackFS.CallbackFileSystem.Install(cabFile, "713CC6CE-B3E2-4fd9-838D-E28F558F6866", System.Environment.SystemDirectory, true, 196608, ref errcode);
 
             return errcode;
         }

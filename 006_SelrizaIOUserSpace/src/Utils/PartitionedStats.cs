@@ -24,7 +24,7 @@ namespace Selriza.IO.UserSpace.Utils
 
             // Starts 100 seconds back so the first status line prints on the first pass.
             var dt = DateTime.Now.AddSeconds(-100);
-            var dtIkili = DateTime.Now;
+            var seekStart = DateTime.Now;
 
             long hit = 0;
             long miss = 0;
@@ -48,7 +48,7 @@ namespace Selriza.IO.UserSpace.Utils
                 {
                     // Running average since start; dcnt is its change since the last line, shown
                     // with a sign.
-                    var cnt=i/DateTime.Now.Subtract(dtIkili).TotalSeconds;
+                    var cnt=i/DateTime.Now.Subtract(seekStart).TotalSeconds;
                     var dcnt = cnt - lastCount;
                     WriteLine(0, "Seek " + i.ToString("#,##0") + " recs. " +cnt.ToString("#,##0") + " (" + (dcnt > 0 ? "+" + dcnt.ToString("#,##0"):dcnt.ToString("#,##0")) + ") rec/sec. hit=" + hit.ToString("#,##0") + " miss=" + miss.ToString("#,##0")+"    ");
                     dt = DateTime.Now;
@@ -58,7 +58,7 @@ namespace Selriza.IO.UserSpace.Utils
                 i++;
             }
 
-            WriteLine(0,"FINAL. Seek " + i.ToString("#,##0") + " recs. " + (i / DateTime.Now.Subtract(dtIkili).TotalSeconds).ToString("#,##0.000") + " rec/sec.");
+            WriteLine(0,"FINAL. Seek " + i.ToString("#,##0") + " recs. " + (i / DateTime.Now.Subtract(seekStart).TotalSeconds).ToString("#,##0.000") + " rec/sec.");
 
             crcdb.Dispose();
         }
@@ -68,22 +68,22 @@ namespace Selriza.IO.UserSpace.Utils
             var crcdb = new ClusteredDiskBasedFilesystemDB().Initialize(new UserSpaceEngineSettings() { StorageFolder = storagefolder }).Root as ClusteredDiskBasedFilesystemDB;
             crcdb.Prepare(new UserSpaceEngineSettings() { StorageFolder = storagefolder, CRCDataPartitioning = 512 });
 
-            DBCluster ccdb = crcdb.Cluster;
+            DBCluster cluster = crcdb.Cluster;
 
             Console.Clear();
             WriteLine(0, "Reading...");
             // Walks every partition index from 0 to 255 and prints each on its own console row.
             for (int i = 0; i <= byte.MaxValue;i++ )
             {
-                var ldb = ccdb.GetDBAtIndex(i);
+                var partitionDb = cluster.GetDBAtIndex(i);
                 WriteLine(i, "Creating iterator...");
-                var iterator = ldb.CreateIterator();
+                var iterator = partitionDb.CreateIterator();
                 iterator.SeekToFirst();
 
                 long count = 0;
                 long delcount = 0;
                 DateTime dt = DateTime.Now;
-                DateTime dtl = DateTime.Now;
+                DateTime partitionStart = DateTime.Now;
                 WriteLine(i, "Iterating on all cluster records...");
                 while (iterator.IsValid())
                 {
@@ -104,7 +104,7 @@ namespace Selriza.IO.UserSpace.Utils
                     iterator.Next();
                 }
 
-                WriteLine(i, count.ToString("#,##0") + " records. " + delcount.ToString("#,##0") + " dead."+"  Done in "+DateTime.Now.Subtract(dtl).TotalSeconds.ToString("0.000")+" seconds.");
+                WriteLine(i, count.ToString("#,##0") + " records. " + delcount.ToString("#,##0") + " dead."+"  Done in "+DateTime.Now.Subtract(partitionStart).TotalSeconds.ToString("0.000")+" seconds.");
             }
 
             crcdb.Dispose();

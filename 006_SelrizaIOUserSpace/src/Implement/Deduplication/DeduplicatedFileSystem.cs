@@ -315,32 +315,32 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             long B = Maths.GreaterRemainder(position + len, Settings.BlockSize, Settings.BlockPowerFactor);
 
             // Number of blocks in the range; B - A = 8192 with a power factor of 12 gives 2.
-            long Apt = (B - A) >> Settings.BlockPowerFactor;
+            long blockCount = (B - A) >> Settings.BlockPowerFactor;
             long i = 0;
     
             FileReference[] r = FilesystemData.GetFileReferences(entry.Id, A, B);
 
             // The database returns only references that exist; when some are missing, spread them
             // by offset into one slot per block, leaving null where a block is absent.
-            if (r.Length < Apt) // we may have incomplete items?
+            if (r.Length < blockCount) // we may have incomplete items?
             {
-                FileReference[] rr = new FileReference[Apt];
+                FileReference[] slots = new FileReference[blockCount];
 
-                for (int c = 0; c < Apt; c++)
+                for (int c = 0; c < blockCount; c++)
                 {
-                    rr[c] = null;
+                    slots[c] = null;
 
                     if (r.Length > i)
                         if (r[i] != null)
                             if (r[i].Offset == A)
                             {
-                                rr[c] = r[i];
+                                slots[c] = r[i];
                                 i++;
                             }
                     A += Settings.BlockSize;
                 }
 
-                return rr;
+                return slots;
             }
 
             return r;
@@ -503,7 +503,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             // data population of new file
             DateTime lastProgress = DateTime.Now;
             // Copies in pieces of 1024 blocks each.
-            int argh = EngineSettings.INTBlockSize * 1024;
+            int copyBufferSize = EngineSettings.INTBlockSize * 1024;
 
             using (var fs = new FileStream(sourcefile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
@@ -511,7 +511,7 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
 
                 while (offset < foffset)
                 {
-                    byte[] block = new byte[argh];
+                    byte[] block = new byte[copyBufferSize];
                     int read = fs.Read(block, 0, block.Length);
 
                     if (read == 0)
