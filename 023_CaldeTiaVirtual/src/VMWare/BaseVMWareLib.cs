@@ -409,9 +409,8 @@ namespace CaldeTia.Virtual.VMWare
       foreach (VirtualMachine wmwaremachine in ((VimClient)client.GetHiddenNativeInstance()).FindEntityViews(typeof(VirtualMachine), null, null, null))
       {
         // Find by name or by MoRef
-        VMachine vMachinem1 = machines.Where(x => x.Name.ToLower() == wmwaremachine.Name.ToLower() && String.IsNullOrEmpty(x.GUID)).FirstOrDefault();
-        if (vMachinem1 == null) vMachinem1 = machines.Where(x => !string.IsNullOrEmpty(x.GUID) && x.GUID.ToLower() == wmwaremachine.MoRef.Value.ToString()).FirstOrDefault();
-        VMachine machine = vMachinem1;
+        VMachine machine = machines.Where(x => x.Name.ToLower() == wmwaremachine.Name.ToLower() && String.IsNullOrEmpty(x.GUID)).FirstOrDefault();
+        if (machine == null) machine = machines.Where(x => !string.IsNullOrEmpty(x.GUID) && x.GUID.ToLower() == wmwaremachine.MoRef.Value.ToString()).FirstOrDefault();
 
         if (machine != null)
         {

@@ -235,28 +235,28 @@ namespace CaldeTia.Virtual.HyperV.V2 {
 
 			//find the main xml
 			foreach( string file in Directory.GetFiles( configfolder, "*.xml" ) ) {
-				string filec = File.ReadAllText( file );
-				if( filec.IndexOf( "<configuration>" ) != -1 ) { _xmlConfig = file; break; }
+				string content = File.ReadAllText( file );
+				if( content.IndexOf( "<configuration>" ) != -1 ) { _xmlConfig = file; break; }
 			}
 
 			// machine.xml holds the original name and disk paths used as search strings for the
 			// text replacement.
-			var xxx = Xml.Load<VMachine>(Path.Combine( configfolder, "machine.xml" ) );
+			var originalMachine = Xml.Load<VMachine>(Path.Combine( configfolder, "machine.xml" ) );
 
 			string modifiedxml = File.ReadAllText( _xmlConfig, Encoding.Default );
 			_xmlConfig = Path.Combine( hostfolder, "import_config.xml" );
 
 			//change name again: (don't use a name containing " (" because he will chop that part of the machine name)
-			modifiedxml = modifiedxml.Replace( xxx.Name, machinename );
+			modifiedxml = modifiedxml.Replace( originalMachine.Name, machinename );
 
 			//fix virtual disks paths.
 			_Disks = new List<Variable>();
-			foreach( VDisk disk in xxx.Disks ) {
+			foreach( VDisk disk in originalMachine.Disks ) {
 				// Disks are matched by file name only; a disk with no entry in diskspec keeps its
 				// old path in the imported configuration.
 				Variable mapped = diskspec.Where( x => x.Key == Path.GetFileName( disk.LunFile ) ).FirstOrDefault();
 				if( mapped != null ) {
-					modifiedxml = modifiedxml.Replace( disk.LunFile.Replace( xxx.Name, machinename ), Path.Combine( hostfolder, mapped.Value ) );
+					modifiedxml = modifiedxml.Replace( disk.LunFile.Replace( originalMachine.Name, machinename ), Path.Combine( hostfolder, mapped.Value ) );
 					_Disks.Add( new Variable() { Key = mapped.Value, Value = Path.Combine( hostfolder, mapped.Value ) } );
 				}//end: if
 			} //end: foreach

@@ -319,7 +319,7 @@ namespace CaldeTia.Virtual.VMWare.V55
             // Capacity and positions are in 512-byte sectors. Sizes shown to the user are
             // converted to bytes.
             UInt64 real_disk_size = disk_size * 512;
-            DateTime amark = DateTime.Now, started = DateTime.Now;
+            DateTime lastProgressAt = DateTime.Now, started = DateTime.Now;
             Int32 progressed = 0, calculated = 0;
             
             int retval_loop = 0;
@@ -347,7 +347,7 @@ namespace CaldeTia.Virtual.VMWare.V55
                 DateTime now = DateTime.Now;
 
                 //Send Progress
-                if (now.Subtract(amark).TotalMinutes > 1)
+                if (now.Subtract(lastProgressAt).TotalMinutes > 1)
                 {
                     center.SendMessage("Writing disk " + Path.GetFileName(localfile) + ". " + read_total.GetSize() + " of " + real_disk_size.GetSize() + " total. " + read_total.GetTransferSpeed(DateTime.Now.Subtract(started)), false);
                     // This is integer percentage. With 41,943,040 sectors the step is 419,430, so
@@ -361,7 +361,7 @@ namespace CaldeTia.Virtual.VMWare.V55
                     }
 
 
-                    amark = DateTime.Now;
+                    lastProgressAt = DateTime.Now;
                 }
             }
 
