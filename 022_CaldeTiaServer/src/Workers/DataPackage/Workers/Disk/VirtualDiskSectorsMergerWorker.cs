@@ -97,14 +97,14 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 }
                 catch (Exception x)
                 {
-                    var xx = x.ToStringComplete();
-                    SendMessage(MessageType.Error, "Package rebuilding failed. Error was :" + xx);
+                    var errorText = x.ToStringComplete();
+                    SendMessage(MessageType.Error, "Package rebuilding failed. Error was :" + errorText);
 
                     // Only errors whose text contains "repair" are kept, and those alone trigger
                     // the alert email when the job fails.
-                    if(xx.IndexOf("repair") != -1)
+                    if(errorText.IndexOf("repair") != -1)
                     {
-                        lastError = xx;
+                        lastError = errorText;
                     }
 
                     success = false;
@@ -447,14 +447,14 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             SendMessage("All files decompressed. Recreating diffgrams.");
 
             int done = 0;
-            string name2 = string.Empty;
+            string gramFile = string.Empty;
 
             foreach (string file in Directory.GetFiles(folder))
             {
                 var isCRC = Path.GetExtension(file).ToLower() == ".crc";
                 var reader = new DiffStreamReader(file);
                 reader.Open();
-                string folder2 = string.Empty;
+                string gramFolder = string.Empty;
 
                 while (reader.HasMoreDiffs())
                 {
@@ -472,12 +472,12 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 
                     if (diff.IsDisk)
                     {
-                        folder2 = Path.Combine(Operation.Package, "___diffgrams___");
-                        IOHelpers.EnsureFolder(folder2);
+                        gramFolder = Path.Combine(Operation.Package, "___diffgrams___");
+                        IOHelpers.EnsureFolder(gramFolder);
                         // The name is "<disk>.CTX-<index>.<sector>.<sectors>". The byte length is
                         // turned into 512-byte sectors. Example: 65,536 bytes at sector 2048 ends
                         // in ".2048.128".
-                        name2 = Path.Combine(folder2, Path.GetFileNameWithoutExtension(file) + ".CTX-" + diff.Index.ToString() + "." + diff.Sector.ToString() + "." + diff.SourceLen / 512);
+                        gramFile = Path.Combine(gramFolder, Path.GetFileNameWithoutExtension(file) + ".CTX-" + diff.Index.ToString() + "." + diff.Sector.ToString() + "." + diff.SourceLen / 512);
                         
                         if (!isCRC)
                         {
@@ -492,15 +492,15 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                             }
                         }
 
-                        File.WriteAllBytes(name2, diff.Data);                        
+                        File.WriteAllBytes(gramFile, diff.Data);                        
                     }
                     else
                     {
-                        folder2 = Path.Combine(Operation.Package, "___diffgrams_CRC___");
-                        IOHelpers.EnsureFolder(folder2);
-                        name2 = Path.Combine(folder2, Path.GetFileNameWithoutExtension(file) + ".crcpart." + diff.Sector.ToString() + "." + diff.DataLen);
+                        gramFolder = Path.Combine(Operation.Package, "___diffgrams_CRC___");
+                        IOHelpers.EnsureFolder(gramFolder);
+                        gramFile = Path.Combine(gramFolder, Path.GetFileNameWithoutExtension(file) + ".crcpart." + diff.Sector.ToString() + "." + diff.DataLen);
 
-                        File.WriteAllBytes(name2, diff.Data);
+                        File.WriteAllBytes(gramFile, diff.Data);
                     }
 
                     done++;
@@ -785,25 +785,25 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
 				// ever holds the parts from this merge. fileCounter therefore starts at 0.
 				IOHelpers.DropFolder(Path.Combine(Operation.Package, "___diffgrams__restore___"));
 
-                string folder1 = Path.Combine(Operation.Package, "___diffgrams__restore___");
-                string folder2 = Path.Combine(Operation.Package, "___diffgrams___");
-				IOHelpers.EnsureFolder(folder1);
+                string restoreFolder = Path.Combine(Operation.Package, "___diffgrams__restore___");
+                string diffgramsFolder = Path.Combine(Operation.Package, "___diffgrams___");
+				IOHelpers.EnsureFolder(restoreFolder);
 
-				long fileCounter = Directory.GetFiles(folder1).Length;
-                var folder2files = Directory.GetFiles(folder2);
+				long fileCounter = Directory.GetFiles(restoreFolder).Length;
+                var diffgramFiles = Directory.GetFiles(diffgramsFolder);
 
-				foreach (var diffGram in folder2files)
+				foreach (var diffGram in diffgramFiles)
 				{                    
                     // An eight-digit counter prefix keeps the restored parts in merge order and
                     // apart even when two grams have the same name.
-                    File.Copy(diffGram, Path.Combine(folder1, "RESTORE_" + fileCounter.ToString("00000000") + "_" + Path.GetFileName(diffGram)), true);
+                    File.Copy(diffGram, Path.Combine(restoreFolder, "RESTORE_" + fileCounter.ToString("00000000") + "_" + Path.GetFileName(diffGram)), true);
                     File.Delete(diffGram);
 
                     fileCounter++;
 
                     if(fileCounter%1000 == 0)
                     {
-                        SendMessage("Moving diffgrams to SmartRestore folder. " + fileCounter.ToString("#,##0") + " of " + folder2files.Length.ToString("#,##0") + " done.");
+                        SendMessage("Moving diffgrams to SmartRestore folder. " + fileCounter.ToString("#,##0") + " of " + diffgramFiles.Length.ToString("#,##0") + " done.");
                     }
 				}
 			}
