@@ -82,10 +82,10 @@ namespace CaldeTia.DataServices
             DiveStorage(cfg.StorageFolder,string.Empty,ops);
             DiveStorage(System.IO.Path.Combine(cfg.StorageFolder, "__disasterrecovery__"), string.Empty, ops);
 
-            foreach(var flder in cfg.AdditionalStorageFolders)
+            foreach(var folder in cfg.AdditionalStorageFolders)
             {
-                DiveStorage((string)flder.Value, flder.Key, ops);
-                DiveStorage(System.IO.Path.Combine((string)flder.Value, "__disasterrecovery__"), flder.Key, ops);
+                DiveStorage(folder.Value, folder.Key, ops);
+                DiveStorage(System.IO.Path.Combine(folder.Value, "__disasterrecovery__"), folder.Key, ops);
             }
 
 

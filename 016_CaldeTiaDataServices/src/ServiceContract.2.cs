@@ -620,13 +620,13 @@ namespace CaldeTia.DataServices
                 return results;
             }
 
-            var vmdklist = Directory.GetFiles(virtualdisksfolder);
-            // offset1 numbers the image files from 1 in directory order. It only advances for
+            var diskFiles = Directory.GetFiles(virtualdisksfolder);
+            // diskNumber numbers the image files from 1 in directory order. It only advances for
             // files that open, so the numbers shift when a file is skipped.
-            var offset1 = 1;
-            foreach (var filepath in vmdklist)
+            var diskNumber = 1;
+            foreach (var filepath in diskFiles)
             {
-                var fakefile = Path.GetFileName(filepath);
+                var diskFileName = Path.GetFileName(filepath);
 
                 IDiskReader r = null;
 
@@ -641,7 +641,7 @@ namespace CaldeTia.DataServices
                 }
                 catch (Exception exr)
                 {
-                    this.LogError("GetDirectRootEntries", "Disk " + fakefile + " could not be read. Error was:" + exr.ToStringComplete(true));
+                    this.LogError("GetDirectRootEntries", "Disk " + diskFileName + " could not be read. Error was:" + exr.ToStringComplete(true));
                     if (GlobalFSErrors.Instance.Errors.Count != 0)
                     {
                         this.LogError("GetDirectRootEntries", string.Join(";", GlobalFSErrors.Instance.Errors));
@@ -650,7 +650,7 @@ namespace CaldeTia.DataServices
                     continue;
                 }
 
-                this.LogInfo("GetDirectRootEntries", "Accessing Disk " + fakefile + ". " + (r.CurrentDisk != null ? r.CurrentDisk.DiskTypeInfo.Name : "*Unknown*") + " found.");
+                this.LogInfo("GetDirectRootEntries", "Accessing Disk " + diskFileName + ". " + (r.CurrentDisk != null ? r.CurrentDisk.DiskTypeInfo.Name : "*Unknown*") + " found.");
 
                 int pidx = 1;
                 int lidx = 1;
@@ -658,7 +658,7 @@ namespace CaldeTia.DataServices
                 var parts = r.GetPartitions();
                 foreach (var part in parts)
                 {
-                    var root = r.GetRootEntry(part, offset1, pidx);
+                    var root = r.GetRootEntry(part, diskNumber, pidx);
                     try
                     {
                         var tfs = BaseDiskReader.Open(part);
@@ -692,7 +692,7 @@ namespace CaldeTia.DataServices
                     var lgvolumes = r.GetLogicalVolumes();
                     foreach (var lgvolume in lgvolumes)
                     {
-                        var root = r.GetRootEntry(lgvolume, offset1, lidx);
+                        var root = r.GetRootEntry(lgvolume, diskNumber, lidx);
                         try
                         {
                             var tfs = BaseDiskReader.Open(lgvolume);
@@ -714,7 +714,7 @@ namespace CaldeTia.DataServices
                         lidx++;
                     }
                 }
-                offset1++;
+                diskNumber++;
             }
             return results;
         }

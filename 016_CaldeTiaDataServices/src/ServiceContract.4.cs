@@ -28,8 +28,8 @@ namespace CaldeTia.DataServices
 
             this.Log(new LogEntry { SeverityString = "Warning", Source = "CaldeTia Server", Text = "Remote client requested token generation. If this is unattended please check your installation." });
 
-            var key = StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>();
-            if (string.IsNullOrEmpty(key.CloudToken))
+            var config = StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>();
+            if (string.IsNullOrEmpty(config.CloudToken))
             {
                 var cloudtoken = "";
                 using (var r = RandomNumberGenerator.Create())
@@ -39,10 +39,10 @@ namespace CaldeTia.DataServices
 
                     cloudtoken = "{" + cloudtoken.Replace(NextDigit(r).ToString(), "-") + "}";
                 }
-                key.CloudToken = cloudtoken;
-                StoreManager.Instance.Set<InstanceConfiguration>(key);
+                config.CloudToken = cloudtoken;
+                StoreManager.Instance.Set<InstanceConfiguration>(config);
             }
-            return key.CloudToken;
+            return config.CloudToken;
         }
 
         private static int NextDigit(RandomNumberGenerator rng)
@@ -62,10 +62,10 @@ namespace CaldeTia.DataServices
                 return quota;
 
             quota.AssignedQuota = (long)lic.CloudQuota * 1024 * 1024 * 1024;
-            var key = StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>();
-            quota.Used = key.StorageFolder.GetFolderSize();
+            var config = StoreManager.Instance.GetDefaultOrEmpty<InstanceConfiguration>();
+            quota.Used = config.StorageFolder.GetFolderSize();
 
-            foreach (var f in key.AdditionalStorageFolders)
+            foreach (var f in config.AdditionalStorageFolders)
                 quota.Used += f.Value.GetFolderSize();
             return quota;
         }
