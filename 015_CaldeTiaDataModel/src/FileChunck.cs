@@ -4,11 +4,8 @@ namespace CaldeTia.DataModel
 {
     public class FileChunck
     {
-        /// <summary>
-        /// COUNT_8MB holds 4194304, which is 4 MB, unlike its name.
-        /// </summary>
         public const int COUNT_1MB = 1048576;
-        public const int COUNT_8MB = 4194304;
+        public const int COUNT_4MB = 4194304;
         public const int COUNT_16MB = 16777216;
         public const int COUNT_32MB = 33554432;
         public const int COUNT_64MB = 67108864;
