@@ -382,8 +382,7 @@ namespace CaldeTia.DataServices
 		{
 			try
 			{
-				BackupOperation op = Serialization.Load<BackupOperation>(Path.Combine(sourcefolder, "operation.xml"));
-				return op;
+				return Serialization.Load<BackupOperation>(Path.Combine(sourcefolder, "operation.xml"));
 			}
 			catch (Exception ex)
 			{
@@ -402,8 +401,7 @@ namespace CaldeTia.DataServices
 		{
 			try
 			{
-				VMachine backupmachine = Serialization.Load<VMachine>(Path.Combine(sourcefolder, "machine.xml"));
-				return backupmachine;
+				return Serialization.Load<VMachine>(Path.Combine(sourcefolder, "machine.xml"));
 			}
 			catch (Exception ex)
 			{

@@ -12,8 +12,7 @@ namespace CaldeTia.IO
 		{
 			var serializer = new XmlSerializer(typeof(T));
 			var stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlsource));
-			var data = (T)serializer.Deserialize(stream);
-			return data;
+			return (T)serializer.Deserialize(stream);
 		}
 
 		/// <summary>
@@ -70,8 +69,7 @@ namespace CaldeTia.IO
 			using (XmlReader input = XmlReader.Create(stream))
 			{
 				XmlSerializer XS = new XmlSerializer(typeof(T));
-				T ret = (T)XS.Deserialize(input);
-				return ret;
+				return (T)XS.Deserialize(input);
 			}
 		}
 	}

@@ -48,8 +48,7 @@ namespace CaldeTia.Jobs
 			foreach(string item in ActivableConsumers.Keys) {
 				if(item.ToLower() == job.Method.ToLower()) {
 					IJobConsumer o = (IJobConsumer) Activator.CreateInstance(ActivableConsumers[item]);
-					IJobConsumer r = o.Initialize(job);
-					return r;
+					return o.Initialize(job);
 				}
 
 			}

@@ -27,14 +27,12 @@ namespace Selriza.IO.UserSpace.Model
 
         public byte[] GetKey()
         {
-            byte[] key =NumberToBytes.GetBytes(CRC);
-            return key;
+            return NumberToBytes.GetBytes(CRC);
         }
 
         public static byte[] GetKey(ulong crc)
         {
-            byte[] key = NumberToBytes.GetBytes(crc);
-            return key;
+            return NumberToBytes.GetBytes(crc);
         }
 
         /// <summary>

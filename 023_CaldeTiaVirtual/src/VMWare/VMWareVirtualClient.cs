@@ -231,8 +231,7 @@ namespace CaldeTia.Virtual.VMWare
 		public object GetDefaultServiceEntity<T>(string filter)
 		{
 			// First throws when nothing matches, so callers get an exception rather than null.
-			var output = GetServiceEntity<T>(filter).First();
-			return output;
+			return GetServiceEntity<T>(filter).First();
 		}
 
 		public IEnumerable< object > GetServiceEntity<T>()
