@@ -55,7 +55,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                         }
 
                         job.Blob = Selriza.Windows.IO.Files.GetFileCRCBlocksData(_rawStream,
-                            disksize, 8388608,
+                            disksize, JobDataConstants.CRC_8MB_CHUNK_SIZE,
                             global::CaldeTia.Jobs.JobDataConstants.CRC_JOB_MULTI, new Selriza.Windows.IO.Files.CRCProgressDelegate((size, pos) =>
                             {
                                 ExecutionEnvironment.Log(this, "Calculating " + snapshotpath + " CBT Data. " + pos.GetSize() + " of " + size.GetSize());

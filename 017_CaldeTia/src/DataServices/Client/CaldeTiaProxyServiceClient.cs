@@ -199,7 +199,7 @@ namespace CaldeTia.DataServices.Client
             bool c = true;
             while(c)
             {
-                FileChunck fc = this.DonwloadChunck(filename,start,33554432);
+                FileChunck fc = this.DonwloadChunck(filename,start,FileChunck.COUNT_32MB);
                 if(fc == null)
                 {
                     break;
@@ -227,7 +227,7 @@ namespace CaldeTia.DataServices.Client
                 // The offset advances by the requested 32 MiB, not by the length returned. For a
                 // 70 MiB file the offsets are 0, 32 MiB and 64 MiB. The loop ends on a null chunk
                 // or when End reaches Size.
-                start+=33554432;
+                start+=FileChunck.COUNT_32MB;
             }
         }
 
@@ -259,10 +259,10 @@ namespace CaldeTia.DataServices.Client
                     long totalTransmited = 0;
                     long unsended = fileSize;
                     long start = 0;
-                    byte[] buffer = new byte[33554432];
+                    byte[] buffer = new byte[FileChunck.COUNT_32MB];
                     while(unsended > 0)
                     {
-                        if(unsended < 33554432)
+                        if(unsended < FileChunck.COUNT_32MB)
                         {
                             // The last chunk gets a buffer of exactly the remaining length so no
                             // stale bytes are compressed. A 40 MiB file goes as one 32 MiB chunk

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CaldeTia.Jobs;
 
 namespace CaldeTia.Virtual.Common.Helpers
 {
@@ -15,7 +16,7 @@ namespace CaldeTia.Virtual.Common.Helpers
         /// Bytes of disk each CRC covers: the block the agent's GET_DISK_CRCS hashes and the read
         /// that Backup hands to CRCHolder.
         /// </summary>
-        public const int CRC_BLOCK_SIZE = 8 * 1024 * 1024;
+        public const int CRC_BLOCK_SIZE = JobDataConstants.CRC_8MB_CHUNK_SIZE;
 
         public const int CRC_SIZE = 8;
 
