@@ -371,7 +371,7 @@ namespace CaldeTia.DataServices
             if (!File.Exists(file))
                 return 0;
 
-            return (long)new FileInfo(file).Length / 20L;
+            return (long)new FileInfo(file).Length / DataConstants.CRC_HASH_SIZE;
         }
 
         private List<byte[]> GetCloudPartsData(CloudDataInformation cloudinfo, long position)
@@ -395,17 +395,17 @@ namespace CaldeTia.DataServices
             using (var reader = new BinaryReader(File.OpenRead(diffile)))
             {
                 if (position > 0 && position < flen)
-                    reader.BaseStream.Seek(position * 20L, SeekOrigin.Begin);
+                    reader.BaseStream.Seek(position * DataConstants.CRC_HASH_SIZE, SeekOrigin.Begin);
 
-                byte[] data = reader.ReadBytes(20);
+                byte[] data = reader.ReadBytes(DataConstants.CRC_HASH_SIZE);
 
                 while (data != null &&
                        data.Length > 0)
                 {
                     files.Add(data);
 
-                    data = reader.ReadBytes(20);
-                    if (count++ > 256000)
+                    data = reader.ReadBytes(DataConstants.CRC_HASH_SIZE);
+                    if (count++ > DataConstants.MAX_PARTS_READ_COUNT)
                         break;
                 }
             }
@@ -436,7 +436,7 @@ namespace CaldeTia.DataServices
                                0, 1, 2
                            };
 
-            var buffer = new byte[(4 * 1024 * 1024)]; //4MB
+            var buffer = new byte[DataConstants.CLOUD_DOWNLOAD_NETWORK_PACKAGE_SIZE];
 
             if (len <= (pos + buffer.Length))
                 buffer = new byte[len - pos];

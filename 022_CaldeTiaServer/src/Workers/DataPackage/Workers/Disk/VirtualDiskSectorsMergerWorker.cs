@@ -631,7 +631,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
         {
             // VMDK writes that are not exactly one 1 MiB block are skipped because they do not
             // line up with a hash slot. Buffers of other sizes from other files are still hashed.
-            if (buff.LongLength != 1048576)
+            if (buff.LongLength != DataConstants.CRC_SAMPLE_SIZE)
             {
                 if(isavmdk)
                 {
@@ -649,11 +649,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 start *= 512;
             }
 
-            start /= 1048576;
+            start /= DataConstants.CRC_SAMPLE_SIZE;
             // Each 1 MiB block owns a 20-byte hash slot in the .diff file, so the block index
             // times 20 gives the byte offset. Example: VMDK sector 6144 is byte 3,145,728, which
             // is block 3, so the slot starts at offset 60.
-            start *= 20;
+            start *= DataConstants.CRC_HASH_SIZE;
 
             var diffile = Path.Combine(Path.Combine(new string[] { Path.Combine(Operation.Package, "___CRC___") }), Path.GetFileName(file) + ".diff");
 
@@ -663,8 +663,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 // A new .diff file gets one 20-byte slot for each whole MiB of the source file.
                 // Example: a 10 MiB file gives 200 bytes. A trailing partial MiB gets no slot.
                 var size = new FileInfo(Path.Combine(Operation.Package, file)).Length;
-                size /= 1048576;
-                size *= 20;
+                size /= DataConstants.CRC_SAMPLE_SIZE;
+                size *= DataConstants.CRC_HASH_SIZE;
                 IOHelpers.Touch(diffile, size);
             }
 
