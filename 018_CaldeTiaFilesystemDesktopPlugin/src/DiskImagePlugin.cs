@@ -43,7 +43,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
         private RawDeviceStream _rawStream;
         public override IPlugin Execute(Job job)
         {
-            job.Status = global::CaldeTia.Jobs.JobStatus.Executing;
+            job.Status = JobStatus.Executing;
             switch (job.Method) {
                 case "GET_DISK_CRCS":
                     {
@@ -56,7 +56,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
                         job.Blob = Selriza.Windows.IO.Files.GetFileCRCBlocksData(_rawStream,
                             disksize, JobDataConstants.CRC_8MB_CHUNK_SIZE,
-                            global::CaldeTia.Jobs.JobDataConstants.CRC_JOB_MULTI, new Selriza.Windows.IO.Files.CRCProgressDelegate((size, pos) =>
+                            JobDataConstants.CRC_JOB_MULTI, new Selriza.Windows.IO.Files.CRCProgressDelegate((size, pos) =>
                             {
                                 ExecutionEnvironment.Log(this, "Calculating " + snapshotpath + " CBT Data. " + pos.GetSize() + " of " + size.GetSize());
                             }));

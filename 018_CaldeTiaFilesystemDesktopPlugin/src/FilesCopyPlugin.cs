@@ -32,8 +32,8 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
         {
             this.Settings.FullName = "Granular File & Folders Backup";
             this.Settings.Mode = PluginActivationModeEnum.ByUser;
-            this.Settings.Storage = global::CaldeTia.DataModel.Agents.PluginStorage.Flat;
-            this.Settings.Visibility = global::CaldeTia.DataModel.Agents.PluginVisibility.Initial;
+            this.Settings.Storage = PluginStorage.Flat;
+            this.Settings.Visibility = PluginVisibility.Initial;
             this.Settings.ExecutionOrder = 100;
         }
 
@@ -101,7 +101,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
         public override IPlugin Execute(Job job)
         {
-            job.Status = global::CaldeTia.Jobs.JobStatus.Executing;
+            job.Status = JobStatus.Executing;
             switch (job.Method) {
                 case "GET_CONTENTS":
                     try {
