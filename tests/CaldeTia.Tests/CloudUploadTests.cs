@@ -17,14 +17,14 @@ namespace CaldeTia.Tests
     /// </summary>
     public class CloudUploadTests : IClassFixture<DataServicesTests.Host>, IDisposable
     {
-        private readonly DataServicesTests.Host _f;
+        private readonly DataServicesTests.Host _host;
         private readonly string _work = Path.Combine(Path.GetTempPath(), "CaldeTiaCloudUpload_" + Guid.NewGuid().ToString("N"));
 
         public CloudUploadTests(DataServicesTests.Host fixture)
         {
-            _f = fixture;
+            _host = fixture;
             StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", UserCompany = "Example", UserFullName = "Ops", Features = new List<string> { "ENTERPRISE_CLOUD", "CLOUD" } });
-            CaldeTiaServiceClient.Instance.Configure(_f.Url);
+            CaldeTiaServiceClient.Instance.Configure(_host.Url);
         }
 
         public void Dispose()
@@ -43,7 +43,7 @@ namespace CaldeTia.Tests
             var client = CaldeTiaServiceClient.Instance;
             Assert.Equal(string.Empty, client.SetCloudStoragePath(Path.Combine(_work, "storage")));
             var share = client.GetServerAsCloudShare(client.GetCloudToken());
-            share.Signature = _f.Url;
+            share.Signature = _host.Url;
             client.UpdateDisk(share);
             StoreManager.Instance.Set(new VMachine { Name = "vm1", GUID = "vm1" });
 
@@ -65,7 +65,7 @@ namespace CaldeTia.Tests
                 File.Delete(f);
             }
 
-            client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.Upload, WorkFolder = staged, MachineName = "vm1", TargetNetwork = client.GetCloudNetworkShares().Single(x => x.Signature == _f.Url).UniqueID, Priority = OperationPriority.Critical, Result = new OperationStatistic { Size = disk.Length } });
+            client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.Upload, WorkFolder = staged, MachineName = "vm1", TargetNetwork = client.GetCloudNetworkShares().Single(x => x.Signature == _host.Url).UniqueID, Priority = OperationPriority.Critical, Result = new OperationStatistic { Size = disk.Length } });
             new DataPackageService().Initialize().OperatePackage(client.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.Upload));
             Assert.False(Directory.Exists(staged));
             Assert.Equal(disk.Length, StoreManager.Instance.GetAll<VMachine>().Single(x => x.Name == "vm1").Status.GetCloud(false).Size);
@@ -80,7 +80,7 @@ namespace CaldeTia.Tests
             var stray = Path.Combine(staged, "notes.txt");
             Directory.CreateDirectory(staged);
             File.WriteAllText(stray, "stray");
-            client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.Upload, WorkFolder = staged, MachineName = "vm1", TargetNetwork = client.GetCloudNetworkShares().Single(x => x.Signature == _f.Url).UniqueID, Priority = OperationPriority.Critical, Result = new OperationStatistic { Size = 5 } });
+            client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.Upload, WorkFolder = staged, MachineName = "vm1", TargetNetwork = client.GetCloudNetworkShares().Single(x => x.Signature == _host.Url).UniqueID, Priority = OperationPriority.Critical, Result = new OperationStatistic { Size = 5 } });
             new DataPackageService().Initialize().OperatePackage(client.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.Upload));
             Assert.True(File.Exists(stray));
             Assert.DoesNotContain(client.GetPendingTasks(), x => x.OperationType == PackageOperationType.PackageCompleted);

@@ -84,17 +84,17 @@ namespace CaldeTia.Tests
             }
         }
 
-        private readonly Host _f;
+        private readonly Host _host;
 
         public DataServicesTests(Host fixture)
         {
-            _f = fixture;
+            _host = fixture;
         }
 
         [Fact]
         public void ConfigurationIsSavedAndReadBack()
         {
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 var node = client.SaveInfrastructureNode(new InfrastructureNode { Name = "esx01", Technology = NodeTechnology.VMWare });
                 Assert.Contains(client.GetInfrastructureNodes(), x => x.UniqueID == node.UniqueID && x.Name == "esx01");
@@ -114,9 +114,9 @@ namespace CaldeTia.Tests
                 Assert.DoesNotContain(client.GetAllMountedDisks(), x => x.Letter == "Q");
 
                 var config = client.GetInstanceConfiguration();
-                config.StorageFolder = Path.Combine(_f.Folder, "storage");
+                config.StorageFolder = Path.Combine(_host.Folder, "storage");
                 client.UpdateConfig(config);
-                client.AddConfigAdditionalFolder("branch", Path.Combine(_f.Folder, "branch"));
+                client.AddConfigAdditionalFolder("branch", Path.Combine(_host.Folder, "branch"));
                 var back = client.GetInstanceConfiguration();
                 Assert.Equal(config.StorageFolder, back.StorageFolder);
                 Assert.Contains(back.AdditionalStorageFolders, x => x.Key == "branch");
@@ -127,7 +127,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void TaskQueueKeepsItsDuplicateRules()
         {
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.CheckForUpdates, Name = "update check" });
                 client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.CheckForUpdates, Name = "second update check" });
@@ -151,7 +151,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void LogEntriesComeBackInOrder()
         {
-            var client = CaldeTiaServiceClient.Instance.Configure(_f.Url);
+            var client = CaldeTiaServiceClient.Instance.Configure(_host.Url);
             try
             {
                 var lastid = client.GetLogEntries(0).Select(x => x.UniqueID).DefaultIfEmpty(0).Max();
@@ -180,11 +180,11 @@ namespace CaldeTia.Tests
         {
             StoreManager.Instance.Drop<License>();
             StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", UserCompany = "Example", UserFullName = "Ops", Features = new List<string> { "ENTERPRISE_CLOUD", "CLOUD", "500GB_QUOTA" } });
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 Assert.Equal("alpha", client.GetLicenseData().InstanceName);
 
-                Assert.Equal(string.Empty, client.SetCloudStoragePath(Path.Combine(_f.Folder, "cloud")));
+                Assert.Equal(string.Empty, client.SetCloudStoragePath(Path.Combine(_host.Folder, "cloud")));
                 var token = client.GetCloudToken();
                 Assert.Matches(@"^\{[0-9-]+\}$", token);
                 Assert.Equal(token, client.GetCloudToken());
@@ -193,11 +193,11 @@ namespace CaldeTia.Tests
                 Assert.Null(client.GetServerAsCloudShare("{0}"));
                 var share = client.GetServerAsCloudShare(token);
                 Assert.Equal("alpha Cloud Facility", share.Path);
-                share.Signature = _f.Url;
+                share.Signature = _host.Url;
                 client.UpdateDisk(share);
-                Assert.Contains(_f.NewClient().GetCloudNetworkShares(), x => x.Signature == _f.Url && x.FileSystem == FileSystemType.CaldeTiaCloud);
+                Assert.Contains(_host.NewClient().GetCloudNetworkShares(), x => x.Signature == _host.Url && x.FileSystem == FileSystemType.CaldeTiaCloud);
 
-                var crc = Path.Combine(_f.Folder, "cloud", "beta", "vm1", "___CRC___");
+                var crc = Path.Combine(_host.Folder, "cloud", "beta", "vm1", "___CRC___");
                 Directory.CreateDirectory(crc);
                 File.WriteAllBytes(Path.Combine(crc, "disk1.vmdk.diff"), new byte[40]);
                 var diff = client.GetCloudDiffData(new CloudDataInformation { InstanceName = "beta", MachineName = "vm1", File = "disk1.vmdk" });
@@ -207,14 +207,14 @@ namespace CaldeTia.Tests
                 // An upload's part: two complex parameters, the cloud information in the query string.
                 var licence = client.GetLicenseData();
                 client.WritePackage(new CloudDataInformation { InstanceName = "beta", MachineName = "vm1 & co" }.ToAuth(CaldeTia.DataStore.Data.Security.EncryptString("disk1", licence.UserCompany, licence.UserFullName)), 7, new byte[] { 1, 2, 3 });
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_f.Folder, "cloud", "beta", "vm1 & co", "___packed____", "disk1.7")));
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_host.Folder, "cloud", "beta", "vm1 & co", "___packed____", "disk1.7")));
             }
         }
 
         [Fact]
         public void JobCommandsQueueForPassiveAgents()
         {
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 var job = client.EnqueueJobCommand(new Job("CaldeTia.Filesystem.Desktop.Plugin.FilesCopyPlugin", "GET_CONTENTS", new Variable { Key = "path", Value = "C:\\" }) { VMUniqueId = "agent-1", Status = JobStatus.Pending });
                 Assert.False(client.JobHasCompleted(job.UniqueID));
@@ -256,18 +256,18 @@ namespace CaldeTia.Tests
         public void DiskImagesAreBrowsedAndIndexedFilesFound()
         {
             var backupfolder = "13_12_2026_22_45_00";
-            var disks = Path.Combine(_f.Folder, "backups", "vm-index", backupfolder);
+            var disks = Path.Combine(_host.Folder, "backups", "vm-index", backupfolder);
             Directory.CreateDirectory(disks);
             CreateNtfsDisk(Path.Combine(disks, "disk1.vhd"), @"Docs\quarterly-report.txt", new byte[] { 1, 2, 3 });
 
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 var root = Assert.Single(client.GetRootEntries(disks));
                 var docs = Assert.Single(client.GetChildEntries(root), x => x.Name == "Docs");
                 Assert.Contains(client.GetChildEntries(docs), x => x.Name == "quarterly-report.txt" && x.EntryType == VFSEType.File);
 
                 var config = client.GetInstanceConfiguration();
-                config.IndexPath = Path.Combine(_f.Folder, "index");
+                config.IndexPath = Path.Combine(_host.Folder, "index");
                 client.UpdateConfig(config);
                 var machine = new VMachine { Name = "vm-index" };
                 machine.Backups.Add(new BackupOperation { TargetFolder = @"D:\backups\vm-index\" + backupfolder });
@@ -283,7 +283,7 @@ namespace CaldeTia.Tests
         [Fact]
         public void UnknownIdsComeBackAsTheServiceIntends()
         {
-            using (var client = _f.NewClient())
+            using (var client = _host.NewClient())
             {
                 Assert.Equal(BackupOperationResult.Inactive, client.GetBackupState(424242).Status);
                 Assert.Null(client.GetVirtualMachine(424242));

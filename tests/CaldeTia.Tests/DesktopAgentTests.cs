@@ -34,16 +34,16 @@ namespace CaldeTia.Tests
         public const string FILES = "CaldeTia.Filesystem.Desktop.Plugin.FilesCopyPlugin";
         public const string DISK = "CaldeTia.Filesystem.Desktop.Plugin.DiskImagePlugin";
 
-        private readonly DataServicesTests.Host _f;
+        private readonly DataServicesTests.Host _host;
         private readonly string _work = Path.Combine(Path.GetTempPath(), "CaldeTiaAgent_" + Guid.NewGuid().ToString("N"));
         private Process _agent;
 
         public DesktopAgentTests(DataServicesTests.Host fixture)
         {
-            _f = fixture;
+            _host = fixture;
             Directory.CreateDirectory(Path.Combine(_work, "data", "sub"));
             File.WriteAllText(Path.Combine(_work, "data", "a.txt"), "hello");
-            CaldeTiaServiceClient.Instance.Configure(_f.Url);
+            CaldeTiaServiceClient.Instance.Configure(_host.Url);
         }
 
         public void Dispose()
@@ -88,7 +88,7 @@ namespace CaldeTia.Tests
             if (StoreManager.Instance.GetAll<License>().Count == 0)
                 StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", Features = new List<string>() });
             CaldeTiaServiceClient.Instance.UpdateConfig(new InstanceConfiguration { APIKey = "key-1" });
-            _agent = StartAgent(url, _f.Url, _work);
+            _agent = StartAgent(url, _host.Url, _work);
             return StoreManager.Instance.GetAll<DesktopAgent>().Single(x => x.Signature == Environment.MachineName);
         }
 
@@ -99,7 +99,7 @@ namespace CaldeTia.Tests
             new Random(1).NextBytes(image);
             File.WriteAllBytes(Path.Combine(_work, "X"), image);
             var agent = new DesktopAgent { EndpointURL = FreeUrl(), Signature = "active" };
-            _agent = StartAgent(agent.EndpointURL, _f.Url, _work);
+            _agent = StartAgent(agent.EndpointURL, _host.Url, _work);
 
             var contents = OnOffNetworkExecution.ExecuteJob(new Job(FILES, "GET_CONTENTS", new Variable { Key = "path", Value = Path.Combine(_work, "data") }), agent);
             Assert.Contains(contents.Results, x => x.Key == "FLD" && x.Value == Path.Combine(_work, "data", "sub"));

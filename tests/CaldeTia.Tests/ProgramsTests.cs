@@ -25,11 +25,11 @@ namespace CaldeTia.Tests
     public class ProgramsTests : IClassFixture<ProgramsTests.Servers>
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly Servers _s;
+        private readonly Servers _servers;
 
         public ProgramsTests(Servers servers)
         {
-            _s = servers;
+            _servers = servers;
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace CaldeTia.Tests
         /// </summary>
         public class Terminal : IDisposable
         {
-            private readonly Process _p;
+            private readonly Process _process;
             private readonly StringBuilder _out = new StringBuilder();
 
             public Terminal(string folder, string command)
@@ -49,12 +49,12 @@ namespace CaldeTia.Tests
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
                 info.EnvironmentVariables["MONO_PATH"] = Bin;
                 info.EnvironmentVariables["TERM"] = "xterm";
-                _p = Process.Start(info);
+                _process = Process.Start(info);
                 new Thread(() =>
                 {
                     var buffer = new byte[4096];
                     int n;
-                    while ((n = _p.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
+                    while ((n = _process.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
                         lock (_out)
                         {
                             var text = Encoding.UTF8.GetString(buffer, 0, n);
@@ -73,18 +73,18 @@ namespace CaldeTia.Tests
 
             public void Send(string keys)
             {
-                _p.StandardInput.Write(keys);
-                _p.StandardInput.Flush();
+                _process.StandardInput.Write(keys);
+                _process.StandardInput.Flush();
             }
 
             public bool WaitForExit(int seconds)
             {
-                return _p.WaitForExit(seconds * 1000);
+                return _process.WaitForExit(seconds * 1000);
             }
 
             public void Dispose()
             {
-                try { _p.Kill(); } catch { }
+                try { _process.Kill(); } catch { }
             }
         }
 
@@ -230,13 +230,13 @@ namespace CaldeTia.Tests
         [Fact]
         public void BackupExecutorRunsAnOnDemandSetAndRefusesAScheduledOneThatRan()
         {
-            var refused = Run("CaldeTiaBackupExecutor.exe 2 " + _s.A.Url);
+            var refused = Run("CaldeTiaBackupExecutor.exe 2 " + _servers.A.Url);
             Assert.Contains("Only OnDemand backups can be runned interactively", refused.Output);
-            Assert.Equal(BackupOperationResult.Canceled, _s.A.Client.GetBackupSet(2).Status);
+            Assert.Equal(BackupOperationResult.Canceled, _servers.A.Client.GetBackupSet(2).Status);
 
-            var run = Run("CaldeTiaBackupExecutor.exe 1 " + _s.A.Url);
+            var run = Run("CaldeTiaBackupExecutor.exe 1 " + _servers.A.Url);
             Assert.Contains("Backup execution completed.", run.Output);
-            var set = _s.A.Client.GetBackupSet(1);
+            var set = _servers.A.Client.GetBackupSet(1);
             Assert.Equal(DateTime.Today, set.Schedule.LastRun.Date);
             Assert.Equal(BackupOperationResult.NeverStarted, set.Status);
         }
@@ -244,22 +244,22 @@ namespace CaldeTia.Tests
         [Fact]
         public void PackageExecutorRunsOneTask()
         {
-            _s.A.Client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "cleanup", WorkFolder = Path.Combine(_s.A.Folder, "cleanup") + Path.DirectorySeparatorChar });
-            int id = _s.A.Client.GetPendingTasks().Single(x => !x.Persistent).UniqueID;
+            _servers.A.Client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "cleanup", WorkFolder = Path.Combine(_servers.A.Folder, "cleanup") + Path.DirectorySeparatorChar });
+            int id = _servers.A.Client.GetPendingTasks().Single(x => !x.Persistent).UniqueID;
 
-            Assert.Contains("=>SystemCleanupWorker=>Initializing SystemCleanupWorker.", Run("DataPackageServiceExecutor.exe " + id + " 0 " + _s.A.Url).Output);
-            Assert.DoesNotContain(_s.A.Client.GetPendingTasks(), x => x.UniqueID == id);
-            Assert.True(Until(() => _s.A.Log().Contains("SystemCleanup>>DataPackageServiceExecutor execution terminated."), 10));
+            Assert.Contains("=>SystemCleanupWorker=>Initializing SystemCleanupWorker.", Run("DataPackageServiceExecutor.exe " + id + " 0 " + _servers.A.Url).Output);
+            Assert.DoesNotContain(_servers.A.Client.GetPendingTasks(), x => x.UniqueID == id);
+            Assert.True(Until(() => _servers.A.Log().Contains("SystemCleanup>>DataPackageServiceExecutor execution terminated."), 10));
         }
 
         [Fact]
         public void PersistentExecutorWorksThroughThePersistentTasks()
         {
-            _s.A.Client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "persistent", Persistent = true, WorkFolder = Path.Combine(_s.A.Folder, "cleanup") + Path.DirectorySeparatorChar });
+            _servers.A.Client.EnqueueTask(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "persistent", Persistent = true, WorkFolder = Path.Combine(_servers.A.Folder, "cleanup") + Path.DirectorySeparatorChar });
 
-            using (var executor = new Terminal(Bin, "mono PersistentPackageExecutor.exe " + _s.A.Url))
+            using (var executor = new Terminal(Bin, "mono PersistentPackageExecutor.exe " + _servers.A.Url))
             {
-                Assert.True(Until(() => !_s.A.Client.GetPendingTasks().Any(x => x.Persistent), 60), executor.Output);
+                Assert.True(Until(() => !_servers.A.Client.GetPendingTasks().Any(x => x.Persistent), 60), executor.Output);
                 Assert.True(Until(() => executor.Output.Contains("=>SystemCleanupWorker=>Initializing SystemCleanupWorker."), 10), executor.Output);
             }
         }
@@ -269,24 +269,24 @@ namespace CaldeTia.Tests
         {
             Assert.Contains("cloudy.exe --server <server url> <server storage path>", Run("cloudy.exe --server").Output);
 
-            var server = Run("cloudy.exe --server " + _s.B.Url + " " + Path.Combine(_s.B.Folder, "cloud")).Output;
+            var server = Run("cloudy.exe --server " + _servers.B.Url + " " + Path.Combine(_servers.B.Folder, "cloud")).Output;
             Assert.Contains("Assigned quota : 0 bytes", server);
-            Assert.True(Directory.Exists(Path.Combine(_s.B.Folder, "cloud")));
+            Assert.True(Directory.Exists(Path.Combine(_servers.B.Folder, "cloud")));
             var token = server.Split(new[] { "Server token is " }, StringSplitOptions.None)[1].Split('\r')[0];
 
-            Assert.Contains("Cloud target 'test Cloud Facility' added to list. Endpoint is " + _s.B.Url, Run("cloudy.exe --client " + _s.A.Url + " " + _s.B.Url + " " + token).Output);
-            Assert.Contains(_s.A.Client.GetCloudNetworkShares(), x => x.Signature == _s.B.Url);
+            Assert.Contains("Cloud target 'test Cloud Facility' added to list. Endpoint is " + _servers.B.Url, Run("cloudy.exe --client " + _servers.A.Url + " " + _servers.B.Url + " " + token).Output);
+            Assert.Contains(_servers.A.Client.GetCloudNetworkShares(), x => x.Signature == _servers.B.Url);
 
-            Assert.Contains("Change ID ==> [", Run("cloudy.exe --ping " + _s.B.Url + " S-1 test web01 web01.vmdk").Output);
+            Assert.Contains("Change ID ==> [", Run("cloudy.exe --ping " + _servers.B.Url + " S-1 test web01 web01.vmdk").Output);
         }
 
         [Fact]
         public void VTailPrintsTheLogColouredBySeverity()
         {
-            using (var tail = new Terminal(Bin, "mono vtail.exe " + _s.A.Url + " 1"))
+            using (var tail = new Terminal(Bin, "mono vtail.exe " + _servers.A.Url + " 1"))
             {
                 Assert.True(Until(() => tail.Output.Contains(">>Info>>CaldeTiaInstance>>"), 30), tail.Output);
-                _s.A.Client.GetCloudToken();
+                _servers.A.Client.GetCloudToken();
                 Assert.True(Until(() => tail.Output.Contains(">>Remote client requested token generation."), 30), tail.Output);
                 Assert.Matches("\x1b\\[33m[^\x1b]*>>Warning>>CaldeTia Server>>Remote client requested token generation.", tail.Output);
                 Assert.Matches("\x1b\\[37m[^\x1b]*>>Info>>CaldeTiaInstance>>", tail.Output);

@@ -26,16 +26,16 @@ namespace CaldeTia.Tests
     /// </summary>
     public class ServerTests : IClassFixture<DataServicesTests.Host>, IDisposable
     {
-        private readonly DataServicesTests.Host _f;
+        private readonly DataServicesTests.Host _host;
         private readonly string _work = Path.Combine(Path.GetTempPath(), "CaldeTiaServer_" + Guid.NewGuid().ToString("N"));
 
         public ServerTests(DataServicesTests.Host fixture)
         {
-            _f = fixture;
+            _host = fixture;
             Directory.CreateDirectory(_work);
             if (StoreManager.Instance.GetAll<License>().Count == 0)
                 StoreManager.Instance.Set(new License { TypeName = "Enterprise", InstanceName = "alpha", Serial = "S-1", Features = new List<string> { "CLOUD" } });
-            CaldeTiaServiceClient.Instance.Configure(_f.Url);
+            CaldeTiaServiceClient.Instance.Configure(_host.Url);
         }
 
         public void Dispose()
@@ -287,7 +287,7 @@ namespace CaldeTia.Tests
             new Random(5).NextBytes(image);
             File.WriteAllBytes(Path.Combine(_work, "X"), image);
             CaldeTiaServiceClient.Instance.UpdateConfig(new InstanceConfiguration { APIKey = "key-1" });
-            var agent = DesktopAgentTests.StartAgent(DesktopAgentTests.FreeUrl(), _f.Url, _work);
+            var agent = DesktopAgentTests.StartAgent(DesktopAgentTests.FreeUrl(), _host.Url, _work);
             try
             {
                 var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
@@ -340,7 +340,7 @@ namespace CaldeTia.Tests
             Directory.CreateDirectory(Path.Combine(config.StorageFolder, "web_02"));
             File.WriteAllText(Path.Combine(config.StorageFolder, "web_02", "1_disk.vmdk"), "data");
 
-            using (var storage = new CaldeTiaServiceClient().Configure(_f.Url))
+            using (var storage = new CaldeTiaServiceClient().Configure(_host.Url))
                 storage.DeleteRemoteStorageMachine(false, "web.02", CaldeTiaServiceClient.Instance);
             new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.Delete));
 
@@ -375,7 +375,7 @@ namespace CaldeTia.Tests
             int task = Enqueue(new TaskOperation { OperationType = PackageOperationType.SystemCleanup, Name = "cleanup" });
             int held = Enqueue(new TaskOperation { OperationType = PackageOperationType.IndexPathMigration, Hold = true });
 
-            var scheduler = new Scheduler(_f.Url, _work, false);
+            var scheduler = new Scheduler(_host.Url, _work, false);
             var thread = new Thread(scheduler.Run);
             thread.Start();
             for (int i = 0; i < 120 && Directory.GetFiles(_work, "*.calls").Count(x => File.ReadAllText(x).EndsWith("\n")) < 3; i++)
@@ -384,9 +384,9 @@ namespace CaldeTia.Tests
             scheduler.Dispose();
 
             var lines = Directory.GetFiles(_work, "*.calls").SelectMany(File.ReadAllLines).ToArray();
-            Assert.Contains("CaldeTiaBackupExecutor " + due.UniqueID + " " + _f.Url, lines);
-            Assert.Contains("DataPackageServiceExecutor " + task + " 0 " + _f.Url, lines);
-            Assert.Contains("PersistentPackageExecutor " + _f.Url, lines);
+            Assert.Contains("CaldeTiaBackupExecutor " + due.UniqueID + " " + _host.Url, lines);
+            Assert.Contains("DataPackageServiceExecutor " + task + " 0 " + _host.Url, lines);
+            Assert.Contains("PersistentPackageExecutor " + _host.Url, lines);
             Assert.Equal(3, lines.Length);
             Assert.True(StoreManager.Instance.Get<BackupSet>(due.UniqueID).NextRun > DateTime.Now);
             Assert.Equal(BackupOperationResult.NeverStarted, StoreManager.Instance.Get<BackupSet>(due.UniqueID).Status);
