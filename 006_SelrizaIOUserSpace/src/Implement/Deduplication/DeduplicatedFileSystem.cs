@@ -81,6 +81,10 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
 
             InitializeFilesystemDB();
 
+            // start the node filesystems first: a harvester with journals waiting writes to them at once
+            foreach (short id in Settings.ActiveDataNodes.Keys)
+                Settings.ActiveDataNodes[id].Reopen();
+
             // let's begin by running the harvester
             _Harvester = new DedupJournalingHarvester(Settings, FilesystemData);
             // The harvester runs on a background thread so it never keeps the process alive on its
@@ -90,10 +94,6 @@ namespace Selriza.IO.UserSpace.Implement.Deduplication
             _harvesterThread.Start();
                  
 
-
-            // start the node filesystems
-            foreach (short id in Settings.ActiveDataNodes.Keys)
-                Settings.ActiveDataNodes[id].Reopen();
 
         }
 
