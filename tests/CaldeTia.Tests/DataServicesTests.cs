@@ -235,19 +235,24 @@ namespace CaldeTia.Tests
         }
 
         /// <summary>
-        /// A VHD holding one NTFS partition with the given file, as a backup leaves a disk image.
+        /// A VHD holding one NTFS partition with the given file, as a backup leaves a disk image;
+        /// with more contents, one partition each, all with the file at the same path.
         /// </summary>
-        public static void CreateNtfsDisk(string vhd, string name, byte[] data)
+        public static void CreateNtfsDisk(string vhd, string name, params byte[][] contents)
         {
             using (var stream = File.Create(vhd))
-            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, 16 * 1024 * 1024))
+            using (var disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, DiscUtils.Streams.Ownership.None, contents.Length * 16 * 1024 * 1024))
             {
-                BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
-                using (var ntfs = NtfsFileSystem.Format(disk.Partitions[0].Open(), "Data", disk.Geometry.Value, 0, disk.Partitions[0].SectorCount))
+                var table = BiosPartitionTable.Initialize(disk);
+                foreach (var data in contents)
                 {
-                    ntfs.CreateDirectory(name.Substring(0, name.LastIndexOf('\\')));
-                    using (var file = ntfs.OpenFile(name, FileMode.Create))
-                        file.Write(data, 0, data.Length);
+                    var partition = disk.Partitions[table.Create(15 * 1024 * 1024, WellKnownPartitionType.WindowsNtfs, false)];
+                    using (var ntfs = NtfsFileSystem.Format(partition.Open(), "Data", disk.Geometry.Value, 0, partition.SectorCount))
+                    {
+                        ntfs.CreateDirectory(name.Substring(0, name.LastIndexOf('\\')));
+                        using (var file = ntfs.OpenFile(name, FileMode.Create))
+                            file.Write(data, 0, data.Length);
+                    }
                 }
             }
         }

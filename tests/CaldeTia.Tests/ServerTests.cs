@@ -274,6 +274,17 @@ namespace CaldeTia.Tests
             Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(_work, "restored", "restore1", "budget-plan.txt")));
             Assert.DoesNotContain(CaldeTiaServiceClient.Instance.GetPendingTasks(), x => x.OperationType == PackageOperationType.LocalFilesRestore);
             Assert.Contains(CaldeTiaServiceClient.Instance.GetPendingMails(), x => x.Subject.StartsWith("[SUCCESSFUL] CaldeTia - Restore Report") && x.Body.Contains("vm-files: 1 restored to " + restore.TargetFolder + " ("));
+
+            // A folder of the first of two partitions comes from that partition alone.
+            var two = Path.Combine(_work, "backups", "vm-files", "14_12_2026_22_45_00");
+            Directory.CreateDirectory(two);
+            DataServicesTests.CreateNtfsDisk(Path.Combine(two, "disk1.vhd"), @"Docs\budget-plan.txt", new byte[] { 7, 8, 9 }, new byte[] { 4, 5, 6 });
+            var first = CaldeTiaServiceClient.Instance.GetRootEntries(two).Single(x => x.Name.EndsWith("Partition 1"));
+            docs = CaldeTiaServiceClient.Instance.GetChildEntries(first).Single(x => x.Name == "Docs");
+            CaldeTiaServiceClient.Instance.Restore(new RestoreOperation { Name = "restore2", TargetMachine = "vm-files", TargetFolder = restore.TargetFolder, FileNames = new List<VFileSystemEntry> { docs } });
+            new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.LocalFilesRestore));
+            Assert.Equal(new[] { "budget-plan.txt" }, Directory.GetFiles(Path.Combine(restore.TargetFolder, "restore2")).Select(Path.GetFileName));
+            Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(Path.Combine(restore.TargetFolder, "restore2", "budget-plan.txt")));
         }
 
         /// <summary>

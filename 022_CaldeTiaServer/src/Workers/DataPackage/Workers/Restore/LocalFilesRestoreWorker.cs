@@ -172,6 +172,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
                 }
 
                 toret += Queue(entry, queued, GetDirectoryInfo(BaseDiskReader.Open(pi), entry.Folder));
+                pidx++;
             }
 
             IEnumerable<LogicalVolumeInfo> lvvols = vdisk.GetLogicalVolumes();
@@ -184,6 +185,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
                 }
 
                 toret += Queue(entry, queued, GetDirectoryInfo(BaseDiskReader.Open(pi), entry.Folder));
+                lidx++;
             }
 
             vdisk.Close();
@@ -280,6 +282,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
                 }
 
                 Extract(folder, entry, vdisk, GetDirectoryInfo(BaseDiskReader.Open(pi), entry.Folder), virtualtarget);
+                pidx++;
             }
 
             IEnumerable<LogicalVolumeInfo> lvvols = vdisk.GetLogicalVolumes();
@@ -292,6 +295,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
                 }
 
                 Extract(folder, entry, vdisk, GetDirectoryInfo(BaseDiskReader.Open(pi), entry.Folder), virtualtarget);
+                lidx++;
             }
         }
 
