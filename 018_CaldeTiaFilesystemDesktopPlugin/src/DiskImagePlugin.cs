@@ -41,6 +41,7 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
         }
 
         private RawDeviceStream _rawStream;
+        private string _rawStreamPath;
         public override IPlugin Execute(Job job)
         {
             job.Status = JobStatus.Executing;
@@ -50,8 +51,9 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                         string snapshotpath = job.Arguments[0].Value;
                         long disksize = long.Parse(job.Arguments[1].Value);
 
-                        if (_rawStream == null) {
-                            _rawStream = new RawDeviceStream(snapshotpath);
+                        if (_rawStream == null || _rawStreamPath != snapshotpath) {
+                            if (_rawStream != null) _rawStream.Dispose();
+                            _rawStream = new RawDeviceStream(_rawStreamPath = snapshotpath);
                         }
 
                         job.Blob = Selriza.Windows.IO.Files.GetFileCRCBlocksData(_rawStream,
@@ -95,8 +97,9 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
 
         public override byte[] Read(string content, long offset, long len)
         {
-            if (_rawStream == null) {
-                _rawStream = new RawDeviceStream(content);
+            if (_rawStream == null || _rawStreamPath != content) {
+                if (_rawStream != null) _rawStream.Dispose();
+                _rawStream = new RawDeviceStream(_rawStreamPath = content);
             }
             byte[] buffer = new byte[len];
             _rawStream.Position = offset;

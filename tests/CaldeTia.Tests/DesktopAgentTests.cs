@@ -116,6 +116,14 @@ namespace CaldeTia.Tests
             crcs.Arguments.Add("Path", snapshot.Results["Path"]).Add("Size", image.Length);
             crcs = OnOffNetworkExecution.ExecuteJob(crcs, agent);
             Assert.Equal(Files.GetFileCRCBlocksData(new MemoryStream(image), image.Length, JobDataConstants.CRC_8MB_CHUNK_SIZE, 1, null), LZ4Codec.Unwrap(crcs.Blob));
+            // A second snapshot is read and summed from its own device, not from the stream the first one left open.
+            var other = Enumerable.Reverse(image).ToArray();
+            File.WriteAllBytes(Path.Combine(_work, "Y"), other);
+            var second = OnOffNetworkExecution.ExecuteJob(new Job { Target = DISK, Method = "CREATE_SNAPSHOT", Arguments = new VariableCollection().Add("disk", "Y") }, agent);
+            Assert.Equal(other.Skip(1000).Take(64).ToArray(), OnOffNetworkExecution.Read(agent, DISK, second.Results["Path"], 1000, 64));
+            crcs = new Job { Target = DISK, Method = "GET_DISK_CRCS" };
+            crcs.Arguments.Add("Path", second.Results["Path"]).Add("Size", other.Length);
+            Assert.Equal(Files.GetFileCRCBlocksData(new MemoryStream(other), other.Length, JobDataConstants.CRC_8MB_CHUNK_SIZE, 1, null), LZ4Codec.Unwrap(OnOffNetworkExecution.ExecuteJob(crcs, agent).Blob));
 
             var deleted = OnOffNetworkExecution.ExecuteJob(new Job { Target = DISK, Method = "DELETE_SNAPSHOT", Arguments = new VariableCollection().Add("id", snapshot.Results["Id"]) }, agent);
             Assert.Equal(JobStatus.OnSubmitSuccess, deleted.Status);
