@@ -182,7 +182,7 @@ namespace CaldeTia.Tests
             machine.Disks = new List<VDisk> { new VDisk { GUID = "X:\\", Label = "X", SizeInKB = image.Length / 1024 } };
             StoreManager.Instance.Set(machine);
 
-            var operation = new BackupOperation { NodeId = machine.ParentID, VirtualMachineGUID = machine.GUID, TargetFolder = Path.Combine(_work, "image") };
+            var operation = new BackupOperation { NodeId = machine.ParentID, VirtualMachineGUID = machine.GUID, TargetFolder = Path.Combine(_work, "image"), FinalFolder = Path.Combine(_work, "final") };
             operation.SourceFiles.Add("X:\\");
             Directory.CreateDirectory(operation.TargetFolder);
             var shard = new BackupShard { StartPath = AppDomain.CurrentDomain.BaseDirectory, Backup = new BackupSet(), Operation = operation };
@@ -190,7 +190,9 @@ namespace CaldeTia.Tests
             shard.Run();
 
             Assert.Equal(BackupOperationResult.Successful, operation.Result);
+            Assert.Equal(Path.Combine(_work, "final"), operation.TargetFolder);
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(operation.TargetFolder, "1_X_" + Environment.MachineName + ".raw")));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(operation.TargetFolder, "cid"), "*.cid"));
         }
 
         /// <summary>

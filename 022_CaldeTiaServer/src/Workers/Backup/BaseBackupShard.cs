@@ -566,8 +566,16 @@ namespace CaldeTia.Server.Workers.Backup
                     }
                     File.Move(f, target);
                 }
-                // Only top-level files are moved. Any subfolders are discarded together with the
-                // temporary target.
+                // Subfolders, such as cid, move the same way, replacing any of the same name.
+                foreach (string d in Directory.GetDirectories(Operation.TargetFolder))
+                {
+                    string target = Path.Combine(Operation.FinalFolder, Path.GetFileName(d));
+                    if (Directory.Exists(target))
+                    {
+                        Directory.Delete(target, true);
+                    }
+                    Directory.Move(d, target);
+                }
                 Directory.Delete(Operation.TargetFolder, true);
 
                 //If the backup was based on temporary files, remove them also
