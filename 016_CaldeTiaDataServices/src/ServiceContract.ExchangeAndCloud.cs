@@ -95,12 +95,18 @@ namespace CaldeTia.DataServices
             try
             {
                 var reader = GetReader(request);
-                
-                return reader.GetMessages(new VMailFolder
+                try
                 {
-                    Id = request.Id,
-                    TableCode = request.TableCode
-                });
+                    return reader.GetMessages(new VMailFolder
+                    {
+                        Id = request.Id,
+                        TableCode = request.TableCode
+                    });
+                }
+                finally
+                {
+                    reader.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -111,18 +117,41 @@ namespace CaldeTia.DataServices
 
         public VMailMessage GetEDBMessageDetails(EDBFileRequest request, VMailMessage original)
         {
-            return GetReader(request).GetMessageDetails(original);
+            var reader = GetReader(request);
+            try
+            {
+                return reader.GetMessageDetails(original);
+            }
+            finally
+            {
+                reader.Close();
+            }
         }
 
         public VMailAttachment GetEDBMessageAttachment(EDBFileRequest request)
         {
             var reader = GetReader(request);
-            return reader.GetAttachment(request.Id, request.TableCode);
+            try
+            {
+                return reader.GetAttachment(request.Id, request.TableCode);
+            }
+            finally
+            {
+                reader.Close();
+            }
         }
 
         public string ExtractEDBMessageAttachment(EDBFileRequest request)
         {
-            return GetReader(request).ExtractAttachment(request.Id, request.TableCode, request.WorkFolder);
+            var reader = GetReader(request);
+            try
+            {
+                return reader.ExtractAttachment(request.Id, request.TableCode, request.WorkFolder);
+            }
+            finally
+            {
+                reader.Close();
+            }
         }
 
         void OnReaderProgressChanged(IExchangeDataReader sender, int progress, int max)
