@@ -116,8 +116,39 @@ namespace ServerRegistration
 				return;
 			}
 
-			// The name, credentials and Default flag are written to Domain before the access
-			// checks, so a failed check still leaves them changed.
+			// The access checks use the edited values; Domain takes them only once a check passes,
+			// so a failed check or a cancel leaves the caller's entry as it was.
+			String name = _domainName.Text.Trim();
+			String listUserName = _useListCredentials.IsChecked.Value ? _userName.Text : String.Empty;
+			try
+			{
+				// Creating the context and searcher only tests access; nothing is enumerated. If
+				// it succeeds the entry is stored as a domain.
+				using (var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, name, listUserName, _Password.Password))
+				using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(new System.DirectoryServices.AccountManagement.UserPrincipal(context)))
+				{ }
+				this.Domain.IsDomain = true;
+			}
+			catch
+			{
+				// If the domain context fails, the name is tried as a machine context, and an entry
+				// that passes it is stored as a machine.
+				try
+				{
+					using (var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, name))
+					using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(new System.DirectoryServices.AccountManagement.UserPrincipal(context)))
+					{ }
+					this.Domain.IsDomain = false;
+				}
+				catch
+				{
+					UpdateError(_domainName, true);
+					_domainName.ToolTip = "Cannot access domain " + name;
+					_mainTitle.Text = "Edit Security Domain";
+					return;
+				}
+			}
+
 			this.Domain.Name = _domainName.Text.Trim();
 			if (_useListCredentials.IsChecked.Value)
 			{
@@ -130,33 +161,6 @@ namespace ServerRegistration
 				this.Domain.Hash = String.Empty;
 			}
 			this.Domain.Default = _defaultDomain.IsChecked.Value;
-			try
-			{
-				// Creating the context and searcher only tests access; nothing is enumerated. If
-				// it succeeds the entry is stored as a domain.
-				using (var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, this.Domain.Name, this.Domain.ListUserName, _Password.Password))
-				using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(new System.DirectoryServices.AccountManagement.UserPrincipal(context)))
-				{ }
-				this.Domain.IsDomain = true;
-			}
-			catch
-			{
-				// If the domain context fails, the name is tried as a machine context, and
-				// IsDomain keeps whatever value it already had.
-				try
-				{
-					using (var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, this.Domain.Name))
-					using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(new System.DirectoryServices.AccountManagement.UserPrincipal(context)))
-					{ }
-				}
-				catch
-				{
-					UpdateError(_domainName, true);
-					_domainName.ToolTip = "Cannot access domain " + this.Domain.Name;
-					_mainTitle.Text = "Edit Security Domain";
-					return;
-				}
-			}
 
 			this.Close();
 		}
