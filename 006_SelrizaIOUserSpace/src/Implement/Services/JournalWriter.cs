@@ -81,6 +81,10 @@ namespace Selriza.IO.UserSpace.Implement.Services
             var e = new JournalEntry();
             e.FileId = fileid;
             e.Offset = fileoffset;
+            e.Content = new byte[_Settings.INTBlockSize];
+            Buffer.BlockCopy(buffer, start, e.Content, 0, e.Content.Length);
+            // The dump file that Flush writes into the journal.
+            File.WriteAllBytes(Path.Combine(_dumpFolder, fileid + "_" + fileoffset), e.Content);
 
             lock(_syncObj)
             {
