@@ -157,6 +157,8 @@ namespace CaldeTia.Virtual.VMWare
 
 		public List<DiskChange> GetDiskChanges(IVirtualMachine vm, IVirtualClient client, string changeid, string disk, string lastfolder, IMessageCenter messagecenter, VirtualLibraryOptions voptions)
 		{
+			// A disk with no earlier change ID has no change list.
+			if (changeid == null) return null;
 			VirtualMachine VMwareVM = (VirtualMachine)vm.GetHiddenNativeInstance();
 			VirtualMachineSnapshot snap = (VirtualMachineSnapshot)vm.GetSnapshotInstance(client).GetHiddenNativeInstance();
 

@@ -48,9 +48,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore {
                 Virtual.Common.VirtualDiskInfo info = device.DiskInfo;
 
                 // Change IDs are stored as "uuid|changeid"; the uuid plus the bar picks this
-                // disk's entry and the part after the first bar is the change ID passed on.
+                // disk's entry and the part after the first bar is the change ID passed on. A disk
+                // with no entry passes null, for which the provider has no change list.
                 changeid = bp.ChangeIDs.Where(x => x.IndexOf(info.Uuid + '|') != -1).FirstOrDefault();
-                changeid = changeid.Substring(changeid.IndexOf("|")+1);
+                if (changeid != null)
+                    changeid = changeid.Substring(changeid.IndexOf("|")+1);
                 diskfilename = info.FileName;
                 // The local name is the disk index plus the last path segment, e.g. disk 2 with
                 // "[ds1] vm/vm.vmdk" gives "2_vm.vmdk", so two disks with the same file name stay
