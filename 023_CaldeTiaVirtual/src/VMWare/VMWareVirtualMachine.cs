@@ -236,10 +236,10 @@ namespace CaldeTia.Virtual.VMWare
 
             try
             {
-                if (!isremoved)
+                if (!isremoved && removeall)
                 {
-                    // If the named snapshot was not found or not removed, the current snapshot is
-                    // removed instead, whatever its name.
+                    // With removeall, if the named snapshot was not found or not removed, the
+                    // current snapshot is removed instead, whatever its name.
                     VirtualMachineSnapshot ss = new VirtualMachineSnapshot((VimClient)Client.GetHiddenNativeInstance(), _nativeInstance.Snapshot.CurrentSnapshot);
                     ss.RemoveSnapshot(true, true);
                     isremoved = true;
