@@ -149,7 +149,7 @@ namespace ServerRegistration
 				}
 			}
 
-			this.Domain.Name = _domainName.Text.Trim();
+			this.Domain.Name = name;
 			if (_useListCredentials.IsChecked.Value)
 			{
 				this.Domain.ListUserName = _userName.Text;
