@@ -209,9 +209,9 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                                     blockSize = item.Amount - done2;
                                 }
                                 byte[] buffer = OnOffNetworkExecution.Read(base.Agent, Settings.ClassName, item.Value, done2, blockSize);
+                                // Read answers nothing when the agent cannot read the file (locked, denied or gone).
                                 if (buffer == null || buffer.Length == 0) {
-                                    done2 = item.Amount;
-                                    break;
+                                    throw new IOException("Cannot read " + item.Value + " on the agent.");
                                 }
                                 long writeLen = buffer.Length;
                                 if (done2 + writeLen > item.Amount) {
@@ -249,6 +249,8 @@ namespace CaldeTia.Filesystem.Desktop.Plugin
                         }
                     }
                 }
+                fileSystem.Dispose();
+                disk.Dispose();
             }
             LastResult = PluginExecutionResult.Successful;
             return this;

@@ -18,6 +18,7 @@ using CaldeTia.Virtual.Common.Helpers;
 using DiscUtils;
 using DiscUtils.Ntfs;
 using LZ4;
+using Selriza.Logging.Messaging;
 using Selriza.Plugins;
 using Selriza.Windows.IO;
 using Xunit;
@@ -138,27 +139,32 @@ namespace CaldeTia.Tests
             Announced(FreeUrl());
             var machine = StoreManager.Instance.GetAll<VMachine>().Single(x => x.GUID == Environment.MachineName);
 
-            var shard = new PluginBackupShard
+            Func<string, PluginBackupShard> run = target =>
             {
-                StartPath = AppDomain.CurrentDomain.BaseDirectory,
-                Backup = new BackupSet(),
-                Operation = new BackupOperation
+                var backup = new PluginBackupShard
                 {
-                    NodeId = machine.ParentID,
-                    VirtualMachineGUID = machine.GUID,
-                    TargetFolder = Path.Combine(_work, "target"),
-                    Plugin = new BasePlugin
+                    StartPath = AppDomain.CurrentDomain.BaseDirectory,
+                    Backup = new BackupSet(),
+                    Operation = new BackupOperation
                     {
-                        FullName = "Granular File & Folders Backup",
-                        ClassName = FILES,
-                        AssemblyName = "CaldeTia.Filesystem.Desktop.Plugin.dll",
-                        VolatileConfig = new List<DesktopAgentConfigField> { new DesktopAgentConfigField { Value = Path.Combine(_work, "data") } }
+                        NodeId = machine.ParentID,
+                        VirtualMachineGUID = machine.GUID,
+                        TargetFolder = Path.Combine(_work, target),
+                        Plugin = new BasePlugin
+                        {
+                            FullName = "Granular File & Folders Backup",
+                            ClassName = FILES,
+                            AssemblyName = "CaldeTia.Filesystem.Desktop.Plugin.dll",
+                            VolatileConfig = new List<DesktopAgentConfigField> { new DesktopAgentConfigField { Value = Path.Combine(_work, "data") } }
+                        }
                     }
-                }
+                };
+                Directory.CreateDirectory(backup.Operation.TargetFolder);
+                backup.BackupFinished += (sender, e) => { };
+                backup.Run();
+                return backup;
             };
-            Directory.CreateDirectory(shard.Operation.TargetFolder);
-            shard.BackupFinished += (sender, e) => { };
-            shard.Run();
+            var shard = run("target");
 
             Assert.Equal(PluginExecutionResult.Successful, shard.PluginInstance.LastResult);
             using (var vhd = new DiscUtils.Vhd.Disk(Path.Combine(shard.Operation.TargetFolder, "backupdata.vhd"), FileAccess.Read))
@@ -169,6 +175,23 @@ namespace CaldeTia.Tests
                 ntfs.OpenFile(Path.Combine(_work, "data", "sub", "big.bin"), FileMode.Open).CopyTo(copy);
                 Assert.Equal(data, copy.ToArray());
             }
+
+            // A file that the agent can no longer read after the inventory fails the run.
+            var deleter = new DeleteOnMessage { Text = "Remote files inventory finished", File = Path.Combine(_work, "data", "sub", "big.bin") };
+            MessageManager.Instance.Add(deleter);
+            var failed = run("target2");
+            deleter.StopReceive = true;
+            Assert.Equal(BackupOperationResult.Failed, failed.Operation.Result);
+            Assert.Contains("big.bin", failed.Operation.ResultText);
+        }
+
+        private class DeleteOnMessage : IMessageReceiver
+        {
+            public string Text, File;
+            public int UniqueId { get; set; }
+            public bool StopReceive { get; set; }
+            public void Receive(MessageType type, string from, string message) { if (message.Contains(Text)) System.IO.File.Delete(File); }
+            public void ReceiveProgress(int progress) { }
         }
 
         [Fact]
