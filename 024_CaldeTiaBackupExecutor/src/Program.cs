@@ -118,28 +118,26 @@ namespace CaldeTiaBackupExecutor
             }
             catch (Exception e)
             {
-                  
-                // With no job loaded there is nothing to mark as stopped, so the failure exits
-                // silently and skips the exit log and the service shutdown below.
-                if (bset == null)
-                {
-                    return ;
-                }
-
-                // Only the job that was being processed when the exception hit is marked STOPPED;
-                // ids later in the list are never attempted.
-                bset.Schedule.Status = BackupOperationResult.Canceled;
-                CaldeTiaServiceClient.Instance.SaveBackupSet(bset, true);
                 CaldeTiaServiceClient.Instance.Log("CriticalStop", "BackupExecutor", e.Message + "\r\n" + e.StackTrace);
                 Out.WriteLine(e.ToString());
-                // A failure while reporting failed machines is swallowed so the exit message and
-                // shutdown still run.
-                try
+
+                // With no job loaded there is nothing to mark as stopped; the failure is still
+                // logged, and the exit log and the service shutdown below still run.
+                if (bset != null)
                 {
-                    CaldeTiaServiceClient.Instance.SetBackupsetFailedVirtualMachines(bset.BackupRunGUID, e.Message);
-                }
-                catch
-                {
+                    // Only the job that was being processed when the exception hit is marked
+                    // STOPPED; ids later in the list are never attempted.
+                    bset.Schedule.Status = BackupOperationResult.Canceled;
+                    CaldeTiaServiceClient.Instance.SaveBackupSet(bset, true);
+                    // A failure while reporting failed machines is swallowed so the exit message and
+                    // shutdown still run.
+                    try
+                    {
+                        CaldeTiaServiceClient.Instance.SetBackupsetFailedVirtualMachines(bset.BackupRunGUID, e.Message);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
 

@@ -233,6 +233,7 @@ namespace CaldeTia.Tests
             var refused = Run("CaldeTiaBackupExecutor.exe 2 " + _servers.A.Url);
             Assert.Contains("Only OnDemand backups can be runned interactively", refused.Output);
             Assert.Equal(BackupOperationResult.Canceled, _servers.A.Client.GetBackupSet(2).Status);
+            Assert.Contains("No backup found with id 99", Run("CaldeTiaBackupExecutor.exe 99 " + _servers.A.Url).Output);
 
             var run = Run("CaldeTiaBackupExecutor.exe 1 " + _servers.A.Url);
             Assert.Contains("Backup execution completed.", run.Output);
