@@ -187,14 +187,21 @@ namespace Selriza.WPF.Printer
             viewer.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;
             viewer.VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
 
-           // Section cells always use the row background, never a per-column colour, and get no
-           // explicit width, so they count as spring cells in AdjustContent without setting
-           // Spring.
+           // Section cells always use the row background, never a per-column colour. Width -1
+           // makes a spring cell, as for text columns.
            var border = new Border() { BorderThickness = this.BorderThickness, BorderBrush = new SolidColorBrush(Colors.Black) , Background =new SolidColorBrush(_backgroundColor) };
            if (this.Children.Count != 0)
             {
                 // Besides the 1 unit border overlap, later section cells are moved up by 20.
                 border.Margin = new Thickness(-1, -20, 0, 0);
+            }
+            if ( width == -1 )
+            {
+                Spring = true;
+            }
+            else
+            {
+                border.Width = width;
             }
            border.Child = viewer;
            //set default height
