@@ -265,6 +265,7 @@ namespace CaldeTia.Indexing.Readers
                     diskEntry.EntryType = VFSEType.FATDisk;
                     break;
 
+                case "ext":
                 case "Linux Native":
                     diskEntry.EntryType = VFSEType.ExtDisk;
                     break;
