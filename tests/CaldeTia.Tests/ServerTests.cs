@@ -213,6 +213,13 @@ namespace CaldeTia.Tests
             var rebuild = CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.CRCRebuild && x.Package == package);
             new DataPackageService().Initialize().OperatePackage(rebuild);
             Assert.Equal(System.Security.Cryptography.HashAlgorithm.Create().ComputeHash(disk), File.ReadAllBytes(Path.Combine(package, "___CRC___", "app01.vmdk.diff")));
+            // A gram that can't be written, here one past the disk's end, fails the merge, so the
+            // staged folder and the gram stay for a later merge.
+            var unwritable = Path.Combine(package, "___diffgrams___", "app01.vmdk.1.90.1");
+            Directory.CreateDirectory(Path.GetDirectoryName(unwritable));
+            File.WriteAllBytes(unwritable, new byte[512]);
+            Operate(new TaskOperation { OperationType = PackageOperationType.MergeCloud, MachineName = "app01", Package = package });
+            Assert.True(File.Exists(unwritable));
         }
 
         [Fact]

@@ -874,26 +874,26 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     {
                         var bytes = File.ReadAllBytes(gram.FileName);
                         provider.Write(targethandle, null, gram.Start, gram.Count, bytes);
+
+                        // In disaster recovery the gram files are kept so MergeDiskDiffgrams can
+                        // move them into the restore folder afterwards. A gram that failed is
+                        // kept in any mode, for a later merge.
+                        if (!Operation.IsDisasterRecovery)
+                        {
+                            File.Delete(gram.FileName);
+                        }
                     }
                     catch(Exception x)
                     {
                         SendMessage(MessageType.Error, "MergeDisk Read/Write fail on file " + name + ". gram.Start=" + gram.Start + " - " + gram.Count + ". exx=" + x.ToStringComplete());
                         exceptions++;
 
-                        // After the sixth failed write the loop stops. Grams that already failed
-                        // are still deleted outside recovery mode.
+                        // After the sixth failed write the loop stops.
                         if(exceptions > 5)
                         {
                             SendMessage("Too many merge errors. Quitting loop");
                             break;
                         }
-                    }
-
-                    // In disaster recovery the gram files are kept so MergeDiskDiffgrams can move
-                    // them into the restore folder afterwards.
-                    if (!Operation.IsDisasterRecovery)
-                    {
-                        File.Delete(gram.FileName);
                     }
 
                     if (done % notifyFrequency == 0)
@@ -909,9 +909,9 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     done++;
                 }
 
-                // Any run that collects five or more write exceptions reports a failed merge,
-                // including a loop that was broken off.
-                if (exceptions < 5)
+                // Any run with a failed write reports a failed merge, so the kept grams are not
+                // dropped with the staged folders.
+                if (exceptions == 0)
                 {
                     SendMessage(MessageType.Information, "Disk " + name + " succesfully merged.");
                     return true;
