@@ -297,6 +297,8 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Restore
                 Extract(folder, entry, vdisk, GetDirectoryInfo(BaseDiskReader.Open(pi), entry.Folder), virtualtarget);
                 lidx++;
             }
+
+            vdisk.Close();
         }
 
         private void Extract(string folder, VFileSystemEntry entry, IDiskReader reader, DiscDirectoryInfo nfo, IVirtualMachine virtualtarget)
