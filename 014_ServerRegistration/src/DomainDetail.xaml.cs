@@ -131,11 +131,11 @@ namespace ServerRegistration
 			}
 			catch
 			{
-				// If the domain context fails, the name is tried as a machine context, and an entry
-				// that passes it is stored as a machine.
+				// If the domain context fails, the name is tried as a machine context, with the list
+				// credentials when they are used, and an entry that passes it is stored as a machine.
 				try
 				{
-					using (var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, name))
+					using (var context = _useListCredentials.IsChecked.Value ? new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, name, listUserName, _Password.Password) : new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine, name))
 					using (var searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(new System.DirectoryServices.AccountManagement.UserPrincipal(context)))
 					{ }
 					this.Domain.IsDomain = false;
