@@ -143,7 +143,11 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                 // with the dedup share letter.
                 if (pubdata.InlineDeduplication && IsDedup(dedupsh, targetfile))
                 {
-                    InlineDeduplicate(dedupsh, f, targetfile);
+                    if (!InlineDeduplicate(dedupsh, f, targetfile))
+                    {
+                        Helpers.UnLockFolder(this.Operation.WorkFolder);
+                        return false;
+                    }
                 }
                 else
                 {
@@ -279,7 +283,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             return copy;
         }
 
-        private void InlineDeduplicate(NetworkShare share, string file, string targetfile)
+        private bool InlineDeduplicate(NetworkShare share, string file, string targetfile)
         {
             SendMessage(Selriza.Logging.Messaging.MessageType.Information, "Deduplicating " + file);
             Selriza.IO.UserSpace.HTTP.UserSpaceAPIClient client = new Selriza.IO.UserSpace.HTTP.UserSpaceAPIClient();
@@ -292,10 +296,18 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             DateTime _process = DateTime.Now;
             long fullsize = new FileInfo(file).Length;
             // Deduplication runs on a pool thread while this thread polls its progress by target
-            // path. The loop's only exit is a reply containing "-1".
+            // path. The loop ends on a reply containing "-1" or when the call has failed.
+            Exception failure = null;
             System.Threading.ThreadPool.QueueUserWorkItem((o) =>
             {
-                client.InlineDeduplicate(file, targetfile);
+                try
+                {
+                    client.InlineDeduplicate(file, targetfile);
+                }
+                catch (Exception x)
+                {
+                    failure = x;
+                }
             });
 
             string result;
@@ -305,7 +317,7 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
             {
                 System.Threading.Thread.Sleep(new TimeSpan(0, 1, 0));
                 result = client.GetProcessProgress(targetfile);
-                if (result.IndexOf("-1") != -1)
+                if (result.IndexOf("-1") != -1 || failure != null)
                 {
                     break;
                 }
@@ -329,6 +341,13 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Disk
                     SendMessage(Selriza.Logging.Messaging.MessageType.Information, "Deduplicating " + Path.GetFileName(file) + ". " + prog.GetSize() + " of " + fullsize.GetSize() + ". " + prog.GetTransferSpeed(DateTime.Now - _process), perc, false);
                 }
             }
+
+            if (failure != null)
+            {
+                SendError("Inline deduplication failed. " + failure.Message);
+                return false;
+            }
+            return true;
         }
 
         private void SmartCopyToDedupStorage(NetworkShare share, int maxprogress, string file, string targetfile)
