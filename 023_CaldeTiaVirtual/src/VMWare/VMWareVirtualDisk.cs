@@ -212,8 +212,8 @@ namespace CaldeTia.Virtual.VMWare
 		public string GetBaseFileName()
 		{
 			// Keeps only the text after the last "/". When there is no "/", the whole name is
-			// returned.
-			return this.DiskInfo.FileName.Substring(this.DiskInfo.FileName.LastIndexOf("/") + 1);
+			// returned; a disk with no file name (an unsupported backing) gives null.
+			return this.DiskInfo.FileName?.Substring(this.DiskInfo.FileName.LastIndexOf("/") + 1);
 		}
 	}
 }
