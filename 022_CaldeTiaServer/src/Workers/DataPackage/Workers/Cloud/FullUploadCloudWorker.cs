@@ -531,22 +531,21 @@ namespace CaldeTia.Server.Workers.DataPackage.Workers.Cloud
 
             nint handle = iapi.ConnectLocal();
 
-            // If the disk can't be opened, the method returns true and uploads nothing, treating
-            // it as a sparse disk. The loop in WorkPackage then counts the full size as uploaded.
+            // If the disk can't be opened, nothing is uploaded and the file fails.
             if (handle == IntPtr.Zero)
             {
-                SendMessage(MessageType.Normal, "Disk " + fn + " open failed. Assuming SparseMode disk.");
+                SendMessage(MessageType.Error, "Disk " + fn + " open failed.");
 
-                return true;
+                return false;
             }
 
             nint diskhandle = iapi.OpenReadOnly(handle, file);
 
             if (diskhandle == IntPtr.Zero)
             {
-                SendMessage(MessageType.Normal, "Disk " + fn + " open failed. Assuming SparseMode disk.");
+                SendMessage(MessageType.Error, "Disk " + fn + " open failed.");
 
-                return true;
+                return false;
             }
 
             // Primo passo, richiedo le differenze!
