@@ -88,6 +88,7 @@ namespace CaldeTia.Tests
             Assert.Equal(VFSEType.NTFSDisk, root.EntryType);
             Assert.Equal(report, ReadDocsFile(reader, BaseDiskReader.Open(partition)));
             reader.Close();
+            Assert.Equal(0, ServerTests.OpenHandles(vhd));
 
             reader = DiskReadersFactory.GetReader(raw);
             Assert.Equal(VFSEType.FATDisk, reader.GetRootEntry(reader.GetPartitions().Single(), 2, 1).EntryType);

@@ -289,7 +289,9 @@ namespace CaldeTia.Tests
             var first = CaldeTiaServiceClient.Instance.GetRootEntries(two).Single(x => x.Name.EndsWith("Partition 1"));
             docs = CaldeTiaServiceClient.Instance.GetChildEntries(first).Single(x => x.Name == "Docs");
             CaldeTiaServiceClient.Instance.Restore(new RestoreOperation { Name = "restore2", TargetMachine = "vm-files", TargetFolder = restore.TargetFolder, FileNames = new List<VFileSystemEntry> { docs } });
-            // Browsing keeps the disk open; the restore closes what it opens.
+            // Browsing keeps the disk open; the restore closes what it opens, not the collector.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             var browsing = OpenHandles(Path.Combine(two, "disk1.vhd"));
             new DataPackageService().Initialize().OperatePackage(CaldeTiaServiceClient.Instance.GetPendingTasks().Single(x => x.OperationType == PackageOperationType.LocalFilesRestore));
             Assert.Equal(browsing, OpenHandles(Path.Combine(two, "disk1.vhd")));
@@ -300,7 +302,7 @@ namespace CaldeTia.Tests
         /// <summary>
         /// How many handles this process holds open on the file.
         /// </summary>
-        private static int OpenHandles(string file)
+        internal static int OpenHandles(string file)
         {
             var ls = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls", "-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
             return ls.StandardOutput.ReadToEnd().Split('\n').Count(x => x.EndsWith(" -> " + file));

@@ -73,6 +73,7 @@ namespace CaldeTia.Indexing.Readers
         {
             if (CurrentDisk != null)
             {
+                CurrentDisk.Dispose();
                 CurrentDisk = null;
             }
         }

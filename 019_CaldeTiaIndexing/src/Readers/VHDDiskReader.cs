@@ -57,6 +57,7 @@ namespace CaldeTia.Indexing.Readers
         {
             if (CurrentDisk != null)
             {
+                CurrentDisk.Dispose();
                 CurrentDisk = null;
             }
         }

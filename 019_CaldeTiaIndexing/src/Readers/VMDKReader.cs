@@ -65,6 +65,7 @@ namespace CaldeTia.Indexing.Readers
         {
             if (CurrentDisk != null)
             {
+                CurrentDisk.Dispose();
                 CurrentDisk = null;
             }
         }
